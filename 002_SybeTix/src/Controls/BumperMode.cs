@@ -1,0 +1,11 @@
+namespace SybeTix.Controls
+{
+    /// <summary>
+    /// Bumper is the first member, so it is the default value.
+    /// </summary>
+    public enum BumperMode
+    {
+        Bumper,
+        Trigger
+    }
+}
