@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using SybeTix.Util;
-using static SybeTix.StoreStatsCard;
+using static SybeTix.Controls.StoreStatsCard;
 
 namespace SybeTix.Controls;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
-using ZD.Common;
 using ObdaVel.Notifications;
 using SybeTix.Controls;
 using SybeTix.Data;

@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZD.Common.Utils;
 using ObdaVel.Models;
 using SybeTix.Util;
 
@@ -92,10 +91,10 @@ namespace SybeTix.Services
     }
 
     /// <summary>
-    /// Inherits every Game field; Add is nullable so an absent key stays null instead of becoming
+    /// Inherits every ApiGame field; Add is nullable so an absent key stays null instead of becoming
     /// 0.
     /// </summary>
-    public class BatchStatusGame : Game
+    public class BatchStatusGame : ApiGame
     {
         [JsonPropertyName("add")]
         public int? Add { get; set; }

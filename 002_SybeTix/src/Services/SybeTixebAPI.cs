@@ -299,10 +299,10 @@ namespace SybeTix.Services
         public int Add { get; set; }
         
         [JsonPropertyName("game")]
-        public Game Game { get; set; }
+        public ApiGame Game { get; set; }
     }
 
-    public class Game
+    public class ApiGame
     {
         [JsonPropertyName("id")]
         public int Id { get; set; }

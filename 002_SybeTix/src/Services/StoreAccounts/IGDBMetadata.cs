@@ -397,7 +397,7 @@ namespace SybeTix.Services.StoreAccounts
             });
 
         // The cacheable text from the server's game record.
-        internal static GameMetadataText ToText(Game game) => new GameMetadataText(
+        internal static GameMetadataText ToText(ApiGame game) => new GameMetadataText(
             game.Synopsis, game.Developer, game.Publisher,
             GameMetadataText.NormalizeReleaseDate(game.ReleaseDate),
             String.Join(",", (game.Genres ?? "").Split(',').Select(g => g.Trim()).Where(g => g.Length > 0)),
