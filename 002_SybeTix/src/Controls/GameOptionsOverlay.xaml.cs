@@ -13,6 +13,7 @@ using ObdaVel.Navigation;
 using ObdaVel.Notifications;
 using SybeTix.Data;
 using SybeTix.Input;
+using InputManager = SybeTix.Input.InputManager;
 using SybeTix.Interface;
 using SybeTix.Localization;
 using SybeTix.Models;

@@ -263,7 +263,7 @@ internal static class AcerAtlasButtons
     private static void OnReport(Collection c, ReadOnlySpan<byte> report, Action<string> raise)
     {
         var result = c.Parse(report);
-        if (result is AtlasReport.None) return;
+        if (result is AtlasReport.Ignored) return;
 
         // One debounce instance is shared by both collections and uses the monotonic millisecond
         // tick count.

@@ -69,6 +69,48 @@ namespace SybeTix.Input
         InputManager() { }
 
         /// <summary>
+        /// Set while a text box is being edited: directions are not read as navigation, so focus
+        /// stays in the field; the other buttons (B cancel, Start confirm) still reach the zone.
+        /// </summary>
+        public bool TextEditMode { get; set; }
+
+        /// <summary>Set while the web-app host (a streamed page) is open.</summary>
+        public bool WebAppHostActive { get; set; }
+
+        /// <summary>While set, controller input belongs to the web page and no UI action is raised.</summary>
+        public bool WebAppHostSuppressInput { get; set; }
+
+        /// <summary>
+        /// The Game Bar button pressed while the web-app host is open: the host shows its exit card
+        /// instead of Game Bar opening over the stream.
+        /// </summary>
+        public event Action WebHostEscapeRequested;
+
+        private static ManualResetEventSlim _realInputSignal;
+        private static long _lastRealInputTicks;
+
+        /// <summary>UTC time of the last physical controller button press; default until the first.</summary>
+        public static DateTime LastRealInputUtc
+        {
+            get
+            {
+                long ticks = Interlocked.Read(ref _lastRealInputTicks);
+                return ticks == 0 ? default : new DateTime(ticks, DateTimeKind.Utc);
+            }
+        }
+
+        /// <summary>Hands over a handle that is set on the next physical controller input.</summary>
+        public static void ArmRealInputSignal(ManualResetEventSlim signal) => Volatile.Write(ref _realInputSignal, signal);
+
+        public static void DisarmRealInputSignal() => Volatile.Write(ref _realInputSignal, null);
+
+        private static void NoteRealInput()
+        {
+            Interlocked.Exchange(ref _lastRealInputTicks, DateTime.UtcNow.Ticks);
+            Volatile.Read(ref _realInputSignal)?.Set();
+        }
+
+        /// <summary>
         /// Runs once; a second call returns early while listening. If SDL_Init fails, the method
         /// returns before the thread starts, so no events are ever read.
         /// </summary>
@@ -159,6 +201,7 @@ namespace SybeTix.Input
                     HandleButtonEvent(e.cbutton);
                     break;
                 case SDL.SDL_EventType.SDL_CONTROLLERBUTTONDOWN:
+                    NoteRealInput();
                     HandleButtonEvent(e.cbutton);
                     // Quarantine ends on the first button press at least 3000 ms after
                     // StartQuarantine; that press itself already counts as normal input.
@@ -324,6 +367,9 @@ namespace SybeTix.Input
         /// </summary>
         private void HandleActionButton(UIAction action)
         {            
+            if (WebAppHostSuppressInput) return;
+            if (TextEditMode && action is UIAction.NavigateUp or UIAction.NavigateDown or UIAction.NavigateLeft or UIAction.NavigateRight)
+                return;
             NavigationManager.Instance.HandleInput(action);
             if (action != UIAction.None)
                 OnGamepadAction?.Invoke(action);
@@ -340,6 +386,7 @@ namespace SybeTix.Input
 
         public void HandleAxisAction(UIAction action)
         {
+            if (WebAppHostSuppressInput || TextEditMode) return;
             if (action != UIAction.None)
                 OnGamepadAction?.Invoke(action);
         }
@@ -463,7 +510,7 @@ namespace SybeTix.Input
             {
                 string controllerName = SDL.SDL_GameControllerName(controller);
 
-                SDL.SDL_JoystickGUID guid = SDL.SDL_JoystickGetDeviceGUID(index);
+                Guid guid = SDL.SDL_JoystickGetDeviceGUID(index);
                 string guidStr = guid.ToString();
 
                 Logger.Instance.Log($"HandleControllerAdded - Control Name: {controllerName} - DevGUID:{guidStr} connectedControllers:{connectedControllers.Count}");
@@ -558,6 +605,11 @@ namespace SybeTix.Input
 
         public void AbrirGameBar()
         {
+            if (WebAppHostActive)
+            {
+                WebHostEscapeRequested?.Invoke();
+                return;
+            }
             var simulator = new InputSimulator();
             // Abrir la Xbox Game Bar (Win + G)
             simulator.Keyboard.ModifiedKeyStroke(WindowsInput.Native.VirtualKeyCode.LWIN, WindowsInput.Native.VirtualKeyCode.VK_G);

@@ -88,3 +88,12 @@ public static class LaunchButtonRules
     public static string ResyncLine(string when, LaunchButton from, LaunchButton to, string? reason)
         => $"[GameLaunchOverlay] state resynced on {when}: {from} -> {to} (reason={reason})";
 }
+
+/// <summary>What the launch overlay's primary button shows.</summary>
+public enum LaunchButton
+{
+    Play,
+    Launching,
+    TimedOut,
+    Running,
+}

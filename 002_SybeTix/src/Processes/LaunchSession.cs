@@ -378,4 +378,32 @@ namespace SybeTix.Processes
                 detected > 0 ? detected.ToString(CultureInfo.InvariantCulture) : "none");
         }
     }
+
+    // What the monitor reports for a game. The order matters: None and Watching mean nothing is
+    // running (LaunchButtonRules.CancelFindsNothing compares with <=).
+    public enum GameActivity
+    {
+        None,
+        Watching,
+        Launching,
+        Started,
+        Running,
+    }
+
+    // Where a cancel goes: the running monitor evaluates it now, a live session without a monitor
+    // is ended directly, otherwise nothing.
+    public enum CancelRoute
+    {
+        Nothing,
+        EvaluateNow,
+        EndDirectly,
+    }
+
+    // What a game that appears during the post-cancel watch gets: asked to close, or attached as
+    // the session's game.
+    public enum PostCancelAction
+    {
+        Close,
+        Ended,
+    }
 }

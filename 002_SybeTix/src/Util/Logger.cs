@@ -20,6 +20,8 @@ public class Logger : ILogger
     private static readonly AutoResetEvent _logSignal = new(false);
     private static readonly Thread _logThread;
     private static bool _isRunning = true;
+    // Lines queued and not yet written; Flush waits for it to reach 0.
+    private static int _pending;
 
     private Logger()
     {
@@ -50,6 +52,7 @@ public class Logger : ILogger
         // The timestamp is taken at enqueue time, so lines keep the time of the call rather than
         // the time of the write.
         string logMessage = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} - {message}";
+        Interlocked.Increment(ref _pending);
         _logQueue.Enqueue(logMessage);
         _logSignal.Set(); // Indica al hilo de logging que hay mensajes nuevos
     }
@@ -84,7 +87,22 @@ public class Logger : ILogger
                 {
                     // Silenciar errores de escritura en el log
                 }
+                Interlocked.Decrement(ref _pending);
             }
+        }
+    }
+
+    /// <summary>
+    /// Waits, at most 2 s, until every line queued so far is written. The writer keeps running, so
+    /// a process about to exit (the command-line modes) loses nothing.
+    /// </summary>
+    public void Flush()
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(2);
+        while (Volatile.Read(ref _pending) > 0 && DateTime.UtcNow < deadline)
+        {
+            _logSignal.Set();
+            Thread.Sleep(10);
         }
     }
 

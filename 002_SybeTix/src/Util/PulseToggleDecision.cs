@@ -27,3 +27,10 @@ public static class PulseToggleDecision
         };
     }
 }
+
+/// <summary>What Win+F12 does: open the Pulse widget, or close Game Bar with Win+G.</summary>
+public enum PulseToggleAction
+{
+    OpenPulse,
+    CloseGameBar,
+}

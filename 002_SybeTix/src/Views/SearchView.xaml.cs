@@ -10,6 +10,7 @@ using ObdaVel.Notifications;
 using SybeTix.Navigation;
 using SybeTix.Controls;
 using SybeTix.Input;
+using InputManager = SybeTix.Input.InputManager;
 using SybeTix.Interface;
 using SybeTix.Localization;
 using SybeTix.Models;

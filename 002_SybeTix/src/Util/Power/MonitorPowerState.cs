@@ -14,6 +14,14 @@ namespace SybeTix.Util.Power
         Unknown = -1,
     }
 
+    /// <summary>
+    /// Holder for the debug hooks MonitorPowerState's file imports with <c>using static</c>; it
+    /// declares none of its own.
+    /// </summary>
+    public static class DebugHookListener
+    {
+    }
+
 
 
 }

@@ -1,0 +1,164 @@
+using Microsoft.Win32;
+using BRITEZA.PlatformControl.Devices;
+using BRITEZA.PlatformControl.Interface;
+using SybeTix.Util;
+
+namespace SybeTix.Devices
+{
+    /// <summary>
+    /// The handheld this runs on: which device it is (from the firmware's system names), its stable
+    /// id, its OEM buttons and the suppression of its OEM software. It is handed to the library's
+    /// ZDDeviceManager facade when first used, so PlatformControl sees the same device.
+    /// </summary>
+    public sealed class DeviceManager : IDeviceManager
+    {
+        private static readonly Lazy<DeviceManager> _instance = new Lazy<DeviceManager>(() =>
+        {
+            var manager = new DeviceManager();
+            ZDDeviceManager.SetDeviceManager(manager);
+            return manager;
+        });
+        public static DeviceManager Instance => _instance.Value;
+
+        private const string Generic = "GenericPC";
+        private const string MsiClaw = "MSIClaw";
+        private static readonly TimeSpan RestoreWait = TimeSpan.FromSeconds(10);
+
+        private readonly string _device;
+        private readonly string _displayName;
+        private readonly Lazy<string> _id = new Lazy<string>(DeviceIdentifier.GenerateSecureId);
+        private readonly OemTransitionGate _oemGate = new OemTransitionGate(line => Logger.Instance.Log(line));
+        private string _controller = string.Empty;
+        private string _mode = "game";
+        private Timer _watchdogTimer;
+        private int _ticks;
+
+        public event Action<string> DeviceConnected;
+        public event Action<string> DeviceDisconnected;
+        public event Action<string> ButtonPressed;
+        public event Action<string> ButtonReleased;
+
+        private DeviceManager()
+        {
+            string manufacturer = Bios("SystemManufacturer");
+            string model = Bios("SystemProductName");
+            string family = Bios("SystemFamily") + " " + Bios("SystemVersion");
+            (_device, _displayName) = Detect(manufacturer, model, family);
+            Logger.Instance.Log($"[DeviceManager] manufacturer='{manufacturer}' model='{model}' family='{family.Trim()}' -> {_device}");
+        }
+
+        /// <summary>
+        /// The device name the rest of the app keys on: ROGXboxAlly, ROGAlly, LegionGo, MSIClaw,
+        /// AcerAtlas8, or GenericPC for anything else.
+        /// </summary>
+        internal static (string Device, string DisplayName) Detect(string manufacturer, string model, string family)
+        {
+            string names = (model ?? string.Empty) + " " + (family ?? string.Empty);
+            if (AcerAtlasOem.Matches(manufacturer, model)) return (AcerAtlasOem.DeviceName, "Acer Predator");
+            if (names.Contains("ROG Xbox Ally", StringComparison.OrdinalIgnoreCase)) return ("ROGXboxAlly", "ROG Xbox Ally");
+            if (names.Contains("ROG Ally", StringComparison.OrdinalIgnoreCase)) return ("ROGAlly", "ROG Ally");
+            if (names.Contains("Legion Go", StringComparison.OrdinalIgnoreCase)) return ("LegionGo", "Legion Go");
+            if (names.Contains("Claw", StringComparison.OrdinalIgnoreCase)
+                && (manufacturer ?? string.Empty).Contains("Micro-Star", StringComparison.OrdinalIgnoreCase))
+                return (MsiClaw, "MSI Claw");
+            return (Generic, string.Empty);
+        }
+
+        private static string Bios(string value)
+        {
+            try
+            {
+                return Registry.GetValue(@"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\BIOS", value, null)?.ToString()?.Trim() ?? string.Empty;
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"[DeviceManager] BIOS {value}: {ex.Message}");
+                return string.Empty;
+            }
+        }
+
+        public bool IsRecognizedDevice => _device != Generic;
+
+        public string DisplayName => _displayName;
+
+        /// <summary>The OEM software of this device can be shut off while the app runs.</summary>
+        public bool CanSuppress => _device == MsiClaw;
+
+        /// <summary>The device's OEM buttons are read by this app.</summary>
+        public bool CanRespondPhysicalButton => _device == AcerAtlasOem.DeviceName;
+
+        public string GetDetectedDevice() => _device;
+
+        public string GetDeviceUniqueId() => _id.Value;
+
+        public string GetDetectedController() => _controller;
+
+        public void SetDetectedController(string name) => _controller = name ?? string.Empty;
+
+        public string GetCurrentMode() => _mode;
+
+        public Task ChangeDeviceMode(string mode)
+        {
+            _mode = mode ?? _mode;
+            return Task.CompletedTask;
+        }
+
+        public void StartDetection()
+        {
+            if (IsRecognizedDevice) DeviceConnected?.Invoke(_device);
+            if (_device == AcerAtlasOem.DeviceName) AcerAtlasOem.RestoreFirmwarePowerLimitsAtStartup(true);
+        }
+
+        public void StopDetection()
+        {
+            AcerAtlasButtons.Stop();
+            if (IsRecognizedDevice) DeviceDisconnected?.Invoke(_device);
+        }
+
+        /// <summary>Starts reading the device's OEM buttons; each press is raised as ButtonPressed.</summary>
+        public void ReadHidReports()
+        {
+            if (_device == AcerAtlasOem.DeviceName)
+                AcerAtlasButtons.Start(button => ButtonPressed?.Invoke(button));
+        }
+
+        public void RestartHIDGameController()
+        {
+            AcerAtlasButtons.Stop();
+            ReadHidReports();
+        }
+
+        // This build sends nothing to the controller firmware.
+        public void SendHidControlWrite(byte[] data) { }
+
+        public void StopDeviceServices() => StopDeviceServices(null);
+
+        /// <summary>
+        /// Shuts off the OEM software under the OEM lock, then calls <paramref name="onInputSafe"/>
+        /// (unless a restore cancelled the run) and keeps the watchdog sampling.
+        /// </summary>
+        public void StopDeviceServices(Action onInputSafe)
+        {
+            if (!CanSuppress) return;
+            Task.Run(() =>
+            {
+                MsiOemWatchdog.Reset();
+                bool done = _oemGate.RunSuppression("stop device services",
+                    run => run.Step("msi oem", () => MsiOemSuppressor.Apply(run.Token)),
+                    onInputSafe);
+                if (done) _watchdogTimer ??= new Timer(_ => { if (++_ticks % MsiOemWatchdog.IntervalTicks == 0) MsiOemWatchdog.Tick(); },
+                                                       null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+            });
+        }
+
+        /// <summary>Puts the OEM software back (from the snapshot), cancelling a suppression in flight.</summary>
+        public void StartDeviceService()
+        {
+            if (!CanSuppress && !MsiOemSuppressor.IsSuppressed) return;
+            _watchdogTimer?.Dispose();
+            _watchdogTimer = null;
+            MsiOemWatchdog.Reset();
+            _oemGate.RunRestore("start device services", () => MsiOemSuppressor.Restore(), RestoreWait);
+        }
+    }
+}
