@@ -654,7 +654,7 @@ public partial class DownloadsControl : UserControl, INavigationZone
 
     private void Report(DownloadControlResult result)
     {
-        if (result == DownloadControlResult.Accepted) return;
+        if (result == DownloadControlResult.Done) return;
 
         ShowNotice(result == DownloadControlResult.Gone
             ? "downloads_action_gone"

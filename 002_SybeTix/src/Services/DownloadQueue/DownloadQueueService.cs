@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using SybeTix.Models;
+using SybeTix.Services.Downloads;
 using SybeTix.Services.Steam;
 using SybeTix.Services.StoreAccounts;
 using SybeTix.Services.StoreAccounts.Steam;
@@ -44,7 +45,7 @@ namespace SybeTix.Services.DownloadQueue
         /// </summary>
         public static Func<string, bool> SteamAppIsAGame { get; set; } = appId =>
             Data.DatabaseHelper.RealGameExists("Steam", appId)
-            || Library.ProvisionalInstallStore.Instance.Contains("Steam", appId);
+            || ProvisionalInstallStore.Instance.Contains("Steam", appId);
 
         /// <summary>
         /// Fires after the set changed. Never fired while the gate is held.
@@ -79,6 +80,51 @@ namespace SybeTix.Services.DownloadQueue
             bool removed = DropOne(key);
             if (removed) Changed?.Invoke();
             return removed;
+        }
+
+        /// <summary>
+        /// The flush holds of games a download manager just finished; the queue shows from it.
+        /// </summary>
+        private static readonly DownloadFlushHold FlushHolds = new DownloadFlushHold();
+
+        /// <summary>
+        /// Is a game, named by any of its ids, held at "installing" until its card is flushed?
+        /// </summary>
+        public static bool IsHeldForFlush(string provider, params string[] ids)
+        {
+            lock (Gate) return FlushHolds.IsHeld(provider, ids);
+        }
+
+        /// <summary>
+        /// Does the queue hold a Completed row for the game under any of its ids? Blank ids match nothing.
+        /// </summary>
+        public static bool HasCompletedRow(string provider, params string[] ids)
+        {
+            lock (Gate)
+                return ids.Any(id => !string.IsNullOrWhiteSpace(id)
+                    && Rows.TryGetValue(provider + ":" + id, out var row) && row.State == DownloadQueueState.Completed);
+        }
+
+        /// <summary>
+        /// A store's own downloader publishes one reading of one of its downloads. <paramref name="reopen"/>
+        /// marks a job queued afresh: an ended row it replaces is dropped first, because an ended row
+        /// never takes a live reading.
+        /// </summary>
+        public static void Publish(StoreProvider provider, string id, string title, DownloadReading reading,
+                                   DownloadControls controls, bool reopen = false)
+        {
+            if (!StoreDownloads.AcceptsPublished(provider) || string.IsNullOrEmpty(id)) return;
+            string key = provider + ":" + id;
+            bool changed = false;
+            if (reopen)
+            {
+                DownloadQueueRow old;
+                lock (Gate) Rows.TryGetValue(key, out old);
+                if (old != null && DownloadQueueRules.IsTerminal(old.State)) changed = DropOne(key);
+            }
+            changed |= Apply(provider.ToString(), id, title, reading, controls, true, null, null, null);
+            changed |= AgeOutTerminalRows();
+            if (changed) Changed?.Invoke();
         }
 
         /// <summary>

@@ -59,9 +59,9 @@ public static class DownloadCommands
 
     static void Report(DownloadControlResult result, Action<string> notice)
     {
-        if (result == DownloadControlResult.Ok)
+        if (result == DownloadControlResult.Done)
             return;
-        // Every result other than Ok or Gone shows the generic failure notice.
+        // Every result other than Done or Gone shows the generic failure notice.
         notice(result == DownloadControlResult.Gone ? "downloads_action_gone" : "downloads_action_failed");
     }
 }

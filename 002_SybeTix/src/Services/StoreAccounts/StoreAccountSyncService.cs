@@ -15,7 +15,7 @@ namespace SybeTix.Services.StoreAccounts;
 /// Sync coordinator for the Store Accounts layer.
 ///
 /// Responsibilities:
-///  - registers the Xbox + Steam providers
+///  - registers the Xbox, Steam and Epic providers
 ///  - auto-syncs on app start (staleness-gated)
 ///  - runs at most one sync per provider at a time
 ///  - persists to <c>StoreAccount</c> / <c>OwnedGame</c> via DatabaseHelper
@@ -105,6 +105,7 @@ public static class StoreAccountSyncService
         }
         StoreAccountManager.Register(new XboxAccountProvider());
         StoreAccountManager.Register(new SybeTix.Services.StoreAccounts.Steam.SteamAccountProvider());
+        StoreAccountManager.Register(new SybeTix.Services.StoreAccounts.Epic.EpicAccountProvider());
 
         // Subscribing happens only when a session already exists. A session created later never
         // gets this handler.

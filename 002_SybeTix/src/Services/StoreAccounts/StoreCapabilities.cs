@@ -13,7 +13,15 @@ public enum StoreCapabilities
     None          = 0,
     OwnedGames    = 1 << 0,
     Playtime      = 1 << 1,
-    Achievements  = 1 << 2
+    Achievements  = 1 << 2,
+    AchievementRarity    = 1 << 3,
+    InstallHeadless      = 1 << 4,
+    InstallViaProtocol   = 1 << 5,
+    UninstallHeadless    = 1 << 6,
+    DownloadProgress     = 1 << 7,
+    DownloadQueueControl = 1 << 8,
+    CancelDownload       = 1 << 9,
+    AccountPicker        = 1 << 10
 }
 
 /// <summary>

@@ -23,6 +23,11 @@ namespace SybeTix.Services.StoreAccounts.Models
 
         public string StoreProductId { get; init; }
 
+        // Epic names an item by its catalog namespace and catalog item id; null for other stores.
+        public string CatalogNamespace { get; init; }
+
+        public string CatalogItemId { get; init; }
+
         public string ProviderTitleId { get; init; }
 
         public bool SupportsAchievements { get; init; }

@@ -85,6 +85,10 @@ namespace SybeTix.Services.StoreAccounts.Xbox
 
         public bool RequiresServerProxy => false;
 
+        public bool OffersUnlink => true;
+
+        public AchievementPointsUnit PointsUnit => AchievementPointsUnit.Gamerscore;
+
         public async Task<LinkResult> LinkAsync(LinkOptions options, CancellationToken ct)
         {
             if (options == null) options = LinkOptions.Default;
