@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using BRITEZA.PlatformControl;
-using BRITEZA.PlatformControl.Automation.Workflows;
 using BRITEZA.PlatformControl.Devices;
 using BRITEZA.PlatformControl.Hardware.GPU;
 using BRITEZA.PlatformControl.Interface;
@@ -15,11 +14,9 @@ using BRITEZA.PlatformControl.Metrics;
 using BRITEZA.PlatformControl.Settings;
 using BRITEZA.PlatformControl.Settings.Profiles;
 
-using BRITEZA.PlatformControl.Platform;
 using BRITEZA.PlatformControl.Performance;
 using static BRITEZA.PlatformControl.Devices.ZDDeviceManager;
 using static BRITEZA.PlatformControl.Performance.PerformanceManager;
-using BRITEZA.PlatformControl.Presets;
 using BRITEZA.PlatformControl.Processor;
 
 namespace BRITEZA.PlatformControl.AutoPilot

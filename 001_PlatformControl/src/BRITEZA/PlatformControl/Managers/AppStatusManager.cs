@@ -19,6 +19,11 @@ namespace BRITEZA.PlatformControl.Managers
         public static bool WHOverlay { get; set; } = false;
         public static string AppVer = "v0.0.0.01 AP";
         public static string UWPAppId = "ObdaVelBar_sj55jc4kn4xgw";
+        /// <summary>
+        /// Where the library keeps its files (e.g. the autopilotplus configs): %LOCALAPPDATA%\ObdaVel.
+        /// </summary>
+        public static string AppBaseSavePath { get; set; } =
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObdaVel");
 
         private static bool _appUpdateAvailable = false;
 

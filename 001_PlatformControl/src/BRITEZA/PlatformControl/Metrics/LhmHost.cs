@@ -6,20 +6,21 @@ using System.Linq;
 
 namespace BRITEZA.PlatformControl.Metrics
 {
+    public sealed class UpdateVisitor : IVisitor
+    {
+        public void VisitComputer(IComputer computer) => computer.Traverse(this);
+        /// <summary>
+        /// Refreshes the device itself and then recurses into every level of its sub-hardware.
+        /// </summary>
+        public void VisitHardware(IHardware h) { h.Update(); foreach (var s in h.SubHardware) s.Accept(this); }
+        public void VisitSensor(ISensor s) { }
+        public void VisitParameter(IParameter p) { }
+    }
+
     public sealed class LhmHost : IDisposable
     {
         public Computer Comp { get; }
 
-        private sealed class UpdateVisitor : IVisitor
-        {
-            public void VisitComputer(IComputer computer) => computer.Traverse(this);
-            /// <summary>
-            /// Refreshes the device itself and then recurses into every level of its sub-hardware.
-            /// </summary>
-            public void VisitHardware(IHardware h) { h.Update(); foreach (var s in h.SubHardware) s.Accept(this); }
-            public void VisitSensor(ISensor s) { }
-            public void VisitParameter(IParameter p) { }
-        }
         private readonly UpdateVisitor _visitor = new UpdateVisitor();
 
         // One lock per hardware object, so concurrent callers don't update the same device at once.
@@ -40,7 +41,7 @@ namespace BRITEZA.PlatformControl.Metrics
             Comp.Open();
         }
 
-        public void UpdateIfNeeded(IHardware hw, int minIntervalMs)
+        public void UpdateIfNeeded(IHardware hw, int minIntervalMs = 0)
         {
             // One lock per device lets different devices refresh in parallel while calls on the
             // same device wait for each other.

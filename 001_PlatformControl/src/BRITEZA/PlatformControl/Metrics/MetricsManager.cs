@@ -2,14 +2,12 @@ using LibreHardwareMonitor.Hardware;
 using System;
 using System.Management;
 using BRITEZA.PlatformControl.Devices;
-using BRITEZA.PlatformControl.Hardware.CPU;
 using BRITEZA.PlatformControl.Hardware.GPU;
 using BRITEZA.PlatformControl.Logging;
 using BRITEZA.PlatformControl.Performance;
-using BRITEZA.PlatformControl.Reader;
 using BRITEZA.PlatformControl.Settings.Profiles;
-using static BRITEZA.PlatformControl.Reader.BatterySource;
-using static BRITEZA.PlatformControl.Reader.LhmHost;
+using static BRITEZA.PlatformControl.Metrics.BatterySource;
+using static BRITEZA.PlatformControl.Metrics.LhmHost;
 
 namespace BRITEZA.PlatformControl.Metrics
 {

@@ -51,6 +51,14 @@ namespace BRITEZA.PlatformControl.Performance
         private static DateTime lastTDPRequestTime = DateTime.MinValue;
         private static readonly TimeSpan TDPRequestCooldown = TimeSpan.FromMilliseconds(300);
 
+        /// <summary>
+        /// Index into the arrays of GetSilentValues and its siblings: TDP is the slow limit.
+        /// </summary>
+        public enum Mode
+        {
+            TDP = 0
+        }
+
         static PerformanceManager()
         {
             _detectedDevice = ZDDeviceManager.GetDetectedDevice();

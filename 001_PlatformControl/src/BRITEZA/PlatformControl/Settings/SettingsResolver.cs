@@ -11,16 +11,16 @@ public static class SettingsResolver
     public static EffectiveSettings Resolve(IAppSettings global, GameOverrides? ov) => new(
         TDPMode: ov?.TDPMode ?? global.TDPMode,
         TDPVal: ov?.TDPVal ?? global.TDPVal,
-        FPSTarget: ov?.SelectedFPSTarget ?? global.SelectedFPSTarget,
-        FPSLimit: ov?.SelectedFPSLimit ?? global.SelectedFPSLimit,
-        RefreshRate: ov?.SelectedRefreshRate ?? global.SelectedRefreshRate,
-        Resolution: ov?.SelectedResolution ?? global.SelectedResolution,
+        SelectedFPSTarget: ov?.SelectedFPSTarget ?? global.SelectedFPSTarget,
+        SelectedFPSLimit: ov?.SelectedFPSLimit ?? global.SelectedFPSLimit,
+        SelectedRefreshRate: ov?.SelectedRefreshRate ?? global.SelectedRefreshRate,
+        SelectedResolution: ov?.SelectedResolution ?? global.SelectedResolution,
         FrameLimitEqRefreshRate: ov?.FrameLimitEqRefreshRate ?? global.FrameLimitEqRefreshRate,
         PerformanceOverlay: ov?.PerformanceOverlay ?? global.PerformanceOverlay,
-        AFMF: ov?.EnabledAFMF ?? global.EnabledAFMF,
-        RSR: ov?.EnabledRSR ?? global.EnabledRSR,
-        ImageSharpening: ov?.EnabledImageSharpening ?? global.EnabledImageSharpening,
-        AntiLag: ov?.EnabledAntiLag ?? global.EnabledAntiLag,
-        Boost: ov?.EnabledBoost ?? global.EnabledBoost
+        EnabledAFMF: ov?.EnabledAFMF ?? global.EnabledAFMF,
+        EnabledRSR: ov?.EnabledRSR ?? global.EnabledRSR,
+        EnabledImageSharpening: ov?.EnabledImageSharpening ?? global.EnabledImageSharpening,
+        EnabledAntiLag: ov?.EnabledAntiLag ?? global.EnabledAntiLag,
+        EnabledBoost: ov?.EnabledBoost ?? global.EnabledBoost
     );
 }

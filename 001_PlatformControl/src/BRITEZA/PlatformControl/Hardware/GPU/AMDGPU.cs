@@ -2,7 +2,6 @@ using SharpDX.Direct3D9;
 using BRITEZA.PlatformControl.Hardware.GPU.AMDFeatures;
 using BRITEZA.PlatformControl.Interface;
 using BRITEZA.PlatformControl.Logging;
-using BRITEZA.PlatformControl.NativeLibs;
 
 namespace BRITEZA.PlatformControl.Hardware.GPU;
 

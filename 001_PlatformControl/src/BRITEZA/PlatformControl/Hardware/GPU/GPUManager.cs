@@ -8,7 +8,6 @@ using BRITEZA.PlatformControl.AutoPilot;
 using BRITEZA.PlatformControl.Hardware.Display;
 using BRITEZA.PlatformControl.Logging;
 using SharpDX.Direct3D9;
-using BRITEZA.PlatformControl.Platforms.GPU;
 
 namespace BRITEZA.PlatformControl.Hardware.GPU
 {
@@ -421,6 +420,19 @@ namespace BRITEZA.PlatformControl.Hardware.GPU
                 return "";
 
             return $"{current.Value.Width}x{current.Value.Height}";
+        }
+
+        /// <summary>
+        /// The primary screen's current mode, or null when there is no primary screen or the mode
+        /// cannot be read.
+        /// </summary>
+        public static NativeDisplayMode? GetCurrentResolutionObj()
+        {
+            var screen = _monitorService?.Primary;
+            if (screen == null)
+                return null;
+
+            return DisplayModeManager.GetCurrentMode(screen.SystemName);
         }
 
         /// <summary>
