@@ -3,9 +3,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
-using SybeTix.Controls.VirtualKeyboard;
 using SybeTix.Interface;
-using SybeTix.Interface.Actions;
 
 namespace SybeTix.Controls
 {
