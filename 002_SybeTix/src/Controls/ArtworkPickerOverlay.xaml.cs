@@ -656,7 +656,7 @@ public partial class ArtworkPickerOverlay : UserControl, INavigationZone, INotif
             ObdaVel.Notifications.ToastManager.Show(
                 LocalizationManager.GetString("options_artwork_done_title") ?? "Artwork updated",
                 LocalizationManager.GetString("options_artwork_done_body") ?? "The new artwork is now shown across your library.",
-                duration: 3500);
+                durationMs: 3500);
             return true;
         }
         catch (Exception ex)
@@ -671,7 +671,7 @@ public partial class ArtworkPickerOverlay : UserControl, INavigationZone, INotif
             ObdaVel.Notifications.ToastManager.Show(
                 LocalizationManager.GetString("options_artwork_failed_title") ?? "Couldn't apply artwork",
                 LocalizationManager.GetString("options_artwork_failed_body") ?? "The image could not be downloaded. Try another one.",
-                duration: 3500);
+                durationMs: 3500);
             return false;
         }
     }

@@ -318,7 +318,7 @@ namespace SybeTix.Controls
             ObdaVel.Notifications.ToastManager.Show(
                 LocalizationManager.GetString("app_launch_failed_title") ?? "Not available yet",
                 LocalizationManager.GetString("app_launch_failed_body") ?? "This app can't be opened yet.",
-                autoDismissMs: 3500);
+                durationMs: 3500);
         }
 
         /// <summary>Opens the library on this row's group.</summary>

@@ -12,6 +12,19 @@ namespace SybeTix.Localization
         private static CultureInfo _currentCulture = CultureInfo.CurrentUICulture;
         private static ResourceManager resManager = new ResourceManager("ObdaVel.Resources.Strings", typeof(LocalizationManager).Assembly);
 
+        /// <summary>The language the text is shown in.</summary>
+        public static CultureInfo CurrentCulture => _currentCulture;
+
+        /// <summary>
+        /// Culture for dates and numbers: the OS regional format while following Windows, else the
+        /// chosen language made specific ("es" formats as es-ES).
+        /// </summary>
+        public static CultureInfo FormatCulture => _followsWindows
+            ? CultureInfo.CurrentCulture
+            : (_currentCulture.IsNeutralCulture ? CultureInfo.CreateSpecificCulture(_currentCulture.Name) : _currentCulture);
+
+        private static bool _followsWindows = true;
+
         public static string GetString(string key)
         {
             // Returns null when the key is missing in every culture.
@@ -22,10 +35,12 @@ namespace SybeTix.Localization
         {
             // Null or "windows" follows the OS UI language; an unknown code throws
             // CultureNotFoundException.
-            if (cultureCode == null || cultureCode == "windows")
+            bool followsWindows = cultureCode == null || cultureCode == "windows";
+            if (followsWindows)
                 _currentCulture = CultureInfo.CurrentUICulture;
             else
                 _currentCulture = new CultureInfo(cultureCode);
+            _followsWindows = followsWindows;
         }
     }
 }

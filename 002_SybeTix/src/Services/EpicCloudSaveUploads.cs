@@ -183,7 +183,7 @@ public static class EpicCloudSaveUploads
     {
         try
         {
-            SybeTix.Notifications.ToastManager.Show(title, body, null, 3500);
+            ObdaVel.Notifications.ToastManager.Show(title, body, null, 3500);
         }
         catch (Exception ex)
         {

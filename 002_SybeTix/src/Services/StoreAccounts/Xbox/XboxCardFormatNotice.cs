@@ -56,7 +56,7 @@ public static class XboxCardFormatNotice
 
             Logger.Instance.Log($"{Tag} card {drivePath} inserted as {format}: Xbox installs need NTFS, notice shown");
 
-            SybeTix.Notifications.ToastManager.Show(
+            ObdaVel.Notifications.ToastManager.Show(
                 Localization.LocalizationManager.GetString("disk_space_sd_card") ?? "SD card",
                 Localization.LocalizationManager.GetString("install_target_needs_ntfs") ?? "Format the card as NTFS to install Xbox games",
                 null,
