@@ -9,6 +9,26 @@ using SybeTix.Util;
 
 namespace SybeTix.Services.CloudSaves;
 
+/// <summary>The kind of a cloud_log.txt line.</summary>
+public enum SteamCloudKind
+{
+    Other,
+    SyncStarted,
+    Persisting,
+    SkippingUnmodified,
+    NeedUpload,
+    InSync,
+    NeedDownload,
+    EvalComplete,
+    UploadBatch,
+    UploadOk,
+    UploadFailed,
+    UploadNothing,
+    FailedSync,
+    Conflict,
+    DownloadDone
+}
+
 /// <summary>
 /// One line of the Steam client's cloud_log, classified.
 ///

@@ -357,7 +357,7 @@ namespace SybeTix.Services.DownloadQueue
                 string source = reading != null ? "content-log" : folderEvidence ? "downloading-folder" : "manifest";
 
                 bool contentTransferring = reading?.State == SteamContentState.Downloading || folderEvidence;
-                bool finishing = reading?.State is SteamContentState.Verifying or SteamContentState.Committing;
+                bool finishing = reading?.State == SteamContentState.Installing;
                 bool paused = reading?.State == SteamContentState.Paused || SteamStateFlags.IsPaused(status.StateFlags);
 
                 // The library is asked whether the appid is a game only for a transferring app

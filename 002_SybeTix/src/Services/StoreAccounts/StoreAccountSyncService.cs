@@ -140,10 +140,10 @@ public static class StoreAccountSyncService
     {
         switch (change)
         {
-            // ChecksumAuto and Switched both mean a new account is now linked. Its library is
+            // Linked and AccountChanged both mean a new account is now linked. Its library is
             // synced in the background.
-            case Steam.SteamLinkChange.ChecksumAuto:
-            case Steam.SteamLinkChange.Switched:
+            case Steam.SteamLinkChange.Linked:
+            case Steam.SteamLinkChange.AccountChanged:
                 RaiseStatus(StoreProvider.Steam, AccountStatus.Linked);
                 _ = SyncAsync(StoreProvider.Steam);
                 break;
