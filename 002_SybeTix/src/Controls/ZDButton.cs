@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Media.Animation;
 using SybeTix.Interface;
 
@@ -17,6 +18,18 @@ namespace SybeTix.Controls
             // WPF then looks up a style keyed by ZDButton instead of Button's style.
             DefaultStyleKeyProperty.OverrideMetadata(typeof(ZDButton),
                 new FrameworkPropertyMetadata(typeof(ZDButton)));
+        }
+
+        /// <summary>
+        /// Icon shown before the Content in the default template (Themes/Generic.xaml).
+        /// </summary>
+        public static readonly DependencyProperty IconProperty =
+            DependencyProperty.Register(nameof(Icon), typeof(ImageSource), typeof(ZDButton), new PropertyMetadata(null));
+
+        public ImageSource Icon
+        {
+            get => (ImageSource)GetValue(IconProperty);
+            set => SetValue(IconProperty, value);
         }
 
         public bool IsSelected
