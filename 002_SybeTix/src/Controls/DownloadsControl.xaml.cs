@@ -647,7 +647,7 @@ public partial class DownloadsControl : UserControl, INavigationZone
     private void OpenInStore(DownloadQueueRow row)
     {
         if (string.Equals(row.Provider, "Steam", StringComparison.OrdinalIgnoreCase))
-            ProtocolHandoff.LaunchAsync(Tag, "steam downloads", new[] { "steam://open/downloads" }, display: true);
+            ProtocolHandoff.LaunchAsync(Tag, "steam downloads", new[] { "steam://open/downloads" }, allowShellFallback: true);
         else
             GameFailedInstall.OpenInXboxApp(row.Title, row.ProviderGameId);
     }

@@ -52,7 +52,7 @@ public static class ProtocolHandoff
             catch (Exception ex)
             {
                 Logger.Instance.LogError(
-                    StoreAccounts.ProtocolHandoffCandidates.Line(tag, label, candidate, launched: false, ex.GetType().Name));
+                    StoreAccounts.ProtocolHandoffCandidates.Line(tag, label, candidate, ok: false, ex.GetType().Name));
                 continue;
             }
 

@@ -21,7 +21,15 @@ public enum CloudSaveState
     /// <summary>The state could not be established.</summary>
     Unknown,
     /// <summary>Saves are still queued for upload after the session went offline.</summary>
-    Pending
+    Pending,
+    /// <summary>A sync is running now.</summary>
+    Syncing,
+    /// <summary>The local and the account's saves disagree.</summary>
+    Conflict,
+    /// <summary>The last sync failed.</summary>
+    Failed,
+    /// <summary>Cloud saves are off for the game.</summary>
+    Disabled
 }
 
 /// <summary>

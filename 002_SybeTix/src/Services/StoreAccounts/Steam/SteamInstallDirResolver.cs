@@ -100,9 +100,9 @@ public static class SteamInstallDirResolver
     {
         try
         {
-            // Split is applied to the given path first, and common is taken under the Apps part it
+            // Split is applied to the given path first, and common is taken under the steamapps part it
             // yields.
-            string common = Path.Combine(SteamLibraryPaths.Split(steamAppsPath).Apps, "common");
+            string common = Path.Combine(SteamLibraryPaths.Split(steamAppsPath).SteamAppsPath, "common");
             IEnumerable<string?> names = FolderLister is not null
                 ? FolderLister(common)
                 : !Directory.Exists(common)

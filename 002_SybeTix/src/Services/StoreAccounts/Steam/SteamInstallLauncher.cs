@@ -98,7 +98,7 @@ namespace SybeTix.Services.StoreAccounts.Steam
             // Checked before the branch is chosen, so an appid already present in any registered
             // library is refused on both the protocol and the headless path.
             string installedIn = InstalledIn(librariesRead, appId);   // both branches
-            string refusal = SteamInstallDecision.RefusalReason(ownedByAccount: true, installedIn != null, SteamCatalogRules.IsNotAGame(title));
+            string refusal = SteamInstallDecision.RefusalReason(ownedByLinkedAccount: true, installedIn != null, SteamCatalogRules.IsNotAGame(title));
             if (refusal != null)
             {
                 Logger.Instance.Log($"{Tag} '{title}' refused: {refusal}");
@@ -228,7 +228,7 @@ namespace SybeTix.Services.StoreAccounts.Steam
                 for (int i = 0; i < 40 && !SteamClientState.ClientRunning(); i++)
                     await Task.Delay(250).ConfigureAwait(false);
             }
-            return await ProtocolHandoff.LaunchAsync(Tag, "handoff", ProtocolHandoffCandidates.Steam(appId), forceShutdownCloser: true).ConfigureAwait(false);
+            return await ProtocolHandoff.LaunchAsync(Tag, "handoff", ProtocolHandoffCandidates.Steam(appId), allowShellFallback: true).ConfigureAwait(false);
         }
 
         /// <summary>
