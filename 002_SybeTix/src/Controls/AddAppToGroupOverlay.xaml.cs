@@ -13,6 +13,8 @@ using SybeTix.Navigation;
 
 namespace SybeTix.Controls;
 
+using App = SybeTix.Models.App;
+
 /// <summary>
 /// Overlay that adds or removes a managed app from multiple manual groups, using
 /// GroupCheckItem rows. It is a navigation zone of its own: D-Pad vertical, A to toggle,

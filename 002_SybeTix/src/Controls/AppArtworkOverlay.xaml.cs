@@ -16,6 +16,7 @@ using SybeTix.Util;
 
 namespace SybeTix.Controls
 {
+    using App = SybeTix.Models.App;
     public sealed class AppOptionRow : INavigableItem, INotifyPropertyChanged
     {
         public string Id { get; init; } = string.Empty;

@@ -14,6 +14,7 @@ using SybeTix.Views;
 
 namespace SybeTix.Controls
 {
+    using App = SybeTix.Models.App;
     public partial class AppLibraryControl : UserControl, INavigationZone
     {
         private int _currentIndex = 0;

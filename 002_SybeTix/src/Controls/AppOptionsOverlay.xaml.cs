@@ -14,6 +14,7 @@ using SybeTix.Util;
 
 namespace SybeTix.Controls
 {
+    using App = SybeTix.Models.App;
     /// <summary>
     /// Modal options menu for an app card. A single column of rows — Add to Group, Show in
     /// Recent (on/off), Change artwork, Launch on Startup (on/off, exe apps only), Remove from

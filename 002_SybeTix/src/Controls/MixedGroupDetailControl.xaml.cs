@@ -18,6 +18,7 @@ using SybeTix.Views;
 
 namespace SybeTix.Controls
 {
+    using App = SybeTix.Models.App;
     public partial class MixedGroupDetailControl : UserControl, INavigationZone
     {
         public IVistaNavegable? Navegador { get; set; }

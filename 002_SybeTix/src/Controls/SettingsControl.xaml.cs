@@ -19,6 +19,7 @@ namespace SybeTix.Controls
     public partial class SettingsControl : UserControl, INavigationZone
     {
         public IVistaNavegable? Navegador { get; set; }
+        public ObdaVel.Navigation.NavigationLayer OverlayNavLayer { get; set; }
         public IVistaNavegable SettingsFrame { get; set; }
 
         public Dictionary<Direction, INavigationZone> LinkedZones { get; } = new();

@@ -21,6 +21,7 @@ namespace SybeTix.Controls
 
 
         public IVistaNavegable Navegador { get; set; }
+        public ObdaVel.Navigation.NavigationLayer OverlayNavLayer { get; set; }
         public SystemSettingControl()
         {
             InitializeComponent();

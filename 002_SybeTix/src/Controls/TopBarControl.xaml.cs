@@ -18,6 +18,7 @@ namespace SybeTix.Controls
         private int _currentIndex ;
 
         public IVistaNavegable Navegador { get; set; }
+        public ObdaVel.Navigation.NavigationLayer OverlayNavLayer { get; set; }
 
         public TopBarControl()
         {

@@ -9,5 +9,9 @@ namespace SybeTix.Input
         public string Label { get; set; }
         public UIAction InputButton { get; set; }
         public Action Callback { get; set; }
+        /// <summary>
+        /// Drawn in the hint bar instead of the button's glyph (an OEM button picture).
+        /// </summary>
+        public System.Windows.Media.ImageSource CustomGlyph { get; set; }
     }
 }

@@ -45,6 +45,11 @@ namespace SybeTix.Interface
             /// </summary>
             IVistaNavegable Navegador { get; set; }
 
+            /// <summary>
+            /// An overlay's own zones, when it has several (null otherwise).
+            /// </summary>
+            ObdaVel.Navigation.NavigationLayer OverlayNavLayer { get; set; }
+
 
      
 

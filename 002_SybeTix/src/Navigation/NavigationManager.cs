@@ -78,6 +78,43 @@ namespace SybeTix.Navigation
             _currentZoneIndex = 0;
         }
         /// <summary>
+        /// Same as ClearZones; the view that takes over the zones is named in the log.
+        /// </summary>
+        public void ClearZones(object owner)
+        {
+            Logger.Instance.Log($"[NavigationManager] zones cleared for {owner?.GetType().Name}");
+            ClearZones();
+        }
+        /// <summary>
+        /// Makes <paramref name="zone"/> the active one: a registered base zone while no overlay is
+        /// open, or a zone of the top overlay's own layer. The previous zone loses its selection.
+        /// Returns false, changing nothing, for any other zone.
+        /// </summary>
+        public bool SetActiveZone(INavigationZone zone)
+        {
+            if (zone == null) return false;
+            var previous = ActiveZone;
+            if (_overlayStack.Count > 0)
+            {
+                var layer = _overlayStack.Peek().OverlayNavLayer;
+                int layerIndex = layer?.Zones.IndexOf(zone) ?? -1;
+                if (layerIndex < 0) return false;
+                var layerPrevious = layer.ActiveZone;
+                if (layerPrevious != null && layerPrevious != zone) layerPrevious.ClearSelection();
+                layer.SetCurrentZone(layerIndex);
+            }
+            else
+            {
+                int index = _zones.IndexOf(zone);
+                if (index < 0) return false;
+                if (previous != null && previous != zone) previous.ClearSelection();
+                _currentZoneIndex = index;
+            }
+            _currentActions = ActiveZone?.GetAvailableActions();
+            ActionsChanged?.Invoke(_currentActions);
+            return true;
+        }
+        /// <summary>
         /// Order matters: the zone first tries to move internally, then a linked zone is used, and
         /// only then does the error sound play.
         /// </summary>
@@ -179,6 +216,18 @@ namespace SybeTix.Navigation
             var zone = ActiveZone;
             zone?.FocusFirst();
             _currentActions = zone?.GetAvailableActions();
+            ActionsChanged?.Invoke(_currentActions);
+        }
+        public INavigationZone PeekOverlay() => _overlayStack.Count > 0 ? _overlayStack.Peek() : null;
+
+        public bool ContainsOverlay(INavigationZone overlay) => _overlayStack.Contains(overlay);
+
+        /// <summary>
+        /// Republishes the active zone's actions without moving focus.
+        /// </summary>
+        public void RefreshActions()
+        {
+            _currentActions = ActiveZone?.GetAvailableActions();
             ActionsChanged?.Invoke(_currentActions);
         }
         /// <summary>
