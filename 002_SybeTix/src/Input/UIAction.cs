@@ -1,4 +1,3 @@
-using HidLibrary;
 using SDL2;
 using static SDL2.SDL;
 using StringBuilder = System.Text.StringBuilder;
