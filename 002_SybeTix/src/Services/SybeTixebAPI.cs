@@ -18,7 +18,7 @@ namespace SybeTix.Services
     /// </summary>
     public static class SybeTixebAPI
     {
-        private const string ApiUrl = "https://api.jaldatra.example/";
+        internal const string ApiUrl = "https://api.jaldatra.example/";
         private static readonly HttpClient _httpClient;
         private static readonly string _deviceId;
 

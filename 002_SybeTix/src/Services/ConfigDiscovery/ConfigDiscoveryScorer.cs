@@ -422,7 +422,7 @@ namespace SybeTix.Services.ConfigDiscovery
             int fullSpan,
             RetainedCopyLocator retainedCopy)
         {
-            if (candidate.Kind != CandidateKind.FileByteRange)
+            if (candidate.Kind != ConfigCandidateKind.File)
             {
                 candidate.AnchorFallbackReason = "registry value, byte ranges do not apply";
                 return null;
@@ -632,7 +632,7 @@ namespace SybeTix.Services.ConfigDiscovery
             var files = new List<ConfigCandidate>();
             foreach (var c in candidates)
             {
-                if (c.Kind == CandidateKind.FileByteRange)
+                if (c.Kind == ConfigCandidateKind.File)
                 {
                     files.Add(c);
                 }
@@ -848,7 +848,7 @@ namespace SybeTix.Services.ConfigDiscovery
             unavailableReason = null;
             var diffs = new List<ByteRangeDiff>();
 
-            if (winner.Kind != CandidateKind.FileByteRange)
+            if (winner.Kind != ConfigCandidateKind.File)
             {
                 unavailableReason = "winner is a registry value, byte offsets do not apply";
                 return diffs;
