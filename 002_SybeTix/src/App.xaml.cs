@@ -1,4 +1,7 @@
 using System.Windows;
+using BRITEZA.PlatformControl.Settings;
+using SybeTix.Localization;
+using SybeTix.Settings;
 using SybeTix.Util;
 
 namespace SybeTix
@@ -18,15 +21,39 @@ namespace SybeTix
         /// </summary>
         public static string AppStatus { get; set; } = "";
 
+        private PipeServer _pipeServer;
+
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
             InitializeLogger();
             Logger.Instance.Log($"[App] Startup v{AppVersion}");
 
+            // Settings first: the language, and everything PlatformControl reads, come from them.
+            ConfigureSettingsJson();
+            SettingsManager.Load();
+            try { LocalizationManager.SetCulture(SettingsManager.Settings.Language); }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"[App] language '{SettingsManager.Settings.Language}' unknown, following Windows: {ex.Message}");
+                LocalizationManager.SetCulture("windows");
+            }
+
             var window = new MainWindow();
             MainWindow = window;
             window.Show();
+
+            // Local pipe for companion tools (obdavel_pipe).
+            _pipeServer = new PipeServer();
+            _pipeServer.Start();
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            _pipeServer?.Stop();
+            Logger.Instance.Log("[App] Exit");
+            Logger.Instance.Shutdown();
+            base.OnExit(e);
         }
 
         /// <summary>
@@ -35,6 +62,15 @@ namespace SybeTix
         public static void InitializeLogger()
         {
             BRITEZA.PlatformControl.Logging.PlatformLog.SetLogger(Logger.Instance);
+        }
+
+        /// <summary>
+        /// Makes settings.json (SettingsManager) the settings PlatformControl reads through
+        /// ZDAppSettings (ProfileRuntime.Global). Runs before SettingsManager.Load.
+        /// </summary>
+        public static void ConfigureSettingsJson()
+        {
+            ZDAppSettings.SetProvider(() => SettingsManager.Settings as IAppSettings);
         }
     }
 }

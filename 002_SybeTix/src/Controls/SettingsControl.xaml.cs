@@ -43,7 +43,8 @@ namespace SybeTix.Controls
             {
                 btnGeneral,
                 btnSystem,
-                btnCustomization
+                btnCustomization,
+                btnAccount
             };
         }
 

@@ -16,11 +16,11 @@ namespace SybeTix.Views
         /// Building the view resets the shared NavigationManager: earlier zones are cleared and the
         /// library zone becomes zone 0, the zone focused on Loaded.
         /// </summary>
-        public LibraryView(Interface.IVistaNavegable navegador)
+        public LibraryView(Interface.IVistaNavegable navegador, Models.Group group = null)
         {
             InitializeComponent();
             _navegador = navegador;
-            ViewModel = new ViewModels.LibraryViewModel();            
+            ViewModel = new ViewModels.LibraryViewModel(group);            
 
             this.DataContext = ViewModel;
             libraryZone.BindTo(ViewModel.FilteredGames);

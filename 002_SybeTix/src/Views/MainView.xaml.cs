@@ -13,6 +13,11 @@ using SybeTix.ViewModels;
 namespace SybeTix.Views
 {
     /// <summary>
+    /// Where focus lands when the home view opens: the recent games (Default) or the header.
+    /// </summary>
+    public enum HomeFocus { Default, HeaderSearch }
+
+    /// <summary>
     /// Lógica de interacción para MainView.xaml
     /// </summary>
     public partial class MainView : UserControl
@@ -20,7 +25,7 @@ namespace SybeTix.Views
         private readonly Interface.IVistaNavegable _navegador;
         public ViewModels.MainViewModel ViewModel { get; }
 
-        public MainView(Interface.IVistaNavegable navegador)
+        public MainView(Interface.IVistaNavegable navegador, HomeFocus focus = HomeFocus.Default)
         {
             InitializeComponent();
 
@@ -45,7 +50,7 @@ namespace SybeTix.Views
             
             topBarZone.LinkedZones[Direction.Down] = recentGamesZone;
             recentGamesZone.LinkedZones[Direction.Up] = topBarZone;
-            Navigation.NavigationManager.Instance.SetCurrentZone(1);
+            Navigation.NavigationManager.Instance.SetCurrentZone(focus == HomeFocus.HeaderSearch ? 0 : 1);
 
             appVersion.Text = App.AppVersion;
         }

@@ -18,6 +18,9 @@ using SybeTix.ViewModels;
 
 namespace SybeTix.Views
 {
+    /// <summary>Where search was opened from; closing returns focus there.</summary>
+    public enum SearchOrigin { Header, Card }
+
     // Library search: a text field above a grid of matching games. Opened either from the library card
     // or from the header; closing returns to the home view.
     public partial class SearchView : UserControl

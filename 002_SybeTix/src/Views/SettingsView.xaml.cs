@@ -8,6 +8,11 @@ using System.Windows.Media.Animation;
 namespace SybeTix.Views
 {
     /// <summary>
+    /// Navigation zone indices of the settings screen; the pane on the right is zone 1.
+    /// </summary>
+    public enum ZonaNavegacion { SettingsView = 1 }
+
+    /// <summary>
     /// Lógica de interacción para SettingsView.xaml
     /// </summary>
     public partial class SettingsView : UserControl, Interface.IVistaNavegable
@@ -23,11 +28,15 @@ namespace SybeTix.Views
         /// </summary>
         private Interface.INavigationZone _currentSettingsView;
 
+        /// <summary>The pane shown first (general, system, customization or account).</summary>
+        private readonly string _initialView;
+
         public ViewModels.SettingsViewModel ViewModel { get; }
-        public SettingsView(Interface.IVistaNavegable navegador)
+        public SettingsView(Interface.IVistaNavegable navegador, string initialView = "general")
         {
             InitializeComponent();
             _navegador = navegador;
+            _initialView = initialView;
             ViewModel = new ViewModels.SettingsViewModel();
 
             this.DataContext = ViewModel;
@@ -48,7 +57,7 @@ namespace SybeTix.Views
             Controls.SettingsButton.ItemHovered += SettingsButton_ItemHovered;
 
             // Called on Loaded so the right pane and zone 1 exist whenever the view is shown.
-            SetView("general");
+            SetView(_initialView);
         }
 
         private void InputManager_OnGamepadAction(Input.UIAction dir)
@@ -88,7 +97,8 @@ namespace SybeTix.Views
         /// </summary>
         public void SetView(string id)
         {
-            switch (id)
+            // The settings buttons pass their ID ("General", "System", ...), callers pass lower case.
+            switch (id?.ToLowerInvariant())
             {
                 case "general":
                     if(_currentSettingsView is not Controls.GeneralSettingControl)
@@ -100,6 +110,18 @@ namespace SybeTix.Views
                     if (_currentSettingsView is not Controls.SystemSettingControl)
                     {
                         _currentSettingsView = new Controls.SystemSettingControl();
+                    }
+                    break;
+                case "customization":
+                    if (_currentSettingsView is not Controls.CustomizationSettingControl)
+                    {
+                        _currentSettingsView = new Controls.CustomizationSettingControl();
+                    }
+                    break;
+                case "account":
+                    if (_currentSettingsView is not Controls.StoreAccountsSettingControl)
+                    {
+                        _currentSettingsView = new Controls.StoreAccountsSettingControl();
                     }
                     break;
             }

@@ -1,0 +1,106 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.IO;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using SybeTix.Data;
+using SybeTix.Models;
+using SybeTix.Util;
+
+namespace SybeTix.ViewModels
+{
+    /// <summary>
+    /// The home view's model: the recent games row and the background taken from the hovered
+    /// game's hero art. The last row shown is also published app-wide (RecentGamesSnapshot), for
+    /// the services that work ahead on recent games.
+    /// </summary>
+    public class MainViewModel : INotifyPropertyChanged
+    {
+        /// <summary>Same query and size as MainView's refresh after a game exits.</summary>
+        private const string RecentFilter = "WHERE InstalledDevice = 1 ORDER BY LastPlayed DESC";
+        private const int RecentLimit = 8;
+
+        public ObservableCollection<Game> RecentGames { get; } = new ObservableCollection<Game>();
+
+        /// <summary>
+        /// A copy of the recent row as last shown; replaced whole, so other threads can read it.
+        /// </summary>
+        public static IReadOnlyList<Game> RecentGamesSnapshot { get; private set; } = Array.Empty<Game>();
+
+        /// <summary>Raised once InitializeAsync has loaded a fresh recent row.</summary>
+        public static event Action<IReadOnlyList<Game>> RecentGamesPublished;
+
+        private ImageSource _backgroundImage;
+        public ImageSource BackgroundImage
+        {
+            get => _backgroundImage;
+            private set { _backgroundImage = value; OnPropertyChanged(nameof(BackgroundImage)); }
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+        protected void OnPropertyChanged(string propertyName)
+            => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
+        public MainViewModel()
+        {
+            // MainView also refills the row itself after a game exits; the snapshot follows both.
+            RecentGames.CollectionChanged += (_, _) => RecentGamesSnapshot = RecentGames.ToList();
+        }
+
+        /// <summary>
+        /// Loads the recent row off the UI thread, fills RecentGames on it and publishes it.
+        /// </summary>
+        public async Task InitializeAsync()
+        {
+            try
+            {
+                var games = await Task.Run(() => DatabaseHelper.GetGamesWithLimitAndFilter(RecentFilter, RecentLimit));
+                RecentGames.Clear();
+                foreach (var game in games)
+                    RecentGames.Add(game);
+                Logger.Instance.Log($"[MainViewModel] recent games: {RecentGames.Count}");
+                RecentGamesPublished?.Invoke(RecentGamesSnapshot);
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"[MainViewModel] InitializeAsync failed: {ex.Message}");
+            }
+        }
+
+        /// <summary>Clears the selected flag of every recent game.</summary>
+        public void CleanGameSelection()
+        {
+            foreach (var game in RecentGames)
+                game.IsSelected = false;
+        }
+
+        /// <summary>
+        /// Shows <paramref name="imagePath"/> as the background; a missing or unreadable file
+        /// clears it.
+        /// </summary>
+        public void UpdateBackgroundImage(string imagePath)
+        {
+            if (string.IsNullOrEmpty(imagePath) || !File.Exists(imagePath))
+            {
+                BackgroundImage = null;
+                return;
+            }
+
+            try
+            {
+                var image = new BitmapImage();
+                image.BeginInit();
+                image.CacheOption = BitmapCacheOption.OnLoad;
+                image.UriSource = new Uri(imagePath, UriKind.Absolute);
+                image.EndInit();
+                image.Freeze();
+                BackgroundImage = image;
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"[MainViewModel] background '{imagePath}' failed: {ex.Message}");
+                BackgroundImage = null;
+            }
+        }
+    }
+}
