@@ -660,7 +660,7 @@ namespace SybeTix.Processes
         private static bool AsksForLossless(LosslessScalingSettings? s)
         {
             if (s == null) return false;
-            return s.ScalingType != LosslessScalingTypeValue.None
+            return s.ScalingType != LosslessScalingTypeValue.Off
                 || s.FrameGeneration != 0;
         }
 

@@ -8,12 +8,12 @@ namespace BRITEZA.PlatformControl.Managers
     {
         public enum GameState
         {
-            NotPlaying,
-            WaitingForStore,
-            Playing,
+            NoActiveGame,
+            StartGame,
+            Running,
         }
 
-        public static GameState AppStatus { get; set; } = GameState.NotPlaying;
+        public static GameState AppStatus { get; set; } = GameState.NoActiveGame;
         public static string DeviceMode { get; set; } = "game";
         public static int GameId { get; set; } = 0;
         public static bool WHOverlay { get; set; } = false;

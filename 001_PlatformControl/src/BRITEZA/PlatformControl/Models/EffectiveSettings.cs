@@ -25,5 +25,9 @@ public record EffectiveSettings(
     bool EnabledRSR,
     bool EnabledImageSharpening,
     bool EnabledAntiLag,
-    bool EnabledBoost
+    bool EnabledBoost,
+
+    // Lossless Scaling
+    bool EnabledLossless = false,
+    LosslessScalingSettings? LosslessScaling = null
 );

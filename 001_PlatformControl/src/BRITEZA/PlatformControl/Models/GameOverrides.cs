@@ -19,4 +19,6 @@ public record GameOverrides
     public bool? EnabledImageSharpening { get; set; }
     public bool? EnabledAntiLag { get; set; }
     public bool? EnabledBoost { get; set; }
+    public bool? EnabledLossless { get; set; }
+    public LosslessScalingSettings? LosslessScaling { get; set; }
 }

@@ -239,6 +239,18 @@ namespace BRITEZA.PlatformControl.Performance
             }
         }
 
+        private static volatile string _tdpWritesBlockedBy;
+
+        /// <summary>
+        /// From here on no TDP reaches the processor (exit path), so limits restored after this
+        /// call stay as they are.
+        /// </summary>
+        public static void BlockTdpWrites(string reason)
+        {
+            _tdpWritesBlockedBy = reason ?? "";
+            PlatformLog.Log($"[{_tag}] - BlockTdpWrites - {reason}");
+        }
+
         public static void SetBalancedTDP()
         {
             currentTDP = (float)TDP_MIN_EFECT;
@@ -258,6 +270,12 @@ namespace BRITEZA.PlatformControl.Performance
         /// </summary>
         private static void TrySetTDP()
         {
+            if (_tdpWritesBlockedBy != null)
+            {
+                PlatformLog.Log($"[{_tag}] - TrySetTDP - TDP writes blocked ({_tdpWritesBlockedBy})");
+                return;
+            }
+
             if (!ProfileRuntime.Global.ControlTDP)
             {
                 PlatformLog.Log($"[{_tag}] - TrySetTDP - Can't change TDP as Control TDP is false in Settings");
@@ -419,7 +437,7 @@ namespace BRITEZA.PlatformControl.Performance
                         // stapm and fast factors.
                         stapm = tdpValues[0];
                         fast = tdpValues[0];
-                        if (AppStatusManager.AppStatus == AppStatusManager.GameState.Playing)
+                        if (AppStatusManager.AppStatus == AppStatusManager.GameState.Running)
                         {
                             AutoPilotManager.StartAutoPilot();
                         }

@@ -21,6 +21,8 @@ public static class SettingsResolver
         EnabledRSR: ov?.EnabledRSR ?? global.EnabledRSR,
         EnabledImageSharpening: ov?.EnabledImageSharpening ?? global.EnabledImageSharpening,
         EnabledAntiLag: ov?.EnabledAntiLag ?? global.EnabledAntiLag,
-        EnabledBoost: ov?.EnabledBoost ?? global.EnabledBoost
+        EnabledBoost: ov?.EnabledBoost ?? global.EnabledBoost,
+        EnabledLossless: ov?.EnabledLossless ?? global.EnabledLossless,
+        LosslessScaling: ov?.LosslessScaling ?? global.LosslessScaling
     );
 }

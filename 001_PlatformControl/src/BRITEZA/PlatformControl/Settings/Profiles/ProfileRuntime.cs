@@ -21,5 +21,5 @@ public static partial class ProfileRuntime
     /// <summary>
     /// Resolved on every read, so a change to Global or CurrentOverride shows at once.
     /// </summary>
-    public static EffectiveSettings Effective => SettingsResolver.Resolve(Global, CurrentOverride);
+    public static EffectiveSettings Effective => SettingsResolver.Resolve(Global, Layered);
 }
