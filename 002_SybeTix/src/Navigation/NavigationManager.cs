@@ -241,34 +241,5 @@ namespace SybeTix.Navigation
             ActionsChanged?.Invoke(_currentActions);
         }
 
-        /// <summary>
-        /// Re-reads the active zone's actions without moving focus, after the zone changed its own
-        /// state (an edit opened, a row was disabled).
-        /// </summary>
-        public void RefreshActions()
-        {
-            _currentActions = ActiveZone?.GetAvailableActions();
-            ActionsChanged?.Invoke(_currentActions);
-        }
-
-        /// <summary>
-        /// Makes a registered base zone the current one, e.g. when a touch lands in it. An
-        /// unregistered zone is ignored.
-        /// </summary>
-        public void SetActiveZone(INavigationZone zone)
-        {
-            int index = _zones.IndexOf(zone);
-            if (index < 0) return;
-            if (index != _currentZoneIndex && _currentZoneIndex < _zones.Count)
-                _zones[_currentZoneIndex]?.ClearSelection();
-            _currentZoneIndex = index;
-            RefreshActions();
-        }
-
-        /// <summary>The top overlay, or null when none is open.</summary>
-        public INavigationZone PeekOverlay() => _overlayStack.Count > 0 ? _overlayStack.Peek() : null;
-
-        public bool ContainsOverlay(INavigationZone overlay) => _overlayStack.Contains(overlay);
-
     }
 }

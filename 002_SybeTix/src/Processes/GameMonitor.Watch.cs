@@ -1,0 +1,443 @@
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
+using BRITEZA.PlatformControl.Managers;
+using SybeTix.Models;
+using SybeTix.Util;
+
+namespace SybeTix.Processes
+{
+    /// <summary>
+    /// Watches one launched game: finds its process, follows launcher handoffs, reports its exit.
+    /// The launch overlay calls StartMonitoring after it has started the game, and CancelMonitoring
+    /// on a user cancel. CurrentGame stays set while GameExited is raised.
+    /// </summary>
+    public sealed class GameMonitor
+    {
+        private static readonly Lazy<GameMonitor> _instance = new Lazy<GameMonitor>(() => new GameMonitor());
+        public static GameMonitor Instance => _instance.Value;
+
+        /// <summary>How long a launch may search before the watch gives up.</summary>
+        public static readonly TimeSpan LaunchTimeout = TimeSpan.FromSeconds(120);
+        private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(1);
+
+        public event EventHandler GameStarted;
+        public event EventHandler<GameFoundEventArgs> GameFound;
+        public event EventHandler<GameExitedEventArgs> GameExited;
+        public event EventHandler<MonitoringCancelledEventArgs> MonitoringCancelled;
+
+        private readonly LaunchSession _session = new LaunchSession();
+        private readonly object _gate = new object();
+        private CancellationTokenSource _cts;
+        private volatile bool _running;
+        private volatile ProcessExitWatch _exitWatch;
+        private Game _watchedGame;
+        private DateTime _launchedAt;
+        private Process _started;
+
+        private GameMonitor() { }
+
+        public Game CurrentGame { get; private set; }
+
+        public int CurrentGameWhId => CurrentGame?.whId ?? 0;
+
+        /// <summary>The found game process, or -1 before one is found.</summary>
+        public int CurrentGamePid => _session.DetectedPid;
+
+        /// <summary>True from StartMonitoring until the session ends.</summary>
+        public bool MonitoringStarted() => _running;
+
+        public GameActivity ActivityFor(Game game)
+        {
+            bool current = game != null && Same(game, CurrentGame);
+            bool watched = game != null && Same(game, _watchedGame);
+            GameActivity activity = _session.ActivityFor(current, _running, watched);
+            // Started becomes Running once the found process has an exit watch on it.
+            return activity == GameActivity.Started && _exitWatch != null ? GameActivity.Running : activity;
+        }
+
+        private static bool Same(Game a, Game b)
+            => b != null && GameIdentityRule.Same(ReferenceEquals(a, b),
+                   new GameIdentityRule.Ids(a.whId, a.dbId, a.LibrarySource, a.gameId),
+                   new GameIdentityRule.Ids(b.whId, b.dbId, b.LibrarySource, b.gameId));
+
+        /// <summary>
+        /// Starts watching <paramref name="game"/>, which the caller has just launched.
+        /// <paramref name="started"/> is the process the launch returned, when there is one.
+        /// </summary>
+        public void StartMonitoring(Game game, Process started = null)
+        {
+            if (game == null) return;
+            CancellationTokenSource cts;
+            lock (_gate)
+            {
+                _cts?.Cancel();
+                _cts = cts = new CancellationTokenSource();
+                DisposeWatch();
+                EndWatchLocked("new launch");
+                CurrentGame = game;
+                _started = started;
+                _launchedAt = DateTime.Now;
+                _session.Begin();
+                _running = true;
+            }
+            AppStatusManager.AppStatus = AppStatusManager.GameState.StartGame;
+            Logger.Instance.Log($"[GameMonitor] monitoring '{game.Title}' whId={game.whId} source={game.LibrarySource} started pid={(started == null ? "none" : SafePid(started).ToString())}");
+            GameStarted?.Invoke(this, EventArgs.Empty);
+            _ = Task.Run(() => WatchAsync(game, cts.Token));
+        }
+
+        /// <summary>
+        /// The user's cancel. A running game is asked to close (the session ends when it exits);
+        /// otherwise the session ends now and the post-cancel watch catches a late start.
+        /// </summary>
+        public void CancelMonitoring()
+        {
+            Game game = CurrentGame;
+            CancelRoute route = LaunchSession.RouteCancel(_running && _cts != null && !_cts.IsCancellationRequested,
+                                                           _session.Ended, game != null);
+            Logger.Instance.Log($"[GameMonitor] cancel for '{game?.Title}' -> {route}");
+            if (route == CancelRoute.Nothing || game == null) return;
+
+            int pid = _session.DetectedPid;
+            if (route == CancelRoute.EvaluateNow && _session.CancelFindsGame(false) && pid > 0)
+            {
+                string line = _session.CancelWithClose(pid);
+                if (line != null)
+                {
+                    Logger.Instance.Log(line);
+                    _ = Task.Run(() => CloseAndReport(pid, caseA: true));
+                }
+                return;
+            }
+
+            lock (_gate)
+            {
+                _cts?.Cancel();
+                _cts = null;
+            }
+            EndSession(LaunchSession.Cancelled, game, raiseExited: false);
+            string watchLine = _session.StartPostCancelWatch(false, DateTime.Now, game.Title);
+            if (watchLine == null) return;
+            Logger.Instance.Log(watchLine);
+            lock (_gate) _watchedGame = game;
+            var cts = new CancellationTokenSource();
+            lock (_gate) _cts = cts;
+            _ = Task.Run(() => PostCancelWatchAsync(game, cts.Token));
+        }
+
+        private async Task WatchAsync(Game game, CancellationToken ct)
+        {
+            try
+            {
+                Process last = null;
+                while (!ct.IsCancellationRequested)
+                {
+                    Process found = FindGameProcess(game, out Process candidate);
+                    if (candidate != null) last = candidate;
+                    if (found != null)
+                    {
+                        await TrackAsync(game, found, ct);
+                        return;
+                    }
+                    if (DateTime.Now - _launchedAt >= LaunchTimeout)
+                    {
+                        Logger.Instance.Log($"[GameMonitor] '{game.Title}' not found within {LaunchTimeout.TotalSeconds:0} s");
+                        EndSession(LaunchSession.Timeout, game, raiseExited: false);
+                        MonitoringCancelled?.Invoke(this, new MonitoringCancelledEventArgs(last));
+                        return;
+                    }
+                    await Task.Delay(PollInterval, ct);
+                }
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"[GameMonitor] watch failed: {ex.Message}");
+                EndSession(LaunchSession.Failed, game, raiseExited: true);
+            }
+        }
+
+        /// <summary>Follows the found process, and its handoffs, until the game is gone.</summary>
+        private async Task TrackAsync(Game game, Process process, CancellationToken ct)
+        {
+            int pid = SafePid(process);
+            string name = SafeName(process);
+            int handoffs = 0;
+            while (!ct.IsCancellationRequested)
+            {
+                if (_session.TryFind(pid, out string researchEnded))
+                {
+                    if (researchEnded != null) Logger.Instance.Log(researchEnded);
+                    AppStatusManager.AppStatus = AppStatusManager.GameState.Running;
+                    Logger.Instance.Log($"[GameMonitor] '{game.Title}' found pid={pid} ({name})");
+                    GameFound?.Invoke(this, new GameFoundEventArgs(pid));
+                }
+                else Logger.Instance.Log(LaunchSession.DuplicateFindLine(pid));
+
+                var failures = new List<string>();
+                ProcessExitWatch watch = ProcessExitWatch.Open(process, pid, failures, out bool alreadyExited);
+                foreach (string f in failures) Logger.Instance.Log($"[GameMonitor] exit watch for {pid}: {f}");
+                if (watch == null && !alreadyExited)
+                {
+                    // No probe can observe the exit, so the game is taken as gone.
+                    EndSession(LaunchSession.Failed, game, raiseExited: true);
+                    return;
+                }
+                _exitWatch = watch;
+                while (watch != null && !watch.HasExited)
+                    await Task.Delay(PollInterval, ct);
+                DisposeWatch();
+
+                // A launcher may hand the game on to another process before it exits.
+                if (handoffs >= GameHandoff.MaxPerSession)
+                {
+                    Logger.Instance.Log(GameHandoff.CapLine(pid));
+                    break;
+                }
+                GameHandoff.Successor? next = GameHandoff.Pick(Candidates(), pid, Environment.ProcessId,
+                    AppContext.BaseDirectory, InstallRoots(game), game.PackageFamilyId, game.LibrarySource == "Xbox", out int examined);
+                if (next == null)
+                {
+                    Logger.Instance.Log(GameHandoff.NothingLine(pid, name, examined));
+                    break;
+                }
+                try { process = Process.GetProcessById(next.Value.Pid); }
+                catch (ArgumentException) { Logger.Instance.Log(GameHandoff.DroppedLine(next.Value, true)); break; }
+                handoffs++;
+                Logger.Instance.Log(GameHandoff.HandoffLine(pid, name, next.Value, "open"));
+                pid = next.Value.Pid;
+                name = next.Value.Name;
+            }
+            if (!ct.IsCancellationRequested)
+                EndSession(LaunchSession.Exited, game, raiseExited: true);
+        }
+
+        /// <summary>After a cancel: a game that still appears is closed or attached.</summary>
+        private async Task PostCancelWatchAsync(Game game, CancellationToken ct)
+        {
+            try
+            {
+                while (!ct.IsCancellationRequested && !_session.WatchElapsed(DateTime.Now))
+                {
+                    Process found = FindGameProcess(game, out _);
+                    if (found != null)
+                    {
+                        int pid = SafePid(found);
+                        LaunchSession.WatchMatch? match = _session.MatchDuringWatch(pid);
+                        if (match is { } m)
+                        {
+                            if (m.Line != null) Logger.Instance.Log(m.Line);
+                            if (m.Action == PostCancelAction.Ended)
+                            {
+                                lock (_gate) { CurrentGame = game; _watchedGame = null; _running = true; }
+                                await TrackAsync(game, found, ct);
+                                return;
+                            }
+                            if (m.RequestClose) await CloseAndReport(pid, caseA: false);
+                        }
+                    }
+                    await Task.Delay(PollInterval, ct);
+                }
+            }
+            catch (OperationCanceledException) { }
+            lock (_gate) EndWatchLocked(ct.IsCancellationRequested ? "replaced" : "window elapsed");
+        }
+
+        private async Task CloseAndReport(int pid, bool caseA)
+        {
+            var sw = Stopwatch.StartNew();
+            bool exited = false;
+            try
+            {
+                using Process p = Process.GetProcessById(pid);
+                p.CloseMainWindow();
+                exited = await Task.Run(() => p.WaitForExit((int)LaunchSession.CloseWait.TotalMilliseconds));
+            }
+            catch (ArgumentException) { exited = true; }
+            catch (Exception ex) { Logger.Instance.LogError($"[GameMonitor] close pid={pid}: {ex.Message}"); }
+            Logger.Instance.Log(LaunchSession.CloseOutcomeLine(pid, exited, sw.ElapsedMilliseconds, caseA));
+        }
+
+        private void EndSession(string reason, Game game, bool raiseExited)
+        {
+            string line = _session.End(reason);
+            DisposeWatch();
+            _running = false;
+            if (line == null) return;
+            Logger.Instance.Log(line);
+            AppStatusManager.AppStatus = AppStatusManager.GameState.NoActiveGame;
+            if (raiseExited)
+            {
+                GameExited?.Invoke(this, new GameExitedEventArgs());
+                lock (_gate) if (ReferenceEquals(CurrentGame, game)) CurrentGame = null;
+            }
+        }
+
+        private void EndWatchLocked(string how)
+        {
+            string line = _session.EndWatch(how);
+            if (line != null) Logger.Instance.Log(line);
+            _watchedGame = null;
+        }
+
+        private void DisposeWatch()
+        {
+            _exitWatch?.Dispose();
+            _exitWatch = null;
+        }
+
+        // -----------------------------------------------------------------------------------------
+        // Finding the game's process
+        // -----------------------------------------------------------------------------------------
+
+        /// <summary>
+        /// The game's process: one that belongs to the game by package or install folder and shows a
+        /// window, largest first; the started process itself when the launch options say so; else the
+        /// best-scoring new window by title. <paramref name="candidate"/> is the last plausible one.
+        /// </summary>
+        private Process FindGameProcess(Game game, out Process candidate)
+        {
+            candidate = null;
+            var options = LaunchOptionsCodec.Decode(game.Path ?? string.Empty);
+            Process started = _started;
+            if (options.TreatLaunchedAsGame && started != null && !HasExited(started))
+                return started;
+
+            List<string> roots = InstallRoots(game);
+            int ownPid = Environment.ProcessId;
+            var belonging = new List<Process>();
+            var fresh = new List<Process>();
+            foreach (Process p in Process.GetProcesses())
+            {
+                int pid = SafePid(p);
+                if (pid == ownPid || pid <= 4) continue;
+                string name = SafeName(p);
+                if (GameProcessChoice.IsHelper(name) || GameProcessIdentity.IsStoreHelper(name)) continue;
+                string image = ImagePath(pid);
+                string pfn = PackageFamily(pid);
+                if (GameProcessIdentity.Belongs(image, name, pfn, roots, game.PackageFamilyId)
+                    || GameProcessIdentity.AcceptLauncherNamedProcess(game.LibrarySource, pfn, game.PackageFamilyId, SafeWorkingSet(p)))
+                    belonging.Add(p);
+                else if (StartedAfterLaunch(p))
+                    fresh.Add(p);
+            }
+
+            Process best = belonging.OrderByDescending(SafeWorkingSet).FirstOrDefault(HasWindow);
+            candidate = best ?? belonging.FirstOrDefault();
+            if (best != null) return best;
+            if (roots.Count > 0 && !options.TrackSpawnedGame) return null;
+
+            // Nothing to match by folder or package (a protocol launch): rank the windows opened
+            // since the launch by the game's title.
+            var excluded = new List<string>(GameProcessChoice.Helpers);
+            excluded.AddRange(GameProcessIdentity.StoreHelpers);
+            Process scored = GameProcessScorer.FindBestCandidate(fresh, game.Title ?? string.Empty, excluded);
+            candidate ??= scored;
+            return scored;
+        }
+
+        private static List<string> InstallRoots(Game game)
+        {
+            var roots = new List<string>();
+            if (!string.IsNullOrWhiteSpace(game.InstallFolder)) roots.Add(game.InstallFolder);
+            string exe = LaunchOptionsCodec.Decode(game.Path ?? string.Empty).ExePath;
+            try
+            {
+                if (!string.IsNullOrWhiteSpace(exe) && System.IO.Path.IsPathFullyQualified(exe))
+                {
+                    string dir = System.IO.Path.GetDirectoryName(exe);
+                    if (!string.IsNullOrEmpty(dir) && !roots.Contains(dir, StringComparer.OrdinalIgnoreCase)) roots.Add(dir);
+                }
+            }
+            catch (ArgumentException) { }
+            return roots;
+        }
+
+        private IEnumerable<GameHandoff.Candidate> Candidates()
+        {
+            foreach (Process p in Process.GetProcesses())
+            {
+                int pid = SafePid(p);
+                yield return new GameHandoff.Candidate(pid, SafeName(p), ImagePath(pid), PackageFamily(pid),
+                    false, false, HasWindow(p));
+            }
+        }
+
+        private bool StartedAfterLaunch(Process p)
+        {
+            try { return p.StartTime >= _launchedAt; }
+            catch { return false; }
+        }
+
+        private static bool HasWindow(Process p)
+        {
+            try { return p.MainWindowHandle != IntPtr.Zero; }
+            catch { return false; }
+        }
+
+        private static bool HasExited(Process p)
+        {
+            try { return p.HasExited; }
+            catch { return true; }
+        }
+
+        private static int SafePid(Process p)
+        {
+            try { return p.Id; } catch { return -1; }
+        }
+
+        private static string SafeName(Process p)
+        {
+            try { return p.ProcessName; } catch { return string.Empty; }
+        }
+
+        private static long SafeWorkingSet(Process p)
+        {
+            try { return p.WorkingSet64; } catch { return 0; }
+        }
+
+        private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x00001000;
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern IntPtr OpenProcess(uint access, bool inherit, int pid);
+
+        [DllImport("kernel32.dll")]
+        private static extern bool CloseHandle(IntPtr handle);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool QueryFullProcessImageName(IntPtr process, int flags, StringBuilder name, ref int size);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        private static extern int GetPackageFamilyName(IntPtr process, ref uint length, StringBuilder name);
+
+        /// <summary>The process's image path, or empty when it cannot be read.</summary>
+        private static string ImagePath(int pid)
+        {
+            IntPtr h = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+            if (h == IntPtr.Zero) return string.Empty;
+            try
+            {
+                var sb = new StringBuilder(1024);
+                int size = sb.Capacity;
+                return QueryFullProcessImageName(h, 0, sb, ref size) ? sb.ToString() : string.Empty;
+            }
+            finally { CloseHandle(h); }
+        }
+
+        /// <summary>The package family of a packaged process; empty for a desktop one.</summary>
+        private static string PackageFamily(int pid)
+        {
+            IntPtr h = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+            if (h == IntPtr.Zero) return string.Empty;
+            try
+            {
+                uint length = 256;
+                var sb = new StringBuilder((int)length);
+                return GetPackageFamilyName(h, ref length, sb) == 0 ? sb.ToString() : string.Empty;
+            }
+            finally { CloseHandle(h); }
+        }
+    }
+}
