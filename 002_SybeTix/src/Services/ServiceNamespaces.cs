@@ -8,3 +8,5 @@ namespace SybeTix.Services.DiskInspection { }
 namespace SybeTix.Services.Installed.Epic { }
 namespace SybeTix.Services.Integrations { }
 namespace SybeTix.Services.StoreAccounts.Games { }
+namespace SybeTix.Luces { }
+namespace SybeTix.OneClickSetup { }

@@ -414,17 +414,17 @@ namespace SybeTix.Services
                 }
 
                 SteamGameUpdateStatus status = new SteamGameUpdateStatus(
-                    appId: appId,
-                    name: data.Name,
-                    state: MapState(flags),
-                    stateFlags: flags,
-                    bytesToDownload: data.BytesToDownload,
-                    buildId: data.BuildId,
-                    observedAtUtc: DateTime.UtcNow,
-                    bytesDownloaded: data.BytesDownloaded,
-                    bytesToStage: data.BytesToStage,
-                    bytesStaged: data.BytesStaged,
-                    sizeOnDisk: data.SizeOnDisk);
+                    AppId: appId,
+                    Name: data.Name,
+                    State: MapState(flags),
+                    StateFlags: flags,
+                    BytesToDownload: data.BytesToDownload,
+                    BuildId: data.BuildId,
+                    ChangedAtUtc: DateTime.UtcNow,
+                    BytesDownloaded: data.BytesDownloaded,
+                    BytesToStage: data.BytesToStage,
+                    BytesStaged: data.BytesStaged,
+                    SizeOnDisk: data.SizeOnDisk);
 
                 bool changed = PublishIfChanged(status,
                     sweep ? (raise => Logger.Instance.Log($"[{_tag}] sweep appid {appId} state={status.State} raised={raise.ToString().ToLowerInvariant()}")) : null);
