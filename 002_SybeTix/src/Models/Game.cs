@@ -2,14 +2,16 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using BRITEZA.PlatformControl.Interface;
+using SybeTix.Interface;
 using SybeTix.Util;
+using SybeTix.ZDCard;
 
 namespace SybeTix.Models
 {
     /// <summary>
     /// Library entry; only the selection, hover and playtime members notify the UI.
     /// </summary>
-    public class Game : INotifyPropertyChanged
+    public class Game : INotifyPropertyChanged, ILibraryItem
     {
         private bool _isSelected;
 
@@ -18,6 +20,14 @@ namespace SybeTix.Models
         public bool libraryAdd { get; set; }
         public string gameId { get; set; }
         public string Title { get; set; }
+        /// <summary>
+        /// The user's own name for the game; null keeps the store title.
+        /// </summary>
+        public string CustomTitle { get; set; }
+        /// <summary>
+        /// What the library shows: the custom title when set, else the store title.
+        /// </summary>
+        public string DisplayTitle => string.IsNullOrEmpty(CustomTitle) ? Title : CustomTitle;
         public int igdbId { get; set; }
         public string Description { get; set; }
         public string Developer { get; set; }
@@ -33,6 +43,11 @@ namespace SybeTix.Models
         /// Only the value 1 counts as enabled; any other value is off.
         /// </summary>
         public bool IsAutoPilotPlus => AutoPilot_Plus == 1;
+        /// <summary>
+        /// GPU power the applied smart profile asked for; null when none was given.
+        /// </summary>
+        public int? AutoPilot_Plus_PowerGPU { get; set; }
+        public bool dynamicLighting { get; set; }
         public string DisplayConfigPath { get; set; }
         private TimeSpan timePlayed;
         /// <summary>
@@ -118,6 +133,17 @@ namespace SybeTix.Models
 
             return File.Exists(customPath) ? customPath : originalPath;
         }
+        /// <summary>
+        /// User-picked artwork, stored relative to the user-data folder; null keeps the store art.
+        /// </summary>
+        public string CustomGridPath { get; set; }
+        public string CustomHeroPath { get; set; }
+        /// <summary>
+        /// The grid art the library shows: the custom grid when set, else the store grid.
+        /// </summary>
+        public string DisplayGridPath => string.IsNullOrEmpty(CustomGridPath)
+            ? GridImagePath
+            : AppPaths.ResolveImagePath(CustomGridPath);
         public string BlurredHeroImagePath { get; set; }
         public string AvgColor { get; set; }
         public List<string> Genre { get; set; }
@@ -148,5 +174,67 @@ namespace SybeTix.Models
         public string Path { get; set; }
         public string InstallFolder { get; set; }
 
+        public bool IsHidden { get; set; }
+        /// <summary>
+        /// A placeholder tile shown while the library loads; never a stored row.
+        /// </summary>
+        public bool IsSkeleton { get; set; }
+        /// <summary>
+        /// A title a store is still installing, not yet a scanned row.
+        /// </summary>
+        public virtual bool IsProvisional => false;
+        /// <summary>
+        /// Microsoft Store product id, Xbox only.
+        /// </summary>
+        public string StoreId { get; set; }
+        /// <summary>
+        /// Unix seconds of the last server metadata sync; null when never synced.
+        /// </summary>
+        public long? MetadataSyncedAt { get; set; }
+        public DateTime? InstalledAt { get; set; }
+        /// <summary>
+        /// Who installed the copy ("ObdaVel" for installs made here); null for the store's own.
+        /// </summary>
+        public string InstalledBy { get; set; }
+        /// <summary>
+        /// Unix seconds when the row was first stored.
+        /// </summary>
+        public long? DateAdded { get; set; }
+        /// <summary>
+        /// For a title inside a multi-title container: the container row's dbId.
+        /// </summary>
+        public int? ParentGameId { get; set; }
+        public bool IsContainerChild { get; set; }
+        public string ContainerTitleKey { get; set; }
+        /// <summary>
+        /// The ZD card the game is installed on; null for internal storage.
+        /// </summary>
+        public string CardId { get; set; }
+        /// <summary>
+        /// True for internal-storage games and for games whose card is inserted.
+        /// </summary>
+        public bool IsSDCardAvailable => string.IsNullOrEmpty(CardId) || SDCardState.InsertedCardIds.Contains(CardId);
+        /// <summary>
+        /// Set for Xbox games on a card written by another device.
+        /// </summary>
+        public bool IsSDOnForeignDevice { get; set; }
+
+        /// <summary>
+        /// Last play, else the install time; whichever is later.
+        /// </summary>
+        public DateTime? LastActivity
+        {
+            get
+            {
+                DateTime? played = LastPlayed == DateTime.MinValue ? null : LastPlayed;
+                if (played == null) return InstalledAt;
+                if (InstalledAt == null) return played;
+                return played > InstalledAt ? played : InstalledAt;
+            }
+        }
+
+        DateTime? ILibraryItem.DateAdded => DateAdded.HasValue
+            ? DateTimeOffset.FromUnixTimeSeconds(DateAdded.Value).LocalDateTime
+            : null;
     }
 }
