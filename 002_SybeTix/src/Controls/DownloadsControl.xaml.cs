@@ -647,14 +647,14 @@ public partial class DownloadsControl : UserControl, INavigationZone
     private void OpenInStore(DownloadQueueRow row)
     {
         if (string.Equals(row.Provider, "Steam", StringComparison.OrdinalIgnoreCase))
-            ProtocolHandoff.LaunchAsync(Tag, "steam downloads", new[] { "steam://open/downloads" }, display: true);
+            ProtocolHandoff.LaunchAsync(Tag, "steam downloads", new[] { "steam://open/downloads" }, allowShellFallback: true);
         else
             GameFailedInstall.OpenInXboxApp(row.Title, row.ProviderGameId);
     }
 
     private void Report(DownloadControlResult result)
     {
-        if (result == DownloadControlResult.Accepted) return;
+        if (result == DownloadControlResult.Done) return;
 
         ShowNotice(result == DownloadControlResult.Gone
             ? "downloads_action_gone"
