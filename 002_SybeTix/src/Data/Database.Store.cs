@@ -184,7 +184,7 @@ namespace SybeTix.Data
                 ("@At", Seconds(fetchedAt)), ("@Provider", provider.ToString()), ("@Id", providerGameId));
 
         /// <summary>Links owned rows to installed rows (StoreAccountsSql.ReconcileInstalledGameIds).</summary>
-        public static StoreAccountsSql.ReconcileCounts? ReconcileInstalledGameIds(StoreProvider provider, IReadOnlyDictionary<string, string> matches)
+        internal static StoreAccountsSql.ReconcileCounts? ReconcileInstalledGameIds(StoreProvider provider, IReadOnlyDictionary<string, string> matches)
         {
             using var conn = Open();
             using var tx = conn.BeginTransaction();

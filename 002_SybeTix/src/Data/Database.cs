@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using SybeTix.Models;
+using SybeTix.Services;
 using SybeTix.Services.Containers;
 using SybeTix.Services.StoreAccounts;
 using SybeTix.Util;

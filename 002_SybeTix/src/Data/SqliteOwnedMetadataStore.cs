@@ -1,5 +1,6 @@
 using System;
 using System.Data.SQLite;
+using SybeTix.Services;
 using SybeTix.Services.StoreAccounts;
 
 namespace SybeTix.Data;
