@@ -349,7 +349,7 @@ namespace BRITEZA.PlatformControl.Performance
         {
             double[] tdpValues = new double[3];
 
-            TdpProfile profile = Calculate(TDP_S_BALANCED, 0.9f, 1.25f);
+            TdpProfile profile = Calculate(TDP_S_PERFORMANCE, 0.9f, 1.25f);
             tdpValues[0] = profile.Slow;
             tdpValues[1] = profile.Stapm;
             tdpValues[2] = profile.Fast;
