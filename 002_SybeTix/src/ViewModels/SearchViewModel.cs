@@ -92,7 +92,7 @@ public sealed class SearchViewModel : IDisposable
         // else may be empty or gone, and borrowing a Collection for an
         // identical set of tiles would mean two code paths doing the same
         // work.
-        var allGames = DatabaseHelper.GetGroups(includeHidden: false)
+        var allGames = DatabaseHelper.GetGroups(showHidden: false)
             .FirstOrDefault(g => g.NameKey == AllGamesNameKey);
 
         if (allGames != null)
