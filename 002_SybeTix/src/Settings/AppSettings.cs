@@ -1,11 +1,39 @@
+using System.Text.Json.Serialization;
+using BRITEZA.PlatformControl.Settings;
+
 namespace SybeTix.Settings;
 
 /// <summary>
 /// The user's settings as stored in settings.json. A key missing from the file keeps the default
 /// given here. SettingRowCtrl finds properties by name (case-sensitive), so names are the keys.
 /// </summary>
-public class AppSettings
+public class AppSettings : IAppSettings
 {
+    // ---- IAppSettings: the global profile PlatformControl reads (ProfileRuntime.Global) ----
+    public bool ControlTDP { get; set; }
+    /// <summary>"silent", "balanced", "performance", "autopilot" or "custom" (PerformanceManager).</summary>
+    public string TDPMode { get; set; } = "balanced";
+    /// <summary>Watts, used by the "custom" mode.</summary>
+    public int TDPVal { get; set; } = 15;
+    public int SelectedFPSTarget { get; set; } = 60;
+    public int SelectedFPSLimit { get; set; }
+    public int SelectedRefreshRate { get; set; }
+    public string SelectedResolution { get; set; } = "";
+    public bool FrameLimitEqRefreshRate { get; set; }
+    public string PerformanceOverlay { get; set; } = "off";
+    public bool EnabledAFMF { get; set; }
+    public bool EnabledRSR { get; set; }
+    public bool EnabledImageSharpening { get; set; }
+    public bool EnabledAntiLag { get; set; }
+    public bool EnabledBoost { get; set; }
+
+    // What is in force right now; runtime state, not saved.
+    [JsonIgnore] public int CurrentFPSTarget { get; set; }
+    [JsonIgnore] public int CurrentRefreshRate { get; set; }
+    [JsonIgnore] public string CurrentResolution { get; set; } = "";
+
+    // ---- App settings ----
+
     /// <summary>Play the boot video at startup; set by the onboarding toggle.</summary>
     public bool PlayIntroVideo { get; set; } = true;
 

@@ -16,7 +16,7 @@ public static class SettingsManager
     public static string FilePath { get; set; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObdaVel", "settings.json");
 
-    public static AppSettings Settings { get; private set; }
+    public static AppSettings Settings { get; set; }
 
     /// <summary>
     /// Reads the file; a missing or unreadable file gives the defaults, and keys missing from the
