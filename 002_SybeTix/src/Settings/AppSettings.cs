@@ -1,4 +1,7 @@
 using System.Text.Json.Serialization;
+using BRITEZA.PlatformControl.Interface;
+using BRITEZA.PlatformControl.Lossless;
+using BRITEZA.PlatformControl.Models;
 using BRITEZA.PlatformControl.Settings;
 
 namespace SybeTix.Settings;
@@ -31,6 +34,17 @@ public class AppSettings : IAppSettings
     [JsonIgnore] public int CurrentFPSTarget { get; set; }
     [JsonIgnore] public int CurrentRefreshRate { get; set; }
     [JsonIgnore] public string CurrentResolution { get; set; } = "";
+
+    public bool PerGameEnabled { get; set; }
+    public bool RemapGuideButton { get; set; }
+    public bool TileAButtonLaunchesGame { get; set; }
+    public bool EnabledLossless { get; set; }
+    public LosslessScalingSettings LosslessScaling { get; set; }
+
+    // Runtime layer published for the widget (ProfileRuntime.MutateRuntime); not saved.
+    [JsonIgnore] public IConfigWizardWidget configWizard { get; set; }
+    [JsonIgnore] public RuntimeGameData gameData { get; set; }
+    [JsonIgnore] public LosslessView LosslessView { get; set; }
 
     // ---- App settings ----
 
