@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using WindowsInput;
 using BRITEZA.PlatformControl.Managers;
-using BRITEZA.PlatformControl.Settings.Controller;
 using BRITEZA.PlatformControl.Settings.Profiles;
 using SybeTix.Devices;
 using SybeTix.Navigation;

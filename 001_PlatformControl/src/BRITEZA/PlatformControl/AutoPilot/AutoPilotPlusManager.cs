@@ -124,6 +124,85 @@ namespace BRITEZA.PlatformControl.AutoPilot
 			Process.Start(mergeInfo)?.WaitForExit();
 		}
 
+		/// <summary>
+		/// Applies a shared profile's .reg content to this machine's key: the content names its keys
+		/// under whatever root it was exported from, so every key header under that first root is
+		/// moved under regPath (HKCU\... or the full hive name) before the merge. The key is
+		/// exported first, as BackupConf_Registry does.
+		/// </summary>
+		public static void ApplyConf_NormalizedRegistry(string regPath, string igdbid, string regContent)
+		{
+			string target = regPath.Trim().TrimEnd('\\');
+			if (target.StartsWith("HKCU\\", StringComparison.OrdinalIgnoreCase))
+				target = "HKEY_CURRENT_USER" + target.Substring(4);
+
+			var lines = (regContent ?? "").Replace("\r\n", "\n").Split('\n');
+			string? sourceRoot = null;
+			for (int i = 0; i < lines.Length; i++)
+			{
+				string line = lines[i].Trim();
+				if (!line.StartsWith("[") || !line.EndsWith("]")) continue;
+				bool delete = line.StartsWith("[-");
+				string key = line.Substring(delete ? 2 : 1, line.Length - (delete ? 3 : 2));
+				sourceRoot ??= key;
+				if (key.StartsWith(sourceRoot, StringComparison.OrdinalIgnoreCase))
+					lines[i] = "[" + (delete ? "-" : "") + target + key.Substring(sourceRoot.Length) + "]";
+			}
+
+			string normalized = string.Join("\r\n", lines);
+			if (!normalized.TrimStart().StartsWith("Windows Registry Editor", StringComparison.OrdinalIgnoreCase))
+				normalized = "Windows Registry Editor Version 5.00\r\n\r\n" + normalized;
+
+			PlatformLog.Log($"[{_tag}] - ApplyConf_NormalizedRegistry - '{sourceRoot ?? "(no key)"}' -> '{target}'");
+			BackupConf_Registry(target, igdbid);
+			ApplyConf_Registry(target, igdbid, normalized);
+		}
+
+		/// <summary>Token form of a config path found on this machine (see PathTokenizer).</summary>
+		public static PathTokenizeResult TokenizePath(string path, long appId, IReadOnlyList<string>? knownUserIds = null)
+			=> PathTokenizer.Tokenize(path, appId, knownUserIds, new MachinePathTokenRoots(null), SteamGameDir(appId));
+
+		public static PathTokenizeResult PlaceWildcards(PathTokenizeResult result, long appId)
+			=> PathTokenizer.PlaceWildcards(result, appId, new MachinePathTokenRoots(null), SteamGameDir(appId));
+
+		private static string? SteamGameDir(long appId)
+			=> appId > 0 ? SteamGameLocator.TryGetGameDir(GetSteamPath(), appId) : null;
+
+		public sealed record ConfigFileResolution(string Path, int Matches);
+
+		/// <summary>
+		/// The stored config path expanded for this machine; '*' segments (placed over per-user
+		/// identifiers) are matched on disk, the most recently written match first. With no match
+		/// the expanded pattern itself comes back, which callers find missing.
+		/// </summary>
+		public static ConfigFileResolution ResolveConfigFile(string displayPath, long gameId, string source)
+		{
+			string expanded = ExpandVariables(displayPath ?? "", gameId);
+			if (!expanded.Contains('*') || expanded.Contains("WinReg:"))
+				return new ConfigFileResolution(expanded, File.Exists(expanded) ? 1 : 0);
+
+			var segments = expanded.Split('\\', StringSplitOptions.RemoveEmptyEntries);
+			var current = new List<string> { segments[0] + "\\" };
+			for (int i = 1; i < segments.Length && current.Count > 0; i++)
+			{
+				bool last = i == segments.Length - 1;
+				var next = new List<string>();
+				foreach (var dir in current)
+				{
+					if (!Directory.Exists(dir)) continue;
+					if (segments[i] != "*")
+						next.Add(Path.Combine(dir, segments[i]));
+					else
+						next.AddRange(last ? Directory.GetFiles(dir) : Directory.GetDirectories(dir));
+				}
+				current = next;
+			}
+
+			var matches = current.Where(File.Exists).OrderByDescending(File.GetLastWriteTimeUtc).ToList();
+			PlatformLog.Log($"[{_tag}] - ResolveConfigFile ({source}) - '{expanded}' matched {matches.Count}");
+			return new ConfigFileResolution(matches.FirstOrDefault() ?? expanded, matches.Count);
+		}
+
 		public static void ApplyConfSettings(ConfigSteps conf)
 		{
 			PlatformLog.Log($"[{_tag}] - ApplyConfSettings - Applying conf {conf.title} [{conf.id}]...");

@@ -17,4 +17,9 @@ public class ConfigSteps
 	public string? steps { get; set; }
 	public int res_width { get; set; }
 	public int res_height { get; set; }
+	public int upscaling { get; set; }
+	public int framegen { get; set; }
+	public int raytrace { get; set; }
+	public int powergpu { get; set; }
+	public string? device_snapshot { get; set; }
 }
