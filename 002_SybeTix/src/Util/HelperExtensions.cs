@@ -8,7 +8,7 @@ public static class HelperExtensions
     /// Walks the logical tree depth-first and returns matches in pre-order. The parent itself is
     /// never included, and a parent with no children gives an empty list.
     /// </summary>
-    public static List<T> FindLogicalChildren<T>(DependencyObject parent)
+    public static List<T> FindLogicalChildren<T>(this DependencyObject parent)
     where T : DependencyObject
 {
     var results = new List<T>();
