@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using SybeTix.Devices;
@@ -245,6 +246,224 @@ namespace SybeTix.Services
                 return false;
             }
         }
+
+        /// <summary>
+        /// The usage event with the game and, for a failure, its code and detail. A null
+        /// appVersion sends the running version; a queued event passes the version it was
+        /// recorded under. False means the event was not delivered.
+        /// </summary>
+        public static async Task<bool> SendEventAsync(string eventName, int whId, string code = null, string detail = null, string appVersion = null)
+        {
+            if (string.IsNullOrWhiteSpace(eventName))
+            {
+                Logger.Instance.LogError("Error: Event name cannot be empty.");
+                return false;
+            }
+
+            var requestBody = new Dictionary<string, object>
+            {
+                { "event", eventName },
+                { "deviceId", _deviceId },
+                { "whid", whId },
+                { "code", code },
+                { "detail", detail },
+                { "version", appVersion ?? App.AppVersion }
+            };
+            var content = new StringContent(JsonSerializer.Serialize(requestBody), Encoding.UTF8, "application/json");
+
+            try
+            {
+                var response = await _httpClient.PostAsync(ApiUrl + "events", content);
+                if (!response.IsSuccessStatusCode)
+                {
+                    Logger.Instance.LogError($"Error sending event '{eventName}': {response.StatusCode} - {response.ReasonPhrase}");
+                    return false;
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"Error sending event: {ex.Message}");
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The game lookup under a time limit; null when it runs out, as for any other failure.
+        /// </summary>
+        public static async Task<GameData> GetGameWHID(Dictionary<string, object> data, TimeSpan timeout, CancellationToken ct)
+        {
+            try
+            {
+                return await GetGameWHID(data).WaitAsync(timeout, ct);
+            }
+            catch (TimeoutException)
+            {
+                Logger.Instance.LogError($"Error fetching Jaldatra ID: no answer within {timeout.TotalSeconds:0} s");
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The capability revision the server declared with its last batch-status answer (the
+        /// X-Capabilities header); null until one declares it.
+        /// </summary>
+        public static string DeclaredCapabilities { get; private set; }
+
+        /// <summary>
+        /// What changed for each game since its updated_at; unchanged games are omitted. Null when
+        /// there was no answer.
+        /// </summary>
+        public static async Task<BatchStatusResponse> GetGamesBatchStatus(List<BatchStatusGameRef> games)
+        {
+            var content = new StringContent(JsonSerializer.Serialize(new { games }), Encoding.UTF8, "application/json");
+            try
+            {
+                var response = await _httpClient.PostAsync(ApiUrl + "games/batch-status", content);
+                if (!response.IsSuccessStatusCode)
+                {
+                    Logger.Instance.LogError($"Error fetching batch status: {response.StatusCode} - {response.ReasonPhrase}");
+                    return null;
+                }
+                if (response.Headers.TryGetValues("X-Capabilities", out var declared))
+                    DeclaredCapabilities = string.Join(",", declared);
+                return JsonSerializer.Deserialize<BatchStatusResponse>(await response.Content.ReadAsStringAsync());
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"Error fetching batch status: {ex.Message}");
+                return null;
+            }
+        }
+
+        /// <summary>The store's container map as the server sends it; null on any failure.</summary>
+        public static async Task<string> GetGameContainersJsonAsync(string store, CancellationToken ct)
+        {
+            try
+            {
+                return await _httpClient.GetStringAsync(ApiUrl + $"containers/{Uri.EscapeDataString(store)}", ct);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                Logger.Instance.LogError($"Error fetching game containers: {ex.Message}");
+                return null;
+            }
+        }
+
+        /// <summary>Artwork of one type the server holds for a game.</summary>
+        public static Task<List<ArtworkCandidate>> GetArtworkCandidates(int whId, string artworkType)
+            => GetArtworkAsync($"games/{whId}/artwork?type={Uri.EscapeDataString(artworkType)}");
+
+        /// <summary>Artwork of one type found by a title search.</summary>
+        public static Task<List<ArtworkCandidate>> SearchArtworkCandidates(string query, string artworkType)
+            => GetArtworkAsync($"artwork/search?q={Uri.EscapeDataString(query ?? "")}&type={Uri.EscapeDataString(artworkType)}");
+
+        private static async Task<List<ArtworkCandidate>> GetArtworkAsync(string path)
+        {
+            try
+            {
+                var response = await _httpClient.GetStringAsync(ApiUrl + path);
+                return JsonSerializer.Deserialize<ArtworkCandidatesResponse>(response)?.Candidates ?? new List<ArtworkCandidate>();
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"Error fetching artwork candidates: {ex.Message}");
+                return null;
+            }
+        }
+
+        /// <summary>The bytes behind a URL; null for no URL or any failure.</summary>
+        public static async Task<byte[]> DownloadBytesAsync(string url)
+        {
+            if (string.IsNullOrWhiteSpace(url)) return null;
+            try
+            {
+                return await _httpClient.GetByteArrayAsync(url);
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"Error downloading '{url}': {ex.Message}");
+                return null;
+            }
+        }
+
+        /// <summary>One smart profile's config with its steps text. Zero is rejected as "no id".</summary>
+        public static async Task<BRITEZA.PlatformControl.Models.ConfigSteps> GetAPPConfigByProfileId(int profileId)
+        {
+            if (profileId == 0)
+            {
+                Logger.Instance.LogError($"Error fetching Smart Profile config: ID is NULL");
+                return null;
+            }
+            return (await GetSmartProfileConfigAsync($"smart-profiles/{profileId}/config"))?.config;
+        }
+
+        /// <summary>
+        /// A shared profile (a deep link's id and store) with the game it belongs to; null when
+        /// the server has no such profile.
+        /// </summary>
+        public static async Task<SmartProfileConfig> GetSmartProfileConfig(string profileId, string store)
+            => (await GetSmartProfileConfigAsync($"smart-profiles/{Uri.EscapeDataString(profileId)}/config?store={Uri.EscapeDataString(store)}"))?.config;
+
+        private static async Task<SmartProfileConfigResponse> GetSmartProfileConfigAsync(string path)
+        {
+            try
+            {
+                var response = await _httpClient.GetStringAsync(ApiUrl + path);
+                return JsonSerializer.Deserialize<SmartProfileConfigResponse>(response, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"Error fetching Smart Profile config: {ex.Message}");
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The smart profiles of a game for this device, with the one in use marked, narrowed by
+        /// the filter; null on any failure.
+        /// </summary>
+        public static async Task<List<ObdaVel.Models.SmartProfileItem>> GetSmartProfilesByIGDBDeviceAndCurrent(int igdbId, string device, int currentProfileId, string filter)
+        {
+            try
+            {
+                var response = await _httpClient.GetStringAsync(ApiUrl +
+                    $"games/{igdbId}/smart-profiles?device={Uri.EscapeDataString(device ?? "")}&current={currentProfileId}&filter={Uri.EscapeDataString(filter ?? "")}");
+                return JsonSerializer.Deserialize<SmartProfilesListResponse>(response)?.SmartProfiles;
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"Error fetching Smart Profiles: {ex.Message}");
+                return null;
+            }
+        }
+
+        /// <summary>Counts one use of a smart profile; true when the server recorded it.</summary>
+        public static async Task<bool> SetUsageByProfileId(int profileId)
+        {
+            try
+            {
+                var response = await _httpClient.PostAsync(ApiUrl + $"smart-profiles/{profileId}/usage", new StringContent("{}", Encoding.UTF8, "application/json"));
+                if (!response.IsSuccessStatusCode) return false;
+                return JsonSerializer.Deserialize<ApiResponseUsage>(await response.Content.ReadAsStringAsync())?.update == 1;
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"Error setting Smart Profile usage: {ex.Message}");
+                return false;
+            }
+        }
+    }
+
+    /// <summary>A smart profile's config together with the game it was made for.</summary>
+    public class SmartProfileConfig : BRITEZA.PlatformControl.Models.ConfigSteps
+    {
+        public int WhId { get; set; }
+    }
+
+    public class SmartProfileConfigResponse
+    {
+        public SmartProfileConfig config { get; set; }
     }
         
     /// <summary>

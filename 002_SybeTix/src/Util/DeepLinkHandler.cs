@@ -123,7 +123,7 @@ namespace SybeTix.Util
 
                 Logger.Instance.Log($"[DeepLink] Config path: {filePath}");
 
-                var configSteps = new ConfigSteps
+                var configSteps = new BRITEZA.PlatformControl.Models.ConfigSteps
                 {
                     id = accessGrant.id,
                     igdbid = accessGrant.igdbid,
