@@ -187,8 +187,8 @@ namespace SybeTix.Controls
             if (game != null)
             {
                 TileGameButtons.Add(actions, game,
-                    onActivate: ActivateCurrent,
-                    onPlay: PlayCurrent);
+                    openDetails: ActivateCurrent,
+                    play: PlayCurrent);
             }
             else
             {
