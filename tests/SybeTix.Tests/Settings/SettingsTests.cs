@@ -1,0 +1,75 @@
+using System.Globalization;
+using SybeTix.Localization;
+using SybeTix.Settings;
+using Xunit;
+
+namespace SybeTix.Tests.Settings;
+
+public class SettingsManagerTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "obdavel-settings-" + Guid.NewGuid().ToString("N"));
+
+    public SettingsManagerTests() => SettingsManager.FilePath = Path.Combine(_dir, "ObdaVel", "settings.json");
+
+    public void Dispose() { if (Directory.Exists(_dir)) Directory.Delete(_dir, true); }
+
+    [Fact]
+    public void SavedSettingsLoadBack_AndLoadNeverCreatesTheFile()
+    {
+        SettingsManager.Load();
+        Assert.False(File.Exists(SettingsManager.FilePath));
+        SettingsManager.Settings.PulseIsOemGameBarWidget = true;
+        SettingsManager.Settings.CustomAccentHex = "#FF112233";
+        SettingsManager.Settings.TDPMode = "autopilot";
+        SettingsManager.Settings.CurrentRefreshRate = 120;
+        SettingsManager.Save();
+
+        SettingsManager.Load();
+        Assert.True(SettingsManager.Settings.PulseIsOemGameBarWidget);
+        Assert.Equal("#FF112233", SettingsManager.Settings.CustomAccentHex);
+        Assert.Equal("autopilot", SettingsManager.Settings.TDPMode);
+        Assert.Equal(0, SettingsManager.Settings.CurrentRefreshRate); // runtime value, not saved
+    }
+
+    [Fact]
+    public void MissingKeysKeepDefaults_AndAnUnreadableFileGivesDefaults()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(SettingsManager.FilePath));
+        File.WriteAllText(SettingsManager.FilePath, "{\"DynamicAccentEnabled\": true}");
+        SettingsManager.Load();
+        Assert.True(SettingsManager.Settings.DynamicAccentEnabled);
+        Assert.True(SettingsManager.Settings.EnableAccentGlow);
+        Assert.True(SettingsManager.Settings.PlayIntroVideo);
+        Assert.Equal("windows", SettingsManager.Settings.Language);
+
+        File.WriteAllText(SettingsManager.FilePath, "{ not json");
+        SettingsManager.Load();
+        Assert.NotNull(SettingsManager.Settings);
+        Assert.False(SettingsManager.Settings.DynamicAccentEnabled);
+    }
+}
+
+public class LocalizationManagerTests
+{
+    [Fact]
+    public void KeyGivesItsEmbeddedText_UnknownKeyGivesNull()
+    {
+        Assert.Equal("Add an app", LocalizationManager.GetString("addapp_title"));
+        Assert.Equal("Unlink {0}?", LocalizationManager.GetString("store_account_unlink_confirm_title"));
+        Assert.Null(LocalizationManager.GetString("no_such_key"));
+    }
+
+    [Fact]
+    public void ChosenLanguageFormatsAsItsSpecificCulture_WindowsFollowsTheOs()
+    {
+        try
+        {
+            LocalizationManager.SetCulture("es");
+            Assert.Equal("es", LocalizationManager.CurrentCulture.Name);
+            Assert.Equal("es-ES", LocalizationManager.FormatCulture.Name);
+        }
+        finally { LocalizationManager.SetCulture("windows"); }
+        Assert.Equal(CultureInfo.CurrentUICulture, LocalizationManager.CurrentCulture);
+        Assert.Equal(CultureInfo.CurrentCulture, LocalizationManager.FormatCulture);
+    }
+}
