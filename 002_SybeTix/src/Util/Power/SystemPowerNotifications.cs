@@ -5,13 +5,6 @@ using SybeTix.Processes;
 
 namespace SybeTix.Util.Power
 {
-    public sealed class PowerNotificationArgs : EventArgs
-    {
-        public PowerBroadcastType Type { get; }
-
-        public PowerNotificationArgs(PowerBroadcastType type) => Type = type;
-    }
-
     /// <summary>
     /// Suspend/resume notifications through PowerRegisterSuspendResumeNotification, and the
     /// Sleeping Games chain on them: before sleep the running game's audio is muted and the wake
