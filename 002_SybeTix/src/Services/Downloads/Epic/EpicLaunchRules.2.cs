@@ -6,7 +6,8 @@ public enum EpicLaunchMode
 {
     Refused,
     Bare,
-    WithTicket
+    WithTicket,
+    SignedIn
 }
 
 public enum EpicLaunchReason
@@ -27,7 +28,8 @@ public enum EpicLinkState
     Linked,
     Missing,
     Expired,
-    Unreachable
+    Unreachable,
+    NeedsLink
 }
 
 public enum EpicCallOutcome
@@ -39,7 +41,8 @@ public enum EpicCallOutcome
     Ok,
     Unreachable,
     Rejected,
-    Refused
+    Refused,
+    CredentialsRejected
 }
 
 public sealed class EpicLaunchRequest
