@@ -9,9 +9,17 @@ namespace BRITEZA.PlatformControl.Settings.Profiles;
 public static partial class ProfileRuntime
 {
     /// <summary>
-    /// The global settings object the app registered with ZDAppSettings.
+    /// The global settings object the app registered with ZDAppSettings; null while none is
+    /// registered (the app's callers read it with ?.).
     /// </summary>
-    public static IAppSettings Global => ZDAppSettings.Settings;
+    public static IAppSettings Global
+    {
+        get
+        {
+            try { return ZDAppSettings.Settings; }
+            catch (InvalidOperationException) { return null; }
+        }
+    }
 
     /// <summary>
     /// The running game's override; null leaves every value to the global settings.
@@ -19,7 +27,8 @@ public static partial class ProfileRuntime
     public static GameOverrides? CurrentOverride { get; set; }
 
     /// <summary>
-    /// Resolved on every read, so a change to Global or CurrentOverride shows at once.
+    /// Resolved on every read, so a change to Global or CurrentOverride shows at once; null while
+    /// no global settings are registered.
     /// </summary>
-    public static EffectiveSettings Effective => SettingsResolver.Resolve(Global, Layered);
+    public static EffectiveSettings Effective => Global is { } g ? SettingsResolver.Resolve(g, Layered) : null;
 }
