@@ -395,6 +395,26 @@ namespace SybeTix.Services
         }
 
         /// <summary>
+        /// A light refresh that waits out a scan already in flight instead of being skipped by it,
+        /// so a change made while a scan ran (an install, an uninstall) is still picked up.
+        /// </summary>
+        public async Task RefreshAfterRunningScanAsync(string reason)
+        {
+            Logger.Instance.Log($"[{_tag}] RefreshAfterRunningScanAsync - {reason}");
+            try
+            {
+                // Waiting for the lock and handing it straight back lets the running scan finish first.
+                await _pipelineLock.WaitAsync(_appCts.Token);
+                _pipelineLock.Release();
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
+            await RefreshLibraryLightAsync();
+        }
+
+        /// <summary>
         /// Scan for an inserted SD card: reads the card's games, drops rejected ones,
         /// reconciles them against the DB for that card, requests an install reconcile
         /// and enqueues the card's unenriched games. LibraryChanged is not raised here;

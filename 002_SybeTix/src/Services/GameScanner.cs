@@ -1,19 +1,20 @@
-using HidLibrary;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Processing;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using System.Threading.Tasks;
 using System.Xml;
 using Windows.ApplicationModel;
 using Windows.Management.Deployment;
 using Windows.Storage;
 using Windows.UI.ViewManagement;
-using SybeTix.Header;
+using SybeTix.Data;
 using SybeTix.Models;
 using SybeTix.Util;
+using SybeTix.ZDCard;
 
 namespace SybeTix.Services
 {
@@ -21,6 +22,131 @@ namespace SybeTix.Services
     {
         IGDBService igdbService;
         DirectorySizeCache xbox_SizeCache;
+
+        // Library rows by "LibrarySource:gameId", loaded when the scan is to reuse what the DB knows.
+        private readonly Dictionary<string, Game> _known;
+        private readonly bool _rescanAllDevices;
+        private readonly bool _isSilentMode;
+        // Set while one drive is scanned: only installs on it are taken.
+        private string _drive;
+
+        /// <summary>
+        /// preloadDb: a scan takes what the DB already knows of each game instead of asking the server
+        /// (a game the DB does not know stays whId 0 for enrichment). rescanAllDevices: removable drives
+        /// are scanned too; otherwise their installs are left to the card scan. isSilentMode: no log lines
+        /// for the library read.
+        /// </summary>
+        public GameScanner(bool preloadDb = false, bool rescanAllDevices = false, bool isSilentMode = false)
+        {
+            _rescanAllDevices = rescanAllDevices;
+            _isSilentMode = isSilentMode;
+            if (preloadDb)
+            {
+                _known = new Dictionary<string, Game>(StringComparer.OrdinalIgnoreCase);
+                foreach (var row in DatabaseHelper.GetGamesWithLimitAndFilter("ORDER BY InstalledDevice DESC, dbId", 0))
+                    if (!string.IsNullOrEmpty(row.gameId)) _known.TryAdd(row.LibrarySource + ":" + row.gameId, row);
+            }
+        }
+
+        /// <summary>The drive roots that are ready (mounted and readable).</summary>
+        public static List<string> ReadyDriveRoots()
+            => DriveInfo.GetDrives().Where(d => { try { return d.IsReady; } catch { return false; } })
+                .Select(d => d.RootDirectory.FullName).ToList();
+
+        // Whether an install at this path belongs to this scan.
+        private bool Wanted(string path)
+        {
+            if (string.IsNullOrEmpty(path)) return _drive == null;
+            if (_drive != null) return path.StartsWith(_drive, StringComparison.OrdinalIgnoreCase);
+            if (_rescanAllDevices) return true;
+            try { return new DriveInfo(Path.GetPathRoot(path)).DriveType != DriveType.Removable; }
+            catch { return true; }
+        }
+
+        /// <summary>Result of one drive's scan: the card it is, whether another device wrote it, and its games.</summary>
+        public sealed record DriveScanResult(string CardId, bool IsForeignDevice, List<Game> Games);
+
+        private const string CardManifestFileName = ".ZDCard";
+
+        /// <summary>
+        /// Scans one removable drive. A drive with games becomes a card: its .ZDCard manifest is made
+        /// when missing and lists the games found. A drive without a manifest and without games has no
+        /// CardId.
+        /// </summary>
+        public async Task<DriveScanResult> GetInstalledGamesForDriveAsync(string drivePath)
+        {
+            string manifestPath = Path.Combine(drivePath, CardManifestFileName);
+            ZDCardManifest manifest = null;
+            if (File.Exists(manifestPath))
+            {
+                manifest = ZDCardManifestFile.Parse(await File.ReadAllBytesAsync(manifestPath), out string problem);
+                if (manifest == null) Logger.Instance.Log($"GameScanner - {drivePath}: .ZDCard unreadable ({problem})");
+            }
+
+            List<Game> games;
+            _drive = drivePath;
+            try { games = await GetInstalledGamesAsync(); }
+            finally { _drive = null; }
+
+            if (manifest == null && games.Count == 0)
+                return new DriveScanResult(null, false, games);
+            manifest ??= new ZDCardManifest
+            {
+                CardId = Guid.NewGuid().ToString("N"),
+                CreatedAt = DateTime.UtcNow.ToString("o"),
+                DeviceId = ZDCardManifest.LocalDeviceId,
+                DeviceLabel = Environment.MachineName,
+            };
+            string now = DateTime.UtcNow.ToString("o");
+            foreach (var g in games) g.CardId = manifest.CardId;
+            manifest.Games = games.Select(g => new ZDCardGame
+            {
+                GameId = g.gameId ?? string.Empty,
+                Title = g.Title ?? string.Empty,
+                Platform = g.LibrarySource ?? string.Empty,
+                InstallPath = g.InstallFolder ?? g.Path ?? string.Empty,
+                LastScanned = now,
+            }).ToList();
+            Exception failed = await ZDCardManifestFile.WriteAsync(manifest, manifestPath);
+            if (failed != null) Logger.Instance.LogError($"GameScanner - {drivePath}: .ZDCard not written: {failed.Message}");
+            bool foreign = !string.Equals(manifest.DeviceId, ZDCardManifest.LocalDeviceId, StringComparison.OrdinalIgnoreCase);
+            Logger.Instance.Log($"GameScanner - {drivePath}: cardId={manifest.CardId} {games.Count} game(s){(foreign ? ", foreign device" : "")}");
+            return new DriveScanResult(manifest.CardId, foreign, games);
+        }
+
+        /// <summary>
+        /// Takes games out of the manifests of the inserted cards they were on.
+        /// </summary>
+        public static async Task RemoveFromCardManifests(IEnumerable<(string CardId, string GameId, string Store, string Title)> entries, bool log)
+        {
+            var byCard = entries.Where(e => !string.IsNullOrEmpty(e.CardId))
+                .GroupBy(e => e.CardId, StringComparer.OrdinalIgnoreCase).ToList();
+            if (byCard.Count == 0) return;
+            foreach (string root in ReadyDriveRoots())
+            {
+                try
+                {
+                    string manifestPath = Path.Combine(root, CardManifestFileName);
+                    if (!File.Exists(manifestPath)) continue;
+                    var manifest = ZDCardManifestFile.Parse(await File.ReadAllBytesAsync(manifestPath), out _);
+                    var gone = byCard.FirstOrDefault(c => string.Equals(c.Key, manifest?.CardId, StringComparison.OrdinalIgnoreCase));
+                    if (gone == null) continue;
+                    int removed = manifest.Games.RemoveAll(g => gone.Any(e =>
+                        string.Equals(e.GameId, g.GameId, StringComparison.OrdinalIgnoreCase)
+                        && string.Equals(e.Store, g.Platform, StringComparison.OrdinalIgnoreCase)));
+                    if (removed == 0) continue;
+                    Exception failed = await ZDCardManifestFile.WriteAsync(manifest, manifestPath);
+                    if (log)
+                        Logger.Instance.Log(failed == null
+                            ? $"[CardGames] cardId={manifest.CardId}: {removed} game(s) removed from the manifest ({string.Join(", ", gone.Select(e => e.Title))})"
+                            : $"[CardGames] cardId={manifest.CardId}: manifest not written: {failed.Message}");
+                }
+                catch (Exception ex)
+                {
+                    Logger.Instance.LogError($"[CardGames] manifest on {root} not updated: {ex.Message}");
+                }
+            }
+        }
         public async Task<List<Game>> GetInstalledGamesAsync()
         {
             Logger.Instance.Log($"GameScanner GetInstalledGamesAsync init");
@@ -86,6 +212,7 @@ namespace SybeTix.Services
                 Logger.Instance.Log($"ScanSteamShortcutsAsync - Games found in shortcuts: {steamShortcutManager.Shortcuts.Count}");
                 foreach (var shortcut in steamShortcutManager.Shortcuts)
                 {
+                    if (shortcut != null && !Wanted(shortcut.StartDir)) continue;
                     if (shortcut != null)
                     {
                         // LaunchOptions is split on the "IsHidden" marker and only the text before
@@ -146,6 +273,63 @@ namespace SybeTix.Services
             return games;
         }
 
+        /// <summary>
+        /// The steamapps folders of every Steam library: the base install first, then those
+        /// libraryfolders.vdf lists.
+        /// </summary>
+        public List<string> GetSteamLibraryPaths()
+        {
+            // Check Windows registry for Steam location
+            string steamBasePath = @"C:\Program Files (x86)\Steam\steamapps";   // Default Steam path
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam"))
+            {
+                if (key == null)
+                {
+                    if (!_isSilentMode) Logger.Instance.Log("[GameScanner] - Steam registry path could not be found.");
+                }
+
+                string raw = key?.GetValue("SteamPath") as string;
+                if (raw != null)
+                {
+                    raw = raw.Replace('/', '\\');
+
+                    // If it actually points to …\Steam\steamapps already, keep it;
+                    // otherwise append steamapps
+                    if (!raw.EndsWith("steamapps", StringComparison.OrdinalIgnoreCase))
+                        steamBasePath = Path.Combine(raw, "steamapps");
+                    else
+                        steamBasePath = raw;
+
+                    if (!_isSilentMode) Logger.Instance.Log("[GameScanner] - Steam registry path: " + steamBasePath);
+                }
+            }
+
+            string libraryFoldersFile = Path.Combine(steamBasePath, "libraryfolders.vdf");
+            // The base library is always scanned first. If libraryfolders.vdf also lists it,
+            // its manifests are parsed twice and the game appears twice.
+            List<string> steamLibraries = new List<string> { steamBasePath };
+
+            if (File.Exists(libraryFoldersFile))
+            {
+                foreach (var line in File.ReadAllLines(libraryFoldersFile))
+                {
+                    // This is a plain substring match, so any line containing "path" is tried.
+                    // Lines that do not yield an existing directory are dropped by the
+                    // Directory.Exists check.
+                    if (line.Contains("path"))
+                    {
+                        string libraryPath = ExtractLibraryPath(line);
+                        if (Directory.Exists(libraryPath))
+                        {
+                            steamLibraries.Add(Path.Combine(libraryPath, "steamapps"));
+                        }
+                    }
+                }
+            }
+
+            return steamLibraries;
+        }
+
         private async Task<List<Game>> ScanSteamGamesAsync()
         {
             Logger.Instance.Log("ScanSteamGamesAsync started");
@@ -154,55 +338,9 @@ namespace SybeTix.Services
 
             try
             {
-                // Check Windows registry for Steam location
-                string steamBasePath = @"C:\Program Files (x86)\Steam\steamapps";   // Default Steam path
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam"))
-                {
-                    if (key == null)
-                    {
-                        Logger.Instance.Log("[GameScanner] - Steam registry path could not be found.");
-                    }
+                List<string> steamLibraries = GetSteamLibraryPaths();
 
-                    string raw = key?.GetValue("SteamPath") as string;
-                    if (raw != null)
-                    {
-                        raw = raw.Replace('/', '\\');
-
-                        // If it actually points to …\Steam\steamapps already, keep it;
-                        // otherwise append steamapps
-                        if (!raw.EndsWith("steamapps", StringComparison.OrdinalIgnoreCase))
-                            steamBasePath = Path.Combine(raw, "steamapps");
-                        else
-                            steamBasePath = raw;
-
-                        Logger.Instance.Log("[GameScanner] - Steam registry path: " + steamBasePath);
-                    }
-                }
-
-                string libraryFoldersFile = Path.Combine(steamBasePath, "libraryfolders.vdf");
-                // The base library is always scanned first. If libraryfolders.vdf also lists it,
-                // its manifests are parsed twice and the game appears twice.
-                List<string> steamLibraries = new List<string> { steamBasePath };
-
-                if (File.Exists(libraryFoldersFile))
-                {
-                    foreach (var line in File.ReadAllLines(libraryFoldersFile))
-                    {
-                        // This is a plain substring match, so any line containing "path" is tried.
-                        // Lines that do not yield an existing directory are dropped by the
-                        // Directory.Exists check.
-                        if (line.Contains("path"))
-                        {
-                            string libraryPath = ExtractLibraryPath(line);
-                            if (Directory.Exists(libraryPath))
-                            {
-                                steamLibraries.Add(Path.Combine(libraryPath, "steamapps"));
-                            }
-                        }
-                    }
-                }
-
-                foreach (var libraryPath in steamLibraries)
+                foreach (var libraryPath in steamLibraries.Where(Wanted))
                 {
                     // If any listed library folder lacks steamapps, GetFiles throws and the outer
                     // catch ends the whole Steam scan, dropping games already collected.
@@ -234,6 +372,7 @@ namespace SybeTix.Services
                 string name = string.Empty;
                 DateTime lastUpdated = DateTime.MinValue;
                 string steamAppId = string.Empty;
+                string installDir = string.Empty;
 
                 foreach (var line in lines)
                 {
@@ -252,6 +391,10 @@ namespace SybeTix.Services
                     if (line.Contains("\"appid\""))
                     {
                         steamAppId = ExtractValue(line);
+                    }
+                    if (line.Contains("\"installdir\""))
+                    {
+                        installDir = ExtractValue(line);
                     }
                 }
 
@@ -288,6 +431,7 @@ namespace SybeTix.Services
                         LibrarySource = "Steam",
                         PackageFamilyId = "",
                         PackageappId = "",
+                        InstallFolder = installDir.Length > 0 ? Path.Combine(Path.GetDirectoryName(manifestPath), "common", installDir) : null,
                         AutoPilot_Plus_ConfigId = 0,
                         AutoPilot_Plus = 0,
                         DisplayConfigPath = "",
@@ -417,8 +561,16 @@ namespace SybeTix.Services
             return imagePath;
         }
 
-        private async Task<Game> LoadGameMetadata(Game _game)
+        public async Task<Game> LoadGameMetadata(Game _game)
         {
+            // A preloaded scan asks no server: a game the DB knows takes its stored metadata,
+            // any other stays whId 0 for enrichment.
+            if (_known != null)
+            {
+                if (!string.IsNullOrEmpty(_game.gameId) && _known.TryGetValue(_game.LibrarySource + ":" + _game.gameId, out var row))
+                    FromKnown(_game, row);
+                return _game;
+            }
             Logger.Instance.Log($"LoadGameMetadata - ID:{_game.gameId} Title:'{_game.Title}'");
             string gameName = _game.Title;
             // Steam app 1938090 is looked up under a different title so the catalogue match
@@ -459,84 +611,8 @@ namespace SybeTix.Services
                 {
                     if (gameData.Game != null)
                     {
-                        string logoImagePath = "";
-                        string gridImagePath = "";
-                        string heroImagePath = "";
-                        // For each type, the last matching image in the list wins. Images with an
-                        // ID build a catalogue URL and support only grid and hero; the logo type
-                        // is only taken from a direct URL.
-                        if (gameData.Game.Images.Count > 0)
-                        {
-                            foreach (var image in gameData.Game.Images)
-                            {
-                                if (image.ImageId != "")
-                                {
-                                    switch (image.Type)
-                                    {
-                                        case 1:
-                                            gridImagePath = await saveImage($"https://images.igdb.com/igdb/image/upload/t_cover_big/" + image.ImageId + ".jpg", gameData.Game.Id, "grid");
-                                            break;
-                                        case 2:
-                                            heroImagePath = await saveImage($"https://images.igdb.com/igdb/image/upload/t_1080p/" + image.ImageId + ".jpg", gameData.Game.Id, "hero");
-                                            break;
-                                    }
-                                }
-                                else if (image.ImageUrl != "")
-                                {
-                                    switch (image.Type)
-                                    {
-                                        case 0:
-                                            logoImagePath = await saveImage(image.ImageUrl, gameData.Game.Id, "logo");
-                                            break;
-                                        case 1:
-                                            gridImagePath = await saveImage(image.ImageUrl, gameData.Game.Id, "grid");
-                                            break;
-                                        case 2:
-                                            heroImagePath = await saveImage(image.ImageUrl, gameData.Game.Id, "hero");
-                                            break;
-                                    }
-                                }
-                            }
-                        }
-
-                        string bluredHeroImagePath = "";
-                        // A blurred copy is produced only when a hero image was saved; otherwise
-                        // BlurredHeroImagePath stays empty.
-                        if (!string.IsNullOrEmpty(heroImagePath))
-                        {
-                            bluredHeroImagePath = GetBlurredImagePath(heroImagePath);
-                            ApplyGaussianBlur(heroImagePath, bluredHeroImagePath);
-                        }
-
-                        _game.AvgColor = "";
-
                         _game.libraryAdd = gameData.Add == 1;
-                        _game.whId = gameData.Game.Id;
-                        _game.igdbId = gameData.Game.IgdbId;
-                        _game.AutoPilot_Plus = gameData.Game.AutoPilot_Plus;
-                        _game.DisplayConfigPath = gameData.Game.DisplayConfigPath;
-                        _game.Description = gameData.Game.Synopsis;
-                        _game.HeroImagePath = heroImagePath;
-                        _game.GridImagePath = gridImagePath;
-                        _game.LogoImagePath = logoImagePath;
-                        _game.BlurredHeroImagePath = bluredHeroImagePath;
-                        // Genres is a comma-separated string and is split into trimmed entries; an
-                        // empty string yields one empty entry.
-                        _game.Genre = gameData.Game.Genres.Split(',').Select(g => g.Trim()).ToList();
-                        _game.Developer = gameData.Game.Developer;
-                        _game.Publisher = gameData.Game.Publisher;
-
-                        if (!string.IsNullOrWhiteSpace(gameData.Game.ReleaseDate))
-                        {
-                            // ReleaseDate must be exactly yyyy-MM-dd. Any other form throws, and
-                            // the catch below leaves the remaining fields unset.
-                            DateTime releaseDateTime = DateTime.ParseExact(gameData.Game.ReleaseDate, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-                            _game.ReleaseDate = releaseDateTime.ToString("MMM dd, yyyy", System.Globalization.CultureInfo.InvariantCulture);
-                        }
-                        else
-                        {
-                            _game.ReleaseDate = "N/A";
-                        }
+                        await ApplyServerMetadataAsync(_game, gameData.Game);
                     }
                 }
             }
@@ -545,6 +621,127 @@ namespace SybeTix.Services
                 Logger.Instance.LogError("LoadGameMetadata - Exception: " + (_game.Title ?? "Unknown") + ": " + ex.Message);
             }
             return _game;
+        }
+
+        /// <summary>
+        /// Applies a server game record to a game: art downloaded into the image cache (with a blurred
+        /// hero), WHId, catalogue ids, compatibility and the text fields. Throws on a failed download or
+        /// a malformed release date, leaving the rest unset.
+        /// </summary>
+        public async Task ApplyServerMetadataAsync(Game _game, ApiGame apiGame)
+        {
+        string logoImagePath = "";
+        string gridImagePath = "";
+        string heroImagePath = "";
+        // For each type, the last matching image in the list wins. Images with an
+        // ID build a catalogue URL and support only grid and hero; the logo type
+        // is only taken from a direct URL.
+        if (apiGame.Images.Count > 0)
+        {
+            foreach (var image in apiGame.Images)
+            {
+                if (image.ImageId != "")
+                {
+                    switch (image.Type)
+                    {
+                        case 1:
+                            gridImagePath = await saveImage($"https://images.igdb.com/igdb/image/upload/t_cover_big/" + image.ImageId + ".jpg", apiGame.Id, "grid");
+                            break;
+                        case 2:
+                            heroImagePath = await saveImage($"https://images.igdb.com/igdb/image/upload/t_1080p/" + image.ImageId + ".jpg", apiGame.Id, "hero");
+                            break;
+                    }
+                }
+                else if (image.ImageUrl != "")
+                {
+                    switch (image.Type)
+                    {
+                        case 0:
+                            logoImagePath = await saveImage(image.ImageUrl, apiGame.Id, "logo");
+                            break;
+                        case 1:
+                            gridImagePath = await saveImage(image.ImageUrl, apiGame.Id, "grid");
+                            break;
+                        case 2:
+                            heroImagePath = await saveImage(image.ImageUrl, apiGame.Id, "hero");
+                            break;
+                    }
+                }
+            }
+        }
+
+        string bluredHeroImagePath = "";
+        // A blurred copy is produced only when a hero image was saved; otherwise
+        // BlurredHeroImagePath stays empty.
+        if (!string.IsNullOrEmpty(heroImagePath))
+        {
+            bluredHeroImagePath = GetBlurredImagePath(heroImagePath);
+            ApplyGaussianBlur(heroImagePath, bluredHeroImagePath);
+        }
+
+        _game.AvgColor = "";
+
+        _game.whId = apiGame.Id;
+        _game.igdbId = apiGame.IgdbId;
+        _game.AutoPilot_Plus = apiGame.AutoPilot_Plus;
+        _game.DisplayConfigPath = apiGame.DisplayConfigPath;
+        _game.Description = apiGame.Synopsis;
+        _game.HeroImagePath = heroImagePath;
+        _game.GridImagePath = gridImagePath;
+        _game.LogoImagePath = logoImagePath;
+        _game.BlurredHeroImagePath = bluredHeroImagePath;
+        // Genres is a comma-separated string and is split into trimmed entries; an
+        // empty string yields one empty entry.
+        _game.Genre = apiGame.Genres.Split(',').Select(g => g.Trim()).ToList();
+        _game.Developer = apiGame.Developer;
+        _game.Publisher = apiGame.Publisher;
+
+        if (!string.IsNullOrWhiteSpace(apiGame.ReleaseDate))
+        {
+            // ReleaseDate must be exactly yyyy-MM-dd. Any other form throws, and
+            // the catch below leaves the remaining fields unset.
+            DateTime releaseDateTime = DateTime.ParseExact(apiGame.ReleaseDate, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+            _game.ReleaseDate = releaseDateTime.ToString("MMM dd, yyyy", System.Globalization.CultureInfo.InvariantCulture);
+        }
+        else
+        {
+            _game.ReleaseDate = "N/A";
+        }
+        }
+
+        // Takes what the DB knows of a scanned game; where and how it is installed stay the scan's.
+        private static void FromKnown(Game g, Game row)
+        {
+            g.dbId = row.dbId;
+            g.whId = row.whId;
+            g.igdbId = row.igdbId;
+            g.libraryAdd = row.libraryAdd;
+            g.Title = string.IsNullOrEmpty(row.Title) ? g.Title : row.Title;
+            g.CustomTitle = row.CustomTitle;
+            g.Description = row.Description;
+            g.Developer = row.Developer;
+            g.Publisher = row.Publisher;
+            g.ReleaseDate = row.ReleaseDate;
+            g.Genre = row.Genre;
+            g.PlaytimeMain = row.PlaytimeMain;
+            g.PlaytimeExtra = row.PlaytimeExtra;
+            g.PlaytimeCompletionist = row.PlaytimeCompletionist;
+            g.AutoPilot_Plus = row.AutoPilot_Plus;
+            g.AutoPilot_Plus_ConfigId = row.AutoPilot_Plus_ConfigId;
+            g.AutoPilot_Plus_UserChoice = row.AutoPilot_Plus_UserChoice;
+            g.AutoPilot_Plus_PowerGPU = row.AutoPilot_Plus_PowerGPU;
+            g.DisplayConfigPath = row.DisplayConfigPath;
+            g.GridImagePath = row.GridImagePath;
+            g.HeroImagePath = row.HeroImagePath;
+            g.BlurredHeroImagePath = row.BlurredHeroImagePath;
+            g.LogoImagePath = row.LogoImagePath;
+            g.CustomGridPath = row.CustomGridPath;
+            g.CustomHeroPath = row.CustomHeroPath;
+            g.TimePlayed = row.TimePlayed;
+            g.IsHidden = row.IsHidden;
+            g.MetadataSyncedAt = row.MetadataSyncedAt;
+            g.StoreId ??= row.StoreId;
+            g.CardId ??= row.CardId;
         }
 
         private async Task<List<Game>> ScanXboxGamesAsync()
@@ -615,6 +812,7 @@ namespace SybeTix.Services
                                 Logger.Instance.LogError("ScanXboxGamesAsync: Invalid install path for package " + package.Id.FamilyName + ": " + installPath);
                                 continue;
                             }
+                            if (!Wanted(installPath)) continue;
                             // Filter out system packages
                             if (xbox_IsSystemPackage(package?.Id.FamilyName!))
                             {
@@ -711,6 +909,7 @@ namespace SybeTix.Services
                                     LibrarySource = "Xbox",
                                     PackageFamilyId = package.Id.FamilyName,
                                     PackageappId = appId,
+                                    InstallFolder = installPath,
                                     AutoPilot_Plus_ConfigId = 0,
                                     AutoPilot_Plus = 0,
                                     DisplayConfigPath = "",
@@ -845,6 +1044,7 @@ namespace SybeTix.Services
                                 }
 
                                 string windowsPath = StringUtils.FixSeparators(installationDirectory);
+                                if (!Wanted(windowsPath)) continue;
                                 if (!Directory.Exists(windowsPath))
                                 {
                                     Logger.Instance.LogError($"Epic game: {manifest.DisplayName} installation directory {windowsPath} not detected.");
