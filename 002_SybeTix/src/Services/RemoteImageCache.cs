@@ -1,4 +1,6 @@
+using System.Net.Http;
 using SybeTix.Util;
+using System.IO;
 
 namespace SybeTix.Services;
 

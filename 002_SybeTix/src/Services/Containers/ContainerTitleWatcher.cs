@@ -1,3 +1,4 @@
+using System.IO;
 using SybeTix.Util;
 
 namespace SybeTix.Services.Containers

@@ -1,0 +1,123 @@
+using System.Data.SQLite;
+using SybeTix.Data;
+using SybeTix.Models;
+using SybeTix.Services.StoreAccounts;
+using SybeTix.Services.StoreAccounts.Models;
+using Xunit;
+
+namespace SybeTix.Tests.Data;
+
+// DatabaseHelper is static: these run in one class, each on its own temporary file.
+public class DatabaseTests : IDisposable
+{
+    private readonly string _file = Path.Combine(Path.GetTempPath(), "sybetix-db-" + Guid.NewGuid().ToString("N") + ".sqlite");
+
+    public DatabaseTests() => DatabaseHelper.DatabaseFile = _file;
+
+    public void Dispose()
+    {
+        DatabaseHelper.DatabaseFile = null;
+        foreach (var f in new[] { _file, _file + "-wal", _file + "-shm" }) try { File.Delete(f); } catch (IOException) { }
+    }
+
+    private static Game G(int whId, string id, string title, string source = "Steam", string card = null)
+        => new() { whId = whId, gameId = id, Title = title, LibrarySource = source, libraryAdd = true, CardId = card };
+
+    [Fact]
+    public void GamesAddedAreReadBackFilteredAndLimited()
+    {
+        DatabaseHelper.AddGame(G(1, "10", "Beta"));
+        DatabaseHelper.AddGame(G(2, "20", "Alpha"));
+        DatabaseHelper.AddGame(G(3, "30", "Gamma"));
+        DatabaseHelper.AddGame(G(0, "10", "Beta renamed"));   // same store key: merged, not added
+
+        Assert.Equal(new[] { "Alpha", "Beta renamed", "Gamma" }, DatabaseHelper.GetAllGames().Select(g => g.Title));
+        var two = DatabaseHelper.GetGamesWithLimitAndFilter("WHERE Title LIKE '%a%' ORDER BY Title", 2);
+        Assert.Equal(new[] { "Alpha", "Beta renamed" }, two.Select(g => g.Title));
+        Assert.Equal("new", DatabaseHelper.GetInstallCohort());
+    }
+
+    [Fact]
+    public void ScanDiffAddsUpdatesAndRemovesButLeavesAbsentCards()
+    {
+        DatabaseHelper.AddGame(G(1, "10", "Kept"));
+        DatabaseHelper.AddGame(G(2, "20", "Gone"));
+        DatabaseHelper.AddGame(G(3, "30", "On card", card: "CARD1"));
+
+        var kept = G(0, "10", "Kept"); kept.Path = @"D:\kept.exe";
+        int changes = DatabaseHelper.ApplyScanResultsDiff(new List<Game> { kept, G(0, "40", "New") }, new HashSet<string>());
+
+        Assert.Equal(2, changes);                                   // one insert, one row no longer installed
+        Assert.Equal(new[] { "Kept", "New", "On card" }, DatabaseHelper.GetAllGames().Select(g => g.Title));
+        Assert.Equal(@"D:\kept.exe", DatabaseHelper.FindGameByStoreKey("steam", "10").Path);
+        Assert.False(DatabaseHelper.InstalledGameExists("Steam", "20"));
+
+        Assert.Equal(1, DatabaseHelper.ApplyCardScanResultsDiff("CARD1", new List<Game>()));
+        Assert.False(DatabaseHelper.InstalledGameExists("Steam", "30"));
+    }
+
+    [Fact]
+    public void GroupsAreCreatedFilledOrderedRenamedAndDeleted()
+    {
+        var a = DatabaseHelper.CreateGroup(" Shooters ");
+        var b = DatabaseHelper.CreateGroup("RPG");
+        Assert.Null(DatabaseHelper.CreateGroup("  "));
+        Assert.Equal("Shooters", a.Name);
+        Assert.True(b.SortOrder > a.SortOrder);
+
+        Assert.True(DatabaseHelper.AddGameToGroup(a.Id, 7));
+        Assert.False(DatabaseHelper.AddGameToGroup(a.Id, 0));      // no WHId yet: cannot join
+        DatabaseHelper.SetGroupOrder(b.Id, -1);
+        DatabaseHelper.RenameGroup(a.Id, "FPS");
+        DatabaseHelper.SetGroupShowOnHome(a.Id, true);
+        var groups = DatabaseHelper.GetGroups(showHidden: false);
+        Assert.Equal(b.Id, groups[0].Id);
+        Assert.Contains(groups, g => g.Id == a.Id && g.Name == "FPS" && g.ShowOnHome);
+        Assert.Equal(new[] { 7 }, DatabaseHelper.GetGameWhIdsInGroup(a.Id));
+
+        DatabaseHelper.DeleteGroup(a.Id);
+        Assert.DoesNotContain(DatabaseHelper.GetGroups(true), g => g.Id == a.Id);
+        Assert.Empty(DatabaseHelper.GetGroupIdsForGame(7));
+    }
+
+    [Fact]
+    public void HiddenFlagAndCustomTitleAreStoredAndReset()
+    {
+        DatabaseHelper.AddGame(G(5, "50", "Store title"));
+        DatabaseHelper.SetCustomTitle(5, "Mine");
+        DatabaseHelper.SetGameHidden(5, true);
+        var g = DatabaseHelper.GetGameByWhId(5);
+        Assert.Equal("Mine", g.DisplayTitle);
+        Assert.True(g.IsHidden);
+
+        DatabaseHelper.ResetCustomizations(5);
+        Assert.Equal("Store title", DatabaseHelper.GetGameByWhId(5).DisplayTitle);
+    }
+
+    [Fact]
+    public void OwnedGamesUpsertKeepsPlaytimeAndPlaytimeUpdatesOnlyKnownRows()
+    {
+        DatabaseHelper.UpsertOwnedGames(new[] { new OwnedGame { Provider = StoreProvider.Steam, ProviderGameId = "730", Title = "CS" } });
+        Assert.Equal(1, DatabaseHelper.UpdateOwnedGamePlaytimes(new[]
+            { (StoreProvider.Steam, "730", 95), (StoreProvider.Steam, "999", 5), (StoreProvider.Steam, "", 1) }));
+        DatabaseHelper.UpsertOwnedGames(new[] { new OwnedGame { Provider = StoreProvider.Steam, ProviderGameId = "730", Title = "CS2" } });
+
+        var owned = DatabaseHelper.GetOwnedGamesIndexed(null)[(StoreProvider.Steam, "730")];
+        Assert.Equal(("CS2", 95), (owned.Title, owned.PlaytimeMinutes));
+    }
+
+    [Fact]
+    public void SettingRowAndPendingEventAreStored()
+    {
+        Assert.Equal(3, DatabaseHelper.GetAppSettingInt("k", 3));
+        DatabaseHelper.SetAppSetting("k", 4);
+        DatabaseHelper.SetAppSettingText("k", "text");
+        Assert.Equal((4, "text"), (DatabaseHelper.GetAppSetting("k"), DatabaseHelper.GetAppSettingText("k")));
+
+        DatabaseHelper.InsertPendingEvent("install_failed", 42, "E1", "detail", "1.0");
+        using var conn = new SQLiteConnection($"Data Source={_file};Pooling=False;");
+        conn.Open();
+        using var cmd = new SQLiteCommand("SELECT EventName || ':' || ObjectId || ':' || ErrorCode FROM PendingEvents;", conn);
+        Assert.Equal("install_failed:42:E1", cmd.ExecuteScalar());
+    }
+}
