@@ -1,0 +1,255 @@
+using System.Globalization;
+using System.Text;
+using ObdaVel.Util;
+using SybeTix.Models;
+using SybeTix.Services;
+using SybeTix.Services.Containers;
+using SybeTix.Services.StoreAccounts;
+using SybeTix.Util;
+using SybeTix.ZDCard;
+using Xunit;
+
+namespace SybeTix.Tests.Data;
+
+public class ContainerRulesTests
+{
+    private static GameContainerTitle T(string key, string suffix = null, bool always = false)
+        => new("Xbox", "P", null, "COD", key, key + " title", null, null, suffix, always);
+
+    private static XboxContentPack Pack(string name, string parent = "P", bool stub = false)
+        => new(name, name, null, parent, Array.Empty<string>(), null, stub);
+
+    [Fact]
+    public void ChildrenComeFromNonStubPacksOfTheParentAndUnknownKeysAreOnlyReported()
+    {
+        var titles = new[] { T("MW"), T("HQ", always: true), T("WZ") };
+        var detected = ContainerDerivation.DetectedKeys(
+            new[] { Pack("mw  Season Pack"), Pack("WZ x", stub: true), Pack("WZ y", parent: "Q"), Pack("BO6 pack"), Pack(" ") }, "p");
+        Assert.Equal(new[] { "MW", "HQ" }, ContainerDerivation.Children(titles, detected).Select(t => t.TitleKey));
+        Assert.Equal(new[] { "BO6" }, ContainerDerivation.UnknownKeys(titles, detected));
+
+        Assert.Equal("MW", ContainerDerivation.TitleKeyOf(ContainerDerivation.ChildGameId("P", "MW"), "p"));
+        Assert.Null(ContainerDerivation.TitleKeyOf("PQ#MW", "P"));
+        Assert.Null(ContainerDerivation.TitleKeyOf("P#", "P"));
+    }
+
+    [Fact]
+    public void NamingPrefersTheMapNameAndNeverOverwritesAStoredName()
+    {
+        Assert.Equal("Halo", ContainerNaming.NameToWrite(" Halo ", " Halo", "pkg"));
+        Assert.Null(ContainerNaming.NameToWrite("Halo", "Halo", "pkg"));
+        Assert.Null(ContainerNaming.NameToWrite("Old", null, "pkg"));
+        Assert.Equal("pkg", ContainerNaming.NameToWrite(" ", null, "pkg"));
+        Assert.Equal(ContainerNaming.ArtAction.Keep, ContainerNaming.ArtDecision(true, "b", null));
+        Assert.Equal(ContainerNaming.ArtAction.Adopt, ContainerNaming.ArtDecision(true, " ", "a"));
+        Assert.Equal(ContainerNaming.ArtAction.Keep, ContainerNaming.ArtDecision(true, " A ", "a"));
+        Assert.Equal(ContainerNaming.ArtAction.Drop, ContainerNaming.ArtDecision(true, "b", "a"));
+    }
+
+    [Fact]
+    public void SuffixMatchesOnlyDottedInTheFileNameAndDecidesTheMove()
+    {
+        var titles = new[] { T("A", "EU"), T("B", "EUR") };
+        Assert.Equal("B", ContainerSuffixRule.Resolve("cfg.EU.d/settings.eur.ini", titles)?.TitleKey);
+        Assert.Null(ContainerSuffixRule.Resolve("settings.ini", titles));
+        Assert.Equal(ContainerSuffixRule.Move.Reassign, ContainerSuffixRule.Decide(null, "A"));
+        Assert.Equal(ContainerSuffixRule.Move.None, ContainerSuffixRule.Decide("a", "A"));
+        Assert.Equal(ContainerSuffixRule.Move.Switch, ContainerSuffixRule.Decide("", "A"));
+        Assert.Null(ContainerSuffixRule.ExpandDir("%UNSET%/x", s => s));
+    }
+
+    [Fact]
+    public void StatsGoToTheOwnTitleIdOrAreSharedWithTheParent()
+    {
+        var own = ContainerStatsRule.Resolve(true, "pk", "0x1A");
+        Assert.Equal((ContainerStatsRule.Mode.OwnTitle, "26", "own"), (own.Mode, own.TitleId, ContainerStatsRule.PlaytimeKey(own, "own")));
+        var shared = ContainerStatsRule.Resolve(true, "pk", "zz");
+        Assert.Null(ContainerStatsRule.PlaytimeKey(shared, "own"));
+        Assert.Equal("pk", ContainerStatsRule.PlaytimeKey(ContainerStatsRule.Resolve(false, "pk", "0x1A"), "own"));
+
+        Func<TimeSpan, string> fmt = t => $"{(int)t.TotalHours}h";
+        Assert.Equal("1h (incl. 2d 2h PC)", ContainerStatsRule.TimePlayedText(shared, TimeSpan.FromHours(1), TimeSpan.FromHours(50), "{0} (incl. {1} PC)", fmt));
+        Assert.Equal("2d", ContainerStatsRule.FormatParentTotal(TimeSpan.FromHours(48.5), fmt));
+        Assert.Equal("1h", ContainerStatsRule.TimePlayedText(shared, TimeSpan.FromHours(1), TimeSpan.Zero, "{0} {1}", fmt));
+    }
+}
+
+public class CardTests
+{
+    [Fact]
+    public async Task ManifestIsWrittenAndReadBack()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "zdcard-" + Guid.NewGuid().ToString("N") + ".json");
+        var manifest = new ZDCardManifest { CardId = "C1", DeviceId = "dev", Games = { new ZDCardGame { GameId = "g", Title = "Game" } } };
+        Assert.Null(await ZDCardManifestFile.WriteAsync(manifest, path));
+        var bytes = File.ReadAllBytes(path);
+        File.Delete(path);
+        Assert.NotEqual(0xEF, bytes[0]);                            // no byte order mark
+
+        var read = ZDCardManifestFile.Parse(bytes, out var corrupt);
+        Assert.Null(corrupt);
+        Assert.Equal(("C1", "dev", "Game"), (read.CardId, read.DeviceId, read.Games.Single().Title));
+        Assert.NotNull(ZDCardManifestFile.Parse(Encoding.UTF8.GetPreamble().Concat(bytes).ToArray(), out _));
+    }
+
+    [Theory]
+    [InlineData("", "empty")]
+    [InlineData("\0\0\0", "3 zero bytes")]
+    [InlineData("{\"deviceId\":\"d\"}", "no cardId")]
+    [InlineData("null", "no cardId")]
+    [InlineData("{", "invalid JSON: ")]
+    public void ManifestThatCannotServeNamesWhy(string content, string reason)
+    {
+        Assert.Null(ZDCardManifestFile.Parse(Encoding.UTF8.GetBytes(content), out var corrupt));
+        Assert.StartsWith(reason, corrupt);
+    }
+
+    [Fact]
+    public async Task DetectionPublishesTheEnumeratedCardsOrStaysUnknownOnFailure()
+    {
+        CardDetection.Enumerate = () => throw new IOException("no wmi");
+        Assert.False(await CardDetection.RefreshAsync("test"));
+
+        CardDetection.Enumerate = () => Task.FromResult<IReadOnlyList<DetectedCard>>(new[] { new DetectedCard("CARD-X", true) });
+        Assert.True(await CardDetection.RefreshAsync("test"));
+        Assert.True(SDCardState.IsInserted("card-x"));
+        Assert.True(CardDetection.IsForeign("card-x"));
+        Assert.True(await CardDetection.EnsureKnownAsync("test"));
+    }
+}
+
+public class RecentsAndGroupsTests
+{
+    [Fact]
+    public void DownloadsLeadTheRowUnlessARecentStandsForThem()
+    {
+        var t = new DateTime(2026, 1, 1);
+        var downloads = new[] { new RecentEntry("dl-A", "A", t.AddHours(2)), new RecentEntry("dl-B", "B", t), new RecentEntry("dl-B2", "b", t.AddHours(3)) };
+        var recents = new[] { new RecentEntry("rec-a", "a", t), new RecentEntry("rec-c", "c", t) };
+        var row = RecentsMerge.Build(downloads, recents, 2, out var superseded);
+        Assert.Equal(new object[] { "dl-B", "rec-a" }, row);
+        Assert.Equal(new[] { "A" }, superseded);
+
+        Assert.Equal(t.AddHours(1), RecentsMerge.Activity(t, t.AddHours(1)));
+        Assert.Equal(t, RecentsMerge.Activity(t, null));
+        var items = new[] { ("old", (DateTime?)t, (DateTime?)null), ("fresh", null, t.AddDays(1)), ("stale", null, t.AddDays(-1)) };
+        Assert.Equal(new[] { "fresh", "old", "stale" }, RecentsMerge.PinFreshInstalls(items, i => (i.Item2, i.Item3)).Select(i => i.Item1));
+        Assert.Equal(new[] { 3, 1, 2 }, RecentsMerge.PinLiveDownloads(new[] { 1, 2, 3 }, i => i == 3));
+    }
+
+    [Fact]
+    public void RowRedrawsOnlyWhenItsKeysChange()
+    {
+        var c = new RecentRowComposition();
+        Assert.True(c.NeedsRedraw(RecentRowComposition.Keys(new[] { "A", "b" }, s => s)));
+        Assert.False(c.NeedsRedraw("a|B"));
+        c.Shown("x");
+        Assert.False(c.NeedsRedraw("x"));
+        Assert.True(c.NeedsRedraw("a|B"));
+    }
+
+    [Fact]
+    public void GroupRulesSelectByHiddenTypeFlagOrStoreAndFailClosed()
+    {
+        var hidden = new Game { Title = "h", IsHidden = true, LibrarySource = "Xbox" };
+        var xbox = new Game { Title = "x", LibrarySource = "Xbox" };
+        var smart = new Game { Title = "s", LibrarySource = "Steam", AutoPilot_Plus = 1 };
+        var games = new[] { hidden, xbox, smart };
+        string Titles(string rule) => string.Concat(GroupRuleEvaluator.Apply(rule, games).Select(g => g.Title));
+
+        Assert.Equal("h", Titles("{\"hidden\":true,\"type\":\"all\"}"));
+        Assert.Equal("xs", Titles("{\"type\":\"all\"}"));
+        Assert.Equal("s", Titles("{\"flag\":\"smartprofile\"}"));
+        Assert.Equal("x", Titles("{\"store\":\"xbox\"}"));
+        Assert.Equal("", Titles("{\"type\":5}"));
+        Assert.Equal("", Titles("{"));
+
+        Assert.True(GroupRuleEvaluator.TryGetOwnedScope("{\"store\":\"steam\"}", out var p) && p == StoreProvider.Steam);
+        Assert.True(GroupRuleEvaluator.TryGetOwnedScope("{\"type\":\"all\"}", out p) && p == null);
+        Assert.False(GroupRuleEvaluator.TryGetOwnedScope("{\"hidden\":true}", out _));
+        Assert.Equal(GroupTab.GamePass, GroupTabRule.Of(GroupTabRule.GamePassRule));
+        Assert.Equal(GroupTab.None, GroupTabRule.Of("[1]"));
+        Assert.False(GroupTabRule.IsShowable(GroupTab.GamePass, true, gamePassAvailable: false));
+    }
+}
+
+public class LaunchAndInstallRulesTests
+{
+    [Fact]
+    public void ManualIdentityIgnoresPathCaseAndBlankArgs()
+    {
+        string id = ManualGameIdentity.Build(@" C:\Games\X.EXE ");
+        Assert.Equal(id, ManualGameIdentity.Build(@"c:\games\x.exe", "  "));
+        Assert.NotEqual(id, ManualGameIdentity.Build(@"c:\games\x.exe", "-dx12"));
+        Assert.True(ManualGameIdentity.IsManual(id));
+        Assert.False(ManualGameIdentity.IsManual(id.ToUpperInvariant()));
+    }
+
+    [Fact]
+    public void ExeFinderPicksTheGameExeOverSupportTools()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "exefinder-" + Guid.NewGuid().ToString("N"), "Space Game");
+        Directory.CreateDirectory(Path.Combine(root, "tools", "a"));
+        try
+        {
+            foreach (var f in new[] { "unins000.exe", "SpaceGame.exe", Path.Combine("tools", "a", "Other.exe") })
+                File.WriteAllBytes(Path.Combine(root, f), new byte[16]);
+            Assert.Equal(Path.Combine(root, "SpaceGame.exe"), ExeFinder.FindMainExe(root));
+
+            File.Delete(Path.Combine(root, "SpaceGame.exe"));
+            File.Delete(Path.Combine(root, "tools", "a", "Other.exe"));
+            Assert.Null(ExeFinder.FindMainExe(root));               // only an uninstaller left
+            Assert.Null(ExeFinder.FindMainExe(Path.Combine(root, "missing")));
+        }
+        finally { Directory.Delete(Path.GetDirectoryName(root), true); }
+    }
+
+    [Fact]
+    public void LaunchOptionsSurviveTheStoredPathRoundTrip()
+    {
+        var stored = LaunchOptionsCodec.Encode(new LaunchOptions { ExePath = @"C:\g.exe", Arguments = " -a  -b ", TrackSpawnedGame = true, StreamingSession = true });
+        Assert.Equal(@"C:\g.exe?args=--ZD_findGameWindow --ZD_Streaming -a -b", stored);
+        var back = LaunchOptionsCodec.Decode(stored);
+        Assert.Equal((@"C:\g.exe", "-a -b", true, false, true),
+            (back.ExePath, back.Arguments, back.TrackSpawnedGame, back.TreatLaunchedAsGame, back.StreamingSession));
+        Assert.Equal(@"C:\g.exe", LaunchOptionsCodec.Encode(LaunchOptionsCodec.Decode(@"C:\g.exe")));
+    }
+
+    [Fact]
+    public void InstalledFlipWaitsForLiveRowThenFlushHold()
+    {
+        Assert.Equal(InstalledFlipRule.LiveRow, InstalledFlipRule.Gate(true, true));
+        Assert.Equal(InstalledFlipRule.FlushHold, InstalledFlipRule.Gate(false, true));
+        Assert.True(InstalledFlipRule.MayFlip(false, false));
+        Assert.True(InstalledFlipRule.Opened(InstalledFlipRule.FlushHold, null));
+        Assert.False(InstalledFlipRule.Opened(null, null));
+    }
+
+    [Fact]
+    public void DiskSpaceRulesJudgeLowFormatClassifyOrderAndFit()
+    {
+        const long G = 1024L * 1024 * 1024;
+        Assert.True(DiskSpaceRules.IsLow(15 * G, 100 * G));
+        Assert.True(DiskSpaceRules.IsLow(90 * G, 1000 * G));
+        Assert.False(DiskSpaceRules.IsLow(30 * G, 100 * G));
+
+        var c = CultureInfo.InvariantCulture;
+        Assert.Equal("907 GB", DiskSpaceRules.FormatSize((long)(907.9 * G), c));
+        Assert.Equal("69.2 GB", DiskSpaceRules.FormatSize((long)(69.29 * G), c));
+        Assert.Equal("1024 GB", DiskSpaceRules.FormatSize(1024 * G, c));
+        Assert.Equal("4.3 TB", DiskSpaceRules.FormatSize((long)(4.3 * 1024 * G), c));
+
+        Assert.Equal(DiskKind.Usb, DiskSpaceRules.ClassifyRemovable(DiskSpaceRules.BusTypeUsb, false));
+        Assert.Equal(DiskKind.Card, DiskSpaceRules.ClassifyRemovable(null, true));
+        Assert.Equal(DiskKind.Removable, DiskSpaceRules.ClassifyRemovable(null, false));
+
+        var drives = DiskSpaceRules.Order(new[] { new DiskInfo(@"E:\", DiskKind.Fixed, 1, 2), new DiskInfo(@"D:\", DiskKind.Card, 1, 2), new DiskInfo(@"C:\", DiskKind.System, 1, 2) });
+        Assert.Equal(new[] { @"C:\", @"D:\", @"E:\" }, drives.Select(d => d.Root));
+        Assert.Equal(2, DiskSpaceRules.Mandatory(drives));
+        Assert.Equal(2, DiskSpaceRules.Fit(new[] { 100.0, 100 }, 8, 30, 240, 0));
+        Assert.Equal(1, DiskSpaceRules.Fit(new[] { 100.0, 100 }, 8, 30, 200, 0));
+
+        Assert.False(DiskSpaceRules.ShouldLog(drives, drives.Select(d => d with { FreeBytes = d.FreeBytes + G }).ToList()));
+        Assert.True(DiskSpaceRules.ShouldLog(drives, drives.Skip(1).ToList()));
+    }
+}
