@@ -1,8 +1,22 @@
 using System.Windows;
+using BRITEZA.PlatformControl.Auth;
+using BRITEZA.PlatformControl.AutoPilot;
+using BRITEZA.PlatformControl.Hardware.GPU;
+using BRITEZA.PlatformControl.Performance;
 using BRITEZA.PlatformControl.Settings;
+using BRITEZA.PlatformControl.Settings.Profiles;
+using SybeTix.Controls.Onboarding;
+using SybeTix.Data;
+using SybeTix.Devices;
+using SybeTix.Input;
 using SybeTix.Localization;
+using SybeTix.Navigation;
+using SybeTix.Processes;
+using SybeTix.Services;
 using SybeTix.Settings;
 using SybeTix.Util;
+using SybeTix.Util.Power;
+using SybeTix.ZDCard;
 
 namespace SybeTix
 {
@@ -20,6 +34,13 @@ namespace SybeTix
         /// Set to "resume" when the machine wakes from sleep; InputManager reads and clears it.
         /// </summary>
         public static string AppStatus { get; set; } = "";
+
+        /// <summary>The ObdaVel sign-in session; Auth is the same object, named for its sign-in calls.</summary>
+        public static SessionManager Session { get; private set; }
+        public static SessionManager Auth => Session;
+
+        /// <summary>Watches removable drives for ZD cards; null until startup creates it.</summary>
+        public static SDDriveWatcher DriveWatcher { get; private set; }
 
         private PipeServer _pipeServer;
 
@@ -39,18 +60,83 @@ namespace SybeTix
                 LocalizationManager.SetCulture("windows");
             }
 
+            Session = new SessionManager();
+
+            // The device first: it hands itself to PlatformControl, whose managers read it.
+            var device = DeviceManager.Instance;
+            device.StartDetection();
+
+            // Sleep and wake: the Sleeping Games chain, and "resume" for InputManager.
+            SystemPowerNotifications.ResumeConfirmed += () => AppStatus = "resume";
+            SystemPowerNotifications.Start();
+
             var window = new MainWindow();
             MainWindow = window;
             window.Show();
+            InputManager.Instance.StartListening(window);
+
+            // OEM software off (with its watchdog) while Platform Control holds the TDP; the
+            // device's own buttons are read either way.
+            if (device.CanSuppress && ProfileRuntime.Global.ControlTDP)
+                device.StopDeviceServices(device.ReadHidReports);
+            else
+                device.ReadHidReports();
+
+            DriveWatcher = new SDDriveWatcher();
+            DriveWatcher.Start();
 
             // Local pipe for companion tools (obdavel_pipe).
             _pipeServer = new PipeServer();
             _pipeServer.Start();
+
+            _ = StartPlatformControlAsync();
+            _ = UpdateCheckService.CheckForUpdatesAsync();
+            _ = Task.Run(() =>
+            {
+                SleepOptimizer.Instance.RecoverOrphanedMutes();
+                SleepOptimizer.Instance.EnsureCriticalBatteryHibernate();
+            });
+
+            // The database opens here (its schema is made on the first open); no
+            // OnboardingCompleted row means the first run.
+            if (DatabaseHelper.GetAppSettingInt("OnboardingCompleted", 0) == 0)
+            {
+                var onboarding = new OnboardingHost { Navegador = window };
+                window.ShowOverlay(onboarding);
+                NavigationManager.Instance.PushOverlay(onboarding);
+            }
+        }
+
+        /// <summary>
+        /// PlatformControl's GPU, TDP and AutoPilot managers; PerformanceManager.Ready releases
+        /// the parts that wait on the TDP (Acer power limits, PawnIO notice).
+        /// </summary>
+        private static async Task StartPlatformControlAsync()
+        {
+            try
+            {
+                await GPUManager.InitializeAsync();
+                await GPUManager.StartAsync();
+                await PerformanceManager.InitializeAsync();
+                await PerformanceManager.StartAsync();
+                await AutoPilotManager.InitializeAsync();
+                await AutoPilotManager.StartAsync();
+                if (ProfileRuntime.Global.ControlTDP) PerformanceManager.SetTDPByProfile();
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"[App] PlatformControl start: {ex.Message}");
+            }
         }
 
         protected override void OnExit(ExitEventArgs e)
         {
             _pipeServer?.Stop();
+            InputManager.Instance.Close();
+            SystemPowerNotifications.Stop();
+            DriveWatcher?.Dispose();
+            DeviceManager.Instance.StartDeviceService();
+            DeviceManager.Instance.StopDetection();
             Logger.Instance.Log("[App] Exit");
             Logger.Instance.Shutdown();
             base.OnExit(e);
