@@ -1,0 +1,166 @@
+using SybeTix.Devices;
+using SybeTix.Input;
+using Xunit;
+
+namespace SybeTix.Tests.Devices;
+
+// The Acer Atlas OEM buttons (parser, debounce) and the MSI OEM suppression (gate, snapshot).
+public class AtlasButtonTests
+{
+    [Fact]
+    public void Reports_parse_to_presses_and_releases()
+    {
+        Assert.Equal(AtlasReport.TopRightPress, AcerAtlasButtonParser.ParseTopRight(new byte[] { 0x37, 0x81 }));
+        Assert.Equal(AtlasReport.TopRightRelease, AcerAtlasButtonParser.ParseTopRight(new byte[] { 0x37, 0, 0 }));
+        // A two-byte zero report is too short to be a release.
+        Assert.Equal(AtlasReport.Ignored, AcerAtlasButtonParser.ParseTopRight(new byte[] { 0x37, 0 }));
+        Assert.Equal(AtlasReport.Ignored, AcerAtlasButtonParser.ParseTopRight(new byte[] { 0x38, 0x81 }));
+        Assert.Equal(AtlasReport.TopLeftPress, AcerAtlasButtonParser.ParseTopLeft(new byte[] { 0x9E, 1, 2, 0x05 }));
+        Assert.Equal(AtlasReport.Ignored, AcerAtlasButtonParser.ParseTopLeft(new byte[] { 0x9E, 1, 2, 0x06 }));
+    }
+
+    [Fact]
+    public void Top_right_repeats_inside_the_window_from_the_last_fire_until_released()
+    {
+        var debounce = new AcerAtlasButtonDebounce();
+        Assert.Equal(AtlasPressDecision.Fire, debounce.Accept(AtlasReport.TopRightPress, 0));
+        Assert.Equal(AtlasPressDecision.Repeat, debounce.Accept(AtlasReport.TopRightPress, 200));
+        Assert.Equal(AtlasPressDecision.Fire, debounce.Accept(AtlasReport.TopRightPress, 320));
+        Assert.Equal(AtlasPressDecision.NotAPress, debounce.Accept(AtlasReport.TopRightRelease, 330));
+        Assert.Equal(AtlasPressDecision.Fire, debounce.Accept(AtlasReport.TopRightPress, 340));
+    }
+
+    [Fact]
+    public void Top_left_window_runs_from_the_previous_press()
+    {
+        var debounce = new AcerAtlasButtonDebounce();
+        Assert.Equal(AtlasPressDecision.Fire, debounce.Accept(AtlasReport.TopLeftPress, 0));
+        Assert.Equal(AtlasPressDecision.Repeat, debounce.Accept(AtlasReport.TopLeftPress, 200));
+        Assert.Equal(AtlasPressDecision.Repeat, debounce.Accept(AtlasReport.TopLeftPress, 400));
+        Assert.Equal(AtlasPressDecision.Fire, debounce.Accept(AtlasReport.TopLeftPress, 700));
+    }
+}
+
+public class OemSuppressionTests
+{
+    [Fact]
+    public void Suppression_runs_its_steps_and_signals_input_safe_once()
+    {
+        var gate = new OemTransitionGate(_ => { });
+        var steps = new List<string>();
+        int signals = 0;
+        bool done = gate.RunSuppression("test", run =>
+        {
+            run.Step("a", () => steps.Add("a"));
+            run.SignalInputSafe();
+            run.Step("b", () => steps.Add("b"));
+        }, () => signals++);
+
+        Assert.True(done);
+        Assert.Equal(new[] { "a", "b" }, steps);
+        Assert.Equal(1, signals);
+    }
+
+    [Fact]
+    public void A_restore_cancels_the_suppression_in_flight_which_skips_its_steps_and_signal()
+    {
+        var lines = new List<string>();
+        var gate = new OemTransitionGate(l => { lock (lines) lines.Add(l); });
+        var inFirstStep = new ManualResetEventSlim();
+        var release = new ManualResetEventSlim();
+        bool stepBRan = false, signalled = false;
+        var suppression = Task.Run(() => gate.RunSuppression("stop", run =>
+        {
+            run.Step("a", () => { inFirstStep.Set(); release.Wait(); });
+            run.Step("b", () => stepBRan = true);
+        }, () => signalled = true));
+        inFirstStep.Wait();
+
+        var restore = Task.Run(() => gate.RunRestore("start", () => { }, TimeSpan.FromSeconds(10)));
+        SpinWait.SpinUntil(() => { lock (lines) return lines.Any(l => l.Contains("cancel requested")); }, 5000);
+        release.Set();
+
+        Assert.False(suppression.Result);
+        Assert.Equal("cancelled", restore.Result);
+        Assert.False(stepBRan);
+        Assert.False(signalled);
+    }
+
+    [Fact]
+    public void Restore_with_nothing_in_flight_is_free_and_with_the_lock_held_times_out_but_runs()
+    {
+        var gate = new OemTransitionGate(_ => { });
+        bool restored = false;
+        Assert.Equal("libre", gate.RunRestore("start", () => restored = true, TimeSpan.FromSeconds(1)));
+        Assert.True(restored);
+
+        // A suppression whose step ignores the cancel keeps the lock past the bounded wait.
+        var inStep = new ManualResetEventSlim();
+        var release = new ManualResetEventSlim();
+        var suppression = Task.Run(() => gate.RunSuppression("stop", run => run.Step("a", () => { inStep.Set(); release.Wait(); }), null));
+        inStep.Wait();
+        restored = false;
+        Assert.Equal("timeout", gate.RunRestore("start", () => restored = true, TimeSpan.FromMilliseconds(50)));
+        Assert.True(restored);
+        release.Set();
+        suppression.Wait();
+    }
+
+    [Fact]
+    public void Snapshot_keeps_the_first_original_of_each_task_and_service_and_round_trips()
+    {
+        var snapshot = new MsiOemSnapshot();
+        Assert.True(snapshot.IsEmpty);
+        Assert.True(snapshot.TryAddTask(new MsiTaskOriginal { Name = "MSI Task", Enabled = true }));
+        Assert.False(snapshot.TryAddTask(new MsiTaskOriginal { Name = "msi task", Enabled = false }));
+        Assert.True(snapshot.TryAddService(new MsiServiceOriginal { ServiceName = "MSI_Foundation", StartType = "Automatic", WasRunning = true }));
+        Assert.False(snapshot.TryAddService(new MsiServiceOriginal { ServiceName = "other" }));
+
+        Assert.True(MsiOemSnapshot.TryParse(snapshot.ToJson(), out var back));
+        Assert.True(back.FindTask("MSI TASK").Enabled);
+        Assert.Equal("MSI_Foundation", back.Service.ServiceName);
+        Assert.False(MsiOemSnapshot.TryParse("{not json", out _));
+        Assert.False(MsiOemSnapshot.TryParse("null", out _));
+    }
+}
+
+// Gamepad input rules: button edges across a resume and the held-direction repeat.
+public class InputRuleTests
+{
+    private enum Dir { Left, Right }
+
+    [Fact]
+    public void Held_button_gate_reports_edges_and_after_arm_turns_held_buttons_into_releases()
+    {
+        var gate = new HeldButtonGate(3);
+        var (pressed, released) = gate.Poll(new[] { true, false, false });
+        Assert.Equal(new[] { 0 }, pressed);
+        Assert.Empty(released);
+        Assert.Empty(gate.Poll(new[] { true, false, false }).Pressed);
+
+        gate.Arm();
+        (pressed, released) = gate.Poll(new[] { true, true, false });
+        Assert.Empty(pressed);
+        Assert.Equal(new[] { 0, 1 }, released);
+        // Still held after the armed poll: no late press.
+        Assert.Empty(gate.Poll(new[] { true, true, false }).Pressed);
+        Assert.Equal(new[] { 2 }, gate.Poll(new[] { true, true, true }).Pressed);
+    }
+
+    [Fact]
+    public void Nav_repeat_waits_the_initial_delay_then_repeats_from_each_tick()
+    {
+        var repeat = new NavRepeatState<Dir>();
+        Assert.False(repeat.TryTick(1000, out _));
+        repeat.Start(Dir.Left, 0);
+        Assert.False(repeat.TryTick(299, out _));
+        Assert.True(repeat.TryTick(300, out var direction));
+        Assert.Equal(Dir.Left, direction);
+        Assert.False(repeat.TryTick(379, out _));
+        // A late tick fires once and schedules from now.
+        Assert.True(repeat.TryTick(1000, out _));
+        Assert.False(repeat.TryTick(1079, out _));
+        repeat.Stop();
+        Assert.False(repeat.TryTick(5000, out _));
+    }
+}
