@@ -187,8 +187,8 @@ namespace SybeTix.Controls
                         var returnZone = NavigationManager.Instance.PeekOverlay();
                         var groupOverlay = new AddAppToGroupOverlay(
                             _app,
-                            onChanged: () => Services.GameLibraryOrchestrator.Instance.NotifyLibraryChanged(),
-                            returnZone: returnZone,
+                            onGroupsChanged: () => Services.GameLibraryOrchestrator.Instance.NotifyLibraryChanged(),
+                            anchor: returnZone,
                             onGroupCreated: _onGroupCreated);
                         // Shown first, then pushed, so the pushed zone is already in the visual
                         // tree.
@@ -222,7 +222,7 @@ namespace SybeTix.Controls
                         var returnZone = NavigationManager.Instance.PeekOverlay();
                         var artworkOverlay = new AppArtworkOverlay(
                             _app,
-                            onChanged: () =>
+                            onApplied: () =>
                             {
                                 // Artwork changes can alter the display title, so the header is
                                 // refreshed from the same App instance.
@@ -230,7 +230,7 @@ namespace SybeTix.Controls
                                 Services.GameLibraryOrchestrator.Instance.NotifyLibraryChanged();
                                 _onChanged?.Invoke();
                             },
-                            returnZone: returnZone);
+                            anchor: returnZone);
                         MainWindow.Instance.ShowOverlay(artworkOverlay);
                         NavigationManager.Instance.PushOverlay(artworkOverlay);
                         break;
