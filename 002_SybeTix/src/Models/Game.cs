@@ -144,6 +144,12 @@ namespace SybeTix.Models
         public string DisplayGridPath => string.IsNullOrEmpty(CustomGridPath)
             ? GridImagePath
             : AppPaths.ResolveImagePath(CustomGridPath);
+        /// <summary>
+        /// The hero art the library shows: the custom hero when set, else the store hero.
+        /// </summary>
+        public string DisplayHeroPath => string.IsNullOrEmpty(CustomHeroPath)
+            ? HeroImagePath
+            : AppPaths.ResolveImagePath(CustomHeroPath);
         public string BlurredHeroImagePath { get; set; }
         public string AvgColor { get; set; }
         public List<string> Genre { get; set; }
