@@ -1,0 +1,374 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
+using SybeTix.Input;
+using SybeTix.Interface;
+using SybeTix.Localization;
+using SybeTix.Models;
+using SybeTix.Navigation;
+using SybeTix.Processes;
+using SybeTix.Services;
+using SybeTix.Services.StoreAccounts;
+using SybeTix.Sound;
+using SybeTix.Util;
+
+namespace SybeTix.Controls
+{
+    /// <summary>
+    /// The game's page over the library: its art, title and facts, and one primary button. For an
+    /// installed game the button plays it (Play → Launching → Running, back to Play when it exits,
+    /// as <see cref="LaunchButtonRules"/> says); for an owned title that is not installed it hands
+    /// the install to the store's client. <see cref="LaunchChromeState"/> sequences the details
+    /// fading away on launch and coming back after the game exits.
+    /// </summary>
+    public partial class GameLaunchOverlay : UserControl, INavigationZone
+    {
+        private const string LogTag = "[GameLaunchOverlay]";
+
+        private readonly Game _game;
+        private readonly OwnedLibraryEntry? _owned;
+        private readonly LaunchChromeState _chrome = new();
+        private LaunchButton _state = LaunchButton.Play;
+        private long _stateChangedAt;
+        private bool _playWhenShown;
+        private bool _installWhenShown;
+        private bool _shownOnce;
+        private bool _installing;
+
+        public IVistaNavegable? Navegador { get; set; }
+        public Dictionary<Direction, INavigationZone> LinkedZones { get; } = new();
+        public ObdaVel.Navigation.NavigationLayer? OverlayNavLayer { get; set; }
+
+        /// <summary>An installed library game.</summary>
+        public GameLaunchOverlay(Game game)
+        {
+            InitializeComponent();
+            _game = game;
+            titleText.Text = game.DisplayTitle;
+            heroImage.Source = Load(game.DisplayHeroPath) ?? Load(game.DisplayGridPath);
+            detailText.Text = Details(notInstalled: false, game.TimePlayed, null, game.LastPlayed);
+            Logger.Instance.Log($"{LogTag} opened '{game.DisplayTitle}' source={game.LibrarySource} dbId={game.dbId}");
+        }
+
+        /// <summary>An owned title that is not installed; <paramref name="art"/> is the tile's art, when there is one.</summary>
+        public GameLaunchOverlay(OwnedLibraryEntry entry, ImageSource? art = null)
+        {
+            InitializeComponent();
+            _owned = entry;
+            _game = entry.ToStoreIdentityGame();
+            titleText.Text = entry.Title;
+            heroImage.Source = art ?? Load(OwnedTileFallbackArt.InstalledCover(entry.Owned));
+            detailText.Text = Details(notInstalled: true, TimeSpan.Zero, entry.Owned.PlaytimeMinutes, entry.Owned.LastPlayed);
+            Logger.Instance.Log($"{LogTag} opened owned '{entry.Title}' provider={entry.Provider} id={entry.ProviderGameId}");
+        }
+
+        /// <summary>Straight to play: the game starts as soon as the page is shown.</summary>
+        public void PlayWhenShown() => _playWhenShown = true;
+
+        /// <summary>The install was already asked for (the tile's click): it starts as soon as the page is shown.</summary>
+        public void InstallWhenShown() => _installWhenShown = true;
+
+        private bool NotInstalled => _owned != null;
+
+        private static string Details(bool notInstalled, TimeSpan played, int? storeMinutes, DateTime? lastPlayed)
+        {
+            var culture = CultureInfo.CurrentCulture;
+            var parts = new List<string>();
+            if (DetailRows.ShowPlaytime(notInstalled, played, storeMinutes))
+            {
+                double hours = notInstalled ? storeMinutes!.Value / 60.0 : played.TotalHours;
+                parts.Add(hours.ToString("N1", culture) + " h");
+            }
+            if (DetailRows.ShowLastPlayed(lastPlayed))
+                parts.Add(lastPlayed!.Value.ToLocalTime().ToString("d", culture));
+            return string.Join("  ·  ", parts);
+        }
+
+        private static ImageSource? Load(string? path)
+        {
+            if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
+            try
+            {
+                var bmp = new BitmapImage();
+                bmp.BeginInit();
+                bmp.CacheOption = BitmapCacheOption.OnLoad;
+                bmp.UriSource = new Uri(path, UriKind.Absolute);
+                bmp.EndInit();
+                bmp.Freeze();
+                return bmp;
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"{LogTag} art not loaded ({path}): {ex.Message}");
+                return null;
+            }
+        }
+
+        // ── Button state ──────────────────────────────────────────────────
+
+        private void SetState(LaunchButton state)
+        {
+            if (_state != state) _stateChangedAt = Environment.TickCount64;
+            _state = state;
+            primaryLabel.Text = NotInstalled
+                ? (_installing ? L("game_btn_installing", "Installing") : L("install", "Install"))
+                : state switch
+                {
+                    LaunchButton.Launching => L("launching", "Launching…"),
+                    LaunchButton.Running => L("running", "Playing"),
+                    LaunchButton.TimedOut => L("play", "Play"),
+                    _ => L("play", "Play"),
+                };
+            NavigationManager.Instance.RefreshActions();
+        }
+
+        private void Resync(string when)
+        {
+            if (NotInstalled) return;
+            var (next, reason) = LaunchButtonRules.Resync(_state, GameMonitor.Instance.ActivityFor(_game));
+            if (reason == null) return;
+            Logger.Instance.Log(LaunchButtonRules.ResyncLine(when, _state, next, reason));
+            SetState(next);
+        }
+
+        private static string L(string key, string fallback) => LocalizationManager.GetString(key) ?? fallback;
+
+        // ── Primary action ────────────────────────────────────────────────
+
+        private void Primary(long pressedAt)
+        {
+            string? rejected = LaunchButtonRules.RejectPrimaryActivation(Environment.TickCount64, _stateChangedAt, pressedAt);
+            if (rejected != null || !_chrome.PlayButtonUsable)
+            {
+                Logger.Instance.Log(LaunchButtonRules.ActivationIgnoredLine(rejected ?? "page not usable"));
+                return;
+            }
+            if (NotInstalled) _ = InstallAsync();
+            else if (_state is LaunchButton.Play or LaunchButton.TimedOut) _ = PlayAsync();
+        }
+
+        private async Task PlayAsync()
+        {
+            if (!_game.IsSDCardAvailable)
+            {
+                statusText.Text = L("deeplink_game_not_installed_title", "Not available");
+                return;
+            }
+            SoundsManager.Play("select");
+            SetState(LaunchButton.Launching);
+            statusText.Text = string.Empty;
+            Process? started = null;
+            bool ok;
+            try
+            {
+                (ok, started) = await StartAsync(_game);
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"{LogTag} launch of '{_game.DisplayTitle}' failed: {ex.Message}");
+                ok = false;
+            }
+            if (!ok)
+            {
+                SoundsManager.Play("error");
+                statusText.Text = L("app_launch_failed_title", "Not available yet");
+                SetState(LaunchButton.Play);
+                return;
+            }
+            _chrome.Launch();
+            AnimateDetails(LaunchChromeState.Hidden);
+            GameMonitor.Instance.StartMonitoring(_game, started);
+            Logger.Instance.Log(_chrome.Describe($"{LogTag} launched '{_game.DisplayTitle}'"));
+        }
+
+        /// <summary>
+        /// Starts the game the way its store does: Steam and Epic through their clients' launch URIs,
+        /// Xbox through its AppsFolder entry, anything else from its stored path and arguments.
+        /// </summary>
+        private static async Task<(bool Ok, Process? Started)> StartAsync(Game game)
+        {
+            switch (game.LibrarySource)
+            {
+                case "Steam" when !string.IsNullOrEmpty(game.gameId):
+                    return (await ProtocolHandoff.LaunchAsync(LogTag, "steam", new[] { $"steam://rungameid/{game.gameId}" }, allowShellFallback: true), null);
+                case "Epic" when !string.IsNullOrEmpty(game.gameId):
+                    return (await ProtocolHandoff.LaunchAsync(LogTag, "epic",
+                        new[] { $"com.epicgames.launcher://apps/{Uri.EscapeDataString(game.gameId)}?action=launch&silent=true" }, allowShellFallback: true), null);
+                case "Xbox" when !string.IsNullOrEmpty(game.PackageFamilyId):
+                    string target = $@"shell:AppsFolder\{game.PackageFamilyId}!{(string.IsNullOrEmpty(game.PackageappId) ? "App" : game.PackageappId)}";
+                    Process.Start(new ProcessStartInfo { FileName = "explorer.exe", Arguments = target, UseShellExecute = true });
+                    Logger.Instance.Log($"{LogTag} '{game.DisplayTitle}' → {target}");
+                    return (true, null);
+            }
+
+            var options = LaunchOptionsCodec.Decode(game.Path);
+            if (string.IsNullOrEmpty(options.ExePath) || !File.Exists(options.ExePath))
+            {
+                Logger.Instance.LogError($"{LogTag} exe not found for '{game.DisplayTitle}': {options.ExePath}");
+                return (false, null);
+            }
+            var process = Process.Start(new ProcessStartInfo
+            {
+                FileName = options.ExePath,
+                Arguments = options.Arguments,
+                WorkingDirectory = Path.GetDirectoryName(options.ExePath) ?? string.Empty,
+                UseShellExecute = true
+            });
+            Logger.Instance.Log($"{LogTag} '{game.DisplayTitle}' → {options.ExePath} args:'{options.Arguments}' pid={process?.Id}");
+            return (process != null, options.TreatLaunchedAsGame ? process : null);
+        }
+
+        /// <summary>Hands the install of an owned title to its store's client.</summary>
+        private async Task InstallAsync()
+        {
+            if (_installing) return;
+            var owned = _owned!.Owned;
+            string id = owned.ProviderGameId;
+            string[] uris = owned.Provider switch
+            {
+                StoreProvider.Steam => ProtocolHandoffCandidates.Steam(id),
+                StoreProvider.Xbox => ProtocolHandoffCandidates.Xbox(string.IsNullOrEmpty(owned.StoreProductId) ? id : owned.StoreProductId),
+                StoreProvider.Epic => new[] { $"com.epicgames.launcher://apps/{Uri.EscapeDataString(id)}?action=install" },
+                _ => Array.Empty<string>(),
+            };
+            SoundsManager.Play("select");
+            _installing = true;
+            SetState(_state);
+            bool ok = await ProtocolHandoff.LaunchAsync(LogTag, owned.Provider.ToString(), uris, allowShellFallback: true);
+            if (ok) return;
+            _installing = false;
+            SetState(_state);
+            SoundsManager.Play("error");
+            statusText.Text = L("app_launch_failed_body", "This can't be opened yet.");
+        }
+
+        private void Cancel()
+        {
+            var activity = GameMonitor.Instance.ActivityFor(_game);
+            if (LaunchButtonRules.CancelFindsNothing(_state, activity))
+            {
+                Logger.Instance.Log(LaunchButtonRules.CancelNothingLine(_game.DisplayTitle));
+                SetState(LaunchButton.Play);
+                return;
+            }
+            GameMonitor.Instance.CancelMonitoring();
+        }
+
+        private void Close()
+        {
+            SoundsManager.Play("back");
+            MainWindow.Instance.HideOverlay();
+        }
+
+        // ── Monitor events (raised off the UI thread) ─────────────────────
+
+        private void OnGameFound(object? sender, GameFoundEventArgs e) => Dispatcher.BeginInvoke(() =>
+        {
+            _chrome.GameFound();
+            statusText.Text = string.Empty;
+            Resync("game found");
+        });
+
+        private void OnGameExited(object? sender, GameExitedEventArgs e) => Dispatcher.BeginInvoke(() =>
+        {
+            if (_chrome.GameExited(IsVisible)) Reverse();
+            Resync("game exited");
+        });
+
+        private void OnMonitoringCancelled(object? sender, MonitoringCancelledEventArgs e) => Dispatcher.BeginInvoke(() =>
+        {
+            if (_state == LaunchButton.Launching) SetState(LaunchButton.TimedOut);
+            if (_chrome.GameExited(IsVisible)) Reverse();
+            Resync("monitoring cancelled");
+        });
+
+        private void Reverse()
+        {
+            AnimateDetails(LaunchChromeState.Shown);
+            _chrome.ReverseRan();
+        }
+
+        private void AnimateDetails(double to) =>
+            detailPanel.BeginAnimation(OpacityProperty, new DoubleAnimation(to, TimeSpan.FromMilliseconds(250)));
+
+        // ── Lifetime ──────────────────────────────────────────────────────
+
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            GameMonitor.Instance.GameFound += OnGameFound;
+            GameMonitor.Instance.GameExited += OnGameExited;
+            GameMonitor.Instance.MonitoringCancelled += OnMonitoringCancelled;
+
+            // The entrance: hidden, then revealed; a launch asked for before the reveal ends snaps it.
+            _chrome.PrepareEntrance();
+            entranceRoot.Opacity = _chrome.EntranceOpacity;
+            _chrome.BeginReveal();
+            var reveal = new DoubleAnimation(LaunchChromeState.Shown, TimeSpan.FromMilliseconds(200));
+            reveal.Completed += (_, _) => _chrome.RevealSettled();
+            entranceRoot.BeginAnimation(OpacityProperty, reveal);
+
+            SetState(_state);
+            Resync("shown");
+            if (_shownOnce) return;
+            _shownOnce = true;
+            if (_playWhenShown || _installWhenShown)
+            {
+                if (_chrome.StopReveal())
+                {
+                    entranceRoot.BeginAnimation(OpacityProperty, null);
+                    entranceRoot.Opacity = LaunchChromeState.Shown;
+                }
+                if (_installWhenShown && NotInstalled) _ = InstallAsync();
+                else if (_playWhenShown && !NotInstalled) _ = PlayAsync();
+            }
+        }
+
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            GameMonitor.Instance.GameFound -= OnGameFound;
+            GameMonitor.Instance.GameExited -= OnGameExited;
+            GameMonitor.Instance.MonitoringCancelled -= OnMonitoringCancelled;
+        }
+
+        private void UserControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            // A session that ended while another page covered this one reverses when it is back.
+            if (IsVisible && _chrome.HostBecameVisible()) Reverse();
+        }
+
+        private void PrimaryButton_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) => Primary(0);
+
+        // ── INavigationZone ───────────────────────────────────────────────
+
+        public void FocusFirst() => primaryButton.BorderThickness = new Thickness(3);
+
+        public void ClearSelection() => primaryButton.BorderThickness = new Thickness(0);
+
+        // One button: every edge is an edge.
+        public bool MoveFocus(Direction direction) => false;
+
+        public List<ContextualAction> GetAvailableActions()
+        {
+            var actions = new List<ContextualAction>
+            {
+                new() { InputButton = UIAction.A, Label = primaryLabel.Text, Callback = () => Primary(0) },
+                new() { InputButton = UIAction.B, Label = L("back", "Back"), Callback = Close },
+            };
+            if (!NotInstalled && _state != LaunchButton.Play)
+                actions.Add(new() { InputButton = UIAction.X, Label = L("cancel", "Cancel"), Callback = Cancel });
+            return actions;
+        }
+
+        public void HandleAction(UIAction inputButton)
+        {
+            var action = GetAvailableActions().FirstOrDefault(a => a.InputButton == inputButton);
+            action?.Callback?.Invoke();
+        }
+    }
+}
