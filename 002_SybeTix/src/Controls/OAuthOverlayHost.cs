@@ -43,6 +43,8 @@ namespace SybeTix.Controls
         public bool Succeeded { get; init; }
         public bool WasCancelled { get; init; }
         public Uri? RedirectUri { get; init; }
+        /// <summary>The callback page's text, read in ReadPageOnCompletion mode.</summary>
+        public string? PageText { get; init; }
 
         public static OAuthOverlayResult Cancelled() => new() { WasCancelled = true };
         /// <summary>

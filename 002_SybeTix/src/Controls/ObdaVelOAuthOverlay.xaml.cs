@@ -114,7 +114,7 @@ namespace SybeTix.Controls
             }
         }
 
-        private void OnNavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
+        private async void OnNavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
             // Only the completion of the recorded callback navigation counts; earlier or unrelated
             // page loads are ignored.
@@ -124,7 +124,11 @@ namespace SybeTix.Controls
             if (e.IsSuccess)
             {
                 Logger.Instance.Log("[ObdaVelOAuthOverlay] Callback completed, server has the login");
-                Close(OAuthOverlayResult.Success(null));
+                // The callback page's text is handed over too; the script answer is a JSON string.
+                string? text = null;
+                try { text = System.Text.Json.JsonSerializer.Deserialize<string>(await AuthWebView.CoreWebView2.ExecuteScriptAsync("document.body ? document.body.innerText : ''")); }
+                catch (Exception ex) { Logger.Instance.LogError($"[ObdaVelOAuthOverlay] callback page not read ({ex.GetType().Name})"); }
+                Close(new OAuthOverlayResult { Succeeded = true, PageText = text });
             }
             else
             {

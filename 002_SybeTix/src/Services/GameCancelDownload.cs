@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using SybeTix.Controls;
+using SybeTix.Interface;
 using SybeTix.Localization;
 using SybeTix.Models;
 using SybeTix.Navigation;
@@ -54,6 +55,38 @@ public static class GameCancelDownload
         };
 
         // The overlay is both shown and pushed so that navigation input reaches it.
+        MainWindow.Instance.ShowOverlay(overlay, false);
+        NavigationManager.Instance.PushOverlay(overlay);
+    }
+
+    /// <summary>
+    /// The same confirmation for a download the caller cancels itself: <paramref name="cancel"/>
+    /// runs on confirm and says whether the cancel took effect.
+    /// </summary>
+    public static void ConfirmFor(string title, INavigationZone? anchor, Func<bool> cancel)
+    {
+        var options = new ObservableCollection<ComboOption>
+        {
+            new ComboOption { Id = "confirm", Texto = LocalizationManager.GetString("context_menu_cancel_install") ?? "Cancel install" },
+            new ComboOption { Id = "cancel", Texto = LocalizationManager.GetString("cancel") ?? "Cancel" }
+        };
+        var overlay = new MessageBoxOverlay(
+            options,
+            options[1],
+            String.Format(LocalizationManager.GetString("cancel_install_confirm_title"), title),
+            LocalizationManager.GetString("cancel_install_confirm_body"));
+
+        overlay.OnSelected = item =>
+        {
+            if (item is not ComboBoxItemX selected || selected.id != "confirm")
+                return;
+            var cancelled = cancel();
+            // A null anchor closes every overlay.
+            MainWindow.Instance.HideOverlaysToAnchor(anchor);
+            if (!cancelled)
+                ObdaVel.Notifications.ToastManager.Show(LocalizationManager.GetString("cancel_install_failed_title") ?? "Could not cancel", LocalizationManager.GetString("cancel_install_failed_body") ?? "The download is no longer under ObdaVel's control.", null, 3500);
+        };
+
         MainWindow.Instance.ShowOverlay(overlay, false);
         NavigationManager.Instance.PushOverlay(overlay);
     }

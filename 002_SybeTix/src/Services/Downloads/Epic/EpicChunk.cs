@@ -1,6 +1,9 @@
 using System;
+using System.Buffers.Binary;
+using System.Security.Cryptography;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 
 namespace SybeTix.Services.Downloads.Epic;
 
@@ -11,6 +14,45 @@ public static class EpicChunk
 {
     /// <summary>The header's leading magic.</summary>
     public const uint Magic = 0xB1FE3AA2;
+
+    /// <summary>
+    /// Decodes the first <paramref name="length"/> bytes of a chunk file for <paramref name="chunk"/>
+    /// into <paramref name="window"/> and returns the number of bytes written. The header must carry
+    /// the magic and the chunk's GUID; an encrypted body is refused, and the decoded data must have
+    /// the SHA1 the manifest lists for the chunk.
+    /// </summary>
+    public static int Decode(byte[] raw, int length, EpicChunkInfo chunk, byte[] window)
+    {
+        // magic, version, header size, stored size (4 bytes each), GUID (16), rolling hash (8), stored-as (1)
+        if (length < 41 || length > raw.Length)
+            throw new EpicChunkException($"chunk of {length} bytes");
+        if (BinaryPrimitives.ReadUInt32LittleEndian(raw) != Magic)
+            throw new EpicChunkException("header magic differs");
+        uint headerSize = BinaryPrimitives.ReadUInt32LittleEndian(raw.AsSpan(8));
+        uint stored = BinaryPrimitives.ReadUInt32LittleEndian(raw.AsSpan(12));
+        var guid = new EpicGuid(BinaryPrimitives.ReadUInt32LittleEndian(raw.AsSpan(16)), BinaryPrimitives.ReadUInt32LittleEndian(raw.AsSpan(20)),
+                                BinaryPrimitives.ReadUInt32LittleEndian(raw.AsSpan(24)), BinaryPrimitives.ReadUInt32LittleEndian(raw.AsSpan(28)));
+        byte storedAs = raw[40];
+        if (guid != chunk.Guid)
+            throw new EpicChunkException($"chunk {guid.Hex} where {chunk.Guid.Hex} was asked for");
+        if (headerSize < 41 || (long)headerSize + stored > length)
+            throw new EpicChunkException($"header of {headerSize} and body of {stored} bytes in {length}");
+        if ((storedAs & 0x02) != 0)
+            throw new EpicChunkException("encrypted chunk");
+        int n;
+        if ((storedAs & 0x01) != 0)
+            n = Inflate(raw, (int)headerSize, (int)stored, window);
+        else
+        {
+            if (stored > window.Length)
+                throw new EpicChunkException("window larger than the manifest says");
+            Buffer.BlockCopy(raw, (int)headerSize, window, 0, (int)stored);
+            n = (int)stored;
+        }
+        if (chunk.Sha1.Length == 20 && chunk.Sha1.Any(b => b != 0) && !SHA1.HashData(window.AsSpan(0, n)).AsSpan().SequenceEqual(chunk.Sha1))
+            throw new EpicChunkException("SHA1 differs from the manifest");
+        return n;
+    }
 
     /// <summary>
     /// Inflates one zlib run of <paramref name="raw"/> into <paramref name="window"/> and returns the

@@ -1,3 +1,4 @@
+using System.IO;
 namespace SybeTix.Services.Downloads.Epic;
 
 /// <summary>

@@ -487,7 +487,7 @@ namespace SybeTix.Services.Downloads.Epic {
                 return new DownloadReading(known, size, true, false, false, null, hasTotal);
             }
             if(state == EpicJobState.Queued) {
-                return new DownloadReading(known, size, false, true, false, null, hasTotal, false, null, true);
+                return new DownloadReading(known, size, false, true, false, null, hasTotal);
             }
             return new DownloadReading(known, size, false, false, phase == EpicDownloadState.Verifying, null, hasTotal, !(phase == EpicDownloadState.Verifying));
         }

@@ -22,7 +22,7 @@ public sealed record EpicSaveBuilt(string ManifestName, byte[] Manifest,
     IReadOnlyList<(string Cdn, byte[] Bytes)> Chunks, IReadOnlyDictionary<string, string> FileSha1)
 {
     /// <summary>Chunks before the manifest.</summary>
-    public IEnumerable<(string Cdn, byte[] Bytes)> InUploadOrder => Chunks.Append((ManifestName, Manifest));
+    public IEnumerable<(string Name, byte[] Bytes)> InUploadOrder => Chunks.Append((ManifestName, Manifest));
     /// <summary>
     /// Summed as long so many full windows cannot overflow int.
     /// </summary>

@@ -72,7 +72,7 @@ internal sealed class EpicTokenSession : IEpicAuthorizedRequests
     /// is not, so the caller never has to guess.
     /// </summary>
     /// <exception cref="EpicAuthException">Nothing is stored, the refresh token expired, the refresh was rejected, or rotation could not be persisted.</exception>
-    public async Task<EpicTokens> GetValidAsync(bool forceRefresh, CancellationToken ct)
+    public async Task<EpicTokens> GetValidAsync(bool forceRefresh = false, CancellationToken ct = default)
     {
         // Every read and rotation of _tokens runs under this gate, so concurrent callers never
         // start two refreshes of the same refresh token.
