@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.IO;
 using System.Text.Json;
 using ObdaVel.Notifications;
@@ -549,7 +550,7 @@ internal sealed class EpicDownloads : IStoreDownloads, IStoreInstall, IStoreInst
         // The title counts as running only when it is this Epic title and its activity is not
         // Stopped.
         bool gameRunning = running is { LibrarySource: "Epic" } && string.Equals(running.gameId, job.AppName, StringComparison.Ordinal)
-            && GameMonitor.Instance.ActivityFor(running) != GameActivityState.Stopped;
+            && GameMonitor.Instance.ActivityFor(running) != GameActivity.None;
         if (!EpicUpdateCommit.MayCommit(gameRunning, forLaunch))
         {
             Logger.Instance.Log($"[EpicDownloads] {job.AppName}: the game is running; the update's commit waits for it to exit");
