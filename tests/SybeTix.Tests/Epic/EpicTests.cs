@@ -1,8 +1,12 @@
+using System.Net;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using SybeTix.Services;
 using SybeTix.Services.Downloads.Epic;
+using SybeTix.Services.StoreAccounts;
+using SybeTix.Services.StoreAccounts.Epic;
 using Xunit;
 
 namespace SybeTix.Tests.Epic;
@@ -278,5 +282,92 @@ public class EpicCloudSaveRuleTests
         Assert.Equal(EpicUploadAction.Nothing, EpicCloudSaveRules.DecideUpload("m1", Base("m1"), A));
         Assert.Equal(EpicUploadAction.Upload, EpicCloudSaveRules.DecideUpload("m1", Base("m1"), B));
         Assert.Equal(EpicUploadAction.Ask, EpicCloudSaveRules.DecideUpload("m2", Base("m1"), B));
+    }
+}
+
+public class EpicSignInTests
+{
+    private static EpicTokens Tokens(string access) => new()
+    {
+        AccessToken = access, RefreshToken = "r-" + access, AccountId = "acc",
+        AccessExpiresAt = DateTimeOffset.UtcNow.AddHours(1), RefreshExpiresAt = DateTimeOffset.UtcNow.AddDays(30),
+    };
+
+    [Fact]
+    public async Task A_401_gets_one_refresh_and_one_retry_and_the_rotated_pair_is_saved()
+    {
+        EpicTokens saved = null;
+        var refreshes = 0;
+        var session = new EpicTokenSession(() => Tokens("old"), t => saved = t, () => { },
+            (t, ct) => { refreshes++; return Task.FromResult(Tokens("new")); });
+        var seen = new List<string>();
+
+        var body = await session.SendAuthorizedAsync(() => new HttpRequestMessage(HttpMethod.Get, "https://example.invalid/"),
+            (request, ct) =>
+            {
+                seen.Add(request.Headers.Authorization!.Parameter);
+                return Task.FromResult(new HttpResponseMessage(seen.Count == 1 ? HttpStatusCode.Unauthorized : HttpStatusCode.OK)
+                    { Content = new ByteArrayContent([42]) });
+            }, "library", CancellationToken.None);
+
+        Assert.Equal([42], body);
+        Assert.Equal(["old", "new"], seen);
+        Assert.Equal(1, refreshes);
+        Assert.Equal("new", saved.AccessToken);
+    }
+
+    [Fact]
+    public async Task A_rejected_refresh_asks_for_a_new_sign_in_and_a_transient_one_does_not()
+    {
+        var expired = Tokens("old");
+        expired.AccessExpiresAt = DateTimeOffset.UtcNow;
+        Task<EpicTokens> Fail(LinkFailureReason reason) => Task.FromException<EpicTokens>(new EpicAuthException(reason, "refused"));
+
+        var rejected = await Assert.ThrowsAsync<EpicAuthException>(() =>
+            new EpicTokenSession(() => expired, _ => { }, () => { }, (t, ct) => Fail(EpicAuthClient.Classify(HttpStatusCode.BadRequest))).GetValidAsync());
+        var transient = await Assert.ThrowsAsync<EpicAuthException>(() =>
+            new EpicTokenSession(() => expired, _ => { }, () => { }, (t, ct) => Fail(EpicAuthClient.Classify(HttpStatusCode.ServiceUnavailable))).GetValidAsync());
+
+        Assert.Equal(AccountStatus.TokenExpired, EpicTokenSession.StatusFor(true, rejected));
+        Assert.Equal(AccountStatus.ProviderDown, EpicTokenSession.StatusFor(true, transient));
+    }
+
+    [Fact]
+    public void The_final_page_gives_its_code_and_never_logs_it()
+    {
+        var page = EpicAuthPage.ParseFinalPage("{\"redirectUrl\":\"https://x\",\"authorizationCode\":\"c0de\",\"sid\":null}");
+        Assert.Equal((EpicPageOutcome.Code, "c0de"), (page.Outcome, page.Code));
+        Assert.DoesNotContain("c0de", page.ToString());
+        Assert.Equal(EpicPageOutcome.NoCode, EpicAuthPage.ParseFinalPage("{\"authorizationCode\":null}").Outcome);
+        Assert.Equal(EpicPageOutcome.Unreadable, EpicAuthPage.ParseFinalPage("<html>sign in</html>").Outcome);
+        Assert.True(EpicAuthPage.IsRedirectPage(new Uri("https://www.epicgames.com/id/api/redirect?clientId=x")));
+        Assert.True(EpicAuthPage.IsEpicCookieDomain(".store.EpicGames.com"));
+        Assert.False(EpicAuthPage.IsEpicCookieDomain("notepicgames.com"));
+    }
+}
+
+public class EpicLibraryTests
+{
+    private const string Catalog =
+        "{\"id1\":{\"title\":\"Game\",\"categories\":[{\"path\":\"games\"}],\"customAttributes\":{\"FolderName\":{\"value\":\"G\"}}}," +
+        "\"dlc1\":{\"categories\":[{\"path\":\"addons\"}],\"mainGameItem\":{\"id\":\"id1\"}}}";
+
+    [Fact]
+    public async Task Library_resolves_against_the_catalog_and_keeps_the_cache_of_an_unread_namespace()
+    {
+        var stale = new EpicCatalogEntry("bad", "x", EpicItemKind.Game, "games", "Old", null, null, null, DateTimeOffset.UtcNow.AddDays(-30));
+        var stored = new List<EpicCatalogEntry>();
+        var resolver = new EpicCatalogResolver(() => new() { [("bad", "x")] = stale }, stored.AddRange,
+            (ns, ids, ct) => ns == "bad" ? Task.FromException<byte[]>(new FormatException()) : Task.FromResult(Encoding.UTF8.GetBytes(Catalog)));
+        List<EpicLibraryRecord> records = [new("ns", "id1", "app1"), new("ns", "dlc1", "dlc"), new("bad", "x", "appx"), new("", "y", "appy")];
+
+        var resolution = await resolver.ResolveAsync(EpicLibrary.KeysToResolve(records), CancellationToken.None);
+        var owned = EpicLibrary.BuildOwned(records, resolution.Entries, new Dictionary<string, int> { ["app1"] = 5 }, DateTime.UtcNow, out var counts);
+
+        Assert.Equal((2, 1), (resolution.Fetched, resolution.FailedNamespaces));
+        Assert.Equal(2, stored.Count);
+        Assert.Equal(["app1", "appx"], owned.Select(g => g.ProviderGameId));
+        Assert.Equal(5, owned[0].PlaytimeMinutes);
+        Assert.Equal((1, 1), (counts.Dlc, counts.Incomplete));
     }
 }
