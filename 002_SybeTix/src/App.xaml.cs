@@ -14,6 +14,7 @@ using SybeTix.Navigation;
 using SybeTix.Processes;
 using SybeTix.Services;
 using SybeTix.Settings;
+using SybeTix.Theming;
 using SybeTix.Util;
 using SybeTix.Util.Power;
 using SybeTix.ZDCard;
@@ -74,6 +75,8 @@ namespace SybeTix
             MainWindow = window;
             window.Show();
             InputManager.Instance.StartListening(window);
+            // The accent: the last game's colour, a picked one, or the theme's.
+            DynamicAccentManager.Initialize();
 
             // OEM software off (with its watchdog) while Platform Control holds the TDP; the
             // device's own buttons are read either way.
