@@ -149,6 +149,13 @@ public partial class DownloadsControl : UserControl, INavigationZone
         UpdateSelection(_currentIndex);
     }
 
+    // The same downloads in the same order, each with the same title and a bar only where one
+    // was built: then only the moving parts change, and Repaint covers them.
+    private bool CanUpdateInPlace(List<DownloadQueueRow> fresh) =>
+        fresh.Count > 0 && fresh.Count == _rows.Count && fresh.Count == _rowVisuals.Count
+        && fresh.Select((r, i) => r.Key == _rows[i].Key && r.Title == _rows[i].Title
+                                  && (r.Percent is null) == (_rowVisuals[i].Bar is null)).All(same => same);
+
     // What a scan actually moves between emissions: the operation line, the
     // size, and the bar's value. The art and the rest are fixed for as long
     // as the row is in the queue.
@@ -693,7 +700,7 @@ public partial class DownloadsControl : UserControl, INavigationZone
             options,
             options[0],
             title: row.Title,
-            message: OperationLine(row))
+            body: OperationLine(row))
         {
             OnSelected = chosen =>
             {
