@@ -40,6 +40,8 @@ namespace SybeTix.Controls
         private bool _installWhenShown;
         private bool _shownOnce;
         private bool _installing;
+        // This page started the session the monitor is watching; its events mean nothing otherwise.
+        private bool _launched;
 
         public IVistaNavegable? Navegador { get; set; }
         public Dictionary<Direction, INavigationZone> LinkedZones { get; } = new();
@@ -181,6 +183,7 @@ namespace SybeTix.Controls
                 SetState(LaunchButton.Play);
                 return;
             }
+            _launched = true;
             _chrome.Launch();
             AnimateDetails(LaunchChromeState.Hidden);
             GameMonitor.Instance.StartMonitoring(_game, started);
@@ -270,6 +273,7 @@ namespace SybeTix.Controls
 
         private void OnGameFound(object? sender, GameFoundEventArgs e) => Dispatcher.BeginInvoke(() =>
         {
+            if (!_launched) return;
             _chrome.GameFound();
             statusText.Text = string.Empty;
             Resync("game found");
@@ -277,12 +281,16 @@ namespace SybeTix.Controls
 
         private void OnGameExited(object? sender, GameExitedEventArgs e) => Dispatcher.BeginInvoke(() =>
         {
+            if (!_launched) return;
+            _launched = false;
             if (_chrome.GameExited(IsVisible)) Reverse();
             Resync("game exited");
         });
 
         private void OnMonitoringCancelled(object? sender, MonitoringCancelledEventArgs e) => Dispatcher.BeginInvoke(() =>
         {
+            if (!_launched) return;
+            _launched = false;
             if (_state == LaunchButton.Launching) SetState(LaunchButton.TimedOut);
             if (_chrome.GameExited(IsVisible)) Reverse();
             Resync("monitoring cancelled");
