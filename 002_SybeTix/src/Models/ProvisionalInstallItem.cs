@@ -29,5 +29,5 @@ public class ProvisionalInstallItem : Game
     public override bool IsProvisional => true;
 
     internal static string DefaultImagePath(string fileName) =>
-        Path.Combine(AppContext.BaseDirectory, "Images", fileName);
+        System.IO.Path.Combine(AppContext.BaseDirectory, "Images", fileName);
 }

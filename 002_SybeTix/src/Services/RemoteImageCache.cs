@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net.Http;
 using SybeTix.Util;
 
 namespace SybeTix.Services;

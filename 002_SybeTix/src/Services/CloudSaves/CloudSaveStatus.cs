@@ -36,7 +36,7 @@ public enum CloudSaveState
 /// One game's save-sync verdict plus the provenance behind it. <see cref="Cause"/> is not
 /// shown in the UI; it is written to the diagnostics.
 /// </summary>
-public readonly record struct CloudSaveStatus(CloudSaveState State, DateTime? SyncedAt, string Cause, bool UploadObserved = false)
+public record struct CloudSaveStatus(CloudSaveState State, DateTime? SyncedAt, string Cause, bool UploadObserved = false)
 {
     /// <summary>
     /// No timestamp goes with an unknown verdict; the cause string is the only record of why.

@@ -1,3 +1,4 @@
+using System.IO;
 using SybeTix.Services.StoreAccounts.Models;
 
 namespace SybeTix.Services.StoreAccounts.Xbox;

@@ -128,7 +128,7 @@ public static class XboxInstallLauncher
 
         // The chosen volume is eligible yet has no backing PackageVolume yet: create it. A volume that still
         // won't back degrades to the handoff for THAT reason.
-        if (target != default && InstallTargetRules.Classify(target.Facts).state == InstallTargetState.NeedsSetup)
+        if (target != default && InstallTargetRules.Classify(target.Facts).State == InstallTargetState.NeedsSetup)
         {
             // A NeedsSetup volume is eligible but has no PackageVolume yet; if it cannot be
             // created the install falls back with the reason given, or "volume-unsupported" when
@@ -177,7 +177,7 @@ public static class XboxInstallLauncher
         // Target by reference, not by equality, so two volumes with equal facts still map to their
         // own Target.
         var candidates = InstallTargetRules.Candidates(all.Select(t => t.Facts));
-        var eligible = candidates.Where(f => InstallTargetRules.Classify(f).state != InstallTargetState.Unsupported)
+        var eligible = candidates.Where(f => InstallTargetRules.Classify(f).State != InstallTargetState.Unsupported)
             .Select(f => all.First(t => ReferenceEquals(t.Facts, f))).ToList();
         var offered = InstallTargetRules.OfferedForLog(candidates);
 

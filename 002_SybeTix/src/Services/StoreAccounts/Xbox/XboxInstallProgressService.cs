@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using Windows.ApplicationModel.Store.Preview.InstallControl;
@@ -338,7 +339,7 @@ public static class XboxInstallProgressService
                 // DownloadFlow.OnError decides whether an error state ends the install; otherwise
                 // the state falls through to the branches below.
                 if (status.InstallState == AppInstallState.Error
-                    && DownloadFlow.OnError(invalidated: false) == InstallErrorAction.MarkFailed)
+                    && DownloadFlow.OnError(atStart: false) == InstallErrorAction.MarkFailed)
                 {
                     // The install is marked failed and the checkpoint no longer drives its bar.
                     entry.Failed = true;

@@ -51,7 +51,7 @@ namespace SybeTix.Services.StoreAccounts.Xbox
 		/// <summary>Poster cache for the Recent row's download tiles.</summary>
 		private static readonly RemoteImageCache ArtCache =
 			new("[XboxDownloadArt]", () => AppPaths.OwnedArtCacheDir,
-				allowUpscale: false, minDecode: 2 * 1024 * 1024);
+				keepOnlyLatest: false, maxImageBytes: 2 * 1024 * 1024);
 
 		/// <summary>Installed rows waiting for the game's own tile (see <see cref="CompletingTiles"/>).</summary>
 		private static readonly CompletingTiles Completing = new();
