@@ -1,6 +1,6 @@
-using System.IO;
 using System.Net.Http;
 using SybeTix.Util;
+using System.IO;
 
 namespace SybeTix.Services;
 
