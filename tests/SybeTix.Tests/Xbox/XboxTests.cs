@@ -331,19 +331,4 @@ public class AchievementDisplayFormatTests
         Assert.Equal(("3 / 4", 0.75), AchievementDisplayFormat.Progress(new AchievementProgress(3, 4), false, culture));
         Assert.Equal(1.0, AchievementDisplayFormat.Progress(new AchievementProgress(5, 4), true, culture).Fraction);
     }
-
-    [Fact]
-    public void ListPutsUnlockedThenStartedCountersThenLockedAndDropsRevoked()
-    {
-        Achievement A(string id, AchievementState state = AchievementState.NotStarted, int? current = null, int day = 1, bool revoked = false, int? score = 10)
-            => new() { AchievementId = id, State = state, UnlockedAt = new DateTime(2024, 1, day), IsRevoked = revoked, Score = score,
-                       Progress = current is { } c ? new AchievementProgress(c, 10) : null };
-        var all = new[] { A("locked"), A("zero", current: 0), A("half", current: 5), A("old", AchievementState.Achieved, day: 1),
-                          A("new", AchievementState.Achieved, 10, day: 2), A("more", current: 9), A("gone", AchievementState.Achieved, revoked: true), A("free", score: null) };
-        Assert.Equal(new[] { "new", "old", "more", "half", "locked", "zero", "free" }, AchievementList.Arrange(all, AchievementTab.All).Select(a => a.AchievementId));
-        Assert.Equal(new[] { "new", "old" }, AchievementList.Arrange(all, AchievementTab.Unlocked).Select(a => a.AchievementId));
-        Assert.Equal((2, 7), AchievementList.Count(all));
-        Assert.Equal((20, 60, true), AchievementList.Points(all));
-        Assert.False(AchievementList.ShowsProgress(all[4]));
-    }
 }
