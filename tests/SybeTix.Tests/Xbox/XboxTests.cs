@@ -297,6 +297,22 @@ public class XboxCloudSaveTests
     }
 
     [Fact]
+    public void LaunchTraceOfThePackageTellsSkippedDoneOrSyncing()
+    {
+        const string head = "[BRIDGE] InitializeAsync: Called (Game_1.0.0.0_x64__pub8, more)\r\n";
+        const string start = "[SMS] Transitioning from: Launching to: SyncingCloudSaves\n";
+        const string done = "[SMS] Transitioning from: SyncingCloudSaves to: Completed\n";
+        const string skip = " [CLOUD_SAVES_STATE] Cloud save status is up-to-date. Skipping sync operation.\n";
+        Assert.Equal(XboxLaunchSyncPhase.Done, GamingServicesLaunchTrace.Read(head + start + done, "Game_pub8").Phase);
+        Assert.Equal(XboxLaunchSyncPhase.Syncing, GamingServicesLaunchTrace.Read(head + done + start, "Game_pub8").Phase);
+        var skipped = GamingServicesLaunchTrace.Read(head + skip + done, "Game_pub8");
+        Assert.Equal(XboxLaunchSyncPhase.Skipped, skipped.Phase);
+        Assert.StartsWith("[SMS]", skipped.Evidence);
+        Assert.Equal((XboxLaunchSyncPhase.NotSeen, "trace is another package's"), GamingServicesLaunchTrace.Read(head + done, "Other_pub8"));
+        Assert.False(GamingServicesLaunchTrace.NamesPackage(head, "_pub8"));
+    }
+
+    [Fact]
     public void ExitFlowToastsSyncingThenSyncedAndStopsOnConflict()
     {
         var exit = new DateTime(2026, 1, 1, 12, 0, 0);
