@@ -147,7 +147,7 @@ namespace SybeTix.ViewModels
 
             try
             {
-                var result = await StoreAccountSyncService.LinkAsync(row.Provider, options);
+                var result = await StoreAccountSyncService.LinkAsync(row.Provider, options, CancellationToken.None);
                 if (result.Status == AccountStatus.Linked)
                 {
                     row.DisplayName = result.Account?.DisplayName;

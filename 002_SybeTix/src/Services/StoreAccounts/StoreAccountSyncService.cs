@@ -522,7 +522,7 @@ public static class StoreAccountSyncService
             {
                 // Removing the entry lets a later request fetch again once this one ends, whether
                 // it succeeded, failed, or was cancelled.
-                InFlightAchievements.TryRemove((provider, key), out _);
+                InFlightAchievements.TryRemove((provider, key), out var _);
             }
         });
     }
