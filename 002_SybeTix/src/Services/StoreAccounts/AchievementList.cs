@@ -58,8 +58,6 @@ public static partial class AchievementList
     /// Secret achievements are masked only until they are unlocked.
     /// </summary>
     public static bool IsMasked(Achievement a) => a.IsSecret && !IsUnlocked(a);
-    /// <summary>A locked achievement shows its progress once some has been made toward a positive target.</summary>
-    public static bool ShowsProgress(Achievement a) => !IsUnlocked(a) && a.Progress is { Target: > 0, Current: > 0 };
     /// <summary>Every achievement that is not revoked.</summary>
     public static List<Achievement> Visible(IEnumerable<Achievement> all) => all.Where(a => !a.IsRevoked).ToList();
 }
