@@ -86,6 +86,7 @@ namespace SybeTix
                 device.ReadHidReports();
 
             DriveWatcher = new SDDriveWatcher();
+            StartLibrary(DriveWatcher);
             DriveWatcher.Start();
 
             // Local pipe for companion tools (obdavel_pipe).
