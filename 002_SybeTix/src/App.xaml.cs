@@ -93,6 +93,8 @@ namespace SybeTix
             _pipeServer.Start();
 
             _ = StartPlatformControlAsync();
+            _ = PawnIOTdpNotice.CheckAtStartupAsync();
+            EpicCloudSaveUploads.Register();
             _ = UpdateCheckService.CheckForUpdatesAsync();
             _ = Task.Run(() =>
             {
