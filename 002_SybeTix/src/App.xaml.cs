@@ -94,6 +94,8 @@ namespace SybeTix
             _pipeServer.Start();
 
             _ = StartPlatformControlAsync();
+            _ = PawnIOTdpNotice.CheckAtStartupAsync();
+            EpicCloudSaveUploads.Register();
             _ = UpdateCheckService.CheckForUpdatesAsync();
             _ = Task.Run(() =>
             {
