@@ -96,6 +96,7 @@ namespace SybeTix
             _ = StartPlatformControlAsync();
             _ = PawnIOTdpNotice.CheckAtStartupAsync();
             EpicCloudSaveUploads.Register();
+            ObdaVel.Notifications.CloudSaveExitToasts.Start();
             _ = UpdateCheckService.CheckForUpdatesAsync();
             _ = Task.Run(() =>
             {
