@@ -346,7 +346,7 @@ namespace SybeTix.Controls
                     GameFailedInstall.Remove(_cancelTitle ?? _cancelPfn ?? "?", _cancelPfn, _failedProductId);
                     break;
                 case "uninstall":
-                    GameUninstall.Confirm(_game!, UninstallFrom.Library, _anchor, null);
+                    GameUninstall.Confirm(_game!, UninstallFrom.Tile, _anchor, null);
                     break;
                 case "need_support":
                     // If the browser fails to launch, the error is swallowed and the menu still

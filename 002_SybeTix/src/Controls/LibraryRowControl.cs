@@ -85,6 +85,9 @@ public sealed class LibraryRowControl : StackPanel
     public static readonly RoutedEvent TileOptionsRequestedEvent =
         EventManager.RegisterRoutedEvent("TileOptionsRequested", RoutingStrategy.Bubble,
             typeof(RoutedEventHandler), typeof(LibraryRowControl));
+    // Attached-event accessors, so a parent can listen in XAML (LibraryControl's rowList).
+    public static void AddTileOptionsRequestedHandler(DependencyObject d, RoutedEventHandler h) => (d as UIElement)?.AddHandler(TileOptionsRequestedEvent, h);
+    public static void RemoveTileOptionsRequestedHandler(DependencyObject d, RoutedEventHandler h) => (d as UIElement)?.RemoveHandler(TileOptionsRequestedEvent, h);
     private GameTile? _addTile;
 
     private GameTile CreateGameTile()

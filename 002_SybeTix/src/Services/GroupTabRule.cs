@@ -20,6 +20,12 @@ public static class GroupTabRule
     public const string AppsRule = "{\"tab\":\"apps\"}";
     public const string GamePassRule = "{\"tab\":\"gamepass\"}";
 
+    /// <summary>
+    /// What Of gives for an ordinary group, which claims neither default tab: every rule that is
+    /// not the Apps or Game Pass rule.
+    /// </summary>
+    public const GroupTab All = GroupTab.None;
+
     /// <summary>Which default tab a stored rule claims, if any.</summary>
     public static GroupTab Of(string ruleJson)
     {
