@@ -86,6 +86,7 @@ namespace SybeTix
                 device.ReadHidReports();
 
             DriveWatcher = new SDDriveWatcher();
+            StartLibrary(DriveWatcher);
             DriveWatcher.Start();
 
             // Local pipe for companion tools (obdavel_pipe).
@@ -93,6 +94,8 @@ namespace SybeTix
             _pipeServer.Start();
 
             _ = StartPlatformControlAsync();
+            _ = PawnIOTdpNotice.CheckAtStartupAsync();
+            EpicCloudSaveUploads.Register();
             _ = UpdateCheckService.CheckForUpdatesAsync();
             _ = Task.Run(() =>
             {
