@@ -97,6 +97,8 @@ namespace SybeTix
             _ = PawnIOTdpNotice.CheckAtStartupAsync();
             EpicCloudSaveUploads.Register();
             ObdaVel.Notifications.CloudSaveExitToasts.Start();
+            // The announcement cards (update, what's new, remote, session) start gathering now.
+            _ = Services.Announcements.AnnouncementService.Instance;
             _ = UpdateCheckService.CheckForUpdatesAsync();
             _ = Task.Run(() =>
             {
@@ -139,6 +141,9 @@ namespace SybeTix
         protected override void OnExit(ExitEventArgs e)
         {
             _pipeServer?.Stop();
+            // Background work (library scan, store syncs) is cancelled.
+            BRITEZA.PlatformControl.Managers.AppStatusManager.DeviceClose();
+            Services.StoreAccounts.StoreAccountSyncService.NotifyShutdown();
             InputManager.Instance.Close();
             SystemPowerNotifications.Stop();
             DriveWatcher?.Dispose();
