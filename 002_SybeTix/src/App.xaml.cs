@@ -96,6 +96,7 @@ namespace SybeTix
             _ = StartPlatformControlAsync();
             _ = PawnIOTdpNotice.CheckAtStartupAsync();
             EpicCloudSaveUploads.Register();
+            StartStores();
             _ = UpdateCheckService.CheckForUpdatesAsync();
             _ = Task.Run(() =>
             {
@@ -138,6 +139,7 @@ namespace SybeTix
         protected override void OnExit(ExitEventArgs e)
         {
             _pipeServer?.Stop();
+            StopStores();
             InputManager.Instance.Close();
             SystemPowerNotifications.Stop();
             DriveWatcher?.Dispose();
