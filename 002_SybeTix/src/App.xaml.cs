@@ -87,6 +87,7 @@ namespace SybeTix
 
             DriveWatcher = new SDDriveWatcher();
             StartLibrary(DriveWatcher);
+            StartDownloads();
             DriveWatcher.Start();
 
             // Local pipe for companion tools (obdavel_pipe).
