@@ -41,6 +41,9 @@ namespace SybeTix
             _batteryTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
             _batteryTimer.Tick += (_, _) => UpdateBattery();
             _batteryTimer.Start();
+
+            // The first view is home.
+            CambiarVista(new Views.MainView(this));
         }
 
         // -----------------------------------------------------------------------------------------
