@@ -87,6 +87,7 @@ namespace SybeTix
 
             DriveWatcher = new SDDriveWatcher();
             StartLibrary(DriveWatcher);
+            StartDownloads();
             DriveWatcher.Start();
 
             // Local pipe for companion tools (obdavel_pipe).
@@ -97,6 +98,9 @@ namespace SybeTix
             _ = PawnIOTdpNotice.CheckAtStartupAsync();
             EpicCloudSaveUploads.Register();
             ObdaVel.Notifications.CloudSaveExitToasts.Start();
+            StartStores();
+            // Epic saves a closed launcher left behind are uploaded (the providers are registered now).
+            _ = Task.Run(() => EpicCloudSaveUploads.CheckAtStartupAsync(CancellationToken.None));
             // The announcement cards (update, what's new, remote, session) start gathering now.
             _ = Services.Announcements.AnnouncementService.Instance;
             _ = UpdateCheckService.CheckForUpdatesAsync();
@@ -141,6 +145,7 @@ namespace SybeTix
         protected override void OnExit(ExitEventArgs e)
         {
             _pipeServer?.Stop();
+            StopStores();
             // Background work (library scan, store syncs) is cancelled.
             BRITEZA.PlatformControl.Managers.AppStatusManager.DeviceClose();
             Services.StoreAccounts.StoreAccountSyncService.NotifyShutdown();
