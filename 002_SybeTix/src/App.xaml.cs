@@ -87,6 +87,7 @@ namespace SybeTix
 
             DriveWatcher = new SDDriveWatcher();
             StartLibrary(DriveWatcher);
+            StartXbox();
             DriveWatcher.Start();
 
             // Local pipe for companion tools (obdavel_pipe).
