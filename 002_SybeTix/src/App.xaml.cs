@@ -87,6 +87,7 @@ namespace SybeTix
 
             DriveWatcher = new SDDriveWatcher();
             StartLibrary(DriveWatcher);
+            StartDownloads();
             StartXbox();
             DriveWatcher.Start();
 
@@ -97,6 +98,7 @@ namespace SybeTix
             _ = StartPlatformControlAsync();
             _ = PawnIOTdpNotice.CheckAtStartupAsync();
             EpicCloudSaveUploads.Register();
+            ObdaVel.Notifications.CloudSaveExitToasts.Start();
             _ = UpdateCheckService.CheckForUpdatesAsync();
             _ = Task.Run(() =>
             {
