@@ -90,6 +90,8 @@ namespace SybeTix.Views
 
             Controls.GameTile.ItemHovered -= GameTile_ItemHovered;
             bumperPillNavigationControl.FilterClicked -= BumperPillNavigationControl_FilterClicked;
+            // Views are not shown again once replaced, so the model leaves the library and store events.
+            ViewModel.Dispose();
         }
 
         /// <summary>
