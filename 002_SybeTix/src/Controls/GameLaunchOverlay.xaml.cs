@@ -14,6 +14,7 @@ using SybeTix.Models;
 using SybeTix.Navigation;
 using SybeTix.Processes;
 using SybeTix.Services;
+using SybeTix.Services.Downloads.Epic;
 using SybeTix.Services.StoreAccounts;
 using SybeTix.Sound;
 using SybeTix.Util;
@@ -166,20 +167,22 @@ namespace SybeTix.Controls
             SetState(LaunchButton.Launching);
             statusText.Text = string.Empty;
             Process? started = null;
+            string? notice = null;
             bool ok;
             try
             {
-                (ok, started) = await StartAsync(_game);
+                (ok, started, notice) = await StartAsync(_game);
             }
             catch (Exception ex)
             {
                 Logger.Instance.LogError($"{LogTag} launch of '{_game.DisplayTitle}' failed: {ex.Message}");
                 ok = false;
             }
+            statusText.Text = notice ?? string.Empty;
             if (!ok)
             {
                 SoundsManager.Play("error");
-                statusText.Text = L("app_launch_failed_title", "Not available yet");
+                if (notice == null) statusText.Text = L("app_launch_failed_title", "Not available yet");
                 SetState(LaunchButton.Play);
                 return;
             }
@@ -191,30 +194,34 @@ namespace SybeTix.Controls
         }
 
         /// <summary>
-        /// Starts the game the way its store does: Steam and Epic through their clients' launch URIs,
+        /// Starts the game the way its store does: an Epic copy ObdaVel installed through
+        /// <see cref="EpicLaunchPreparer"/>'s plan, Steam and Epic through their clients' launch URIs,
         /// Xbox through its AppsFolder entry, anything else from its stored path and arguments.
+        /// The notice is the line to show (a refusal's reason, an offline start).
         /// </summary>
-        private static async Task<(bool Ok, Process? Started)> StartAsync(Game game)
+        private static async Task<(bool Ok, Process? Started, string? Notice)> StartAsync(Game game)
         {
             switch (game.LibrarySource)
             {
+                case "Epic" when EpicLaunchRule.IsObdaVelCopy(game.LibrarySource, game.InstalledBy):
+                    return await StartEpicCopyAsync(game);
                 case "Steam" when !string.IsNullOrEmpty(game.gameId):
-                    return (await ProtocolHandoff.LaunchAsync(LogTag, "steam", new[] { $"steam://rungameid/{game.gameId}" }, allowShellFallback: true), null);
+                    return (await ProtocolHandoff.LaunchAsync(LogTag, "steam", new[] { $"steam://rungameid/{game.gameId}" }, allowShellFallback: true), null, null);
                 case "Epic" when !string.IsNullOrEmpty(game.gameId):
                     return (await ProtocolHandoff.LaunchAsync(LogTag, "epic",
-                        new[] { $"com.epicgames.launcher://apps/{Uri.EscapeDataString(game.gameId)}?action=launch&silent=true" }, allowShellFallback: true), null);
+                        new[] { $"com.epicgames.launcher://apps/{Uri.EscapeDataString(game.gameId)}?action=launch&silent=true" }, allowShellFallback: true), null, null);
                 case "Xbox" when !string.IsNullOrEmpty(game.PackageFamilyId):
                     string target = $@"shell:AppsFolder\{game.PackageFamilyId}!{(string.IsNullOrEmpty(game.PackageappId) ? "App" : game.PackageappId)}";
                     Process.Start(new ProcessStartInfo { FileName = "explorer.exe", Arguments = target, UseShellExecute = true });
                     Logger.Instance.Log($"{LogTag} '{game.DisplayTitle}' → {target}");
-                    return (true, null);
+                    return (true, null, null);
             }
 
             var options = LaunchOptionsCodec.Decode(game.Path);
             if (string.IsNullOrEmpty(options.ExePath) || !File.Exists(options.ExePath))
             {
                 Logger.Instance.LogError($"{LogTag} exe not found for '{game.DisplayTitle}': {options.ExePath}");
-                return (false, null);
+                return (false, null, null);
             }
             var process = Process.Start(new ProcessStartInfo
             {
@@ -224,7 +231,35 @@ namespace SybeTix.Controls
                 UseShellExecute = true
             });
             Logger.Instance.Log($"{LogTag} '{game.DisplayTitle}' → {options.ExePath} args:'{options.Arguments}' pid={process?.Id}");
-            return (process != null, options.TreatLaunchedAsGame ? process : null);
+            return (process != null, options.TreatLaunchedAsGame ? process : null, null);
+        }
+
+        /// <summary>
+        /// An Epic game ObdaVel installed has no Epic launcher behind it: its exe starts with the
+        /// arguments the preparer's plan gives (signed in, with a ticket, or bare and offline).
+        /// </summary>
+        private static async Task<(bool Ok, Process? Started, string? Notice)> StartEpicCopyAsync(Game game)
+        {
+            var plan = await EpicLaunchPreparer.PrepareAsync(new EpicLaunchRequest
+            {
+                Folder = game.InstallFolder,
+                AppName = game.gameId,
+                OwnershipTokenDirectory = EpicOwnershipTokenFile.DirectoryUnder(AppPaths.UserDataRoot),
+                Locale = CultureInfo.CurrentUICulture.Name,
+                Log = line => Logger.Instance.Log(line),
+            }, StoreAccountManager.Get(StoreProvider.Epic) as IEpicLaunchAccount, CancellationToken.None);
+
+            if (plan.Decision.Mode == EpicLaunchMode.Refused)
+                return (false, null, L(EpicLaunchMessages.RefusalKey(plan.Decision.Reason), "This game can't start right now."));
+
+            var start = new ProcessStartInfo { FileName = plan.Executable, WorkingDirectory = plan.WorkingDirectory ?? string.Empty, UseShellExecute = false };
+            foreach (var arg in plan.Arguments ?? Array.Empty<string>()) start.ArgumentList.Add(arg);
+            var process = Process.Start(start);
+            Logger.Instance.Log($"{LogTag} '{game.DisplayTitle}' Epic {plan.Decision.Mode} → {Path.GetFileName(plan.Executable)} pid={process?.Id}");
+            string? notice = plan.Decision.Mode == EpicLaunchMode.Bare
+                ? string.Join("  ", EpicLaunchMessages.BareNoticeKeys(plan.Decision.Reason).Select(k => L(k, k)))
+                : null;
+            return (process != null, process, notice);
         }
 
         /// <summary>Hands the install of an owned title to its store's client.</summary>
