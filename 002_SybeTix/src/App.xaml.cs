@@ -87,6 +87,7 @@ namespace SybeTix
 
             DriveWatcher = new SDDriveWatcher();
             StartLibrary(DriveWatcher);
+            StartDownloads();
             DriveWatcher.Start();
 
             // Local pipe for companion tools (obdavel_pipe).
@@ -97,6 +98,7 @@ namespace SybeTix
             _ = PawnIOTdpNotice.CheckAtStartupAsync();
             EpicCloudSaveUploads.Register();
             ObdaVel.Notifications.CloudSaveExitToasts.Start();
+            StartStores();
             _ = UpdateCheckService.CheckForUpdatesAsync();
             _ = Task.Run(() =>
             {
@@ -139,6 +141,7 @@ namespace SybeTix
         protected override void OnExit(ExitEventArgs e)
         {
             _pipeServer?.Stop();
+            StopStores();
             InputManager.Instance.Close();
             SystemPowerNotifications.Stop();
             DriveWatcher?.Dispose();
