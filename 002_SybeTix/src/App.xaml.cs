@@ -99,6 +99,7 @@ namespace SybeTix
             _ = PawnIOTdpNotice.CheckAtStartupAsync();
             EpicCloudSaveUploads.Register();
             ObdaVel.Notifications.CloudSaveExitToasts.Start();
+            StartStores();
             _ = UpdateCheckService.CheckForUpdatesAsync();
             _ = Task.Run(() =>
             {
@@ -141,6 +142,7 @@ namespace SybeTix
         protected override void OnExit(ExitEventArgs e)
         {
             _pipeServer?.Stop();
+            StopStores();
             InputManager.Instance.Close();
             SystemPowerNotifications.Stop();
             DriveWatcher?.Dispose();
