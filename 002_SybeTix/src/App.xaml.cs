@@ -88,6 +88,7 @@ namespace SybeTix
             DriveWatcher = new SDDriveWatcher();
             StartLibrary(DriveWatcher);
             StartDownloads();
+            StartXbox();
             DriveWatcher.Start();
 
             // Local pipe for companion tools (obdavel_pipe).
