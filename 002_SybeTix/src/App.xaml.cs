@@ -88,6 +88,9 @@ namespace SybeTix
             DriveWatcher = new SDDriveWatcher();
             StartLibrary(DriveWatcher);
             StartDownloads();
+            // A Steam install whose folder has settled re-enumerates the library.
+            SteamUpdateWatcher.Instance.LibraryRefreshRequested +=
+                () => _ = GameLibraryOrchestrator.Instance.RefreshAfterRunningScanAsync("steam install settled");
             StartXbox();
             DriveWatcher.Start();
 
