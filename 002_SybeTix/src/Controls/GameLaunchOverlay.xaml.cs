@@ -181,7 +181,8 @@ namespace SybeTix.Controls
             statusText.Text = notice ?? string.Empty;
             if (!ok)
             {
-                SoundsManager.Play("error");
+                // An empty notice is the player's own cancel (a prompt before the launch): no error.
+                if (notice != string.Empty) SoundsManager.Play("error");
                 if (notice == null) statusText.Text = L("app_launch_failed_title", "Not available yet");
                 SetState(LaunchButton.Play);
                 return;
@@ -240,6 +241,29 @@ namespace SybeTix.Controls
         /// </summary>
         private static async Task<(bool Ok, Process? Started, string? Notice)> StartEpicCopyAsync(Game game)
         {
+            // Epic's launcher would install the redistributables and sync the saves; here ObdaVel does.
+            var prereq = await EpicPrerequisiteRunner.EnsureAsync(new EpicPrerequisiteRequest
+            {
+                Folder = game.InstallFolder,
+                AppName = game.gameId,
+                ObdaVelCopy = true,
+                Ask = (outcome, code, _) => AskPrerequisiteAsync(game.DisplayTitle, outcome, code),
+                Log = line => Logger.Instance.Log(line),
+            }, new EpicPrerequisiteDeps(), CancellationToken.None);
+            if (!prereq.Proceed) return (false, null, string.Empty);
+            var notices = new List<string>();
+            if (prereq.RestartNeeded) notices.Add(L(EpicPrerequisiteMessages.RestartNeeded, "Restart after playing."));
+
+            var account = StoreAccountManager.Get(StoreProvider.Epic) as IEpicLaunchAccount;
+            if (account is { HasStoredLink: true })
+            {
+                var save = await EpicCloudSaveSync.BeforeLaunchAsync(
+                    EpicCloudSaveUploads.RequestFor(game.gameId, game.DisplayTitle, obdaVelCopy: true),
+                    new EpicCloudSaveDeps { Source = new EpicCloudSaveSource(account) }, CancellationToken.None);
+                if (!save.Proceed) return (false, null, string.Empty);
+                if (save.NoticeKey != null) notices.Add(L(save.NoticeKey, save.NoticeKey));
+            }
+
             var plan = await EpicLaunchPreparer.PrepareAsync(new EpicLaunchRequest
             {
                 Folder = game.InstallFolder,
@@ -247,7 +271,7 @@ namespace SybeTix.Controls
                 OwnershipTokenDirectory = EpicOwnershipTokenFile.DirectoryUnder(AppPaths.UserDataRoot),
                 Locale = CultureInfo.CurrentUICulture.Name,
                 Log = line => Logger.Instance.Log(line),
-            }, StoreAccountManager.Get(StoreProvider.Epic) as IEpicLaunchAccount, CancellationToken.None);
+            }, account, CancellationToken.None);
 
             if (plan.Decision.Mode == EpicLaunchMode.Refused)
                 return (false, null, L(EpicLaunchMessages.RefusalKey(plan.Decision.Reason), "This game can't start right now."));
@@ -256,10 +280,31 @@ namespace SybeTix.Controls
             foreach (var arg in plan.Arguments ?? Array.Empty<string>()) start.ArgumentList.Add(arg);
             var process = Process.Start(start);
             Logger.Instance.Log($"{LogTag} '{game.DisplayTitle}' Epic {plan.Decision.Mode} → {Path.GetFileName(plan.Executable)} pid={process?.Id}");
-            string? notice = plan.Decision.Mode == EpicLaunchMode.Bare
-                ? string.Join("  ", EpicLaunchMessages.BareNoticeKeys(plan.Decision.Reason).Select(k => L(k, k)))
-                : null;
-            return (process != null, process, notice);
+            if (plan.Decision.Mode == EpicLaunchMode.Bare)
+                notices.AddRange(EpicLaunchMessages.BareNoticeKeys(plan.Decision.Reason).Select(k => L(k, k)));
+            return (process != null, process, notices.Count > 0 ? string.Join("  ", notices) : null);
+        }
+
+        /// <summary>After a failed redistributable install: retry, play anyway, or cancel (closing the prompt cancels).</summary>
+        private static Task<EpicPrerequisiteChoice> AskPrerequisiteAsync(string title, EpicPrerequisiteOutcome outcome, int? code)
+        {
+            var tcs = new TaskCompletionSource<EpicPrerequisiteChoice>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Application.Current.Dispatcher.InvokeAsync(() =>
+            {
+                var items = new System.Collections.ObjectModel.ObservableCollection<ComboOption>
+                {
+                    new() { Id = nameof(EpicPrerequisiteChoice.Retry), Texto = L(EpicPrerequisiteMessages.Retry, "Retry") },
+                    new() { Id = nameof(EpicPrerequisiteChoice.PlayAnyway), Texto = L(EpicPrerequisiteMessages.PlayAnyway, "Play anyway") },
+                    new() { Id = nameof(EpicPrerequisiteChoice.Cancel), Texto = L(EpicPrerequisiteMessages.Cancel, "Cancel") },
+                };
+                string body = string.Format(L(EpicPrerequisiteMessages.ReasonKey(outcome), "{0}"), code?.ToString(CultureInfo.InvariantCulture) ?? "-");
+                var box = new MessageBoxOverlay(items, items[0], string.Format(L(EpicPrerequisiteMessages.FailedTitle, "{0}"), title), body);
+                box.OnSelected = item => tcs.TrySetResult(item is ComboBoxItemX x && Enum.TryParse(x.id, out EpicPrerequisiteChoice c) ? c : EpicPrerequisiteChoice.Cancel);
+                box.Unloaded += (_, _) => tcs.TrySetResult(EpicPrerequisiteChoice.Cancel);
+                MainWindow.Instance.ShowOverlay(box, previousVisible: false);
+                NavigationManager.Instance.PushOverlay(box);
+            });
+            return tcs.Task;
         }
 
         /// <summary>Hands the install of an owned title to its store's client.</summary>
