@@ -371,3 +371,49 @@ public class EpicLibraryTests
         Assert.Equal((1, 1), (counts.Dlc, counts.Incomplete));
     }
 }
+
+public class EpicInstallTests
+{
+    private sealed class Location(byte[] body) : IEpicAuthorizedRequests
+    {
+        public Task<byte[]> SendAuthorizedAsync(Func<HttpRequestMessage> build,
+            Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>> send, string step, CancellationToken ct) => Task.FromResult(body);
+    }
+
+    private sealed class Cdn(Dictionary<string, byte[]> files) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(files.TryGetValue(request.RequestUri!.AbsoluteUri, out var body)
+                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) }
+                : new HttpResponseMessage(HttpStatusCode.NotFound));
+    }
+
+    [Fact]
+    public async Task An_install_rebuilds_the_files_from_their_chunks_and_an_uninstall_removes_them()
+    {
+        var game = Encoding.UTF8.GetBytes("game data");
+        var built = EpicSaveWriter.Build([new EpicSaveFileInput("Bin/data.pak", game)], "App", DateTime.UtcNow, "", "");
+        var hash = Convert.ToHexString(SHA1.HashData(built.Manifest)).ToLowerInvariant();
+        var cdn = new Dictionary<string, byte[]> { ["https://cdn.test/App/m.manifest"] = built.Manifest };
+        foreach (var (path, bytes) in built.Chunks) cdn["https://cdn.test/App/" + path] = bytes;
+        var location = Encoding.UTF8.GetBytes($"{{\"elements\":[{{\"buildVersion\":\"b1\",\"hash\":\"{hash}\",\"manifests\":[{{\"uri\":\"https://cdn.test/App/m.manifest\"}}]}}]}}");
+        var root = Directory.CreateTempSubdirectory("epic-install").FullName;
+        var target = Path.Combine(root, "Game");
+        try
+        {
+            var result = await EpicDownloadEngine.InstallAsync(new EpicInstallRequest
+            {
+                Namespace = "ns", CatalogItemId = "item", AppName = "App", TargetFolder = target, Requests = new Location(location),
+            }, CancellationToken.None, new EpicDownloadOptions { Handler = new Cdn(cdn), FreeSpace = _ => long.MaxValue, ForbiddenRoots = () => [] });
+
+            Assert.True(result.Succeeded, result.Detail);
+            Assert.Equal(game, File.ReadAllBytes(Path.Combine(target, "Bin", "data.pak")));
+            Assert.Equal(hash, EpicInstalledGames.ReadRecord(target).ManifestHash);
+            Assert.False(File.Exists(EpicInstallFiles.StateOf(target)));
+
+            var removed = EpicDownloadEngine.Uninstall(target, "App");
+            Assert.Equal((1, true), (removed.FilesRemoved, removed.FolderRemoved));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+}
