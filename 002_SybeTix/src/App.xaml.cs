@@ -88,6 +88,7 @@ namespace SybeTix
             DriveWatcher = new SDDriveWatcher();
             StartLibrary(DriveWatcher);
             StartDownloads();
+            StartXbox();
             DriveWatcher.Start();
 
             // Local pipe for companion tools (obdavel_pipe).
@@ -99,6 +100,10 @@ namespace SybeTix
             EpicCloudSaveUploads.Register();
             ObdaVel.Notifications.CloudSaveExitToasts.Start();
             StartStores();
+            // Epic saves a closed launcher left behind are uploaded (the providers are registered now).
+            _ = Task.Run(() => EpicCloudSaveUploads.CheckAtStartupAsync(CancellationToken.None));
+            // The announcement cards (update, what's new, remote, session) start gathering now.
+            _ = Services.Announcements.AnnouncementService.Instance;
             _ = UpdateCheckService.CheckForUpdatesAsync();
             _ = Task.Run(() =>
             {
@@ -142,6 +147,9 @@ namespace SybeTix
         {
             _pipeServer?.Stop();
             StopStores();
+            // Background work (library scan, store syncs) is cancelled.
+            BRITEZA.PlatformControl.Managers.AppStatusManager.DeviceClose();
+            Services.StoreAccounts.StoreAccountSyncService.NotifyShutdown();
             InputManager.Instance.Close();
             SystemPowerNotifications.Stop();
             DriveWatcher?.Dispose();
