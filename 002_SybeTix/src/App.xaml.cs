@@ -100,6 +100,10 @@ namespace SybeTix
             EpicCloudSaveUploads.Register();
             ObdaVel.Notifications.CloudSaveExitToasts.Start();
             StartStores();
+            // Epic saves a closed launcher left behind are uploaded (the providers are registered now).
+            _ = Task.Run(() => EpicCloudSaveUploads.CheckAtStartupAsync(CancellationToken.None));
+            // The announcement cards (update, what's new, remote, session) start gathering now.
+            _ = Services.Announcements.AnnouncementService.Instance;
             _ = UpdateCheckService.CheckForUpdatesAsync();
             _ = Task.Run(() =>
             {
@@ -143,6 +147,9 @@ namespace SybeTix
         {
             _pipeServer?.Stop();
             StopStores();
+            // Background work (library scan, store syncs) is cancelled.
+            BRITEZA.PlatformControl.Managers.AppStatusManager.DeviceClose();
+            Services.StoreAccounts.StoreAccountSyncService.NotifyShutdown();
             InputManager.Instance.Close();
             SystemPowerNotifications.Stop();
             DriveWatcher?.Dispose();
