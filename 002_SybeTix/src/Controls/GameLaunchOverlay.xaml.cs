@@ -14,6 +14,7 @@ using SybeTix.Models;
 using SybeTix.Navigation;
 using SybeTix.Processes;
 using SybeTix.Services;
+using SybeTix.Services.CloudSaves;
 using SybeTix.Services.Downloads.Epic;
 using SybeTix.Services.StoreAccounts;
 using SybeTix.Sound;
@@ -43,6 +44,9 @@ namespace SybeTix.Controls
         private bool _installing;
         // This page started the session the monitor is watching; its events mean nothing otherwise.
         private bool _launched;
+        // While the launch waits, a store still syncing the game's saves says so on the page.
+        private System.Windows.Threading.DispatcherTimer? _syncPoll;
+        private DateTime _pressedAt;
 
         public IVistaNavegable? Navegador { get; set; }
         public Dictionary<Direction, INavigationZone> LinkedZones { get; } = new();
@@ -164,6 +168,7 @@ namespace SybeTix.Controls
                 return;
             }
             SoundsManager.Play("select");
+            _pressedAt = DateTime.Now;
             SetState(LaunchButton.Launching);
             statusText.Text = string.Empty;
             Process? started = null;
@@ -191,6 +196,7 @@ namespace SybeTix.Controls
             _chrome.Launch();
             AnimateDetails(LaunchChromeState.Hidden);
             GameMonitor.Instance.StartMonitoring(_game, started);
+            StartSyncPoll();
             Logger.Instance.Log(_chrome.Describe($"{LogTag} launched '{_game.DisplayTitle}'"));
         }
 
@@ -376,6 +382,28 @@ namespace SybeTix.Controls
             Resync("monitoring cancelled");
         });
 
+        /// <summary>
+        /// Steam and Xbox sync a game's saves as it starts; while the launch waits on that, the page
+        /// shows it rather than a launch that seems stuck.
+        /// </summary>
+        private void StartSyncPoll()
+        {
+            if (CloudSaveKey.For(_game.LibrarySource, _game.gameId, _game.PackageFamilyId) is not { } key) return;
+            _syncPoll?.Stop();
+            _syncPoll = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            _syncPoll.Tick += async (_, _) =>
+            {
+                if (_state != LaunchButton.Launching) { _syncPoll?.Stop(); return; }
+                var pressedAt = _pressedAt;
+                var (syncing, cause) = await Task.Run(() => (CloudSaveStatusService.IsSyncingForLaunch(key, pressedAt, out string c), c));
+                if (_state != LaunchButton.Launching || syncing == (statusText.Text.Length > 0)) return;
+                // Logged on each change only, not every poll.
+                statusText.Text = syncing ? L("cloudsave_syncing", "Syncing saves…") : string.Empty;
+                Logger.Instance.Log($"{LogTag} '{_game.DisplayTitle}' cloud sync at launch: {(syncing ? "running" : "done")} ({cause})");
+            };
+            _syncPoll.Start();
+        }
+
         private void Reverse()
         {
             AnimateDetails(LaunchChromeState.Shown);
@@ -419,6 +447,7 @@ namespace SybeTix.Controls
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
+            _syncPoll?.Stop();
             GameMonitor.Instance.GameFound -= OnGameFound;
             GameMonitor.Instance.GameExited -= OnGameExited;
             GameMonitor.Instance.MonitoringCancelled -= OnMonitoringCancelled;
