@@ -98,7 +98,7 @@ namespace SybeTix
             _pipeServer = new PipeServer();
             _pipeServer.Start();
 
-            _ = StartPlatformControlAsync();
+            _ = Task.Run(StartPlatformControlAsync);
             _ = PawnIOTdpNotice.CheckAtStartupAsync();
             EpicCloudSaveUploads.Register();
             ObdaVel.Notifications.CloudSaveExitToasts.Start();

@@ -106,7 +106,8 @@ namespace SybeTix.Devices
         public void StartDetection()
         {
             if (IsRecognizedDevice) DeviceConnected?.Invoke(_device);
-            if (_device == AcerAtlasOem.DeviceName) AcerAtlasOem.RestoreFirmwarePowerLimitsAtStartup(true);
+            // The restore waits for PerformanceManager.Ready (up to 30 s), so it runs on a worker.
+            if (_device == AcerAtlasOem.DeviceName) Task.Run(() => AcerAtlasOem.RestoreFirmwarePowerLimitsAtStartup(true));
         }
 
         public void StopDetection()
