@@ -20,6 +20,23 @@ public static class GameCancelDownload
 
     public static void Confirm(string pfn, string title, CancelFrom from, INavigationZone anchor, string productId, Action<bool>? onDone = null)
     {
+        ConfirmFor(title, anchor, () =>
+        {
+            // Noted before the cancel call, so the queue already knows this cancel came from here
+            // when the cancellation happens.
+            DownloadQueue.DownloadQueueService.NoteCancelledHere("Xbox", productId, pfn);
+            return DownloadFlow.OnConfirmed(title, pfn, from, (p, t) => XboxInstallProgressService.Cancel(p, t, productId), s => Logger.Instance.Log(s));
+        }, "The download is no longer under ObdaVel's control. Use the Xbox app to stop it.", onDone);
+    }
+
+    /// <summary>
+    /// The same confirmation for a download the caller cancels itself: <paramref name="cancel"/>
+    /// runs on confirm and says whether the cancel took effect; <paramref name="failedBody"/> is the
+    /// failure toast's text where the string table has none.
+    /// </summary>
+    public static void ConfirmFor(string title, INavigationZone? anchor, Func<bool> cancel,
+        string failedBody = "The download is no longer under ObdaVel's control.", Action<bool>? onDone = null)
+    {
         var options = new ObservableCollection<ComboOption>
         {
             new ComboOption { Id = "confirm", Texto = LocalizationManager.GetString("context_menu_cancel_install") ?? "Cancel install" },
@@ -41,52 +58,17 @@ public static class GameCancelDownload
             if (item is not ComboBoxItemX selected || selected.id != "confirm")
                 return;
 
-            // Noted before the cancel call, so the queue already knows this cancel came from here
-            // when the cancellation happens.
-            DownloadQueue.DownloadQueueService.NoteCancelledHere("Xbox", productId, pfn);
-            var cancelled = DownloadFlow.OnConfirmed(title, pfn, from, (p, t) => XboxInstallProgressService.Cancel(p, t, productId), s => Logger.Instance.Log(s));
+            var cancelled = cancel();
             // The overlays close whatever the outcome, before any failure toast, so the toast
-            // shows over the surface the cancel was asked from.
+            // shows over the surface the cancel was asked from. A null anchor closes every overlay.
             MainWindow.Instance.HideOverlaysToAnchor(anchor);
             if (!cancelled)
-                ObdaVel.Notifications.ToastManager.Show(LocalizationManager.GetString("cancel_install_failed_title") ?? "Could not cancel", LocalizationManager.GetString("cancel_install_failed_body") ?? "The download is no longer under ObdaVel's control. Use the Xbox app to stop it.", null, 3500);
+                ObdaVel.Notifications.ToastManager.Show(LocalizationManager.GetString("cancel_install_failed_title") ?? "Could not cancel", LocalizationManager.GetString("cancel_install_failed_body") ?? failedBody, null, 3500);
             // onDone runs after the overlays have closed and gets whether the cancel took effect.
             onDone?.Invoke(cancelled);
         };
 
         // The overlay is both shown and pushed so that navigation input reaches it.
-        MainWindow.Instance.ShowOverlay(overlay, false);
-        NavigationManager.Instance.PushOverlay(overlay);
-    }
-
-    /// <summary>
-    /// The same confirmation for a download the caller cancels itself: <paramref name="cancel"/>
-    /// runs on confirm and says whether the cancel took effect.
-    /// </summary>
-    public static void ConfirmFor(string title, INavigationZone? anchor, Func<bool> cancel)
-    {
-        var options = new ObservableCollection<ComboOption>
-        {
-            new ComboOption { Id = "confirm", Texto = LocalizationManager.GetString("context_menu_cancel_install") ?? "Cancel install" },
-            new ComboOption { Id = "cancel", Texto = LocalizationManager.GetString("cancel") ?? "Cancel" }
-        };
-        var overlay = new MessageBoxOverlay(
-            options,
-            options[1],
-            String.Format(LocalizationManager.GetString("cancel_install_confirm_title"), title),
-            LocalizationManager.GetString("cancel_install_confirm_body"));
-
-        overlay.OnSelected = item =>
-        {
-            if (item is not ComboBoxItemX selected || selected.id != "confirm")
-                return;
-            var cancelled = cancel();
-            // A null anchor closes every overlay.
-            MainWindow.Instance.HideOverlaysToAnchor(anchor);
-            if (!cancelled)
-                ObdaVel.Notifications.ToastManager.Show(LocalizationManager.GetString("cancel_install_failed_title") ?? "Could not cancel", LocalizationManager.GetString("cancel_install_failed_body") ?? "The download is no longer under ObdaVel's control.", null, 3500);
-        };
-
         MainWindow.Instance.ShowOverlay(overlay, false);
         NavigationManager.Instance.PushOverlay(overlay);
     }
