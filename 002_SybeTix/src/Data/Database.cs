@@ -575,22 +575,24 @@ CREATE TABLE IF NOT EXISTS EpicCatalog (
         /// <summary>
         /// Applies a full scan: scanned games are inserted or brought up to date and marked
         /// installed; installed internal-storage rows the scan did not find are marked not
-        /// installed, as are rows on an inserted card it did not find. Rows on a card that is not
-        /// inserted are left as they are. Returns how many rows changed install state.
+        /// installed. Card rows are the card scan's (<see cref="ApplyCardScanResultsDiff"/>), as the
+        /// full scan skips removable drives, and games added by hand are found by no scanner: both
+        /// are left as they are. Returns how many rows changed install state.
         /// </summary>
-        public static int ApplyScanResultsDiff(List<Game> scanned, IReadOnlySet<string> insertedCardIds)
+        public static int ApplyScanResultsDiff(List<Game> scanned)
         {
             using var conn = Open();
             using var tx = conn.BeginTransaction();
             var seen = new HashSet<long>();
             int changes = UpsertScanned(conn, tx, scanned, null, seen);
 
-            var installed = Query(conn, tx, "SELECT dbId, CardId FROM Games WHERE InstalledDevice = 1 AND IsContainerChild = 0;",
-                r => (DbId: Long(r, "dbId") ?? 0, CardId: Str(r, "CardId")));
+            var installed = Query(conn, tx, "SELECT dbId, CardId, LibrarySource, gameId FROM Games WHERE InstalledDevice = 1 AND IsContainerChild = 0;",
+                r => (DbId: Long(r, "dbId") ?? 0, CardId: Str(r, "CardId"), Source: Str(r, "LibrarySource"), GameId: Str(r, "gameId")));
             foreach (var row in installed)
             {
                 if (seen.Contains(row.DbId)) continue;
-                if (!string.IsNullOrEmpty(row.CardId) && (insertedCardIds == null || !insertedCardIds.Contains(row.CardId))) continue;
+                if (!string.IsNullOrEmpty(row.CardId)) continue;
+                if (string.Equals(row.Source, "Manual", StringComparison.OrdinalIgnoreCase) && ManualGameIdentity.IsManual(row.GameId)) continue;
                 changes += Exec(conn, tx, "UPDATE Games SET InstalledDevice = 0 WHERE dbId = @dbId;", ("@dbId", row.DbId));
             }
             tx.Commit();
@@ -617,7 +619,8 @@ CREATE TABLE IF NOT EXISTS EpicCatalog (
             return changes;
         }
 
-        // Inserts or refreshes each scanned game (matched on store and store id) and records the rows it touched.
+        // Inserts or refreshes each scanned game (matched on store and store id) and records the rows it touched;
+        // where and by whom a game is installed are the scan's (an Epic copy ObdaVel installed launches its own way).
         private static int UpsertScanned(SQLiteConnection conn, SQLiteTransaction tx, List<Game> scanned, string cardId, HashSet<long> seen)
         {
             int changes = 0;
@@ -651,9 +654,9 @@ CREATE TABLE IF NOT EXISTS EpicCatalog (
                     "UPDATE Games SET PackageFamilyId = COALESCE(NULLIF(@PackageFamilyId, ''), PackageFamilyId), " +
                     "PackageappId = COALESCE(NULLIF(@PackageappId, ''), PackageappId), Path = COALESCE(@Path, Path), " +
                     "InstallFolder = COALESCE(@InstallFolder, InstallFolder), StoreId = COALESCE(@StoreId, StoreId), " +
-                    "InstalledAt = CASE WHEN InstalledDevice = 0 THEN @Now ELSE InstalledAt END, " +
+                    "InstalledAt = CASE WHEN InstalledDevice = 0 THEN @Now ELSE InstalledAt END, InstalledBy = @InstalledBy, " +
                     "CardId = CASE WHEN @CardId IS NULL THEN CardId ELSE @CardId END, InstalledDevice = 1 WHERE dbId = @dbId;",
-                    ("@PackageFamilyId", g.PackageFamilyId), ("@PackageappId", g.PackageappId), ("@Path", g.Path),
+                    ("@PackageFamilyId", g.PackageFamilyId), ("@PackageappId", g.PackageappId), ("@Path", g.Path), ("@InstalledBy", g.InstalledBy),
                     ("@InstallFolder", g.InstallFolder), ("@StoreId", g.StoreId), ("@Now", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),
                     ("@CardId", cardId), ("@dbId", row.DbId));
             }

@@ -1,8 +1,11 @@
 using System.Data.SQLite;
+using System.Text.Json;
 using SybeTix.Data;
+using SybeTix.Services.Downloads.Epic;
 using SybeTix.Models;
 using SybeTix.Services.StoreAccounts;
 using SybeTix.Services.StoreAccounts.Models;
+using SybeTix.Util;
 using Xunit;
 
 namespace SybeTix.Tests.Data;
@@ -38,22 +41,64 @@ public class DatabaseTests : IDisposable
     }
 
     [Fact]
-    public void ScanDiffAddsUpdatesAndRemovesButLeavesAbsentCards()
+    public void ScanDiffAddsUpdatesAndRemovesButLeavesCardAndHandAddedRows()
     {
         DatabaseHelper.AddGame(G(1, "10", "Kept"));
         DatabaseHelper.AddGame(G(2, "20", "Gone"));
         DatabaseHelper.AddGame(G(3, "30", "On card", card: "CARD1"));
+        DatabaseHelper.AddGame(G(4, ManualGameIdentity.Prefix + "ab", "By hand", "Manual"));
+        DatabaseHelper.AddGame(G(5, "77", "Steam shortcut", "Manual"));   // shortcuts are scanned: gone when not found
 
         var kept = G(0, "10", "Kept"); kept.Path = @"D:\kept.exe";
-        int changes = DatabaseHelper.ApplyScanResultsDiff(new List<Game> { kept, G(0, "40", "New") }, new HashSet<string>());
+        int changes = DatabaseHelper.ApplyScanResultsDiff(new List<Game> { kept, G(0, "40", "New") });
 
-        Assert.Equal(2, changes);                                   // one insert, one row no longer installed
-        Assert.Equal(new[] { "Kept", "New", "On card" }, DatabaseHelper.GetAllGames().Select(g => g.Title));
+        Assert.Equal(3, changes);                                   // one insert, two rows no longer installed
+        Assert.Equal(new[] { "By hand", "Kept", "New", "On card" }, DatabaseHelper.GetAllGames().Select(g => g.Title));
         Assert.Equal(@"D:\kept.exe", DatabaseHelper.FindGameByStoreKey("steam", "10").Path);
         Assert.False(DatabaseHelper.InstalledGameExists("Steam", "20"));
 
         Assert.Equal(1, DatabaseHelper.ApplyCardScanResultsDiff("CARD1", new List<Game>()));
         Assert.False(DatabaseHelper.InstalledGameExists("Steam", "30"));
+    }
+
+    [Fact]
+    public void AnEpicCopyObdaVelInstalledIsFoundOnItsDriveAndReplacesTheLauncherRow()
+    {
+        var temp = Directory.CreateTempSubdirectory("epic-drive").FullName;
+        string root = Path.Combine(temp, "D");
+        // A folder as the engine leaves it: the game, its saved manifest and install record, and
+        // while it is unfinished its download state too.
+        string Install(string name, bool unfinished)
+        {
+            string folder = EpicInstallFolderRule.TargetFor(root, name);
+            Directory.CreateDirectory(EpicInstallFiles.FolderOf(folder));
+            File.WriteAllText(Path.Combine(folder, "Game.exe"), "");
+            File.WriteAllBytes(EpicInstallFiles.ManifestOf(folder), [1]);
+            var record = new EpicInstallRecord(EpicInstalledGames.RecordFormat, name, "ns", "item", name, "b1", "", "", 17, "Game.exe", "",
+                1, 1, null, [], "", "", "", DateTimeOffset.UtcNow);
+            EpicInstallFiles.WriteAtomic(EpicInstallFiles.RecordOf(folder), JsonSerializer.SerializeToUtf8Bytes(record, EpicInstallFiles.Json));
+            if (unfinished) new EpicDownloadStateFile { AppName = name }.Write(EpicInstallFiles.StateOf(folder));
+            return folder;
+        }
+        try
+        {
+            string folder = Install("App", false);
+            Install("Paused", true);
+            var launcher = G(1, "App", "Game", "Epic"); launcher.Path = "com.epicgames.launcher://apps/App?action=launch&silent=true";
+            DatabaseHelper.AddGame(launcher);
+
+            var found = Assert.Single(EpicInstalledGames.Find([root]));
+            Assert.Empty(EpicInstalledGames.DropLauncherCopies([launcher], g => g.gameId, [found], out _));
+            // The row EpicDownloads.GameForAsync makes of it (that class needs the app's queue and toasts).
+            var copy = new Game { Title = "Game", gameId = found.Record.AppName, LibrarySource = "Epic", InstallFolder = found.Folder,
+                Path = found.ExecutablePath, InstalledBy = EpicInstalledGames.InstalledByObdaVel };
+            DatabaseHelper.ApplyScanResultsDiff(new List<Game> { copy });
+
+            var row = DatabaseHelper.FindGameByStoreKey("Epic", "App");
+            Assert.True(EpicLaunchRule.IsObdaVelCopy(row.LibrarySource, row.InstalledBy));
+            Assert.Equal((folder, Path.Combine(folder, "Game.exe")), (row.InstallFolder, row.Path));
+        }
+        finally { Directory.Delete(temp, true); }
     }
 
     [Fact]
