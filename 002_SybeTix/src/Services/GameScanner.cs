@@ -13,6 +13,9 @@ using Windows.Storage;
 using Windows.UI.ViewManagement;
 using SybeTix.Data;
 using SybeTix.Models;
+using SybeTix.Services.DownloadQueue;
+using SybeTix.Services.Downloads.Epic;
+using SybeTix.Services.Steam;
 using SybeTix.Util;
 using SybeTix.ZDCard;
 
@@ -339,6 +342,8 @@ namespace SybeTix.Services
             try
             {
                 List<string> steamLibraries = GetSteamLibraryPaths();
+                // The catalog is told which games these libraries hold (once per change, on the thread pool).
+                SteamGameReportService.ReportInstalled(steamLibraries.Where(Wanted));
 
                 foreach (var libraryPath in steamLibraries.Where(Wanted))
                 {
@@ -1089,6 +1094,14 @@ namespace SybeTix.Services
                     }
 
                 }
+
+                // Copies ObdaVel installed (ObdaVel\Epic on each drive, with their install record) have no
+                // launcher manifest: each becomes a row, and a launcher entry of the same app gives way to it.
+                var ours = EpicInstalledGames.Find(ReadyDriveRoots().Where(Wanted), line => Logger.Instance.Log(line),
+                    app => DownloadQueueService.IsHeldForFlush("Epic", app));
+                epicGames = EpicInstalledGames.DropLauncherCopies(epicGames, g => g.gameId, ours, out _);
+                foreach (var install in ours)
+                    epicGames.Add(await LoadGameMetadata(await EpicDownloads.GameForAsync(install)));
             }
             catch (Exception ex)
             {

@@ -11,6 +11,8 @@ using SybeTix.Navigation;
 using SybeTix.Processes;
 using SybeTix.Services.Containers;
 using SybeTix.Services.DownloadQueue;
+using SybeTix.Services.Downloads;
+using SybeTix.Services.Downloads.Epic;
 using SybeTix.Services.StoreAccounts;
 using SybeTix.Services.StoreAccounts.Models;
 using SybeTix.Services.StoreAccounts.Steam;
@@ -37,8 +39,24 @@ public static class GameUninstall
     private static readonly Dictionary<StoreProvider, System.Func<string, string, Task<bool>>> Removers = new Dictionary<StoreProvider, System.Func<string, string, Task<bool>>>
     {
         [StoreProvider.Xbox] = XboxPackageWatcher.UninstallAsync,
-        [StoreProvider.Steam] = SteamUninstallLauncher.UninstallAsync
+        [StoreProvider.Steam] = SteamUninstallLauncher.UninstallAsync,
+        [StoreProvider.Epic] = EpicDownloads.Instance.UninstallAsync
     };
+
+    /// <summary>
+    /// The store and key a removal goes to: Xbox and Steam by <see cref="StoreKeyRule"/>, an Epic copy
+    /// ObdaVel installed by its app name (only those are removed here).
+    /// </summary>
+    private static bool TryGetKey(Game game, out StoreProvider provider, out string key)
+    {
+        if (EpicLaunchRule.IsObdaVelCopy(game.LibrarySource, game.InstalledBy) && !string.IsNullOrEmpty(game.gameId))
+        {
+            provider = StoreProvider.Epic;
+            key = game.gameId;
+            return true;
+        }
+        return StoreKeyRule.TryGetKey(game.LibrarySource, game.PackageFamilyId, game.gameId, out provider, out key);
+    }
 
     /// <summary>
     /// Whether this row may offer uninstalling at all, before a context menu prints it.
@@ -49,7 +67,7 @@ public static class GameUninstall
         {
             return false;
         }
-        if (!StoreKeyRule.TryGetKey(game.LibrarySource, game.PackageFamilyId, game.gameId, out StoreProvider provider, out string key))
+        if (!TryGetKey(game, out StoreProvider provider, out string key))
         {
             return false;
         }
@@ -70,18 +88,19 @@ public static class GameUninstall
         IStoreAccountProvider accountSource = StoreAccountManager.Get(source);
         // A store with no account provider gets default capabilities, and UninstallFlow then
         // decides whether that still allows the entry.
-        StoreCapabilities capabilities = accountSource?.Capabilities ?? default;
+        StoreCapabilities capabilities = StoreDownloads.Effective(provider, accountSource?.Capabilities ?? default);
         // A whId of 0 or less never counts as running, even if the monitor's current id happens to
         // be 0.
         bool runningNow = game.whId > 0
             && GameMonitor.Instance.MonitoringStarted()
             && GameMonitor.Instance.CurrentGameWhId == game.whId;
         // A removal that is already in progress suppresses the offer. Xbox checks both its install
-        // progress and the package watcher; Steam checks the download queue.
+        // progress and the package watcher; Steam checks the download queue, Epic its own queue and removals.
         bool removalBusy = provider == StoreProvider.Xbox
             ? XboxInstallProgressService.ForPackage(key) != null || XboxPackageWatcher.IsBusy(key)
             : provider == StoreProvider.Steam
-                && DownloadQueueService.LiveRowFor("Steam", key) != null;
+                ? DownloadQueueService.LiveRowFor("Steam", key) != null
+                : provider == StoreProvider.Epic && EpicDownloads.Instance.HasOperation(key);
         return UninstallFlow.ShowUninstall(installed, publisherListed, capabilities, runningNow, removalBusy);
     }
 
@@ -120,7 +139,7 @@ public static class GameUninstall
         {
             parentDisplayName = GameContainerService.DisplayNameOfContainer(game.gameId) ?? game.DisplayTitle;
         }
-        if (!StoreKeyRule.TryGetKey(game.LibrarySource, game.PackageFamilyId, game.gameId, out StoreProvider provider, out string key)
+        if (!TryGetKey(game, out StoreProvider provider, out string key)
             || !Removers.TryGetValue(provider, out System.Func<string, string, Task<bool>> remove))
         {
             // A game that maps to no key or to no registered remover closes without a prompt.
@@ -202,8 +221,8 @@ public static class GameUninstall
         {
             return;
         }
-        string refusal = provider == StoreProvider.Steam
-            ? SteamUninstallLauncher.LastRefusalFor(key) : null;
+        string refusal = provider == StoreProvider.Steam ? SteamUninstallLauncher.LastRefusalFor(key)
+            : provider == StoreProvider.Epic ? EpicDownloads.Instance.LastUninstallRefusal(key) : null;
         string body = LocalizationManager.GetString(refusal ?? "uninstall_failed_body") ?? "The game could not be removed";
         ToastManager.Show(
             LocalizationManager.GetString("uninstall_failed_title") ?? "Could not remove the game",
