@@ -1,6 +1,7 @@
 using SybeTix.Services;
 using SybeTix.Services.Containers;
 using SybeTix.Services.StoreAccounts;
+using SybeTix.Services.StoreAccounts.Xbox;
 using SybeTix.Util;
 using SybeTix.ZDCard;
 
@@ -11,7 +12,8 @@ namespace SybeTix
         /// <summary>
         /// Sets the library going before the drive watcher starts: the card facts come from the
         /// watcher, the container map refresh and the boot scan start, a card is scanned when its
-        /// drive arrives, and the views read the library again when a card comes or goes.
+        /// drive arrives (and a card that is not NTFS is told it cannot take Xbox installs), and the
+        /// views read the library again when a card comes or goes.
         /// </summary>
         private static void StartLibrary(SDDriveWatcher watcher)
         {
@@ -20,6 +22,7 @@ namespace SybeTix
             InstallReconciler.EnsureCardsKnownAsync = () => CardDetection.EnsureKnownAsync("install reconciler");
             InstallReconciler.Start();
             watcher.DriveArrived += drive => _ = ScanCardAsync(watcher, drive);
+            watcher.DriveArrived += XboxCardFormatNotice.OnDriveArrived;
             watcher.CardRemoved += cardId =>
             {
                 SDCardState.NotifyRemoved(cardId);
@@ -27,7 +30,7 @@ namespace SybeTix
             };
 
             GameContainerService.StartRefresh();
-            // The boot scan diffs against the inserted cards, so it runs once they are known.
+            // The boot scan runs once the inserted cards are known, so the views it refreshes show their games.
             _ = Task.Run(async () =>
             {
                 await CardDetection.EnsureKnownAsync("boot scan");
