@@ -37,7 +37,7 @@ namespace SybeTix.ViewModels
         /// <summary>Raised when the owned titles behind the grid may have changed (a store sync).</summary>
         public event Action OwnedEntriesChanged;
 
-        /// <summary>Raised when the filtered games must be read again (group change or library scan).</summary>
+        /// <summary>Raised when the filtered games must be read again (group change, library scan or an enriched game).</summary>
         public event Action FilteredViewInvalidated;
         private int _selectedIndex = 0;
         private ICollectionView _filteredGames;
@@ -157,6 +157,7 @@ namespace SybeTix.ViewModels
             };
 
             GameLibraryOrchestrator.Instance.LibraryChanged += OnLibraryChanged;
+            GameLibraryOrchestrator.Instance.GameEnriched += OnGameEnriched;
             StoreAccountSyncService.StatusChanged += OnStoreStatusChanged;
             if (group != null) ApplyGroupSelection(group);
         }
@@ -250,11 +251,34 @@ namespace SybeTix.ViewModels
             FilteredViewInvalidated?.Invoke();
         }
 
+        /// <summary>
+        /// A game got its server metadata: its row is read again in place, so an open library shows
+        /// the enriched title and art without waiting for the next scan.
+        /// </summary>
+        private void OnGameEnriched(Game enriched)
+        {
+            var dispatcher = System.Windows.Application.Current?.Dispatcher;
+            if (dispatcher != null && !dispatcher.CheckAccess())
+            {
+                dispatcher.BeginInvoke(() => OnGameEnriched(enriched));
+                return;
+            }
+
+            if (string.IsNullOrEmpty(enriched?.gameId)) return;
+            int i = AllGamesList.ToList().FindIndex(g => g.gameId == enriched.gameId
+                && string.Equals(g.LibrarySource, enriched.LibrarySource, StringComparison.OrdinalIgnoreCase));
+            var fresh = i < 0 ? null : DatabaseHelper.FindGameByStoreKey(enriched.LibrarySource, enriched.gameId);
+            if (fresh == null) return;
+            AllGamesList[i] = fresh;
+            FilteredViewInvalidated?.Invoke();
+        }
+
         private void OnStoreStatusChanged(StoreProvider provider, AccountStatus status) => OwnedEntriesChanged?.Invoke();
 
         public void Dispose()
         {
             GameLibraryOrchestrator.Instance.LibraryChanged -= OnLibraryChanged;
+            GameLibraryOrchestrator.Instance.GameEnriched -= OnGameEnriched;
             StoreAccountSyncService.StatusChanged -= OnStoreStatusChanged;
         }
 
