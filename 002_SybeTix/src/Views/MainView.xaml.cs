@@ -93,7 +93,10 @@ namespace SybeTix.Views
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             Input.InputManager.Instance.OnGamepadAction += InputManager_OnGamepadAction;
-            Navigation.NavigationManager.Instance.FocusCurrentZone();
+            // An overlay pushed before the view loaded (the first-run onboarding) keeps the focus and
+            // the hint bar; closing it focuses this view's zone.
+            if (Navigation.NavigationManager.Instance.PeekOverlay() == null)
+                Navigation.NavigationManager.Instance.FocusCurrentZone();
 
             Controls.GameTile.ItemHovered += GameTile_ItemHovered;
             Controls.GameTile.ItemClicked += GameTile_ItemClicked;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Windows;
 using SybeTix.Deki;
 using SybeTix.Interface;
 
@@ -13,6 +14,8 @@ namespace SybeTix.Controls.Onboarding
     {
         int DecisionNumber { get; }
         IReadOnlyList<DekiClip> DekiClips { get; }
+        /// <summary>Where the host's Deki player draws this page's clips, in the host canvas's coordinates.</summary>
+        Rect DekiZone { get; }
         event Action RequestNext;
         event Action RequestBack;
     }

@@ -191,6 +191,12 @@ namespace SybeTix.Controls.Onboarding
         private void ApplyPage(IOnboardingPage page)
         {
             PageHost.Content = page;
+            // The player sizes its surface from its own width, so it is given the page's zone.
+            var zone = page.DekiZone;
+            Canvas.SetLeft(DekiView, zone.X);
+            Canvas.SetTop(DekiView, zone.Y);
+            DekiView.Width = zone.Width;
+            DekiView.Height = zone.Height;
             page.FocusFirst();
             UpdateProgress(page.DecisionNumber);
         }
