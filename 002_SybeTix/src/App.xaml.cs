@@ -50,6 +50,9 @@ namespace SybeTix
             base.OnStartup(e);
             InitializeLogger();
             Logger.Instance.Log($"[App] Startup v{AppVersion}");
+            // Data an older portable install kept beside the exe is copied to %LOCALAPPDATA%\ObdaVel
+            // before anything opens the database.
+            AppDataMigrator.MigrateLegacyDataIfNeeded();
 
             // Settings first: the language, and everything PlatformControl reads, come from them.
             ConfigureSettingsJson();
