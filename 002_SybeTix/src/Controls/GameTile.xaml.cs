@@ -217,14 +217,9 @@ namespace SybeTix.Controls
 
         public void FocusItem() => BringIntoView();
 
+        // A tap arrives as the mouse-up touch is promoted to; after a drag TouchScroll marks that
+        // mouse-up handled, so panning a row over a tile does not open it.
         private void Root_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) => Clicked();
-
-        private void Root_TouchUp(object sender, TouchEventArgs e)
-        {
-            // Handled, so the touch is not promoted to a second (mouse) click.
-            e.Handled = true;
-            Clicked();
-        }
 
         private void Clicked()
         {
