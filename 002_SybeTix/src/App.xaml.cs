@@ -173,11 +173,13 @@ namespace SybeTix
 
         /// <summary>
         /// Makes settings.json (SettingsManager) the settings PlatformControl reads through
-        /// ZDAppSettings (ProfileRuntime.Global). Runs before SettingsManager.Load.
+        /// ZDAppSettings (ProfileRuntime.Global), and SettingsManager's load, set and save the ones
+        /// ZDAppSettings runs (ProfileRuntime.Mutate saves through them). Runs before SettingsManager.Load.
         /// </summary>
         public static void ConfigureSettingsJson()
         {
             ZDAppSettings.SetProvider(() => SettingsManager.Settings as IAppSettings);
+            ZDAppSettings.SetActions(SettingsManager.Load, s => SettingsManager.Settings = (AppSettings)s, SettingsManager.Save);
         }
     }
 }

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace SybeTix.Tests.PlatformControl;
 
+[Collection("ZDAppSettings")]
 public class ProfileRuntimeTests
 {
     /// <summary>An IAppSettings that keeps every property in a dictionary.</summary>
@@ -27,7 +28,9 @@ public class ProfileRuntimeTests
         global.TDPMode = "balanced";
         global.TDPVal = 15;
         global.EnabledLossless = false;
-        ZDAppSettings.Set(global);
+        int saves = 0;
+        ZDAppSettings.SetProvider(() => global);
+        ZDAppSettings.SetActions(() => { }, _ => { }, () => saves++);
         ProfileRuntime.CurrentOverride = new GameOverrides { TDPVal = 12, EnabledBoost = true };
         ProfileRuntime.ProfileLayer = new GameOverrides { TDPVal = 18, EnabledLossless = true };
         ProfileRuntime.UserDeviationLayer = new GameOverrides { TDPVal = 20 };
@@ -40,7 +43,7 @@ public class ProfileRuntimeTests
             Assert.Equal(18, ProfileRuntime.Effective.TDPVal);
 
             ProfileRuntime.Mutate(g => g.TDPMode = "silent", ov => ov.TDPVal = 10);
-            Assert.Equal(("silent", 10), (global.TDPMode, ProfileRuntime.CurrentOverride.TDPVal));
+            Assert.Equal(("silent", 10, 1), (global.TDPMode, ProfileRuntime.CurrentOverride.TDPVal, saves));
         }
         finally
         {

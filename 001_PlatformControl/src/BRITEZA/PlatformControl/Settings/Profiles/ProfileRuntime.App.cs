@@ -26,7 +26,7 @@ public static partial class ProfileRuntime
 
     /// <summary>
     /// Changes a setting: the global action runs on the global settings, and the per-game action
-    /// on the running game's override when there is one. The caller saves.
+    /// on the running game's override when there is one; then the settings are saved.
     /// </summary>
     public static void Mutate(Action<IAppSettings> global, Action<GameOverrides> perGame)
     {
@@ -35,6 +35,7 @@ public static partial class ProfileRuntime
             global(Global);
             if (CurrentOverride is { } ov) perGame(ov);
         }
+        ZDAppSettings.Save();
     }
 
     /// <summary>
