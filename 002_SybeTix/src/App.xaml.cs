@@ -60,6 +60,8 @@ namespace SybeTix
                 Logger.Instance.LogError($"[App] language '{SettingsManager.Settings.Language}' unknown, following Windows: {ex.Message}");
                 LocalizationManager.SetCulture("windows");
             }
+            // The saved theme's palette and icons, before the first window reads them.
+            ThemeManager.ApplyTheme(SettingsManager.Settings.Theme);
 
             Session = new SessionManager();
 
@@ -74,6 +76,8 @@ namespace SybeTix
             var window = new MainWindow();
             MainWindow = window;
             window.Show();
+            if (SettingsManager.Settings.PlayIntroVideo)
+                window.PlayBootVideo(SettingsManager.Settings.BootVideo);
             InputManager.Instance.StartListening(window);
             // The accent: the last game's colour, a picked one, or the theme's.
             DynamicAccentManager.Initialize();

@@ -2,10 +2,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using SybeTix.Input;
 using SybeTix.Interface;
 using SybeTix.Navigation;
+using SybeTix.Settings;
 using SybeTix.Util;
 
 namespace SybeTix
@@ -25,6 +27,9 @@ namespace SybeTix
         /// </summary>
         public event EventHandler OverlayClosed;
 
+        /// <summary>Raised each time an overlay is added on top of the view.</summary>
+        public event EventHandler OverlayShown;
+
         public bool OverlayOpen => overlayHost.Children.Count > 0;
 
         private readonly DispatcherTimer _batteryTimer;
@@ -42,8 +47,75 @@ namespace SybeTix
             _batteryTimer.Tick += (_, _) => UpdateBattery();
             _batteryTimer.Start();
 
+            ApplyBackground();
             // The first view is home.
             CambiarVista(new Views.MainView(this));
+        }
+
+        // -----------------------------------------------------------------------------------------
+        // Backdrop and boot video
+        // -----------------------------------------------------------------------------------------
+
+        /// <summary>
+        /// The single background on every screen: the picture the settings name (Background,
+        /// through BackgroundLibrary.Resolve); with none, the views show the game's own art.
+        /// </summary>
+        public void ApplyBackground()
+        {
+            string path = BackgroundLibrary.Resolve(SettingsManager.Settings?.Background);
+            BitmapImage image = null;
+            try
+            {
+                if (path != null)
+                {
+                    image = new BitmapImage();
+                    image.BeginInit();
+                    image.CacheOption = BitmapCacheOption.OnLoad;
+                    image.UriSource = new Uri(path, UriKind.Absolute);
+                    image.EndInit();
+                    image.Freeze();
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"[MainWindow] background '{path}' failed: {ex.Message}");
+                image = null;
+            }
+            backdropImage.Source = image;
+        }
+
+        /// <summary>
+        /// Plays the boot video over the window: the selection through
+        /// BootVideoLibrary.ResolveSelection, the built-in video when that answers null; nothing
+        /// when there is no video.
+        /// </summary>
+        public void PlayBootVideo(string selection)
+        {
+            string path = BootVideoLibrary.ResolveSelection(selection, "[MainWindow] BootVideo", "; playing the built-in video").videoPath
+                          ?? BootVideoLibrary.ResolveBuiltInVideo();
+            if (path == null)
+            {
+                Logger.Instance.Log("[MainWindow] BootVideo - no video to play");
+                return;
+            }
+            bootVideo.Source = new Uri(path, UriKind.Absolute);
+            bootVideo.Visibility = Visibility.Visible;
+            bootVideo.Play();
+        }
+
+        private void BootVideo_Ended(object sender, RoutedEventArgs e) => EndBootVideo();
+
+        private void BootVideo_Failed(object sender, ExceptionRoutedEventArgs e)
+        {
+            Logger.Instance.LogError($"[MainWindow] BootVideo failed: {e.ErrorException?.Message}");
+            EndBootVideo();
+        }
+
+        private void EndBootVideo()
+        {
+            bootVideo.Stop();
+            bootVideo.Source = null;
+            bootVideo.Visibility = Visibility.Collapsed;
         }
 
         // -----------------------------------------------------------------------------------------
@@ -95,6 +167,7 @@ namespace SybeTix
             overlay.Opacity = 0;
             overlayHost.Children.Add(overlay);
             overlay.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)));
+            OverlayShown?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>

@@ -1,16 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using BRITEZA.PlatformControl.Settings.Profiles;
 using ObdaVel.Navigation;
 using SybeTix.Input;
 using SybeTix.Interface;
 using SybeTix.Localization;
 using SybeTix.Navigation;
+using SybeTix.Settings;
 using SybeTix.Theming;
 using SybeTix.Util;
 using SybeTix.ViewModels;
@@ -46,6 +49,56 @@ namespace SybeTix.Controls
             _items = this.FindLogicalChildren<SettingRowCtrl>().Cast<INavigableItem>().ToList();
             Loaded += OnLoaded;
             Unloaded += OnUnloaded;
+
+            // The rows save their setting (SettingRowCtrl); these hand the saved value on.
+            op00.ValueChangedExternally += v => ThemeManager.ApplyTheme(v as string);
+            op01.ValueChangedExternally += v => DynamicAccentManager.SetDynamicEnabled((bool)v);
+            op04.ValueChangedExternally += v => DynamicAccentManager.SetGlowEnabled((bool)v);
+            ctrl_03.Command = new RelayCommand<object>(_ => DynamicAccentManager.ResetToThemeDefault());
+            op10.ValueChangedExternally += _ => MainWindow.Instance?.ApplyBackground();
+            ctrl_09.Command = new RelayCommand<object>(_ => ImportInto(BackgroundLibrary.AllowedExtensions,
+                "settings_background_browse_title", BackgroundLibrary.IsInManagedFolder, BackgroundLibrary.CopyIntoManagedAsync, true,
+                name =>
+                {
+                    ProfileRuntime.Mutate(g => ((AppSettings)g).Background = name, _ => { });
+                    MainWindow.Instance?.ApplyBackground();
+                }));
+            ctrl_06.Command = new RelayCommand<object>(_ => ImportInto(BootVideoLibrary.AllowedExtensions,
+                "settings_boot_video_browse_title", BootVideoLibrary.IsInManagedFolder, BootVideoLibrary.CopyIntoManagedAsync, false,
+                name => ProfileRuntime.Mutate(g => ((AppSettings)g).BootVideo = name, _ => { })));
+        }
+
+        /// <summary>
+        /// Add a picture or a video: the file picked joins the managed folder (copied in, or taken
+        /// as it is when it already lives there) and becomes the saved selection; the lists then
+        /// reload with it selected.
+        /// </summary>
+        private void ImportInto(string[] extensions, string titleKey, Func<string, bool> inManagedFolder,
+            Func<string, Task<string>> copyIn, bool pictureHint, Action<string> select)
+        {
+            var browser = new FileBrowserOverlay(extensions, titleKey, isPickerMode: true, showSettingsHint: pictureHint);
+            browser.OnFileSelected = async path =>
+            {
+                browser.SetBusy(true);
+                try
+                {
+                    string name = inManagedFolder(path) ? Path.GetFileName(path) : await copyIn(path);
+                    MainWindow.Instance.HideOverlay();
+                    select(name);
+                    if (_vm != null)
+                    {
+                        await _vm.RefreshBackgroundOptionsAsync();
+                        await _vm.RefreshBootVideoOptionsAsync();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Instance.LogError($"[CustomizationSettingControl] import '{path}' failed: {ex.Message}");
+                    browser.SetBusy(false);
+                }
+            };
+            MainWindow.Instance.ShowOverlay(browser, replaceStack: false);
+            NavigationManager.Instance.PushOverlay(browser);
         }
 
         private void OnLoaded(object sender, RoutedEventArgs e)

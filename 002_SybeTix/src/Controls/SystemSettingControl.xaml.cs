@@ -1,10 +1,14 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Windows.Controls;
+using BRITEZA.PlatformControl.Managers;
 using SybeTix.Input;
 using SybeTix.Interface;
 using SybeTix.Localization;
+using SybeTix.Services;
 using SybeTix.Util;
+using SybeTix.ViewModels;
 using SybeTix.Views;
 
 namespace SybeTix.Controls
@@ -32,6 +36,42 @@ namespace SybeTix.Controls
             _items = this.FindLogicalChildren<SettingRowCtrl>()
                         .Cast<INavigableItem>()
                         .ToList();
+
+            // Turning ControlTDP on re-checks the PawnIO driver the TDP needs.
+            op04.ValueChangedExternally += async v =>
+            {
+                if (v is true && await PawnIOTdpNotice.CheckAfterEnableAsync("settings"))
+                    PawnIOTdpNotice.ShowDialog();
+            };
+            ctrl_03.Command = new RelayCommand<object>(_ => UpdateRow_Activated());
+            RefreshUpdateRow();
+        }
+
+        /// <summary>
+        /// The version UpdateCheckService found, with a button for its download; with none found,
+        /// this build's version and a button that checks again.
+        /// </summary>
+        private void RefreshUpdateRow()
+        {
+            var info = UpdateCheckService.LastUpdateInfo;
+            bool available = AppStatusManager.AppUpdateAvailable && !string.IsNullOrEmpty(info?.DownloadUrl);
+            updateText.Text = available
+                ? string.Format(LocalizationManager.GetString("settings_update_available") ?? "ObdaVel {0} is available", info.Version)
+                : string.Format(LocalizationManager.GetString("settings_update_version") ?? "ObdaVel {0}", App.AppVersion);
+            ctrl_03.Content = LocalizationManager.GetString(available ? "settings_update_download" : "settings_update_check");
+        }
+
+        private async void UpdateRow_Activated()
+        {
+            var info = UpdateCheckService.LastUpdateInfo;
+            if (AppStatusManager.AppUpdateAvailable && !string.IsNullOrEmpty(info?.DownloadUrl))
+            {
+                try { Process.Start(new ProcessStartInfo(info.DownloadUrl) { UseShellExecute = true }); }
+                catch (Exception ex) { Logger.Instance.LogError($"[SystemSettingControl] update download '{info.DownloadUrl}': {ex.Message}"); }
+                return;
+            }
+            await UpdateCheckService.CheckForUpdatesAsync();
+            RefreshUpdateRow();
         }
 
         /// <summary>

@@ -60,6 +60,13 @@ public class AppSettings : IAppSettings
     public string CustomAccentHex { get; set; } = "";
     public bool EnableAccentGlow { get; set; } = true;
 
+    /// <summary>Id of the theme in ThemeManager.Themes ("dark" or "light").</summary>
+    public string Theme { get; set; } = "dark";
+    /// <summary>BackgroundLibrary selection: "dynamic" (the game's art), a managed file name or a path.</summary>
+    public string Background { get; set; } = "dynamic";
+    /// <summary>BootVideoLibrary selection: empty (the built-in video), a managed file name, "random" or a folder.</summary>
+    public string BootVideo { get; set; } = "";
+
     /// <summary>The OEM Game Bar widget stands in for Pulse; cleared by --restore-oem-widget.</summary>
     public bool PulseIsOemGameBarWidget { get; set; }
 

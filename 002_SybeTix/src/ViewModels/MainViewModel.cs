@@ -5,6 +5,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using SybeTix.Data;
 using SybeTix.Models;
+using SybeTix.Settings;
 using SybeTix.Util;
 
 namespace SybeTix.ViewModels
@@ -76,11 +77,12 @@ namespace SybeTix.ViewModels
 
         /// <summary>
         /// Shows <paramref name="imagePath"/> as the background; a missing or unreadable file
-        /// clears it.
+        /// clears it, and so does a picture picked in the settings (MainWindow shows that one).
         /// </summary>
         public void UpdateBackgroundImage(string imagePath)
         {
-            if (string.IsNullOrEmpty(imagePath) || !File.Exists(imagePath))
+            if (string.IsNullOrEmpty(imagePath) || !File.Exists(imagePath)
+                || BackgroundLibrary.Resolve(SettingsManager.Settings?.Background) != null)
             {
                 BackgroundImage = null;
                 return;

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.IO;
 using SybeTix.Localization;
 using SybeTix.Models;
+using SybeTix.Settings;
 using SybeTix.Theming;
 using SybeTix.Util;
 
@@ -49,20 +50,24 @@ namespace SybeTix.ViewModels
         protected void OnPropertyChanged(string propertyName)
             => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
-        /// <summary>The icon set of the current theme is the one theme listed.</summary>
+        /// <summary>Raised by SettingsView while an overlay covers the screen, and when the last one closes.</summary>
+        public void PauseBootPreview() => BootPreviewPauseRequested?.Invoke();
+        public void ResumeBootPreview() => BootPreviewResumeRequested?.Invoke();
+
+        /// <summary>The themes ThemeManager offers; the one in force is selected.</summary>
         public void RefreshThemeOptions()
         {
             ThemeOptions.Clear();
-            var current = new ComboOption { Id = ThemeManager.CurrentIconVariant, Texto = ThemeManager.CurrentIconVariant };
-            ThemeOptions.Add(current);
-            ThemeSelected = current;
+            foreach (var theme in ThemeManager.Themes)
+                ThemeOptions.Add(new ComboOption { Id = theme.Id, Texto = LocalizationManager.GetString("theme_" + theme.Id) ?? theme.DisplayName });
+            ThemeSelected = ThemeOptions.FirstOrDefault(o => o.Id == ThemeManager.Current.Id) ?? ThemeOptions[0];
         }
 
-        /// <summary>The game's own art ("dynamic") and the pictures in the managed folder.</summary>
+        /// <summary>The game's own art ("dynamic") and the pictures in the managed folder; the saved one is selected.</summary>
         public async Task RefreshBackgroundOptionsAsync()
         {
             var files = await Task.Run(() => SafeList(BackgroundLibrary.EnumerateManagedImages));
-            var keep = BackgroundSelected?.Id;
+            var keep = SettingsManager.Settings?.Background;
             BackgroundOptions.Clear();
             BackgroundOptions.Add(new ComboOption { Id = "dynamic", Texto = LocalizationManager.GetString("background_dynamic") ?? "Game art" });
             foreach (var file in files)
@@ -70,11 +75,11 @@ namespace SybeTix.ViewModels
             BackgroundSelected = BackgroundOptions.FirstOrDefault(o => o.Id == keep) ?? BackgroundOptions[0];
         }
 
-        /// <summary>The built-in video (empty Id) and the videos in the managed folder.</summary>
+        /// <summary>The built-in video (empty Id) and the videos in the managed folder; the saved one is selected.</summary>
         public async Task RefreshBootVideoOptionsAsync()
         {
             var files = await Task.Run(() => SafeList(BootVideoLibrary.EnumerateManagedVideos));
-            var keep = BootVideoSelected?.Id;
+            var keep = SettingsManager.Settings?.BootVideo;
             BootVideoOptions.Clear();
             BootVideoOptions.Add(new ComboOption { Id = string.Empty, Texto = LocalizationManager.GetString("boot_video_builtin") ?? "Built-in" });
             foreach (var file in files)

@@ -55,6 +55,9 @@ namespace SybeTix.Views
 
             Controls.SettingsButton.ItemClicked += SettingsButton_ItemClicked;
             Controls.SettingsButton.ItemHovered += SettingsButton_ItemHovered;
+            // The boot preview pauses while an overlay covers the screen.
+            MainWindow.Instance.OverlayShown += MainWindow_OverlayShown;
+            MainWindow.Instance.OverlayClosed += MainWindow_OverlayClosed;
 
             // Called on Loaded so the right pane and zone 1 exist whenever the view is shown.
             SetView(_initialView);
@@ -88,7 +91,12 @@ namespace SybeTix.Views
 
             Controls.SettingsButton.ItemClicked -= SettingsButton_ItemClicked;
             Controls.SettingsButton.ItemHovered -= SettingsButton_ItemHovered;
+            MainWindow.Instance.OverlayShown -= MainWindow_OverlayShown;
+            MainWindow.Instance.OverlayClosed -= MainWindow_OverlayClosed;
         }
+
+        private void MainWindow_OverlayShown(object sender, EventArgs e) => ViewModel.PauseBootPreview();
+        private void MainWindow_OverlayClosed(object sender, EventArgs e) => ViewModel.ResumeBootPreview();
 
         /// <summary>
         /// The current pane is reused when the id matches its type, so hovering the same entry

@@ -1,10 +1,14 @@
 using System.Globalization;
+using BRITEZA.PlatformControl.Settings;
+using BRITEZA.PlatformControl.Settings.Profiles;
 using SybeTix.Localization;
 using SybeTix.Settings;
+using SybeTix.Theming;
 using Xunit;
 
 namespace SybeTix.Tests.Settings;
 
+[Collection("ZDAppSettings")]
 public class SettingsManagerTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "obdavel-settings-" + Guid.NewGuid().ToString("N"));
@@ -29,6 +33,29 @@ public class SettingsManagerTests : IDisposable
         Assert.Equal("#FF112233", SettingsManager.Settings.CustomAccentHex);
         Assert.Equal("autopilot", SettingsManager.Settings.TDPMode);
         Assert.Equal(0, SettingsManager.Settings.CurrentRefreshRate); // runtime value, not saved
+    }
+
+    [Fact]
+    public void RowChangesSaveThroughMutate_AndTheLightThemeComesBackWithItsIcons()
+    {
+        // As App.ConfigureSettingsJson joins them.
+        ZDAppSettings.SetProvider(() => SettingsManager.Settings);
+        ZDAppSettings.SetActions(SettingsManager.Load, s => SettingsManager.Settings = (AppSettings)s, SettingsManager.Save);
+        SettingsManager.Load();
+
+        // As SettingRowCtrl saves a toggle and a combo pick (the theme row).
+        foreach (var (key, value) in new (string, object)[] { ("RemapGuideButton", true), ("Theme", "light") })
+        {
+            var prop = typeof(AppSettings).GetProperty(key);
+            ProfileRuntime.Mutate(g => prop.SetValue(g, Convert.ChangeType(value, prop.PropertyType)), _ => { });
+        }
+
+        SettingsManager.Load();
+        Assert.True(SettingsManager.Settings.RemapGuideButton);
+        ThemeManager.Select(SettingsManager.Settings.Theme);
+        Assert.Equal("BlackText", ThemeManager.CurrentIconVariant);
+        ThemeManager.Select("no-such-theme");
+        Assert.Equal("WhiteText", ThemeManager.CurrentIconVariant);
     }
 
     [Fact]
