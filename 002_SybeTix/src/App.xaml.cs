@@ -63,6 +63,8 @@ namespace SybeTix
                 Logger.Instance.LogError($"[App] language '{SettingsManager.Settings.Language}' unknown, following Windows: {ex.Message}");
                 LocalizationManager.SetCulture("windows");
             }
+            // The saved theme's palette and icons, before the first window reads them.
+            ThemeManager.ApplyTheme(SettingsManager.Settings.Theme);
 
             Session = new SessionManager();
 
@@ -77,6 +79,8 @@ namespace SybeTix
             var window = new MainWindow();
             MainWindow = window;
             window.Show();
+            if (SettingsManager.Settings.PlayIntroVideo)
+                window.PlayBootVideo(SettingsManager.Settings.BootVideo);
             InputManager.Instance.StartListening(window);
             // The accent: the last game's colour, a picked one, or the theme's.
             DynamicAccentManager.Initialize();
@@ -176,11 +180,13 @@ namespace SybeTix
 
         /// <summary>
         /// Makes settings.json (SettingsManager) the settings PlatformControl reads through
-        /// ZDAppSettings (ProfileRuntime.Global). Runs before SettingsManager.Load.
+        /// ZDAppSettings (ProfileRuntime.Global), and SettingsManager's load, set and save the ones
+        /// ZDAppSettings runs (ProfileRuntime.Mutate saves through them). Runs before SettingsManager.Load.
         /// </summary>
         public static void ConfigureSettingsJson()
         {
             ZDAppSettings.SetProvider(() => SettingsManager.Settings as IAppSettings);
+            ZDAppSettings.SetActions(SettingsManager.Load, s => SettingsManager.Settings = (AppSettings)s, SettingsManager.Save);
         }
     }
 }
