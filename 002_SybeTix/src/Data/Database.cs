@@ -734,29 +734,37 @@ CREATE TABLE IF NOT EXISTS EpicCatalog (
             => Exec("UPDATE Games SET InstalledAt = @At WHERE LibrarySource = @Source COLLATE NOCASE AND gameId = @gameId;",
                 ("@At", Ms(at)), ("@Source", librarySource), ("@gameId", gameId));
 
+        // WHId 0 is every game the server hasn't matched, never one game: the setters below change
+        // no row for it (as DeleteGameSatelliteData).
+        private static void ExecForWhId(int whId, string sql, params (string Name, object Value)[] args)
+        {
+            if (whId == 0) return;
+            Exec(sql, [.. args, ("@WHId", whId)]);
+        }
+
         public static void SetGamePath(int whId, string path)
-            => Exec("UPDATE Games SET Path = @Path WHERE WHId = @WHId;", ("@Path", path), ("@WHId", whId));
+            => ExecForWhId(whId, "UPDATE Games SET Path = @Path WHERE WHId = @WHId;", ("@Path", path));
 
         public static void SetCustomTitle(int whId, string customTitle)
-            => Exec("UPDATE Games SET CustomTitle = @V WHERE WHId = @WHId;", ("@V", customTitle), ("@WHId", whId));
+            => ExecForWhId(whId, "UPDATE Games SET CustomTitle = @V WHERE WHId = @WHId;", ("@V", customTitle));
 
         public static void SetCustomGridPath(int whId, string path)
-            => Exec("UPDATE Games SET CustomGridPath = @V WHERE WHId = @WHId;", ("@V", path), ("@WHId", whId));
+            => ExecForWhId(whId, "UPDATE Games SET CustomGridPath = @V WHERE WHId = @WHId;", ("@V", path));
 
         public static void SetCustomHeroPath(int whId, string path)
-            => Exec("UPDATE Games SET CustomHeroPath = @V WHERE WHId = @WHId;", ("@V", path), ("@WHId", whId));
+            => ExecForWhId(whId, "UPDATE Games SET CustomHeroPath = @V WHERE WHId = @WHId;", ("@V", path));
 
         /// <summary>Drops the custom title and artwork.</summary>
         public static void ResetCustomizations(int whId)
-            => Exec("UPDATE Games SET CustomTitle = NULL, CustomGridPath = NULL, CustomHeroPath = NULL WHERE WHId = @WHId;", ("@WHId", whId));
+            => ExecForWhId(whId, "UPDATE Games SET CustomTitle = NULL, CustomGridPath = NULL, CustomHeroPath = NULL WHERE WHId = @WHId;");
 
         public static void SetGameHidden(int whId, bool hidden)
-            => Exec("UPDATE Games SET IsHidden = @V WHERE WHId = @WHId;", ("@V", hidden ? 1 : 0), ("@WHId", whId));
+            => ExecForWhId(whId, "UPDATE Games SET IsHidden = @V WHERE WHId = @WHId;", ("@V", hidden ? 1 : 0));
 
         /// <summary>The applied smart profile and its GPU power; 0 and null clear it.</summary>
         public static void SetAutoPilotPlusConfigId(int whId, int configId, int? powerGpu)
-            => Exec("UPDATE Games SET AutoPilot_Plus_ConfigId = @C, AutoPilot_Plus_PowerGPU = @P WHERE WHId = @WHId;",
-                ("@C", configId), ("@P", powerGpu), ("@WHId", whId));
+            => ExecForWhId(whId, "UPDATE Games SET AutoPilot_Plus_ConfigId = @C, AutoPilot_Plus_PowerGPU = @P WHERE WHId = @WHId;",
+                ("@C", configId), ("@P", powerGpu));
 
         // ===================== rejected games =====================
 

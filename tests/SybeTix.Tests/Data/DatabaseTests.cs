@@ -95,6 +95,19 @@ public class DatabaseTests : IDisposable
     }
 
     [Fact]
+    public void WhIdZeroChangesNoRow()
+    {
+        // Two games the server hasn't matched share WHId 0: a write for one must touch neither.
+        DatabaseHelper.AddGame(G(0, "60", "Unmatched one"));
+        DatabaseHelper.AddGame(G(0, "70", "Unmatched two"));
+        DatabaseHelper.SetCustomTitle(0, "Renamed");
+        DatabaseHelper.SetGameHidden(0, true);
+        DatabaseHelper.SetGamePath(0, "x.exe");
+        Assert.All(DatabaseHelper.GetAllGames(), g =>
+            Assert.True(g.DisplayTitle.StartsWith("Unmatched") && !g.IsHidden && g.Path != "x.exe"));
+    }
+
+    [Fact]
     public void OwnedGamesUpsertKeepsPlaytimeAndPlaytimeUpdatesOnlyKnownRows()
     {
         DatabaseHelper.UpsertOwnedGames(new[] { new OwnedGame { Provider = StoreProvider.Steam, ProviderGameId = "730", Title = "CS" } });
