@@ -368,7 +368,8 @@ namespace SybeTix.Services
             catch (Exception ex)
             {
                 Logger.Instance.LogError($"Error fetching artwork candidates: {ex.Message}");
-                return null;
+                // The picker counts the list; no answer is no candidates.
+                return new List<ArtworkCandidate>();
             }
         }
 
