@@ -15,21 +15,28 @@ using SybeTix.Navigation;
 using SybeTix.Processes;
 using SybeTix.Services;
 using SybeTix.Services.CloudSaves;
+using SybeTix.Services.DownloadQueue;
+using SybeTix.Services.Downloads;
 using SybeTix.Services.Downloads.Epic;
 using SybeTix.Services.StoreAccounts;
+using SybeTix.Services.StoreAccounts.Models;
+using SybeTix.Services.StoreAccounts.Steam;
+using SybeTix.Services.StoreAccounts.Xbox;
 using SybeTix.Sound;
 using SybeTix.Util;
 
 namespace SybeTix.Controls
 {
     /// <summary>
-    /// The game's page over the library: its art, title and facts, and one primary button. For an
-    /// installed game the button plays it (Play → Launching → Running, back to Play when it exits,
-    /// as <see cref="LaunchButtonRules"/> says); for an owned title that is not installed it hands
-    /// the install to the store's client. <see cref="LaunchChromeState"/> sequences the details
-    /// fading away on launch and coming back after the game exits.
+    /// The game's page over the library (Game Details): its art, title and facts, and one primary
+    /// button. For an installed game the button plays it (Play → Launching → Running, back to Play
+    /// when it exits, as <see cref="LaunchButtonRules"/> says), and the page shows the store
+    /// achievements card, the SAVES row, an Epic update and the actions for the game's options and
+    /// AutoPilot+; for an owned title that is not installed the button installs it through the
+    /// store's own installer (<see cref="OwnedInstallChoice"/>). <see cref="LaunchChromeState"/>
+    /// sequences the details fading away on launch and coming back after the game exits.
     /// </summary>
-    public partial class GameLaunchOverlay : UserControl, INavigationZone
+    public partial class GameLaunchOverlay : UserControl, INavigationZone, IInstallHost
     {
         private const string LogTag = "[GameLaunchOverlay]";
 
@@ -47,6 +54,14 @@ namespace SybeTix.Controls
         // While the launch waits, a store still syncing the game's saves says so on the page.
         private System.Windows.Threading.DispatcherTimer? _syncPoll;
         private DateTime _pressedAt;
+        // The achievements card holds the focus instead of the primary button.
+        private bool _cardFocused;
+        private CloudSaveKey? _saveKey;
+        // What the store's installer last said through IInstallHost, and whether its drive choice was backed out.
+        private volatile string? _hostMessage;
+        private volatile bool _backedOut;
+        // The Xbox installer could not confirm a Game Pass install: it offers the Xbox app instead.
+        private bool _offerXboxApp;
 
         public IVistaNavegable? Navegador { get; set; }
         public Dictionary<Direction, INavigationZone> LinkedZones { get; } = new();
@@ -60,6 +75,10 @@ namespace SybeTix.Controls
             titleText.Text = game.DisplayTitle;
             heroImage.Source = Load(game.DisplayHeroPath) ?? Load(game.DisplayGridPath);
             detailText.Text = Details(notInstalled: false, game.TimePlayed, null, game.LastPlayed);
+            savesLabel.Text = L("game_saves", "SAVES");
+            _saveKey = CloudSaveKey.For(game.LibrarySource, game.gameId, game.PackageFamilyId);
+            statsCard.Bind(game);
+            statsCard.Tapped += OpenAchievements;
             Logger.Instance.Log($"{LogTag} opened '{game.DisplayTitle}' source={game.LibrarySource} dbId={game.dbId}");
         }
 
@@ -247,6 +266,20 @@ namespace SybeTix.Controls
         /// </summary>
         private static async Task<(bool Ok, Process? Started, string? Notice)> StartEpicCopyAsync(Game game)
         {
+            // A staged update waiting for the game's exit goes in place before this launch; until it
+            // has, the player may retry or cancel (EpicUpdateFinishPrompt).
+            if (EpicDownloads.IsWaitingForExit(game.gameId) || EpicUpdateCommit.Pending(game.InstallFolder))
+            {
+                while (true)
+                {
+                    var commit = await Task.Run(() => EpicDownloads.FinishUpdateNow(game.gameId, game.InstallFolder, game.DisplayTitle));
+                    Logger.Instance.Log($"{LogTag} '{game.DisplayTitle}' update commit before launch: {commit.Outcome}");
+                    if (commit.Outcome is EpicCommitOutcome.Done or EpicCommitOutcome.NothingStaged) break;
+                    if (!await EpicUpdateFinishPrompt.AskAsync(game.DisplayTitle, commit.Outcome, CancellationToken.None))
+                        return (false, null, string.Empty);
+                }
+            }
+
             // Epic's launcher would install the redistributables and sync the saves; here ObdaVel does.
             var prereq = await EpicPrerequisiteRunner.EnsureAsync(new EpicPrerequisiteRequest
             {
@@ -313,28 +346,108 @@ namespace SybeTix.Controls
             return tcs.Task;
         }
 
-        /// <summary>Hands the install of an owned title to its store's client.</summary>
+        /// <summary>Installs an owned title through its store's own installer.</summary>
         private async Task InstallAsync()
         {
             if (_installing) return;
             var owned = _owned!.Owned;
-            string id = owned.ProviderGameId;
-            string[] uris = owned.Provider switch
-            {
-                StoreProvider.Steam => ProtocolHandoffCandidates.Steam(id),
-                StoreProvider.Xbox => ProtocolHandoffCandidates.Xbox(string.IsNullOrEmpty(owned.StoreProductId) ? id : owned.StoreProductId),
-                StoreProvider.Epic => new[] { $"com.epicgames.launcher://apps/{Uri.EscapeDataString(id)}?action=install" },
-                _ => Array.Empty<string>(),
-            };
             SoundsManager.Play("select");
             _installing = true;
+            _offerXboxApp = false;
+            statusText.Text = string.Empty;
             SetState(_state);
-            bool ok = await ProtocolHandoff.LaunchAsync(LogTag, owned.Provider.ToString(), uris, allowShellFallback: true);
-            if (ok) return;
-            _installing = false;
+            bool started;
+            string? messageKey;
+            try
+            {
+                (started, messageKey) = await RunInstallerAsync(owned);
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"{LogTag} install of '{owned.Title}' failed: {ex.GetType().Name}: {ex.Message}");
+                (started, messageKey) = (false, "steam_install_failed");
+            }
+            _installing = started;
             SetState(_state);
+            if (messageKey == null) return;
             SoundsManager.Play("error");
-            statusText.Text = L("app_launch_failed_body", "This can't be opened yet.");
+            statusText.Text = L(messageKey, messageKey);
+        }
+
+        /// <summary>
+        /// Steam and Xbox through their launchers (each hands off to its client where it falls
+        /// back), Epic through its <see cref="IStoreInstall"/> with this page as the host, and the
+        /// protocol handoff only for a store with no installer. Started: the install is under way
+        /// (in the store's queue or handed to its client); the key is the sentence to show.
+        /// </summary>
+        private async Task<(bool Started, string? MessageKey)> RunInstallerAsync(OwnedGame owned)
+        {
+            string title = _owned!.Title;
+            var store = StoreDownloads.For(owned.Provider) as IStoreInstall;
+            switch (OwnedInstallChoice.For(owned.Provider, store != null))
+            {
+                case OwnedInstaller.Steam:
+                    var steam = await SteamInstallLauncher.InstallAsync(owned,
+                        choice => ChooseAsync<SteamLibraryTarget>(done => new SteamLibraryOverlay(title, choice, done)));
+                    return (steam.Branch != SteamInstallBranch.Refused && !steam.HandoffFailed, SteamInstallMessage.KeyFor(steam));
+                case OwnedInstaller.Xbox:
+                    bool handoffFailed = false;
+                    Action<string> onHandoffFailed = _ => handoffFailed = true;
+                    XboxInstallLauncher.HandoffFailed += onHandoffFailed;
+                    InstallRoute route;
+                    try
+                    {
+                        route = await XboxInstallLauncher.InstallAsync(owned,
+                            choice => ChooseAsync<InstallTargetReader.Target>(done => new InstallTargetOverlay(title, choice, done)));
+                    }
+                    finally { XboxInstallLauncher.HandoffFailed -= onHandoffFailed; }
+                    _offerXboxApp = route == InstallRoute.Offered;
+                    if (handoffFailed) return (false, "app_launch_failed_body");
+                    return (route is InstallRoute.Headless or InstallRoute.Handoff, _offerXboxApp ? "library_install_failed" : null);
+                case OwnedInstaller.Store:
+                    _hostMessage = null;
+                    _backedOut = false;
+                    await store!.InstallAsync(owned, this, CancellationToken.None);
+                    return (_hostMessage == null && !_backedOut, _hostMessage);
+                default:
+                    bool ok = await ProtocolHandoff.LaunchAsync(LogTag, owned.Provider.ToString(),
+                        OwnedInstallChoice.HandoffLinks(owned.Provider, owned.ProviderGameId), allowShellFallback: true);
+                    return (ok, ok ? null : "app_launch_failed_body");
+            }
+        }
+
+        /// <summary>Shows a chooser over the page (from any thread) and waits for its answer; null when backed out.</summary>
+        private Task<T?> ChooseAsync<T>(Func<Action<T?>, UserControl> make) where T : class
+        {
+            var tcs = new TaskCompletionSource<T?>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Dispatcher.InvokeAsync(() =>
+            {
+                var overlay = make(choice => tcs.TrySetResult(choice));
+                MainWindow.Instance.ShowOverlay(overlay, false);
+                NavigationManager.Instance.PushOverlay((INavigationZone)overlay);
+            });
+            return tcs.Task;
+        }
+
+        // ── IInstallHost (Epic's installer, called off the UI thread) ─────
+
+        string IInstallHost.Title => _owned?.Title ?? _game.DisplayTitle;
+
+        async Task<InstallTargetReader.Target> IInstallHost.ChooseDriveAsync(InstallTargetChoice choice)
+        {
+            var drive = await ChooseAsync<InstallTargetReader.Target>(done => new InstallTargetOverlay(_owned!.Title, choice, done));
+            _backedOut = drive == null;
+            return drive!;
+        }
+
+        void IInstallHost.SetChecking(bool checking) => Dispatcher.BeginInvoke(() =>
+            statusText.Text = checking ? L("install_checking", "Checking…") : string.Empty);
+
+        void IInstallHost.ShowMessage(string resourceKey)
+        {
+            // Null clears the line: the install went to the queue (or was already there).
+            _hostMessage = resourceKey;
+            if (resourceKey == null) Dispatcher.BeginInvoke(() => statusText.Text = string.Empty);
         }
 
         private void Cancel()
@@ -410,8 +523,100 @@ namespace SybeTix.Controls
             _chrome.ReverseRan();
         }
 
-        private void AnimateDetails(double to) =>
+        private void AnimateDetails(double to)
+        {
             detailPanel.BeginAnimation(OpacityProperty, new DoubleAnimation(to, TimeSpan.FromMilliseconds(250)));
+            statsPanel.BeginAnimation(OpacityProperty, new DoubleAnimation(to, TimeSpan.FromMilliseconds(250)));
+        }
+
+        // ── Details: achievements, saves, options, AutoPilot+, Epic update ──
+
+        private void OpenAchievements()
+        {
+            SoundsManager.Play("select");
+            var overlay = new AchievementsOverlay(_game, heroImage.Source, statsCard.Key);
+            MainWindow.Instance.ShowOverlay(overlay);
+            NavigationManager.Instance.PushOverlay(overlay);
+        }
+
+        private void OpenOptions()
+        {
+            SoundsManager.Play("select");
+            // The uninstall prompt reports a refusal itself (no removal callback) and hides back to this page.
+            var overlay = new GameOptionsOverlay(_game, ShowCustomizations, new UninstallHost(this, null));
+            overlay.CaptureBackdrop();
+            MainWindow.Instance.ShowOverlay(overlay, false);
+            NavigationManager.Instance.PushOverlay(overlay);
+        }
+
+        private void OpenSmartProfiles()
+        {
+            SoundsManager.Play("select");
+            var overlay = new SmartProfilesOverlay(_game);
+            MainWindow.Instance.ShowOverlay(overlay);
+            NavigationManager.Instance.PushOverlay(overlay);
+        }
+
+        /// <summary>A rename or new art from the options shows on the page at once.</summary>
+        private void ShowCustomizations()
+        {
+            titleText.Text = _game.DisplayTitle;
+            heroImage.Source = Load(_game.DisplayHeroPath) ?? Load(_game.DisplayGridPath) ?? heroImage.Source;
+        }
+
+        private void ShowSaves(CloudSaveStatus status)
+        {
+            bool shown = savesValue.Apply(status) && CloudSaveStatusValue.Text(status).Length > 0;
+            savesRow.Visibility = shown ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        private void OnSaveStatusChanged(CloudSaveKey key, CloudSaveStatus status)
+        {
+            if (key == _saveKey) Dispatcher.BeginInvoke(() => ShowSaves(status));
+        }
+
+        private bool IsEpic => !NotInstalled && _game.LibrarySource == "Epic" && !string.IsNullOrEmpty(_game.gameId);
+
+        /// <summary>
+        /// An update found for an Epic copy ObdaVel installed, with no update of it queued yet:
+        /// the page offers to start it. A launcher's copy is updated by the Epic launcher.
+        /// </summary>
+        private bool CanStartUpdate => IsEpic && EpicLaunchRule.IsObdaVelCopy(_game.LibrarySource, _game.InstalledBy)
+            && EpicUpdateStore.Instance.For(_game.gameId) is { ByLauncher: false } && EpicDownloads.UpdateJobOf(_game.gameId) == null;
+
+        /// <summary>The update line: a queued update's state, else the update found at startup.</summary>
+        private void ShowUpdate()
+        {
+            if (!IsEpic) return;
+            var job = EpicDownloads.UpdateJobOf(_game.gameId);
+            var info = EpicUpdateStore.Instance.For(_game.gameId);
+            updateText.Text = job?.State switch
+            {
+                EpicJobState.WaitingForExit => L(EpicUpdateMessages.Ready, "Update ready"),
+                EpicJobState.Queued or EpicJobState.Paused => L(EpicUpdateMessages.Waiting, "Waiting to update"),
+                EpicJobState.Starting or EpicJobState.Running or EpicJobState.Downloading => L("game_btn_updating", "Updating"),
+                _ when info != null => string.Join("  ", EpicUpdateMessages.KeysFor(info).Select(k => k == EpicUpdateMessages.Value
+                    ? string.Format(L(k, "{0} → {1}"), info.InstalledBuild, info.LiveBuild) : L(k, k))),
+                _ => string.Empty,
+            };
+            updateText.Visibility = updateText.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+            NavigationManager.Instance.RefreshActions();
+        }
+
+        private void OnUpdateChanged(string appName)
+        {
+            if (appName == _game.gameId) Dispatcher.BeginInvoke(ShowUpdate);
+        }
+
+        private void OnQueueChanged() => Dispatcher.BeginInvoke(ShowUpdate);
+
+        private void StartUpdate()
+        {
+            bool queued = EpicDownloads.StartUpdate(_game.gameId, _game.DisplayTitle, _game.InstallFolder);
+            SoundsManager.Play(queued ? "select" : "error");
+            if (!queued) statusText.Text = L("steam_install_failed", "The install could not start.");
+            ShowUpdate();
+        }
 
         // ── Lifetime ──────────────────────────────────────────────────────
 
@@ -431,6 +636,22 @@ namespace SybeTix.Controls
 
             SetState(_state);
             Resync("shown");
+            if (_saveKey is { } saveKey)
+            {
+                CloudSaveStatusService.Changed += OnSaveStatusChanged;
+                CloudSaveStatusService.Watch(saveKey);
+                _ = Task.Run(() =>
+                {
+                    var status = CloudSaveStatusService.Read(saveKey);
+                    Dispatcher.BeginInvoke(() => ShowSaves(status));
+                });
+            }
+            if (IsEpic)
+            {
+                EpicUpdateStore.Instance.Changed += OnUpdateChanged;
+                DownloadQueueService.Changed += OnQueueChanged;
+                ShowUpdate();
+            }
             if (_shownOnce) return;
             _shownOnce = true;
             if (_playWhenShown || _installWhenShown)
@@ -451,6 +672,13 @@ namespace SybeTix.Controls
             GameMonitor.Instance.GameFound -= OnGameFound;
             GameMonitor.Instance.GameExited -= OnGameExited;
             GameMonitor.Instance.MonitoringCancelled -= OnMonitoringCancelled;
+            if (_saveKey is { } saveKey)
+            {
+                CloudSaveStatusService.Changed -= OnSaveStatusChanged;
+                CloudSaveStatusService.Unwatch(saveKey);
+            }
+            EpicUpdateStore.Instance.Changed -= OnUpdateChanged;
+            DownloadQueueService.Changed -= OnQueueChanged;
         }
 
         private void UserControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -463,22 +691,52 @@ namespace SybeTix.Controls
 
         // ── INavigationZone ───────────────────────────────────────────────
 
-        public void FocusFirst() => primaryButton.BorderThickness = new Thickness(3);
+        public void FocusFirst() => FocusCard(false);
 
-        public void ClearSelection() => primaryButton.BorderThickness = new Thickness(0);
+        public void ClearSelection()
+        {
+            primaryButton.BorderThickness = new Thickness(0);
+            statsCard.IsSelected = false;
+        }
 
-        // One button: every edge is an edge.
-        public bool MoveFocus(Direction direction) => false;
+        // The primary button, and right of it the achievements card when it shows.
+        public bool MoveFocus(Direction direction)
+        {
+            bool card = direction == Direction.Right && statsCard.CanFocus;
+            if (card == _cardFocused || direction is not (Direction.Left or Direction.Right)) return false;
+            FocusCard(card);
+            return true;
+        }
+
+        private void FocusCard(bool card)
+        {
+            _cardFocused = card;
+            primaryButton.BorderThickness = new Thickness(card ? 0 : 3);
+            statsCard.IsSelected = card;
+            NavigationManager.Instance.RefreshActions();
+        }
 
         public List<ContextualAction> GetAvailableActions()
         {
             var actions = new List<ContextualAction>
             {
-                new() { InputButton = UIAction.A, Label = primaryLabel.Text, Callback = () => Primary(0) },
+                _cardFocused
+                    ? new ContextualAction { InputButton = UIAction.A, Label = L("store_capability_achievements", "Achievements"), Callback = OpenAchievements }
+                    : new ContextualAction { InputButton = UIAction.A, Label = primaryLabel.Text, Callback = () => Primary(0) },
                 new() { InputButton = UIAction.B, Label = L("back", "Back"), Callback = Close },
             };
             if (!NotInstalled && _state != LaunchButton.Play)
                 actions.Add(new() { InputButton = UIAction.X, Label = L("cancel", "Cancel"), Callback = Cancel });
+            else if (CanStartUpdate)
+                actions.Add(new() { InputButton = UIAction.X, Label = L(EpicUpdateMessages.Button, "Update"), Callback = StartUpdate });
+            else if (_offerXboxApp)
+                actions.Add(new() { InputButton = UIAction.X, Label = L("failed_install_open_xbox", "Open in the Xbox app"),
+                    Callback = () => GameFailedInstall.OpenInXboxApp(_owned!.Title, _owned.Owned.StoreProductId) });
+            if (!NotInstalled)
+            {
+                actions.Add(new() { InputButton = UIAction.Y, Label = L("game_autopilot_plus", "AutoPilot+"), Callback = OpenSmartProfiles });
+                actions.Add(new() { InputButton = UIAction.Start, Label = L("context_menu", "Options"), Callback = OpenOptions });
+            }
             return actions;
         }
 
