@@ -20,7 +20,7 @@ namespace SybeTix.Devices
         });
         public static DeviceManager Instance => _instance.Value;
 
-        private const string Generic = "GenericPC";
+        private const string Generic = DeviceDetection.Generic;
         private const string MsiClaw = "MSIClaw";
         private static readonly TimeSpan RestoreWait = TimeSpan.FromSeconds(10);
 
@@ -48,20 +48,13 @@ namespace SybeTix.Devices
         }
 
         /// <summary>
-        /// The device name the rest of the app keys on: ROGXboxAlly, ROGAlly, LegionGo, MSIClaw,
-        /// AcerAtlas8, or GenericPC for anything else.
+        /// The device name the rest of the app keys on: AcerAtlas8, or what DeviceDetection
+        /// reads from the names (GenericPC for anything it does not know).
         /// </summary>
         internal static (string Device, string DisplayName) Detect(string manufacturer, string model, string family)
         {
-            string names = (model ?? string.Empty) + " " + (family ?? string.Empty);
             if (AcerAtlasOem.Matches(manufacturer, model)) return (AcerAtlasOem.DeviceName, "Acer Predator");
-            if (names.Contains("ROG Xbox Ally", StringComparison.OrdinalIgnoreCase)) return ("ROGXboxAlly", "ROG Xbox Ally");
-            if (names.Contains("ROG Ally", StringComparison.OrdinalIgnoreCase)) return ("ROGAlly", "ROG Ally");
-            if (names.Contains("Legion Go", StringComparison.OrdinalIgnoreCase)) return ("LegionGo", "Legion Go");
-            if (names.Contains("Claw", StringComparison.OrdinalIgnoreCase)
-                && (manufacturer ?? string.Empty).Contains("Micro-Star", StringComparison.OrdinalIgnoreCase))
-                return (MsiClaw, "MSI Claw");
-            return (Generic, string.Empty);
+            return DeviceDetection.Detect(manufacturer, model, family);
         }
 
         private static string Bios(string value)

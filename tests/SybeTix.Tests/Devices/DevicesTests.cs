@@ -164,3 +164,38 @@ public class InputRuleTests
         Assert.False(repeat.TryTick(5000, out _));
     }
 }
+
+// Which device the firmware's system names describe (manufacturer, product, family + version).
+public class DeviceDetectionTests
+{
+    [Fact]
+    public void Firmware_names_give_the_device_names_the_TDP_table_keys_on()
+    {
+        const string Asus = "ASUSTeK COMPUTER INC.";
+        var table = new (string Maker, string Model, string Family, string Device)[]
+        {
+            ("LENOVO", "83E1", "Legion Go 8APU1 Legion Go 8APU1", "LegionGo"),
+            ("LENOVO", "83L3", "Legion Go S 8APU1 Legion Go S 8APU1", "LegionGoS"),
+            ("LENOVO", "83L3", "Legion Go S ", "LegionGoS"),
+            (Asus, "ROG Ally RC71L_RC71L", "ROG Ally 1.0", "ROGAlly"),
+            (Asus, "ROG Ally X RC72LA_RC72LA", "ROG Ally X 1.0", "ROGAllyX"),
+            (Asus, "ROG Xbox Ally RC73YA_RC73YA", "ROG Xbox Ally 1.0", "ROGXboxAlly"),
+            (Asus, "ROG Xbox Ally X RC73XA_RC73XA", "ROG Xbox Ally X 1.0", "ROGXboxAllyX"),
+            (Asus, "ROG Flow Z13 GZ302EA_GZ302EA", "ROG Flow Z13 1.0", "ROGFlowZ13"),
+            ("Valve", "Jupiter", " ", "SteamDeck"),
+            ("Valve", "Galileo", " ", "SteamDeck"),
+            ("Micro-Star International Co., Ltd.", "Claw A1M", " ", "MSIClaw"),
+            ("Antec", "Core HS", " ", "AntecCoreHS"),
+            ("ONE-NETBOOK", "ONEXPLAYER F1Pro", " ", "OnexflyF1Pro"),
+            ("GPD", "G1617-01", " ", "GPDWinMini"),
+            ("AYANEO", "AIR Plus", " ", "AYANEOAirPlus"),
+            // The same names from another maker, or another model of the maker, are no handheld.
+            ("LENOVO", "82XX", "Yoga Slim 7 ", "GenericPC"),
+            ("Valve", "Steam Machine", " ", "GenericPC"),
+            ("Dell Inc.", "Core HS", " ", "GenericPC"),
+            (null, null, null, "GenericPC"),
+        };
+        foreach (var row in table)
+            Assert.True(row.Device == DeviceDetection.Detect(row.Maker, row.Model, row.Family).Device, $"{row.Maker} {row.Model} -> {row.Device}");
+    }
+}
