@@ -108,9 +108,11 @@ namespace BRITEZA.PlatformControl.Performance
             _started = true;
 
             _processor = ProcessorManager.GetProcessor();
+            // The device's range and presets, before the first SetTDPByProfile.
+            CalculateTDPLimits();
             IsInitialized = true;
 
-            PlatformLog.Log($"[{_tag}] - StartAsync has started");
+            PlatformLog.Log($"[{_tag}] - StartAsync has started ({_detectedDevice}: {TDP_MIN}-{TDP_MAX} W)");
 
             // TrySetResult is a no-op if InitializeAsync already completed Ready, so either path
             // may finish first.
@@ -129,6 +131,7 @@ namespace BRITEZA.PlatformControl.Performance
                 return;
 
             _processor = ProcessorManager.GetProcessor();
+            CalculateTDPLimits();
             IsInitialized = true;
             PlatformLog.Log($"[{_tag}] - has started");
         }
