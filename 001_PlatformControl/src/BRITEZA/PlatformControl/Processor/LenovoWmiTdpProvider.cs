@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Management;
 using System.Security.Principal;
+using BRITEZA.PlatformControl.Interface;
 using BRITEZA.PlatformControl.Logging;
 
 namespace BRITEZA.PlatformControl.Processor;
@@ -10,7 +11,7 @@ namespace BRITEZA.PlatformControl.Processor;
 /// switches the machine to its custom power mode, and LENOVO_OTHER_METHOD reads and sets the
 /// three package limits (sustained, slow and fast PPT) in watts.
 /// </summary>
-public sealed class LenovoWmiTdpProvider : IDisposable
+public sealed class LenovoWmiTdpProvider : IProcessor, IDisposable
 {
     private const string Scope = @"root\WMI";
     private const uint FeatureSustained = 0x0101FF00;
@@ -118,6 +119,26 @@ public sealed class LenovoWmiTdpProvider : IDisposable
             PlatformLog.LogError("[TdpProbe] " + result.Summary);
         }
         return result;
+    }
+
+    /// <summary>
+    /// The TDP code's limits: custom mode, then the sustained (stapm), slow and fast limits.
+    /// Nothing is written where the provider is unavailable (not elevated, no interface).
+    /// </summary>
+    public void SetTDP(int stapm, int slow, int fast)
+    {
+        if (!IsAvailable) { PlatformLog.Log("[LenovoWmiTdp] SetTDP skipped: " + UnavailableReason); return; }
+        try
+        {
+            _gameZone!.InvokeMethod("SetSmartFanMode", new object[] { CustomMode });
+            Set(FeatureSustained, stapm);
+            Set(FeatureSlow, slow);
+            Set(FeatureFast, fast);
+        }
+        catch (Exception e)
+        {
+            PlatformLog.LogError($"[LenovoWmiTdp] SetTDP {stapm}/{slow}/{fast}: {e.GetType().Name}: {e.Message}");
+        }
     }
 
     private int? Get(uint feature)

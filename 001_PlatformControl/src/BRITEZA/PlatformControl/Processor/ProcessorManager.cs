@@ -3,7 +3,8 @@ using BRITEZA.PlatformControl.Interface;
 namespace BRITEZA.PlatformControl.Processor
 {
     /// <summary>
-    /// Hands out the one processor whose power limits the TDP code writes.
+    /// Hands out the one processor whose power limits the TDP code writes: Lenovo's firmware
+    /// where it offers its WMI TDP interface, else the power-limit driver.
     /// </summary>
     public static class ProcessorManager
     {
@@ -14,7 +15,9 @@ namespace BRITEZA.PlatformControl.Processor
         {
             lock (_gate)
             {
-                return _processor ??= new PowerLimitDriver();
+                return _processor ??= LenovoWmiTdpProvider.HasFirmwareInterface()
+                    ? new LenovoWmiTdpProvider()
+                    : new PowerLimitDriver();
             }
         }
     }
