@@ -99,8 +99,15 @@ namespace SybeTix.Devices
         public void StartDetection()
         {
             if (IsRecognizedDevice) DeviceConnected?.Invoke(_device);
-            // The restore waits for PerformanceManager.Ready (up to 30 s), so it runs on a worker.
-            if (_device == AcerAtlasOem.DeviceName) Task.Run(() => AcerAtlasOem.RestoreFirmwarePowerLimitsAtStartup(true));
+            // The driver gate and the restore wait for PerformanceManager.Ready (up to 30 s), so
+            // they run on a worker: the gate, the diagnostic block it reports, then the restore.
+            if (_device == AcerAtlasOem.DeviceName) Task.Run(() =>
+            {
+                var (state, reason) = AcerAtlasOem.EvaluateTdpDriver(CancellationToken.None);
+                Logger.Instance.Log($"{AcerAtlasOem.Tag} TDP driver gate: state={state?.ToString() ?? "not evaluated"} reason={reason ?? "none"}");
+                AcerAtlasOem.LogStartupDiagnostics(null);
+                AcerAtlasOem.RestoreFirmwarePowerLimitsAtStartup(true);
+            });
         }
 
         public void StopDetection()
@@ -145,9 +152,19 @@ namespace SybeTix.Devices
             });
         }
 
-        /// <summary>Puts the OEM software back (from the snapshot), cancelling a suppression in flight.</summary>
+        /// <summary>
+        /// Puts the OEM software back (from the snapshot), cancelling a suppression in flight. On
+        /// the Atlas (the exit path) the power limits go back to the firmware, TDP writes stay
+        /// blocked from then on, and PredatorSense is relaunched when it is not running.
+        /// </summary>
         public void StartDeviceService()
         {
+            if (_device == AcerAtlasOem.DeviceName)
+            {
+                AcerAtlasOem.RestoreFirmwarePowerLimitsOnExit("app exit");
+                if (!AcerAtlasOem.IsPredatorSenseRunning()) AcerAtlasOem.RelaunchPredatorSense();
+                return;
+            }
             if (!CanSuppress && !MsiOemSuppressor.IsSuppressed) return;
             _watchdogTimer?.Dispose();
             _watchdogTimer = null;
