@@ -91,6 +91,9 @@ namespace SybeTix.Util.Power
                 if (confirmation == SleepOptimizer.WakeConfirmation.Automatic && !optimizer.ReSleepCircuitOpen())
                 {
                     optimizer.NoteAutomaticWake();
+                    // Disarmed first, so the next suspend arms afresh and the next wake is not
+                    // judged on this wake's events.
+                    optimizer.DisarmWakeReasonWatcher();
                     optimizer.ReSleep();
                     return;
                 }
