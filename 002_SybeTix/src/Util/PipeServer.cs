@@ -7,8 +7,8 @@ using SybeTix.Models;
 namespace SybeTix.Util
 {
     /// <summary>
-    /// Listens on the local pipe "obdavel_pipe" and serves one client for the whole run, because
-    /// the server loop does not accept again after a disconnect.
+    /// Listens on the local pipe "obdavel_pipe" and serves one client at a time; when a client
+    /// disconnects, it waits for the next.
     /// </summary>
     public class PipeServer
     {
@@ -40,16 +40,23 @@ namespace SybeTix.Util
                 PipeOptions.Asynchronous
             );
 
-            // Cancelling the token before a client connects ends the wait with an
-            // OperationCanceledException inside the Task.Run task.
-            await _server.WaitForConnectionAsync(token);
+            while (!token.IsCancellationRequested)
+            {
+                // Cancelling the token before a client connects ends the wait with an
+                // OperationCanceledException inside the Task.Run task.
+                await _server.WaitForConnectionAsync(token);
 
-            Task leerTask = LeerAsync(_server, token);
-            Task enviarTask = EnviarAsync(_server, token);
+                // The reading loop ends when the client goes (end of stream, or a reset when it
+                // leaves data unread); the writer's loop ends with it.
+                using var conexion = CancellationTokenSource.CreateLinkedTokenSource(token);
+                Task enviarTask = EnviarAsync(_server, conexion.Token);
+                try { await LeerAsync(_server, token); } catch (IOException) { }
+                conexion.Cancel();
+                try { await enviarTask; } catch (IOException) { }
 
-            // Both loops run until cancellation, so the server task stays alive as long as the
-            // connection is held.
-            await Task.WhenAll(leerTask, enviarTask);
+                // The client is gone: the pipe is freed for the next one.
+                _server.Disconnect();
+            }
         }
 
         private async Task LeerAsync(NamedPipeServerStream server, CancellationToken token)
@@ -58,9 +65,9 @@ namespace SybeTix.Util
             while (!token.IsCancellationRequested)
             {
                 // ReadLineAsync is not given the token, so a pending read only ends when data
-                // arrives or the pipe closes. At end of stream it returns null, and the loop keeps
-                // spinning until cancellation.
+                // arrives or the pipe closes. At end of stream it returns null: the client is gone.
                 string linea = await reader.ReadLineAsync();
+                if (linea == null) return;
                 if (!string.IsNullOrWhiteSpace(linea))
                 {
                     try
