@@ -20,7 +20,7 @@ namespace SybeTix.Devices
         });
         public static DeviceManager Instance => _instance.Value;
 
-        private const string Generic = "GenericPC";
+        private const string Generic = DeviceDetection.Generic;
         private const string MsiClaw = "MSIClaw";
         private static readonly TimeSpan RestoreWait = TimeSpan.FromSeconds(10);
 
@@ -48,20 +48,13 @@ namespace SybeTix.Devices
         }
 
         /// <summary>
-        /// The device name the rest of the app keys on: ROGXboxAlly, ROGAlly, LegionGo, MSIClaw,
-        /// AcerAtlas8, or GenericPC for anything else.
+        /// The device name the rest of the app keys on: AcerAtlas8, or what DeviceDetection
+        /// reads from the names (GenericPC for anything it does not know).
         /// </summary>
         internal static (string Device, string DisplayName) Detect(string manufacturer, string model, string family)
         {
-            string names = (model ?? string.Empty) + " " + (family ?? string.Empty);
             if (AcerAtlasOem.Matches(manufacturer, model)) return (AcerAtlasOem.DeviceName, "Acer Predator");
-            if (names.Contains("ROG Xbox Ally", StringComparison.OrdinalIgnoreCase)) return ("ROGXboxAlly", "ROG Xbox Ally");
-            if (names.Contains("ROG Ally", StringComparison.OrdinalIgnoreCase)) return ("ROGAlly", "ROG Ally");
-            if (names.Contains("Legion Go", StringComparison.OrdinalIgnoreCase)) return ("LegionGo", "Legion Go");
-            if (names.Contains("Claw", StringComparison.OrdinalIgnoreCase)
-                && (manufacturer ?? string.Empty).Contains("Micro-Star", StringComparison.OrdinalIgnoreCase))
-                return (MsiClaw, "MSI Claw");
-            return (Generic, string.Empty);
+            return DeviceDetection.Detect(manufacturer, model, family);
         }
 
         private static string Bios(string value)
@@ -106,8 +99,15 @@ namespace SybeTix.Devices
         public void StartDetection()
         {
             if (IsRecognizedDevice) DeviceConnected?.Invoke(_device);
-            // The restore waits for PerformanceManager.Ready (up to 30 s), so it runs on a worker.
-            if (_device == AcerAtlasOem.DeviceName) Task.Run(() => AcerAtlasOem.RestoreFirmwarePowerLimitsAtStartup(true));
+            // The driver gate and the restore wait for PerformanceManager.Ready (up to 30 s), so
+            // they run on a worker: the gate, the diagnostic block it reports, then the restore.
+            if (_device == AcerAtlasOem.DeviceName) Task.Run(() =>
+            {
+                var (state, reason) = AcerAtlasOem.EvaluateTdpDriver(CancellationToken.None);
+                Logger.Instance.Log($"{AcerAtlasOem.Tag} TDP driver gate: state={state?.ToString() ?? "not evaluated"} reason={reason ?? "none"}");
+                AcerAtlasOem.LogStartupDiagnostics(null);
+                AcerAtlasOem.RestoreFirmwarePowerLimitsAtStartup(true);
+            });
         }
 
         public void StopDetection()
@@ -152,9 +152,19 @@ namespace SybeTix.Devices
             });
         }
 
-        /// <summary>Puts the OEM software back (from the snapshot), cancelling a suppression in flight.</summary>
+        /// <summary>
+        /// Puts the OEM software back (from the snapshot), cancelling a suppression in flight. On
+        /// the Atlas (the exit path) the power limits go back to the firmware, TDP writes stay
+        /// blocked from then on, and PredatorSense is relaunched when it is not running.
+        /// </summary>
         public void StartDeviceService()
         {
+            if (_device == AcerAtlasOem.DeviceName)
+            {
+                AcerAtlasOem.RestoreFirmwarePowerLimitsOnExit("app exit");
+                if (!AcerAtlasOem.IsPredatorSenseRunning()) AcerAtlasOem.RelaunchPredatorSense();
+                return;
+            }
             if (!CanSuppress && !MsiOemSuppressor.IsSuppressed) return;
             _watchdogTimer?.Dispose();
             _watchdogTimer = null;
