@@ -26,13 +26,14 @@ public static class GameCancelDownload
             // when the cancellation happens.
             DownloadQueue.DownloadQueueService.NoteCancelledHere("Xbox", productId, pfn);
             return DownloadFlow.OnConfirmed(title, pfn, from, (p, t) => XboxInstallProgressService.Cancel(p, t, productId), s => Logger.Instance.Log(s));
-        }, "The download is no longer under ObdaVel's control. Use the Xbox app to stop it.", onDone);
+        }, LocalizationManager.GetString("cancel_install_failed_body") ?? "The download is no longer under ObdaVel's control. Use the Xbox app to stop it.", onDone);
     }
 
     /// <summary>
     /// The same confirmation for a download the caller cancels itself: <paramref name="cancel"/>
     /// runs on confirm and says whether the cancel took effect; <paramref name="failedBody"/> is the
-    /// failure toast's text where the string table has none.
+    /// failure toast's text, the store's own (the string table's "cancel_install_failed_body" tells
+    /// of the Xbox app, so only the Xbox cancel passes it).
     /// </summary>
     public static void ConfirmFor(string title, INavigationZone? anchor, Func<bool> cancel,
         string failedBody = "The download is no longer under ObdaVel's control.", Action<bool>? onDone = null)
@@ -63,7 +64,7 @@ public static class GameCancelDownload
             // shows over the surface the cancel was asked from. A null anchor closes every overlay.
             MainWindow.Instance.HideOverlaysToAnchor(anchor);
             if (!cancelled)
-                ObdaVel.Notifications.ToastManager.Show(LocalizationManager.GetString("cancel_install_failed_title") ?? "Could not cancel", LocalizationManager.GetString("cancel_install_failed_body") ?? failedBody, null, 3500);
+                ObdaVel.Notifications.ToastManager.Show(LocalizationManager.GetString("cancel_install_failed_title") ?? "Could not cancel", failedBody, null, 3500);
             // onDone runs after the overlays have closed and gets whether the cancel took effect.
             onDone?.Invoke(cancelled);
         };
