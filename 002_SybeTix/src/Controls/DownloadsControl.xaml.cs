@@ -15,6 +15,7 @@ using SybeTix.Input;
 using SybeTix.Models;
 using SybeTix.Services;
 using SybeTix.Services.DownloadQueue;
+using SybeTix.Services.Downloads;
 using SybeTix.Services.StoreAccounts.Xbox;
 using SybeTix.Navigation;
 using SybeTix.Localization;
@@ -610,62 +611,8 @@ public partial class DownloadsControl : UserControl, INavigationZone
         ClearNotice();
         Logger.Instance.Log($"{Tag} {action} on {row.Provider} '{row.Title}' state={row.State} controls={row.Controls}");
 
-        switch (action)
-        {
-            case DownloadAction.Pause:
-                Report(XboxInstallProgressService.Pause(PfnOf(row), row.Title, row.ProviderGameId));
-                break;
-            case DownloadAction.Resume:
-                Report(XboxInstallProgressService.Resume(PfnOf(row), row.Title, row.ProviderGameId));
-                break;
-            case DownloadAction.Cancel:
-                // PfnOf falls back to the raw id, so null here only when the row has no id at all.
-                var pfn = PfnOf(row);
-                if (pfn != null)
-                    GameCancelDownload.Confirm(pfn, row.Title, CancelFrom.Tile, this, productId: row.ProviderGameId);
-                else
-                    ShowNotice("downloads_action_gone");
-                break;
-            case DownloadAction.OpenInStore:
-                OpenInStore(row);
-                break;
-            case DownloadAction.Dismiss:
-                // False means the service no longer had the row to dismiss, reported the same as
-                // an action on a vanished download.
-                if (!DownloadQueueService.Dismiss(row.Provider, row.ProviderGameId))
-                    ShowNotice("downloads_action_gone");
-                break;
-        }
-    }
-
-    // The row's id may be a product id or already a package family name;
-    // when neither lookup knows it, the id itself is what is tried.
-    private static string? PfnOf(DownloadQueueRow row)
-    {
-        // Product lookup first, then package, then the raw id: an id that is already a family name
-        // passes through unchanged.
-        return XboxInstallProgressService.ForProduct(row.ProviderGameId)?.PackageFamilyName
-               ?? XboxInstallProgressService.ForPackage(row.ProviderGameId)?.PackageFamilyName
-               ?? row.ProviderGameId;
-    }
-
-    // Steam opens its own downloads page; any other store's row goes to the
-    // Xbox app.
-    private void OpenInStore(DownloadQueueRow row)
-    {
-        if (string.Equals(row.Provider, "Steam", StringComparison.OrdinalIgnoreCase))
-            ProtocolHandoff.LaunchAsync(Tag, "steam downloads", new[] { "steam://open/downloads" }, allowShellFallback: true);
-        else
-            GameFailedInstall.OpenInXboxApp(row.Title, row.ProviderGameId);
-    }
-
-    private void Report(DownloadControlResult result)
-    {
-        if (result == DownloadControlResult.Done) return;
-
-        ShowNotice(result == DownloadControlResult.Gone
-            ? "downloads_action_gone"
-            : "downloads_action_failed");
+        // Each store's own module runs the verb (DownloadCommands); a dismiss only drops the row.
+        DownloadCommands.Run(action, row, this, ShowNotice, DownloadQueueService.Dismiss);
     }
 
     private void ShowNotice(string key)

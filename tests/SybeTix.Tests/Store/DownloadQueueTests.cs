@@ -1,4 +1,6 @@
 using SybeTix.Services.DownloadQueue;
+using SybeTix.Services.Downloads;
+using SybeTix.Services.StoreAccounts;
 using Xunit;
 
 namespace SybeTix.Tests.Store;
@@ -94,5 +96,50 @@ public class DownloadQueueTests
         Assert.False(hold.End(first));
         Assert.True(hold.End(hold.Get(row.Key)));
         Assert.Equal(DownloadQueueState.Completed, DownloadFlushHold.Complete(held).State);
+    }
+}
+
+public class DownloadCommandsTests
+{
+    sealed class StoreModule(StoreProvider provider, DownloadControlResult pause, bool cancelShown) : IStoreDownloads
+    {
+        public readonly List<string> Calls = new();
+        public StoreProvider Provider => provider;
+        public DownloadProfile Profile => null;
+        public bool IsFailed(DownloadTarget target) => false;
+        public bool CanCancel(DownloadTarget target) => true;
+        public DownloadControlResult Pause(DownloadQueueRow row) { Calls.Add("pause " + row.ProviderGameId); return pause; }
+        public DownloadControlResult Resume(DownloadQueueRow row) { Calls.Add("resume " + row.ProviderGameId); return DownloadControlResult.Done; }
+        public bool ConfirmCancel(DownloadQueueRow row, object anchor) { Calls.Add("cancel " + row.ProviderGameId); return cancelShown; }
+        public void OpenInStore(DownloadQueueRow row) => Calls.Add("open " + row.ProviderGameId);
+    }
+
+    static DownloadQueueRow Row(string provider, string id) =>
+        new(provider, id, id, null, null, null, null, null, DownloadQueueState.Paused, true, DownloadControls.Resume, null, null);
+
+    [Fact]
+    public void EachVerbReachesTheRowsOwnStore()
+    {
+        var epic = new StoreModule(StoreProvider.Epic, DownloadControlResult.Gone, cancelShown: true);
+        var xbox = new StoreModule(StoreProvider.Xbox, DownloadControlResult.Done, cancelShown: false);
+        StoreDownloads.Register(epic);
+        StoreDownloads.Register(xbox);
+        var notices = new List<string>();
+        try
+        {
+            DownloadCommands.Run(DownloadAction.Pause, Row("Epic", "fn"), null, notices.Add, (_, _) => true);
+            DownloadCommands.Run(DownloadAction.Cancel, Row("Xbox", "Pkg_1"), null, notices.Add, (_, _) => true);
+            DownloadCommands.Run(DownloadAction.Resume, Row("Steam", "42"), null, notices.Add, (_, _) => true);
+        }
+        finally
+        {
+            StoreDownloads.Unregister(StoreProvider.Epic);
+            StoreDownloads.Unregister(StoreProvider.Xbox);
+        }
+
+        Assert.Equal(new[] { "pause fn" }, epic.Calls);
+        Assert.Equal(new[] { "cancel Pkg_1" }, xbox.Calls);
+        // Epic's job was gone, Xbox's confirmation could not open, Steam has no module here.
+        Assert.Equal(new[] { "downloads_action_gone", "downloads_action_gone", "downloads_action_failed" }, notices);
     }
 }
