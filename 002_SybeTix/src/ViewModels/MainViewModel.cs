@@ -3,8 +3,8 @@ using System.ComponentModel;
 using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using SybeTix.Data;
 using SybeTix.Models;
+using SybeTix.Services;
 using SybeTix.Util;
 
 namespace SybeTix.ViewModels
@@ -14,14 +14,8 @@ namespace SybeTix.ViewModels
     /// game's hero art. The last row shown is also published app-wide (RecentGamesSnapshot), for
     /// the services that work ahead on recent games.
     /// </summary>
-    public class MainViewModel : INotifyPropertyChanged
+    public partial class MainViewModel : INotifyPropertyChanged, IDisposable
     {
-        /// <summary>Same query and size as MainView's refresh after a game exits.</summary>
-        private const string RecentFilter = "WHERE InstalledDevice = 1 ORDER BY LastPlayed DESC";
-        private const int RecentLimit = 8;
-
-        public ObservableCollection<Game> RecentGames { get; } = new ObservableCollection<Game>();
-
         /// <summary>
         /// A copy of the recent row as last shown; replaced whole, so other threads can read it.
         /// </summary>
@@ -43,21 +37,34 @@ namespace SybeTix.ViewModels
 
         public MainViewModel()
         {
-            // MainView also refills the row itself after a game exits; the snapshot follows both.
             RecentGames.CollectionChanged += (_, _) => RecentGamesSnapshot = RecentGames.ToList();
+            // A download starting or ending recomposes the row (raised on the UI thread); a
+            // library scan, the boot scan among them, reads the recent games again.
+            ProvisionalInstallStore.Instance.Changed += OnDownloadsChanged;
+            GameLibraryOrchestrator.Instance.LibraryChanged += OnLibraryChanged;
+        }
+
+        private void OnDownloadsChanged() => ComposeRow();
+
+        private void OnLibraryChanged()
+            => System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() => _ = InitializeAsync()));
+
+        /// <summary>Called when the home view unloads.</summary>
+        public void Dispose()
+        {
+            ProvisionalInstallStore.Instance.Changed -= OnDownloadsChanged;
+            GameLibraryOrchestrator.Instance.LibraryChanged -= OnLibraryChanged;
         }
 
         /// <summary>
-        /// Loads the recent row off the UI thread, fills RecentGames on it and publishes it.
+        /// Loads the recent games off the UI thread, composes the row on it and publishes it.
         /// </summary>
         public async Task InitializeAsync()
         {
             try
             {
-                var games = await Task.Run(() => DatabaseHelper.GetGamesWithLimitAndFilter(RecentFilter, RecentLimit));
-                RecentGames.Clear();
-                foreach (var game in games)
-                    RecentGames.Add(game);
+                var games = await Task.Run(ReadRecents);
+                ShowRecents(games);
                 Logger.Instance.Log($"[MainViewModel] recent games: {RecentGames.Count}");
                 RecentGamesPublished?.Invoke(RecentGamesSnapshot);
             }

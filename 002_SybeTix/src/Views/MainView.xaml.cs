@@ -56,16 +56,12 @@ namespace SybeTix.Views
         }
 
         /// <summary>
-        /// Reloads up to 8 installed games, most recently played first, replacing the list
-        /// contents. With no matches the list ends empty. Focus returns to the first tile.
+        /// Reads up to 8 installed games again, most recently played first, and composes the row
+        /// with the downloads in front. Focus returns to the first tile.
         /// </summary>
         private void RefreshRecentGames()
         {
-            ViewModel.RecentGames.Clear();
-            foreach (var juego in DatabaseHelper.GetGamesWithLimitAndFilter("WHERE InstalledDevice = 1 ORDER BY LastPlayed DESC", 8))
-            {
-                ViewModel.RecentGames.Add(juego);
-            }
+            ViewModel.ShowRecents(MainViewModel.ReadRecents());
 
             recentGamesZone.FocusFirst();
         }
@@ -142,6 +138,7 @@ namespace SybeTix.Views
             Controls.GameTile.ItemClicked -= GameTile_ItemClicked;
 
             Processes.GameMonitor.Instance.GameExited -= GameMonitor_GameExited;
+            ViewModel.Dispose();
         }
     }
 }

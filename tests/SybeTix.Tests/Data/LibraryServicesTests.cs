@@ -6,6 +6,7 @@ using SybeTix.Services;
 using SybeTix.Services.Containers;
 using SybeTix.Services.StoreAccounts;
 using SybeTix.Util;
+using SybeTix.ViewModels;
 using SybeTix.ZDCard;
 using Xunit;
 
@@ -135,6 +136,29 @@ public class RecentsAndGroupsTests
         var items = new[] { ("old", (DateTime?)t, (DateTime?)null), ("fresh", null, t.AddDays(1)), ("stale", null, t.AddDays(-1)) };
         Assert.Equal(new[] { "fresh", "old", "stale" }, RecentsMerge.PinFreshInstalls(items, i => (i.Item2, i.Item3)).Select(i => i.Item1));
         Assert.Equal(new[] { 3, 1, 2 }, RecentsMerge.PinLiveDownloads(new[] { 1, 2, 3 }, i => i == 3));
+    }
+
+    [Fact]
+    public void HomeRowLeadsWithDownloadsAndHandsASupersededOneToItsGame()
+    {
+        var t = DateTime.UtcNow;
+        ProvisionalInstallStore.Instance.Add(new ProvisionalInstallItem("Xbox", "Row.Pkg", "Downloading", t));
+        ProvisionalInstallStore.Instance.Add(new ProvisionalInstallItem("Steam", "4242", "Just installed", t.AddMinutes(-1)));
+        var recents = new List<Game>
+        {
+            new() { LibrarySource = "Steam", gameId = "4242", Title = "Just installed" },
+            new() { LibrarySource = "Epic", gameId = "fn", Title = "Played" },
+        };
+        var home = new MainViewModel();
+
+        Assert.True(home.ShowRecents(recents));
+        Assert.Equal(new[] { "Row.Pkg", "4242", "fn" }, home.RecentGames.Select(g => g.gameId));
+        Assert.True(home.RecentGames[0].IsProvisional);
+        Assert.False(home.RecentGames[1].IsProvisional);
+        // The game's own tile took over: the download leaves the store; the same row is not redrawn.
+        Assert.False(ProvisionalInstallStore.Instance.Contains("Steam", "4242"));
+        Assert.False(home.ShowRecents(recents));
+        ProvisionalInstallStore.Instance.Remove("Xbox", "Row.Pkg");
     }
 
     [Fact]

@@ -1,5 +1,6 @@
-// Test helper: Data/DbOpenTiming asks WPF's Application.Current which thread opens; the tests run
-// without WPF, where that answer is "no application" (the background branch).
+// Test helper: Data/DbOpenTiming and ProvisionalInstallStore ask WPF's Application.Current which
+// thread they are on; the tests run without WPF, where that answer is "no application" (the
+// background branch, run inline).
 namespace System.Windows
 {
     internal sealed class Application
@@ -14,5 +15,6 @@ namespace System.Windows.Threading
     internal sealed class Dispatcher
     {
         public bool CheckAccess() => false;
+        public void BeginInvoke(Action a) { }
     }
 }
