@@ -16,6 +16,8 @@ using SybeTix.Input;
 using SybeTix.Services.StoreAccounts;
 using SybeTix.Services.StoreAccounts.Xbox;
 using SybeTix.Services;
+using SybeTix.Services.DownloadQueue;
+using SybeTix.Services.Downloads;
 
 namespace SybeTix.Controls
 {
@@ -58,6 +60,11 @@ namespace SybeTix.Controls
         /// Nulo en todos los demas usos del menu.
         /// </summary>
         private readonly Action? _onRetry;
+        /// <summary>
+        /// Tienda de la descarga (Xbox, Epic); la de otra tienda que Xbox se cancela o se quita
+        /// por su propio modulo.
+        /// </summary>
+        private readonly string _store = "Xbox";
 
         public IVistaNavegable? Navegador { get; set; }
 
@@ -72,10 +79,11 @@ namespace SybeTix.Controls
         /// _game stays null and the library cases in Activate are never reachable.
         /// </summary>
         public GameContextMenuOverlay(string packageFamilyName, string productId, string title,
-            INavigationZone? anchor = null)
+            INavigationZone? anchor = null, string store = "Xbox")
         {
             InitializeComponent();
             DataContext = this;
+            _store = store;
             _cancelPfn = packageFamilyName;
             _cancelProductId = productId;
             _cancelTitle = title;
@@ -109,10 +117,11 @@ namespace SybeTix.Controls
         /// </summary>
         public GameContextMenuOverlay(string packageFamilyName, string productId, string title,
                                       Action onRetry,
-                                      INavigationZone? anchor = null)
+                                      INavigationZone? anchor = null, string store = "Xbox")
         {
             InitializeComponent();
             DataContext = this;
+            _store = store;
             _cancelPfn = packageFamilyName;
             _cancelProductId = productId;
             _cancelTitle = title;
@@ -131,7 +140,7 @@ namespace SybeTix.Controls
                 IconPath = $"pack://application:,,,/Images/{theme}/library-icon.png",
                 IconPathSelected = $"pack://application:,,,/Images/{theme}/library-icon-selected.png"
             });
-            MenuItems.Add(new ContextMenuItem
+            if (IsXbox) MenuItems.Add(new ContextMenuItem
             {
                 Id = "failed_open_xbox",
                 Label = LocalizationManager.GetString("failed_install_open_xbox") ?? "Open in the Xbox app",
@@ -157,10 +166,24 @@ namespace SybeTix.Controls
         private void ConfirmCancelInstall()
         {
             if (_cancelPfn == null) return;
+            if (!IsXbox)
+            {
+                // La descarga de otra tienda se cancela en su fila de la cola.
+                if (DownloadQueueService.LiveRowFor(_store, _cancelPfn) is { } row)
+                    DownloadCommands.Run(DownloadAction.Cancel, row, _anchor, ShowNotice, DownloadQueueService.Dismiss);
+                else
+                    ShowNotice("downloads_action_gone");
+                return;
+            }
             // Actor = el tile pendiente.
             GameCancelDownload.Confirm(_cancelPfn, _cancelTitle ?? _cancelPfn, CancelFrom.Tile, _anchor,
                 _cancelProductId, null);
         }
+
+        private bool IsXbox => string.Equals(_store, "Xbox", StringComparison.OrdinalIgnoreCase);
+
+        private void ShowNotice(string key) =>
+            ObdaVel.Notifications.ToastManager.Show(_cancelTitle ?? "", LocalizationManager.GetString(key) ?? key, null, 3500);
 
         #endregion
 
@@ -343,7 +366,10 @@ namespace SybeTix.Controls
                     break;
                 case "failed_remove":
                     MainWindow.Instance.HideOverlaysToAnchor(_anchor);
-                    GameFailedInstall.Remove(_cancelTitle ?? _cancelPfn ?? "?", _cancelPfn, _failedProductId);
+                    if (!IsXbox)
+                        DownloadQueueService.Dismiss(_store, _cancelPfn!);
+                    else
+                        GameFailedInstall.Remove(_cancelTitle ?? _cancelPfn ?? "?", _cancelPfn, _failedProductId);
                     break;
                 case "uninstall":
                     GameUninstall.Confirm(_game!, UninstallFrom.Tile, _anchor, null);

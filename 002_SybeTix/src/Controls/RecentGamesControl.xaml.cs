@@ -11,6 +11,10 @@ using SybeTix.Localization;
 using SybeTix.Models;
 using SybeTix.Navigation;
 using SybeTix.Services;
+using SybeTix.Services.Downloads;
+using SybeTix.Services.StoreAccounts;
+using SybeTix.Services.StoreAccounts.Models;
+using SybeTix.Services.StoreAccounts.Xbox;
 using SybeTix.Sound;
 
 namespace SybeTix.Controls
@@ -96,7 +100,9 @@ namespace SybeTix.Controls
             if (Current?.GameData is { } game)
             {
                 TileGameButtons.Add(actions, game, OpenCurrent, PlayCurrent);
-                actions.Add(new ContextualAction { InputButton = UIAction.Start, Label = LocalizationManager.GetString("context_menu") ?? "Options", Callback = OpenOptionsForCurrent });
+                // A download tile offers Options only when its store has a menu for it.
+                if (game is not ProvisionalInstallItem download || DownloadMenuOf(download, out _, out _) != DownloadTileMenu.None)
+                    actions.Add(new ContextualAction { InputButton = UIAction.Start, Label = LocalizationManager.GetString("context_menu") ?? "Options", Callback = OpenOptionsForCurrent });
             }
             return actions;
         }
@@ -122,7 +128,40 @@ namespace SybeTix.Controls
         private void OpenOptionsForCurrent()
         {
             if (Current?.GameData is not { } game) return;
+            if (game is ProvisionalInstallItem download)
+            {
+                OpenDownloadMenu(download);
+                return;
+            }
             var overlay = new GameContextMenuOverlay(game, () => GameLibraryOrchestrator.Instance.NotifyLibraryChanged(), this);
+            MainWindow.Instance.ShowOverlay(overlay, false);
+            NavigationManager.Instance.PushOverlay(overlay);
+        }
+
+        /// <summary>
+        /// The menu of a download tile, as DownloadFlow.TileMenu chooses it from the store's answer:
+        /// Cancel (with "manage_downloads") for a download ObdaVel holds, Retry for a failed one.
+        /// A tile with no owned entry behind it (Steam's) has none.
+        /// </summary>
+        private static DownloadTileMenu DownloadMenuOf(ProvisionalInstallItem download, out OwnedGame owned, out DownloadTarget target)
+        {
+            owned = download switch { XboxDownloadItem x => x.Owned, EpicDownloadItem e => e.Owned, _ => null };
+            target = owned == null ? null : DownloadTarget.For(owned);
+            var store = StoreDownloads.For(owned?.Provider);
+            return store == null ? DownloadTileMenu.None : DownloadFlow.TileMenu(store.IsFailed(target), store.CanCancel(target));
+        }
+
+        private void OpenDownloadMenu(ProvisionalInstallItem download)
+        {
+            var art = Current?.ArtSource;
+            var overlay = DownloadMenuOf(download, out var owned, out var target) switch
+            {
+                DownloadTileMenu.Cancel => new GameContextMenuOverlay(target.Key, target.ProductId, download.Title, this, download.LibrarySource),
+                DownloadTileMenu.Failed => new GameContextMenuOverlay(target.Key, target.ProductId, download.Title,
+                    () => GameFailedInstall.RetryFromTile(new OwnedLibraryEntry(owned), art), this, download.LibrarySource),
+                _ => null
+            };
+            if (overlay == null) return;
             MainWindow.Instance.ShowOverlay(overlay, false);
             NavigationManager.Instance.PushOverlay(overlay);
         }

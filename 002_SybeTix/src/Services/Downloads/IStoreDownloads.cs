@@ -16,6 +16,12 @@ public interface IStoreDownloads
 
     DownloadProfile Profile { get; }
 
+    /// <summary>Whether this store's download of the target ended failed (a download tile's menu).</summary>
+    bool IsFailed(DownloadTarget target);
+
+    /// <summary>Whether ObdaVel holds the target's download and can cancel it.</summary>
+    bool CanCancel(DownloadTarget target);
+
     DownloadControlResult Pause(DownloadQueueRow row);
 
     DownloadControlResult Resume(DownloadQueueRow row);
