@@ -108,6 +108,9 @@ namespace SybeTix
             // The announcement cards (update, what's new, remote, session) start gathering now.
             _ = Services.Announcements.AnnouncementService.Instance;
             _ = UpdateCheckService.CheckForUpdatesAsync();
+            // Events an earlier run could not send go out now; each one sent leaves the queue.
+            _ = Task.Run(() => PendingEvents.SendQueuedAsync(q =>
+                SybeTixebAPI.SendEventAsync(q.EventName, q.ObjectId, q.ErrorCode, q.ErrorDetail, q.AppVersion)));
             _ = Task.Run(() =>
             {
                 SleepOptimizer.Instance.RecoverOrphanedMutes();

@@ -965,6 +965,18 @@ CREATE TABLE IF NOT EXISTS EpicCatalog (
                 ("@EventName", eventName), ("@ObjectId", objectId), ("@CreatedAt", NowSeconds), ("@ErrorCode", errorCode),
                 ("@ErrorDetail", errorDetail), ("@AppVersion", appVersion));
 
+        /// <summary>The queued events, oldest first.</summary>
+        public static List<PendingEventRecord> GetPendingEvents()
+            => Query("SELECT * FROM PendingEvents ORDER BY Id;", r => new PendingEventRecord
+            {
+                Id = Long(r, "Id") ?? 0, EventName = Str(r, "EventName"), ObjectId = Int(r, "ObjectId"),
+                CreatedAt = Long(r, "CreatedAt") ?? 0, ErrorCode = Str(r, "ErrorCode"),
+                ErrorDetail = Str(r, "ErrorDetail"), AppVersion = Str(r, "AppVersion"),
+            });
+
+        /// <summary>Takes a sent event off the queue.</summary>
+        public static void DeletePendingEvent(long id) => Exec("DELETE FROM PendingEvents WHERE Id = @Id;", ("@Id", id));
+
         // ===================== containers =====================
 
         private static HashSet<int> ContainerParents(SQLiteConnection conn)

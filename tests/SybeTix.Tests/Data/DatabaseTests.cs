@@ -120,4 +120,22 @@ public class DatabaseTests : IDisposable
         using var cmd = new SQLiteCommand("SELECT EventName || ':' || ObjectId || ':' || ErrorCode FROM PendingEvents;", conn);
         Assert.Equal("install_failed:42:E1", cmd.ExecuteScalar());
     }
+
+    [Fact]
+    public async Task QueuedEventsAreReadBackAndOnlyASentOneLeavesTheQueue()
+    {
+        DatabaseHelper.InsertPendingEvent("zd:a", 1, null, null, "1.0");
+        DatabaseHelper.InsertPendingEvent("zd:b", 2, "E2", "detail", "1.1");
+        var tried = new List<string>();
+
+        int sent = await SybeTix.Services.PendingEvents.SendQueuedAsync(e =>
+        {
+            tried.Add($"{e.EventName}:{e.ObjectId}:{e.ErrorCode}:{e.ErrorDetail}:{e.AppVersion}");
+            return Task.FromResult(e.EventName == "zd:b");
+        });
+
+        Assert.Equal(new[] { "zd:a:1:::1.0", "zd:b:2:E2:detail:1.1" }, tried);
+        Assert.Equal(1, sent);
+        Assert.Equal("zd:a", Assert.Single(DatabaseHelper.GetPendingEvents()).EventName);
+    }
 }
