@@ -182,9 +182,9 @@ namespace SybeTix.Controls
                 Callback = () => Execute(vm => vm.OnPrimaryActionCommand, row)
             });
 
-            // Unlink appears only for a linked account. Switch account appears only when the row
-            // asks for the picker.
-            if (row.IsLinked)
+            // Unlink appears only where the store offers it for a linked account (StoreUnlink). Switch
+            // account appears only when the row asks for the picker.
+            if (row.CanUnlink)
                 actions.Add(new ContextualAction
                 {
                     InputButton = UIAction.X,

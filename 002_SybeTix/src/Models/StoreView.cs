@@ -34,6 +34,7 @@ namespace SybeTix.Models
             Provider = provider.Provider;
             Capabilities = provider.Capabilities;
             RequiresServerProxy = provider.RequiresServerProxy;
+            OffersUnlink = provider.OffersUnlink;
             DisplayName = account?.DisplayName;
             // With no linked account the row starts as NotLinked with no display name.
             Status = account?.Status ?? AccountStatus.NotLinked;
@@ -43,6 +44,7 @@ namespace SybeTix.Models
         public StoreProvider Provider { get; }
         public StoreCapabilities Capabilities { get; }
         public bool RequiresServerProxy { get; }
+        public bool OffersUnlink { get; }
 
         /// <summary>
         /// The resource key is built from the enum name in lower case, so renaming a StoreProvider
@@ -70,6 +72,7 @@ namespace SybeTix.Models
                 OnPropertyChanged(nameof(StatusText));
                 OnPropertyChanged(nameof(ActionText));
                 OnPropertyChanged(nameof(IsLinked));
+                OnPropertyChanged(nameof(CanUnlink));
             }
         }
 
@@ -79,6 +82,8 @@ namespace SybeTix.Models
         public string StatusText => LocalizationManager.GetString($"store_account_status_{Status.ToString().ToLowerInvariant()}");
         public string ActionText => LocalizationManager.GetString($"store_account_action_{Status.ToString().ToLowerInvariant()}");
         public bool IsLinked => Status != AccountStatus.NotLinked;
+        /// <summary>Unlink (X) is offered only where StoreUnlink allows it: never for Steam, whose link is the ObdaVel session.</summary>
+        public bool CanUnlink => StoreUnlink.CanOffer(OffersUnlink, Status);
 
         public bool IsBusy
         {

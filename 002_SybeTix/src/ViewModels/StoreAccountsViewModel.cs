@@ -211,7 +211,7 @@ namespace SybeTix.ViewModels
 
         private void ConfirmUnlink(StoreAccountRow row)
         {
-            if (row.IsBusy || !row.IsLinked) return;
+            if (row.IsBusy || !row.CanUnlink) return;
 
             var options = new ObservableCollection<ComboOption>
             {
@@ -240,12 +240,13 @@ namespace SybeTix.ViewModels
         private async Task UnlinkAsync(StoreAccountRow row)
         {
             // Checked again because the row can change while the confirmation overlay is open.
-            if (row.IsBusy || !row.IsLinked) return;
+            if (row.IsBusy || !row.CanUnlink) return;
             row.IsBusy = true;
             ActionsInvalidated?.Invoke();
             try
             {
-                await StoreAccountSyncService.UnlinkAsync(row.Provider);
+                // A store that does not offer unlink keeps its row as it is.
+                if (!await StoreAccountSyncService.UnlinkAsync(row.Provider)) return;
                 row.DisplayName = null;
                 row.ProgressText = null;
                 row.MessageText = null;

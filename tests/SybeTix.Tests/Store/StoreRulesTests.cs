@@ -84,4 +84,46 @@ public class StoreRulesTests
         Assert.Equal(new[] { "A", "B", "C" }, asked);
         Assert.Empty(InstallMatching.XboxCardRowsNotRegistered(rows, new HashSet<string>(), false, _ => false, out _));
     }
+
+    // Declares no OffersUnlink, as SteamAccountProvider (its link is the ObdaVel session).
+    private class SessionLinkedStore : IStoreAccountProvider
+    {
+        public readonly List<string> Calls = new();
+        public bool Throws;
+        public StoreProvider Provider => StoreProvider.Steam;
+        public StoreCapabilities Capabilities => StoreCapabilities.OwnedGames;
+        public bool RequiresServerProxy => true;
+        public Task<AccountStatus> GetStatusAsync() => Task.FromResult(AccountStatus.Linked);
+        public Task<SybeTix.Services.StoreAccounts.Models.LinkResult> LinkAsync(SybeTix.Services.StoreAccounts.Models.LinkOptions o, CancellationToken ct) => throw new NotSupportedException();
+        public Task UnlinkAsync() { Calls.Add("unlink"); return Throws ? Task.FromException(new IOException("token store")) : Task.CompletedTask; }
+        public Task<IReadOnlyList<SybeTix.Services.StoreAccounts.Models.OwnedGame>> GetOwnedGamesAsync(CancellationToken ct) => throw new NotSupportedException();
+        public Task<IReadOnlyList<SybeTix.Services.StoreAccounts.Models.Achievement>> GetAchievementsAsync(string id, CancellationToken ct) => throw new NotSupportedException();
+    }
+
+    // Offers unlink, as the Xbox and Epic providers.
+    private sealed class UnlinkableStore : SessionLinkedStore, IStoreAccountProvider
+    {
+        public bool OffersUnlink => true;
+    }
+
+    private static Task<bool> Unlink(SessionLinkedStore p) => StoreUnlink.RunAsync(p, () => p.Calls.Add("cancel sync"),
+        () => { p.Calls.Add("clear rows"); return Task.CompletedTask; }, () => p.Calls.Add("not linked"), _ => { });
+
+    [Fact]
+    public async Task UnlinkIsOfferedAndRunOnlyWhereTheStoreOffersItAndAFailedUnlinkClearsNothing()
+    {
+        IStoreAccountProvider steam = new SessionLinkedStore(), xbox = new UnlinkableStore();
+        Assert.False(StoreUnlink.CanOffer(steam.OffersUnlink, AccountStatus.Linked));
+        Assert.True(StoreUnlink.CanOffer(xbox.OffersUnlink, AccountStatus.TokenExpired));
+        Assert.False(StoreUnlink.CanOffer(xbox.OffersUnlink, AccountStatus.NotLinked));
+
+        Assert.False(await Unlink((SessionLinkedStore)steam));
+        Assert.Empty(((SessionLinkedStore)steam).Calls);
+        Assert.True(await Unlink((SessionLinkedStore)xbox));
+        Assert.Equal(new[] { "cancel sync", "unlink", "clear rows", "not linked" }, ((SessionLinkedStore)xbox).Calls);
+
+        var failing = new UnlinkableStore { Throws = true };
+        await Assert.ThrowsAsync<IOException>(() => Unlink(failing));
+        Assert.Equal(new[] { "cancel sync", "unlink" }, failing.Calls);
+    }
 }

@@ -213,29 +213,34 @@ public static class StoreAccountSyncService
     }
 
     /// <summary>
-    /// Unlink account + clear cached data for the provider. Cancels a running
-    /// sync first. The database cleanup runs off the calling thread.
+    /// Unlink account + clear cached data for the provider, through StoreUnlink: a provider that
+    /// does not offer unlink (Steam: the ObdaVel session is its link) is left as it is, and false
+    /// is returned. Cancels a running sync first. The database cleanup runs off the calling thread.
     /// </summary>
-    public static async Task UnlinkAsync(StoreProvider provider)
+    public static async Task<bool> UnlinkAsync(StoreProvider provider)
     {
         var p = StoreAccountManager.Get(provider);
-        if (p is null) return;
-        // The running sync is cancelled and its entry removed before unlinking, so a new SyncAsync
-        // can register straight away. The old sync's finally then leaves the new entry alone.
-        lock (Gate)
-        {
-            if (RunningSyncs.TryGetValue(provider, out var cts))
+        if (p is null) return false;
+        return await StoreUnlink.RunAsync(p,
+            // The running sync is cancelled and its entry removed before unlinking, so a new
+            // SyncAsync can register straight away. The old sync's finally then leaves the new
+            // entry alone.
+            () =>
             {
-                cts.Cancel();
-                RunningSyncs.Remove(provider);
-            }
-        }
-        await p.UnlinkAsync();
-        // Clearing the database runs after the provider unlink. A sync already past its
-        // cancellation check is also caught by the account recheck in SyncCoreAsync.
-        await Task.Run(() => DatabaseHelper.ClearStoreAccountData(provider));
-        Logger.Instance.Log($"{Tag} {provider} unlinked");
-        RaiseStatus(provider, AccountStatus.NotLinked);
+                lock (Gate)
+                {
+                    if (RunningSyncs.TryGetValue(provider, out var cts))
+                    {
+                        cts.Cancel();
+                        RunningSyncs.Remove(provider);
+                    }
+                }
+            },
+            // Clearing the database runs after the provider unlink. A sync already past its
+            // cancellation check is also caught by the account recheck in SyncCoreAsync.
+            () => Task.Run(() => DatabaseHelper.ClearStoreAccountData(provider)),
+            () => RaiseStatus(provider, AccountStatus.NotLinked),
+            message => Logger.Instance.Log($"{Tag} {message}"));
     }
 
     /// <summary>
