@@ -62,6 +62,8 @@ namespace SybeTix
             }
 
             Session = new SessionManager();
+            // The Steam sign-in page opens inside the app (SteamLoginFlow's overlay), not in the browser.
+            Session.ShowSignInPage = SteamLoginFlow.ShowPage;
 
             // The device first: it hands itself to PlatformControl, whose managers read it.
             var device = DeviceManager.Instance;

@@ -167,6 +167,18 @@ namespace SybeTix.Controls
                 }
             };
 
+            // The account row: A signs in (Steam's link) or out.
+            if (_currentIndex < _items.Count && _items[_currentIndex] is SessionAccountRow account)
+            {
+                actions.Add(new ContextualAction
+                {
+                    InputButton = UIAction.A,
+                    Label = account.ActionText,
+                    Callback = () => Execute(vm => vm.OnSessionActionCommand, account)
+                });
+                return actions;
+            }
+
             // A row that is not a store account offers only Back.
             if (CurrentRow() is not { } row)
                 return actions;
@@ -218,7 +230,7 @@ namespace SybeTix.Controls
             return _items[_currentIndex] as StoreAccountRow;
         }
 
-        private void Execute(Func<StoreAccountsViewModel, ICommand> command, StoreAccountRow row)
+        private void Execute(Func<StoreAccountsViewModel, ICommand> command, INavigableItem row)
         {
             // The command is rechecked with CanExecute at press time, because the row's state may
             // have changed since the hint was drawn.

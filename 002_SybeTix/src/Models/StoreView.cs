@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media;
+using BRITEZA.PlatformControl.Auth;
 using SybeTix.Interface;
 using SybeTix.Localization;
 using SybeTix.Services.StoreAccounts;
@@ -131,6 +132,48 @@ namespace SybeTix.Models
         /// <summary>
         /// Intentionally empty; the row has no focusable element of its own.
         /// </summary>
+        public void FocusItem() { }
+    }
+
+    /// <summary>
+    /// The ObdaVel account's row above the stores. Its state is the session's Status (shown through
+    /// SessionStatusToTextConverter); A signs in, which is Steam's link, or signs out.
+    /// </summary>
+    public class SessionAccountRow : INotifyPropertyChanged, INavigableItem
+    {
+        private SessionStatus _status;
+        private bool _isSelected;
+
+        public string ProviderName => LocalizationManager.GetString("store_provider_obdavel");
+
+        public SessionStatus Status
+        {
+            get => _status;
+            set
+            {
+                if (_status == value) return;
+                _status = value;
+                OnPropertyChanged();
+                OnPropertyChanged(nameof(IsSignedIn));
+                OnPropertyChanged(nameof(ActionText));
+            }
+        }
+
+        /// <summary>A stored session counts, even one the server has not confirmed yet.</summary>
+        public bool IsSignedIn => Status is not (SessionStatus.SignedOut or SessionStatus.LoggedOut);
+        public string ActionText => LocalizationManager.GetString(IsSignedIn ? "account_sign_out" : "account_sign_in");
+
+        public bool IsSelected
+        {
+            get => _isSelected;
+            set { if (_isSelected == value) return; _isSelected = value; OnPropertyChanged(); }
+        }
+
+        public event PropertyChangedEventHandler? PropertyChanged;
+        protected void OnPropertyChanged([CallerMemberName] string? name = null)
+            => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+
+        public void SetSelected(bool selected) => IsSelected = selected;
         public void FocusItem() { }
     }
 

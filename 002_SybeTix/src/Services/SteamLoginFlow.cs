@@ -44,6 +44,26 @@ public static class SteamLoginFlow
     }
 
     /// <summary>
+    /// The sign-in page SessionManager shows, inside the app: an overlay on the UI thread (WebView2
+    /// is a single-thread object), attached to the running attempt; B on it cancels the attempt.
+    /// The server must receive the callback, so the overlay lets it load.
+    /// </summary>
+    public static void ShowPage(string url)
+    {
+        System.Windows.Application.Current.Dispatcher.Invoke(() =>
+        {
+            var overlay = new ObdaVelOAuthOverlay(new OAuthOverlayOptions(url, IsObdaVelAuthCallback)
+            {
+                RedirectMode = OAuthRedirectMode.ReadPageOnCompletion,
+                StatusLabelKey = "signin_steam_overlay",
+                OnCancelled = CancelFromUser,
+            });
+            AttachOverlay(overlay);
+            _ = overlay.ShowAsync();
+        });
+    }
+
+    /// <summary>
     /// User-initiated dismissal cancels the polling loop. The overlay is still
     /// released by <see cref="End"/>.
     /// </summary>

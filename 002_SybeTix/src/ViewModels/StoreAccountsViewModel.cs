@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using BRITEZA.PlatformControl.Auth;
 using SybeTix.Controls;
+using SybeTix.Interface;
 using SybeTix.Data;
 using SybeTix.Localization;
 using SybeTix.Models;
@@ -18,7 +21,8 @@ using SybeTix.Util;
 namespace SybeTix.ViewModels
 {
     /// <summary>
-    /// Backing model for the Store Accounts view. Presents one row per registered store provider,
+    /// Backing model for the Store Accounts view. Presents the ObdaVel account's row (sign in or out),
+    /// then one row per registered store provider,
     /// reflecting the persisted link state and live sync progress, and offering manual sync, unlink, and re-link actions.
     /// </summary>
     public class StoreAccountsViewModel : INotifyPropertyChanged
@@ -27,7 +31,12 @@ namespace SybeTix.ViewModels
 
         private bool _attached;
 
-        public ObservableCollection<StoreAccountRow> Accounts { get; } = new ObservableCollection<StoreAccountRow>();
+        /// <summary>The account row first, then the store rows.</summary>
+        public ObservableCollection<INavigableItem> Accounts { get; } = new ObservableCollection<INavigableItem>();
+
+        private readonly SessionAccountRow _account = new SessionAccountRow();
+
+        private IEnumerable<StoreAccountRow> StoreRows => Accounts.OfType<StoreAccountRow>();
 
         public StoreAccountsViewModel()
         {
@@ -40,6 +49,10 @@ namespace SybeTix.ViewModels
             OnUnlinkCommand = new RelayCommand<object>(param =>
             {
                 if (param is StoreAccountRow row) ConfirmUnlink(row);
+            });
+            OnSessionActionCommand = new RelayCommand<object>(param =>
+            {
+                if (param is SessionAccountRow row) RunSessionAction(row);
             });
             OnDifferentAccountCommand = new RelayCommand<object>(param =>
             {
@@ -56,13 +69,14 @@ namespace SybeTix.ViewModels
         public ICommand OnPrimaryActionCommand { get; }
         public ICommand OnUnlinkCommand { get; }
         public ICommand OnDifferentAccountCommand { get; }
+        public ICommand OnSessionActionCommand { get; }
 
         /// <summary>
         /// Raised when any row's available actions may have changed, so the view can refresh its visible button and action bar.
         /// </summary>
         public event Action ActionsInvalidated;
 
-        public bool IsEmpty => Accounts.Count == 0;
+        public bool IsEmpty => !StoreRows.Any();
 
         /// <summary>
         /// The page subtitle - the merged description of what the registered store providers contribute,
@@ -74,6 +88,8 @@ namespace SybeTix.ViewModels
         {
             // Clearing first keeps repeated calls from duplicating rows.
             Accounts.Clear();
+            _account.Status = App.Session?.Status ?? SessionStatus.SignedOut;
+            Accounts.Add(_account);
             var providers = StoreAccountManager.Providers;
             if (providers.Count == 0)
             {
@@ -95,9 +111,9 @@ namespace SybeTix.ViewModels
 
             // Runs after every row exists, because the Steam lines depend on each row's status as
             // built from its record.
-            foreach (var row in Accounts)
+            foreach (var row in StoreRows)
                 ApplySteamCardLines(row);
-            Logger.Instance.Log($"{Tag} LoadAccounts: {Accounts.Count} provider row(s).");
+            Logger.Instance.Log($"{Tag} LoadAccounts: {Accounts.Count - 1} provider row(s).");
             OnPropertyChanged(nameof(IsEmpty));
         }
 
@@ -112,6 +128,8 @@ namespace SybeTix.ViewModels
             _attached = true;
             StoreAccountSyncService.SyncProgressChanged += OnSyncProgress;
             StoreAccountSyncService.StatusChanged += OnStatusChanged;
+            if (App.Session is { } session) session.PropertyChanged += OnSessionChanged;
+            _account.Status = App.Session?.Status ?? SessionStatus.SignedOut;
         }
 
         public void Detach()
@@ -122,6 +140,55 @@ namespace SybeTix.ViewModels
             // alive and keep updating hidden rows.
             StoreAccountSyncService.SyncProgressChanged -= OnSyncProgress;
             StoreAccountSyncService.StatusChanged -= OnStatusChanged;
+            if (App.Session is { } session) session.PropertyChanged -= OnSessionChanged;
+        }
+
+        /// <summary>
+        /// Signed in: ask, then end the session as LoggedOut (the Steam link, whose rows the sync
+        /// service then clears, goes with it). Signed out: Steam's link is the sign-in.
+        /// </summary>
+        private void RunSessionAction(SessionAccountRow row)
+        {
+            if (!row.IsSignedIn)
+            {
+                if (StoreRows.FirstOrDefault(r => r.Provider == StoreProvider.Steam) is { } steam)
+                    _ = LinkAsync(steam, LinkOptions.Default);
+                return;
+            }
+
+            var options = new ObservableCollection<ComboOption>
+            {
+                new ComboOption { Id = "confirm", Texto = LocalizationManager.GetString("account_sign_out") ?? "Sign out" },
+                new ComboOption { Id = "cancel", Texto = LocalizationManager.GetString("cancel") ?? "Cancel" }
+            };
+            // Cancel is the default, as for unlink.
+            var overlay = new MessageBoxOverlay(
+                options,
+                options[1],
+                LocalizationManager.GetString("account_sign_out_confirm_title") ?? "Sign out?",
+                LocalizationManager.GetString("account_sign_out_confirm_body") ?? "");
+            overlay.OnSelected = item =>
+            {
+                if (item is ComboBoxItemX selected && selected.id == "confirm" && App.Session is { } session)
+                {
+                    Logger.Instance.Log($"{Tag} signing out of the ObdaVel account");
+                    session.End(SessionStatus.LoggedOut);
+                }
+            };
+
+            MainWindow.Instance.ShowOverlay(overlay, false);
+            NavigationManager.Instance.PushOverlay(overlay);
+        }
+
+        // The session raises its changes on whichever thread refreshed or ended it.
+        private void OnSessionChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName != nameof(SessionManager.Status)) return;
+            System.Windows.Application.Current?.Dispatcher.BeginInvoke(() =>
+            {
+                _account.Status = App.Session?.Status ?? SessionStatus.SignedOut;
+                ActionsInvalidated?.Invoke();
+            });
         }
 
         private Task RunPrimaryActionAsync(StoreAccountRow row)
@@ -269,7 +336,7 @@ namespace SybeTix.ViewModels
 
         private void OnSyncProgress(StoreSyncProgress progress)
         {
-            var row = Accounts.FirstOrDefault(r => r.Provider == progress.Provider);
+            var row = StoreRows.FirstOrDefault(r => r.Provider == progress.Provider);
             if (row == null) return;
 
             // An unknown phase clears the progress text rather than leaving a stale one.
@@ -285,12 +352,16 @@ namespace SybeTix.ViewModels
 
         private void OnStatusChanged(StoreProvider provider, AccountStatus status)
         {
-            var row = Accounts.FirstOrDefault(r => r.Provider == provider);
+            var row = StoreRows.FirstOrDefault(r => r.Provider == provider);
             if (row == null) return;
 
             row.Status = status;
+            // Unlinked or signed out: the lines of the linked account go too.
             if (status == AccountStatus.NotLinked)
+            {
                 row.DisplayName = null;
+                row.MessageText = null;
+            }
             else
                 row.DisplayName = DatabaseHelper.GetStoreAccount(provider)?.DisplayName ?? row.DisplayName;
             ActionsInvalidated?.Invoke();

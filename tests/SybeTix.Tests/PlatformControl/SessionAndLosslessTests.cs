@@ -62,4 +62,21 @@ public class SessionAndLosslessTests
         var ok = LosslessRules.Restart(true, true, true, 1, 1);
         Assert.Equal((LosslessRestartOutcome.Started, true), (ok.Outcome, ok.ConfirmedByCallback));
     }
+
+    [Fact]
+    public void SigningOutAsLoggedOutDeletesTheStoredSession()
+    {
+        string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObdaVel", "session.tokens");
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
+        var session = new SessionManager();
+        var raised = new List<string>();
+        session.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+
+        session.End(SessionStatus.LoggedOut);
+
+        Assert.False(File.Exists(file));
+        Assert.Equal((SessionStatus.LoggedOut, null, false), (session.Status, session.AccessToken, session.IsSteam));
+        Assert.Contains(nameof(SessionManager.Status), raised);
+    }
 }

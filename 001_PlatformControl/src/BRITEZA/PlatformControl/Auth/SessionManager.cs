@@ -11,7 +11,7 @@ namespace BRITEZA.PlatformControl.Auth;
 /// <summary>
 /// The client side of the ObdaVel sign-in. Keeps the session (DPAPI-protected, beside the app's
 /// other token stores in %LOCALAPPDATA%\ObdaVel), refreshes it against the API before use, and
-/// runs the sign-in with Steam (the browser does the Steam part; the server hands the session
+/// runs the sign-in with Steam (the sign-in page does the Steam part; the server hands the session
 /// back when the callback reached it). Status changes are raised through PropertyChanged.
 /// </summary>
 public sealed class SessionManager : INotifyPropertyChanged
@@ -48,6 +48,12 @@ public sealed class SessionManager : INotifyPropertyChanged
             Raise(nameof(Status));
         }
     }
+
+    /// <summary>
+    /// Shows the sign-in page at the given address; the app hands in its own page. Unset, the
+    /// system browser opens it.
+    /// </summary>
+    public Action<string>? ShowSignInPage { get; set; }
 
     public string? AccessToken => _tokens?.AccessToken;
     public string? SteamId64 => _tokens?.SteamId64;
@@ -105,7 +111,7 @@ public sealed class SessionManager : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Sign-in with Steam: opens the API's Steam sign-in page in the browser and polls the API
+    /// Sign-in with Steam: shows the API's Steam sign-in page (<see cref="ShowSignInPage"/>) and polls the API
     /// for the session it creates once Steam sent the user back to /auth/steam/callback.
     /// Cancelling the token ends the wait (Cancelled).
     /// </summary>
@@ -114,7 +120,9 @@ public sealed class SessionManager : INotifyPropertyChanged
         string state = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
         try
         {
-            Process.Start(new ProcessStartInfo(ApiBase + "/auth/steam/start?state=" + state) { UseShellExecute = true });
+            string page = ApiBase + "/auth/steam/start?state=" + state;
+            if (ShowSignInPage is { } show) show(page);
+            else Process.Start(new ProcessStartInfo(page) { UseShellExecute = true });
             while (true)
             {
                 await Task.Delay(PollInterval, ct).ConfigureAwait(false);
@@ -158,7 +166,11 @@ public sealed class SessionManager : INotifyPropertyChanged
         Status = SessionStatus.SignedIn;
     }
 
-    private void End(SessionStatus status)
+    /// <summary>
+    /// Ends the session: the stored tokens are deleted and Status becomes <paramref name="status"/>
+    /// (LoggedOut when the user signs out, as when the server ends it).
+    /// </summary>
+    public void End(SessionStatus status)
     {
         _tokens = null;
         try { File.Delete(FilePath); } catch (IOException) { } catch (UnauthorizedAccessException) { }
