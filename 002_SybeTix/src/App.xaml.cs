@@ -67,6 +67,8 @@ namespace SybeTix
             ThemeManager.ApplyTheme(SettingsManager.Settings.Theme);
 
             Session = new SessionManager();
+            // The Steam sign-in page opens inside the app (SteamLoginFlow's overlay), not in the browser.
+            Session.ShowSignInPage = SteamLoginFlow.ShowPage;
 
             // The device first: it hands itself to PlatformControl, whose managers read it.
             var device = DeviceManager.Instance;
@@ -115,6 +117,9 @@ namespace SybeTix
             // The announcement cards (update, what's new, remote, session) start gathering now.
             _ = Services.Announcements.AnnouncementService.Instance;
             _ = UpdateCheckService.CheckForUpdatesAsync();
+            // Events an earlier run could not send go out now; each one sent leaves the queue.
+            _ = Task.Run(() => PendingEvents.SendQueuedAsync(q =>
+                SybeTixebAPI.SendEventAsync(q.EventName, q.ObjectId, q.ErrorCode, q.ErrorDetail, q.AppVersion)));
             _ = Task.Run(() =>
             {
                 SleepOptimizer.Instance.RecoverOrphanedMutes();
