@@ -120,4 +120,41 @@ public class DatabaseTests : IDisposable
         using var cmd = new SQLiteCommand("SELECT EventName || ':' || ObjectId || ':' || ErrorCode FROM PendingEvents;", conn);
         Assert.Equal("install_failed:42:E1", cmd.ExecuteScalar());
     }
+
+    [Fact]
+    public void SessionsAddTheirPlayTimeClampedToTheLaunchAndSetLastPlayed()
+    {
+        DatabaseHelper.AddGame(G(7, "70", "Played"));
+        int dbId = DatabaseHelper.GetAllGames().Single().dbId;
+        long first = DatabaseHelper.StartGameSession(dbId, 7, 1_000);
+        Assert.Equal(600, DatabaseHelper.EndGameSession(first, dbId, 7, launchStartUnix: 1_000, nowUnix: 1_600));
+        long second = DatabaseHelper.StartGameSession(dbId, 7, 2_000);
+        Assert.Equal(200, DatabaseHelper.EndGameSession(second, dbId, 7, launchStartUnix: 2_100, nowUnix: 2_300));
+        Assert.Null(DatabaseHelper.EndGameSession(second, dbId, 7, 2_100, 2_400));
+
+        var game = DatabaseHelper.GetGameByDbId(dbId);
+        Assert.Equal(TimeSpan.FromSeconds(800), game.TimePlayed);
+        Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(2_300).LocalDateTime, game.LastPlayed);
+    }
+
+    [Fact]
+    public void ASessionAClosedRunLeftOpenIsDiscardedWithNoPlayTime()
+    {
+        DatabaseHelper.AddGame(G(8, "80", "Left open"));
+        int dbId = DatabaseHelper.GetAllGames().Single().dbId;
+        long left;
+        using (var conn = new SQLiteConnection($"Data Source={_file};Pooling=False;"))
+        {
+            conn.Open();
+            using var cmd = new SQLiteCommand("INSERT INTO GameSessions (GameWHId, GamedbId, StartTime) VALUES (8, @DbId, 1000);", conn);
+            cmd.Parameters.AddWithValue("@DbId", dbId);
+            cmd.ExecuteNonQuery();
+            left = conn.LastInsertRowId;
+        }
+
+        long own = DatabaseHelper.StartGameSession(dbId, 8, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        Assert.Null(DatabaseHelper.EndGameSession(left, dbId, 8, 0, 5_000));
+        Assert.Equal(TimeSpan.Zero, DatabaseHelper.GetGameByDbId(dbId).TimePlayed);
+        Assert.NotEqual(left, own);
+    }
 }
