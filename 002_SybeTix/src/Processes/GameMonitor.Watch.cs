@@ -2,7 +2,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using BRITEZA.PlatformControl.AutoPilot;
 using BRITEZA.PlatformControl.Managers;
+using SybeTix.Data;
 using SybeTix.Models;
 using SybeTix.Util;
 
@@ -11,9 +13,11 @@ namespace SybeTix.Processes
     /// <summary>
     /// Watches one launched game: finds its process, follows launcher handoffs, reports its exit.
     /// The launch overlay calls StartMonitoring after it has started the game, and CancelMonitoring
-    /// on a user cancel. CurrentGame stays set while GameExited is raised.
+    /// on a user cancel. GameFound and GameExited are raised on the UI thread; CurrentGame stays set
+    /// while GameExited is raised. The game's session row (play time, last played) is opened when it is
+    /// found and closed before GameExited.
     /// </summary>
-    public sealed class GameMonitor
+    public sealed partial class GameMonitor
     {
         private static readonly Lazy<GameMonitor> _instance = new Lazy<GameMonitor>(() => new GameMonitor());
         public static GameMonitor Instance => _instance.Value;
@@ -26,6 +30,8 @@ namespace SybeTix.Processes
         public event EventHandler<GameFoundEventArgs> GameFound;
         public event EventHandler<GameExitedEventArgs> GameExited;
         public event EventHandler<MonitoringCancelledEventArgs> MonitoringCancelled;
+        /// <summary>Each poll while the found game runs, on the monitor's thread.</summary>
+        public event EventHandler MonitorTick;
 
         private readonly LaunchSession _session = new LaunchSession();
         private readonly object _gate = new object();
@@ -35,6 +41,9 @@ namespace SybeTix.Processes
         private Game _watchedGame;
         private DateTime _launchedAt;
         private Process _started;
+        // The open GameSessions row of this launch; 0 when none.
+        private long _sessionRow;
+        private GameProcessChoice.FrameSwitchWatch _frames = new GameProcessChoice.FrameSwitchWatch();
 
         private GameMonitor() { }
 
@@ -79,6 +88,9 @@ namespace SybeTix.Processes
                 CurrentGame = game;
                 _started = started;
                 _launchedAt = DateTime.Now;
+                // A row an earlier launch left open is swept as an orphan when this one opens its own.
+                Interlocked.Exchange(ref _sessionRow, 0);
+                _frames = new GameProcessChoice.FrameSwitchWatch();
                 _session.Begin();
                 _running = true;
             }
@@ -159,22 +171,22 @@ namespace SybeTix.Processes
             }
         }
 
-        /// <summary>Follows the found process, and its handoffs, until the game is gone.</summary>
+        /// <summary>
+        /// Follows the found process, its handoffs and frame switches, until the game is gone. A
+        /// process that exits with no successor is searched again for the re-search window, unless
+        /// it drew the game's frames or a cancel asked it to close.
+        /// </summary>
         private async Task TrackAsync(Game game, Process process, CancellationToken ct)
         {
             int pid = SafePid(process);
             string name = SafeName(process);
             int handoffs = 0;
+            bool announce = true;
             while (!ct.IsCancellationRequested)
             {
-                if (_session.TryFind(pid, out string researchEnded))
-                {
-                    if (researchEnded != null) Logger.Instance.Log(researchEnded);
-                    AppStatusManager.AppStatus = AppStatusManager.GameState.Running;
-                    Logger.Instance.Log($"[GameMonitor] '{game.Title}' found pid={pid} ({name})");
-                    GameFound?.Invoke(this, new GameFoundEventArgs(pid));
-                }
-                else Logger.Instance.Log(LaunchSession.DuplicateFindLine(pid));
+                bool isNew = _session.TryFind(pid, out string researchEnded);
+                if (researchEnded != null) Logger.Instance.Log(researchEnded);
+                if (!isNew) Logger.Instance.Log(LaunchSession.DuplicateFindLine(pid));
 
                 var failures = new List<string>();
                 ProcessExitWatch watch = ProcessExitWatch.Open(process, pid, failures, out bool alreadyExited);
@@ -185,10 +197,35 @@ namespace SybeTix.Processes
                     EndSession(LaunchSession.Failed, game, raiseExited: true);
                     return;
                 }
+                // Set before GameFound, so a listener asking ActivityFor sees the game running.
                 _exitWatch = watch;
-                while (watch != null && !watch.HasExited)
-                    await Task.Delay(PollInterval, ct);
+                if (isNew && announce && watch != null)
+                {
+                    AppStatusManager.AppStatus = AppStatusManager.GameState.Running;
+                    Logger.Instance.Log($"[GameMonitor] '{game.Title}' found pid={pid} ({name})");
+                    if (Interlocked.Read(ref _sessionRow) == 0) OpenSessionRow(game);
+                    int foundPid = pid;
+                    OnUiThread(() => GameFound?.Invoke(this, new GameFoundEventArgs(foundPid)));
+                }
+                announce = true;
+                Process switchTo = null;
+                while (watch != null && !watch.HasExited && switchTo == null)
+                {
+                    MonitorTick?.Invoke(this, EventArgs.Empty);
+                    switchTo = FrameSwitch(game, pid);
+                    if (switchTo == null) await Task.Delay(PollInterval, ct);
+                }
                 DisposeWatch();
+                if (switchTo != null)
+                {
+                    // RTSS sees the launch drawing in another process: the watch moves, the session goes on.
+                    Logger.Instance.Log(GameProcessChoice.SwitchLine(pid, name, SafePid(switchTo), SafeName(switchTo), _frames.Switches));
+                    process = switchTo;
+                    pid = SafePid(switchTo);
+                    name = SafeName(switchTo);
+                    announce = false;
+                    continue;
+                }
 
                 // A launcher may hand the game on to another process before it exits.
                 if (handoffs >= GameHandoff.MaxPerSession)
@@ -198,13 +235,25 @@ namespace SybeTix.Processes
                 }
                 GameHandoff.Successor? next = GameHandoff.Pick(Candidates(), pid, Environment.ProcessId,
                     AppContext.BaseDirectory, InstallRoots(game), game.PackageFamilyId, game.LibrarySource == "Xbox", out int examined);
+                if (next != null)
+                {
+                    try { process = Process.GetProcessById(next.Value.Pid); }
+                    catch (ArgumentException) { Logger.Instance.Log(GameHandoff.DroppedLine(next.Value, true)); next = null; }
+                }
                 if (next == null)
                 {
                     Logger.Instance.Log(GameHandoff.NothingLine(pid, name, examined));
-                    break;
+                    if (_frames.IsLatched(pid) || _session.CloseRequestedOnCancel) break;
+                    Process again = null;
+                    int found = await ResearchAsync(_session, pid,
+                        () => (again = FindGameProcess(game, out _)) == null ? -1 : SafePid(again),
+                        () => DateTime.Now, () => Task.Delay(PollInterval, ct));
+                    if (found <= 0) break;
+                    process = again;
+                    pid = found;
+                    name = SafeName(again);
+                    continue;
                 }
-                try { process = Process.GetProcessById(next.Value.Pid); }
-                catch (ArgumentException) { Logger.Instance.Log(GameHandoff.DroppedLine(next.Value, true)); break; }
                 handoffs++;
                 Logger.Instance.Log(GameHandoff.HandoffLine(pid, name, next.Value, "open"));
                 pid = next.Value.Pid;
@@ -212,6 +261,44 @@ namespace SybeTix.Processes
             }
             if (!ct.IsCancellationRequested)
                 EndSession(LaunchSession.Exited, game, raiseExited: true);
+        }
+
+        /// <summary>
+        /// One sample of RTSS's hooked apps: the process to move to once another process of this
+        /// launch has drawn frames for <see cref="GameProcessChoice.FrameSwitchWatch.SamplesNeeded"/>
+        /// samples while the tracked one drew none; null otherwise.
+        /// </summary>
+        private Process FrameSwitch(Game game, int pid)
+        {
+            if (_frames.Exhausted) return null;
+            var apps = RTSSController.Instance.GetHookableApps()
+                .Select(a => new GameProcessChoice.RtssApp(a.ProcessId, a.Name, (uint)a.InstantaneousFrameTime.Ticks, (uint)a.InstantaneousFrames))
+                .ToList();
+            if (apps.Count == 0) return null;
+            List<string> roots = InstallRoots(game);
+            int? to = _frames.Observe(pid, apps, Array.Empty<string>(), p => Origin(p, roots));
+            if (to is not int target) return null;
+            try { return Process.GetProcessById(target); }
+            catch (ArgumentException)
+            {
+                Logger.Instance.Log(GameProcessChoice.SwitchDroppedLine(target, apps.First(a => a.Pid == target).Name, "exited"));
+                return null;
+            }
+        }
+
+        /// <summary>Where a process drawing frames comes from: before the launch, this launch (its folder or the started process's tree), or elsewhere.</summary>
+        private GameProcessChoice.Origin Origin(int pid, List<string> roots)
+        {
+            try
+            {
+                using Process p = Process.GetProcessById(pid);
+                if (!StartedAfterLaunch(p)) return GameProcessChoice.Origin.PreExisting;
+            }
+            catch (ArgumentException) { return GameProcessChoice.Origin.Unrelated; }
+            Process started = _started;
+            bool sameLaunch = GameProcessChoice.InsideInstallFolder(ImagePath(pid), roots)
+                || (started != null && Util.Power.SystemPowerNotifications.ProcessTree(SafePid(started)).Contains(pid));
+            return sameLaunch ? GameProcessChoice.Origin.SameLaunch : GameProcessChoice.Origin.Unrelated;
         }
 
         /// <summary>After a cancel: a game that still appears is closed or attached.</summary>
@@ -268,11 +355,58 @@ namespace SybeTix.Processes
             if (line == null) return;
             Logger.Instance.Log(line);
             AppStatusManager.AppStatus = AppStatusManager.GameState.NoActiveGame;
+            long? played = CloseSessionRow(game, null);
             if (raiseExited)
             {
-                GameExited?.Invoke(this, new GameExitedEventArgs());
+                OnUiThread(() =>
+                {
+                    if (played is long seconds)
+                    {
+                        game.TimePlayed += TimeSpan.FromSeconds(seconds);
+                        game.LastPlayed = DateTime.Now;
+                    }
+                    GameExited?.Invoke(this, new GameExitedEventArgs());
+                });
                 lock (_gate) if (ReferenceEquals(CurrentGame, game)) CurrentGame = null;
             }
+        }
+
+        /// <summary>
+        /// ObdaVel is closing: the session row of a game still playing ends now (reason app-closing)
+        /// with its play time, so the next start finds nothing left open.
+        /// </summary>
+        public void AppClosing() => CloseSessionRow(CurrentGame, GameSessionRules.ReasonAppClosing);
+
+        private void OpenSessionRow(Game game)
+        {
+            try { Interlocked.Exchange(ref _sessionRow, DatabaseHelper.StartGameSession(game.dbId, game.whId, Unix(DateTime.Now))); }
+            catch (Exception ex) { Logger.Instance.LogError($"[GameMonitor] session row for '{game.Title}' not opened: {ex.Message}"); }
+        }
+
+        /// <summary>The seconds the launch's open row added to the game, or null when none was open.</summary>
+        private long? CloseSessionRow(Game game, string reason)
+        {
+            long row = Interlocked.Exchange(ref _sessionRow, 0);
+            if (row <= 0 || game == null) return null;
+            try { return DatabaseHelper.EndGameSession(row, game.dbId, game.whId, Unix(_launchedAt), Unix(DateTime.Now), reason); }
+            catch (Exception ex)
+            {
+                Logger.Instance.LogError($"[GameMonitor] session row {row} of '{game.Title}' not closed: {ex.Message}");
+                return null;
+            }
+        }
+
+        private static long Unix(DateTime local) => new DateTimeOffset(local).ToUnixTimeSeconds();
+
+        /// <summary>
+        /// Runs <paramref name="raise"/> on the UI thread and waits for it: the listeners touch bound
+        /// collections and read CurrentGame, which is cleared only after GameExited has returned.
+        /// </summary>
+        private static void OnUiThread(Action raise)
+        {
+            var dispatcher = System.Windows.Application.Current?.Dispatcher;
+            if (dispatcher == null || dispatcher.CheckAccess()) raise();
+            else dispatcher.Invoke(raise);
         }
 
         private void EndWatchLocked(string how)
@@ -302,10 +436,14 @@ namespace SybeTix.Processes
             candidate = null;
             var options = LaunchOptionsCodec.Decode(game.Path ?? string.Empty);
             Process started = _started;
-            if (options.TreatLaunchedAsGame && started != null && !HasExited(started))
-                return started;
-
             List<string> roots = InstallRoots(game);
+            if (started != null && !HasExited(started))
+            {
+                if (options.TreatLaunchedAsGame) return started;
+                Process chosen = FromStarted(game, started, roots, options.ExePath);
+                if (chosen != null) return chosen;
+            }
+
             int ownPid = Environment.ProcessId;
             var belonging = new List<Process>();
             var fresh = new List<Process>();
@@ -336,6 +474,38 @@ namespace SybeTix.Processes
             Process scored = GameProcessScorer.FindBestCandidate(fresh, game.Title ?? string.Empty, excluded);
             candidate ??= scored;
             return scored;
+        }
+
+        /// <summary>
+        /// The game among the process the launch returned and its children (<see cref="PickFromStarted"/>);
+        /// null while nothing is chosen.
+        /// </summary>
+        private Process FromStarted(Game game, Process started, List<string> roots, string gamePath)
+        {
+            int startedPid = SafePid(started);
+            var excluded = new List<string>(GameProcessIdentity.StoreHelpers);
+            var children = new List<GameProcessChoice.Child>();
+            foreach (int pid in Util.Power.SystemPowerNotifications.ProcessTree(startedPid).Skip(1))
+            {
+                try
+                {
+                    using Process p = Process.GetProcessById(pid);
+                    if (!StartedAfterLaunch(p)) continue;
+                    children.Add(new GameProcessChoice.Child(pid, SafeName(p), SafeWorkingSet(p),
+                        GameProcessScorer.CalculateScore(p, game.Title ?? string.Empty, excluded),
+                        GameProcessChoice.InsideInstallFolder(ImagePath(pid), roots)));
+                }
+                catch (ArgumentException) { }
+            }
+            TimeSpan since = DateTime.Now - _launchedAt;
+            int chosen = PickFromStarted(startedPid, ImagePath(startedPid), HasWindow(started), gamePath, roots, children, since,
+                out GameProcessChoice.ChildReason reason);
+            if (chosen < 0 && reason == GameProcessChoice.ChildReason.WaitingForStarted)
+                Logger.Instance.Log(GameProcessChoice.ChildWaitLine(startedPid, children.Count(c => !GameProcessChoice.IsHelper(c.Name)), since));
+            if (chosen < 0) return null;
+            if (chosen == startedPid) return started;
+            try { return Process.GetProcessById(chosen); }
+            catch (ArgumentException) { return null; }
         }
 
         private static List<string> InstallRoots(Game game)

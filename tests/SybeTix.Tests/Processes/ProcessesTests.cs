@@ -199,6 +199,42 @@ public class LaunchTests
     }
 }
 
+// The monitor's own steps: the pick among what the launch started, the re-search after an early exit.
+public class GameMonitorStepTests
+{
+    [Fact]
+    public void The_started_launcher_gives_way_to_its_game_child_never_a_helper_and_the_game_exe_to_its_window()
+    {
+        var roots = new[] { @"D:\Games\Foo" };
+        var helper = new GameProcessChoice.Child(2, "crashpad_handler", 9000, 0);
+        var game = new GameProcessChoice.Child(3, "Foo", 500, 0, InFolder: true);
+        Assert.Equal(3, GameMonitor.PickFromStarted(1, @"C:\Launcher\run.exe", true, null, roots, new[] { helper, game }, TimeSpan.Zero, out _));
+        Assert.Equal(-1, GameMonitor.PickFromStarted(1, @"C:\Launcher\run.exe", true, null, roots, new[] { helper }, TimeSpan.Zero, out _));
+        Assert.Equal(-1, GameMonitor.PickFromStarted(1, @"D:\Games\Foo\Foo.exe", false, null, roots, new[] { helper }, TimeSpan.Zero, out _));
+        Assert.Equal(1, GameMonitor.PickFromStarted(1, @"D:\Games\Foo\Foo.exe", true, null, roots, new[] { helper }, TimeSpan.Zero, out _));
+    }
+
+    [Fact]
+    public async Task A_launcher_that_exits_early_is_searched_past_until_the_game_appears_or_the_window_ends()
+    {
+        var session = new LaunchSession();
+        session.Begin();
+        session.TryFind(10, out _);
+        var t = new DateTime(2026, 1, 1, 10, 0, 0);
+        Func<Task> tick = () => { t = t.AddSeconds(1); return Task.CompletedTask; };
+        int polls = 0;
+
+        Assert.Equal(11, await GameMonitor.ResearchAsync(session, 10, () => ++polls < 3 ? -1 : 11, () => t, tick));
+        Assert.True(session.TryFind(11, out var ended));
+        Assert.Contains("found pid=11", ended);
+
+        polls = 0;
+        Assert.Equal(-1, await GameMonitor.ResearchAsync(session, 11, () => { polls++; return -1; }, () => t, tick));
+        Assert.Equal((int)LaunchSession.ResearchWindow.TotalSeconds, polls);
+        Assert.False(session.Researching);
+    }
+}
+
 // The exit watch on the game's process.
 public class ProcessExitWatchTests
 {

@@ -107,7 +107,7 @@ namespace SybeTix.Util.Power
         }
 
         /// <summary>The process and all its descendants.</summary>
-        private static List<int> ProcessTree(int root)
+        internal static List<int> ProcessTree(int root)
         {
             var pids = new List<int> { root };
             try
