@@ -102,6 +102,8 @@ namespace SybeTix
             _ = PawnIOTdpNotice.CheckAtStartupAsync();
             EpicCloudSaveUploads.Register();
             ObdaVel.Notifications.CloudSaveExitToasts.Start();
+            // What starts and ends with a game: session row, Lossless, smart profile, TDP, AutoPilot.
+            StartGames();
             StartStores();
             // Epic saves a closed launcher left behind are uploaded (the providers are registered now).
             _ = Task.Run(() => EpicCloudSaveUploads.CheckAtStartupAsync(CancellationToken.None));
@@ -149,6 +151,7 @@ namespace SybeTix
         protected override void OnExit(ExitEventArgs e)
         {
             _pipeServer?.Stop();
+            StopGames();
             StopStores();
             // Background work (library scan, store syncs) is cancelled.
             BRITEZA.PlatformControl.Managers.AppStatusManager.DeviceClose();

@@ -164,7 +164,8 @@ public sealed class ConfigWizardCoordinator : IDisposable
         // The order of the checks decides which reason the caller sees. No game beats an existing
         // mapping, which beats a running session.
         reason = "";
-        if (game == null || BRITEZA.PlatformControl.Managers.AppStatusManager.AppStatus != BRITEZA.PlatformControl.Managers.AppStatusManager.GameState.StartGame)
+        // A game plays from its launch (StartGame) through its run (Running, once GameMonitor found it).
+        if (game == null || BRITEZA.PlatformControl.Managers.AppStatusManager.AppStatus == BRITEZA.PlatformControl.Managers.AppStatusManager.GameState.NoActiveGame)
         {
             reason = "no game is playing";
             return false;
