@@ -285,6 +285,13 @@ namespace SybeTix.Controls
             var start = new ProcessStartInfo { FileName = plan.Executable, WorkingDirectory = plan.WorkingDirectory ?? string.Empty, UseShellExecute = false };
             foreach (var arg in plan.Arguments ?? Array.Empty<string>()) start.ArgumentList.Add(arg);
             var process = Process.Start(start);
+            // The game reads its ticket as it starts; the ticket is deleted once that process has gone.
+            if (process == null) EpicOwnershipTokenFile.Delete(plan.OwnershipTokenFile);
+            else
+            {
+                process.EnableRaisingEvents = true;
+                process.Exited += (_, _) => EpicOwnershipTokenFile.Delete(plan.OwnershipTokenFile);
+            }
             Logger.Instance.Log($"{LogTag} '{game.DisplayTitle}' Epic {plan.Decision.Mode} → {Path.GetFileName(plan.Executable)} pid={process?.Id}");
             if (plan.Decision.Mode == EpicLaunchMode.Bare)
                 notices.AddRange(EpicLaunchMessages.BareNoticeKeys(plan.Decision.Reason).Select(k => L(k, k)));
@@ -347,6 +354,8 @@ namespace SybeTix.Controls
                 return;
             }
             GameMonitor.Instance.CancelMonitoring();
+            // A launch cancelled before the game was found raises nothing: the button follows the monitor.
+            Resync("cancel");
         }
 
         private void Close()
