@@ -24,9 +24,9 @@ namespace SybeTix
 
         /// <summary>
         /// What starts and ends with a game, hung on GameMonitor. Found: the Lossless session
-        /// (BeginSession, RequestStart), the smart profile's config (AutoPilotPlusManager.ApplyConfSettings),
-        /// the profile's TDP (SetTDPByProfile, which starts AutoPilot while a game plays), then
-        /// MarkProfileApplied. Each monitor tick: LosslessSessionController.OnMonitorTick and one
+        /// (BeginSession, RequestStart), the profile's TDP (SetTDPByProfile, which starts AutoPilot
+        /// while a game plays), the smart profile's config (AutoPilotPlusManager.ApplyConfSettings),
+        /// then MarkProfileApplied. Each monitor tick: LosslessSessionController.OnMonitorTick and one
         /// MetricsManager sample for AutoPilotManager.AutoPilot. Exited: the config wizard lets go,
         /// Lossless stops, AutoPilot stops, the config is restored and the profile's TDP set again.
         /// At startup the wizard's stale phase is cleared and Lossless publishes its first view.
@@ -69,6 +69,7 @@ namespace SybeTix
             lossless.RequestStart(process);
             Then("start", async () =>
             {
+                if (ProfileRuntime.Global.ControlTDP) PerformanceManager.SetTDPByProfile();
                 if (game?.AutoPilot_Plus_ConfigId > 0)
                 {
                     var c = await SybeTixebAPI.GetAPPConfigByID(game.AutoPilot_Plus_ConfigId);
@@ -83,7 +84,6 @@ namespace SybeTix
                         _smartProfileApplied = true;
                     }
                 }
-                if (ProfileRuntime.Global.ControlTDP) PerformanceManager.SetTDPByProfile();
                 lossless.MarkProfileApplied(generation);
             });
         }
