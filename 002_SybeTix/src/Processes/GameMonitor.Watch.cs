@@ -427,9 +427,9 @@ namespace SybeTix.Processes
         // -----------------------------------------------------------------------------------------
 
         /// <summary>
-        /// The game's process: one that belongs to the game by package or install folder and shows a
-        /// window, largest first; the started process itself when the launch options say so; else the
-        /// best-scoring new window by title. <paramref name="candidate"/> is the last plausible one.
+        /// The game's process: the started process itself when the launch options say so, else the
+        /// one chosen among it and its children; one that belongs to the game by package or install
+        /// folder and shows a window, largest first; else the best-scoring new window by title. <paramref name="candidate"/> is the last plausible one.
         /// </summary>
         private Process FindGameProcess(Game game, out Process candidate)
         {
