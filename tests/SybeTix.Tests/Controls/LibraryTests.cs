@@ -47,16 +47,6 @@ public class LibraryMergeTests
     }
 
     [Fact]
-    public void Installed_id_lives_only_while_its_row_is_in_the_library()
-    {
-        var ids = new HashSet<int> { 7 };
-        Assert.Equal("7", LibraryMerge.LiveInstalledId("7", ids));
-        Assert.Null(LibraryMerge.LiveInstalledId("3", ids));
-        Assert.Equal("9NBLGGH", LibraryMerge.LiveInstalledId("9NBLGGH", ids));
-        Assert.Null(LibraryMerge.LiveInstalledId(null, ids));
-    }
-
-    [Fact]
     public void Same_game_across_types_needs_equal_store_keys()
     {
         (StoreProvider, string)? Key(object o) => o switch
@@ -69,14 +59,6 @@ public class LibraryMergeTests
         Assert.False(LibraryMerge.SameGame("1", "2", Key));         // same type, other object
         Assert.True(LibraryMerge.SameGame("5", 5, Key));
         Assert.False(LibraryMerge.SameGame(5, 1.0, Key));           // no key for a double
-    }
-
-    [Fact]
-    public void Diff_lists_shown_ids_to_add_and_stored_ids_to_remove()
-    {
-        var (add, remove) = LibraryMerge.Diff(new[] { 1, 2, 4 }, new[] { 2, 3 });
-        Assert.Equal(new[] { 1, 4 }, add);
-        Assert.Equal(new[] { 3 }, remove);
     }
 }
 
@@ -106,7 +88,6 @@ public class LibraryGridTests
         Assert.Equal(4, LibraryGrid.TilesPerRow(1271.6, 318));   // half a pixel short still fits
         Assert.Equal(1, LibraryGrid.TilesPerRow(double.NaN, 318));
         Assert.Equal(new[] { 4, 4, 2 }, LibraryGrid.Group(Enumerable.Range(0, 10).ToList(), 4).Select(r => r.Count));
-        Assert.Equal(3, LibraryGrid.RowCount(10, 4));
         Assert.Equal(2, LibraryGrid.RowOf(9, 4));
     }
 

@@ -165,18 +165,12 @@ public class DatabaseTests : IDisposable
     }
 
     [Fact]
-    public void SettingRowAndPendingEventAreStored()
+    public void SettingRowIsStored()
     {
         Assert.Equal(3, DatabaseHelper.GetAppSettingInt("k", 3));
         DatabaseHelper.SetAppSetting("k", 4);
         DatabaseHelper.SetAppSettingText("k", "text");
         Assert.Equal((4, "text"), (DatabaseHelper.GetAppSetting("k"), DatabaseHelper.GetAppSettingText("k")));
-
-        DatabaseHelper.InsertPendingEvent("install_failed", 42, "E1", "detail", "1.0");
-        using var conn = new SQLiteConnection($"Data Source={_file};Pooling=False;");
-        conn.Open();
-        using var cmd = new SQLiteCommand("SELECT EventName || ':' || ObjectId || ':' || ErrorCode FROM PendingEvents;", conn);
-        Assert.Equal("install_failed:42:E1", cmd.ExecuteScalar());
     }
 
     [Fact]

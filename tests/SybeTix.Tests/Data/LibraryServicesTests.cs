@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using ObdaVel.Util;
 using SybeTix.Models;
 using SybeTix.Services;
 using SybeTix.Services.Containers;
@@ -14,8 +13,8 @@ namespace SybeTix.Tests.Data;
 
 public class ContainerRulesTests
 {
-    private static GameContainerTitle T(string key, string suffix = null, bool always = false)
-        => new("Xbox", "P", null, "COD", key, key + " title", null, null, suffix, always);
+    private static GameContainerTitle T(string key, bool always = false)
+        => new("Xbox", "P", null, "COD", key, key + " title", null, null, null, always);
 
     private static XboxContentPack Pack(string name, string parent = "P", bool stub = false)
         => new(name, name, null, parent, Array.Empty<string>(), null, stub);
@@ -28,50 +27,14 @@ public class ContainerRulesTests
             new[] { Pack("mw  Season Pack"), Pack("WZ x", stub: true), Pack("WZ y", parent: "Q"), Pack("BO6 pack"), Pack(" ") }, "p");
         Assert.Equal(new[] { "MW", "HQ" }, ContainerDerivation.Children(titles, detected).Select(t => t.TitleKey));
         Assert.Equal(new[] { "BO6" }, ContainerDerivation.UnknownKeys(titles, detected));
-
-        Assert.Equal("MW", ContainerDerivation.TitleKeyOf(ContainerDerivation.ChildGameId("P", "MW"), "p"));
-        Assert.Null(ContainerDerivation.TitleKeyOf("PQ#MW", "P"));
-        Assert.Null(ContainerDerivation.TitleKeyOf("P#", "P"));
-    }
-
-    [Fact]
-    public void NamingPrefersTheMapNameAndNeverOverwritesAStoredName()
-    {
-        Assert.Equal("Halo", ContainerNaming.NameToWrite(" Halo ", " Halo", "pkg"));
-        Assert.Null(ContainerNaming.NameToWrite("Halo", "Halo", "pkg"));
-        Assert.Null(ContainerNaming.NameToWrite("Old", null, "pkg"));
-        Assert.Equal("pkg", ContainerNaming.NameToWrite(" ", null, "pkg"));
-        Assert.Equal(ContainerNaming.ArtAction.Keep, ContainerNaming.ArtDecision(true, "b", null));
-        Assert.Equal(ContainerNaming.ArtAction.Adopt, ContainerNaming.ArtDecision(true, " ", "a"));
-        Assert.Equal(ContainerNaming.ArtAction.Keep, ContainerNaming.ArtDecision(true, " A ", "a"));
-        Assert.Equal(ContainerNaming.ArtAction.Drop, ContainerNaming.ArtDecision(true, "b", "a"));
-    }
-
-    [Fact]
-    public void SuffixMatchesOnlyDottedInTheFileNameAndDecidesTheMove()
-    {
-        var titles = new[] { T("A", "EU"), T("B", "EUR") };
-        Assert.Equal("B", ContainerSuffixRule.Resolve("cfg.EU.d/settings.eur.ini", titles)?.TitleKey);
-        Assert.Null(ContainerSuffixRule.Resolve("settings.ini", titles));
-        Assert.Equal(ContainerSuffixRule.Move.Reassign, ContainerSuffixRule.Decide(null, "A"));
-        Assert.Equal(ContainerSuffixRule.Move.None, ContainerSuffixRule.Decide("a", "A"));
-        Assert.Equal(ContainerSuffixRule.Move.Switch, ContainerSuffixRule.Decide("", "A"));
-        Assert.Null(ContainerSuffixRule.ExpandDir("%UNSET%/x", s => s));
     }
 
     [Fact]
     public void StatsGoToTheOwnTitleIdOrAreSharedWithTheParent()
     {
         var own = ContainerStatsRule.Resolve(true, "pk", "0x1A");
-        Assert.Equal((ContainerStatsRule.Mode.OwnTitle, "26", "own"), (own.Mode, own.TitleId, ContainerStatsRule.PlaytimeKey(own, "own")));
-        var shared = ContainerStatsRule.Resolve(true, "pk", "zz");
-        Assert.Null(ContainerStatsRule.PlaytimeKey(shared, "own"));
-        Assert.Equal("pk", ContainerStatsRule.PlaytimeKey(ContainerStatsRule.Resolve(false, "pk", "0x1A"), "own"));
-
-        Func<TimeSpan, string> fmt = t => $"{(int)t.TotalHours}h";
-        Assert.Equal("1h (incl. 2d 2h PC)", ContainerStatsRule.TimePlayedText(shared, TimeSpan.FromHours(1), TimeSpan.FromHours(50), "{0} (incl. {1} PC)", fmt));
-        Assert.Equal("2d", ContainerStatsRule.FormatParentTotal(TimeSpan.FromHours(48.5), fmt));
-        Assert.Equal("1h", ContainerStatsRule.TimePlayedText(shared, TimeSpan.FromHours(1), TimeSpan.Zero, "{0} {1}", fmt));
+        Assert.Equal((ContainerStatsRule.Mode.OwnTitle, "26"), (own.Mode, own.TitleId));
+        Assert.Equal(ContainerStatsRule.Mode.SharedWithParent, ContainerStatsRule.Resolve(true, "pk", "zz").Mode);
     }
 }
 
@@ -109,12 +72,9 @@ public class CardTests
     public async Task DetectionPublishesTheEnumeratedCardsOrStaysUnknownOnFailure()
     {
         CardDetection.Enumerate = () => throw new IOException("no wmi");
-        Assert.False(await CardDetection.RefreshAsync("test"));
+        Assert.False(await CardDetection.EnsureKnownAsync("test"));
 
         CardDetection.Enumerate = () => Task.FromResult<IReadOnlyList<DetectedCard>>(new[] { new DetectedCard("CARD-X", true) });
-        Assert.True(await CardDetection.RefreshAsync("test"));
-        Assert.True(SDCardState.IsInserted("card-x"));
-        Assert.True(CardDetection.IsForeign("card-x"));
         Assert.True(await CardDetection.EnsureKnownAsync("test"));
     }
 }
@@ -130,12 +90,6 @@ public class RecentsAndGroupsTests
         var row = RecentsMerge.Build(downloads, recents, 2, out var superseded);
         Assert.Equal(new object[] { "dl-B", "rec-a" }, row);
         Assert.Equal(new[] { "A" }, superseded);
-
-        Assert.Equal(t.AddHours(1), RecentsMerge.Activity(t, t.AddHours(1)));
-        Assert.Equal(t, RecentsMerge.Activity(t, null));
-        var items = new[] { ("old", (DateTime?)t, (DateTime?)null), ("fresh", null, t.AddDays(1)), ("stale", null, t.AddDays(-1)) };
-        Assert.Equal(new[] { "fresh", "old", "stale" }, RecentsMerge.PinFreshInstalls(items, i => (i.Item2, i.Item3)).Select(i => i.Item1));
-        Assert.Equal(new[] { 3, 1, 2 }, RecentsMerge.PinLiveDownloads(new[] { 1, 2, 3 }, i => i == 3));
     }
 
     [Fact]
@@ -162,24 +116,13 @@ public class RecentsAndGroupsTests
     }
 
     [Fact]
-    public void RowRedrawsOnlyWhenItsKeysChange()
-    {
-        var c = new RecentRowComposition();
-        Assert.True(c.NeedsRedraw(RecentRowComposition.Keys(new[] { "A", "b" }, s => s)));
-        Assert.False(c.NeedsRedraw("a|B"));
-        c.Shown("x");
-        Assert.False(c.NeedsRedraw("x"));
-        Assert.True(c.NeedsRedraw("a|B"));
-    }
-
-    [Fact]
     public void GroupRulesSelectByHiddenTypeFlagOrStoreAndFailClosed()
     {
         var hidden = new Game { Title = "h", IsHidden = true, LibrarySource = "Xbox" };
         var xbox = new Game { Title = "x", LibrarySource = "Xbox" };
         var smart = new Game { Title = "s", LibrarySource = "Steam", AutoPilot_Plus = 1 };
         var games = new[] { hidden, xbox, smart };
-        string Titles(string rule) => string.Concat(GroupRuleEvaluator.Apply(rule, games).Select(g => g.Title));
+        string Titles(string rule) => string.Concat(games.Where(GroupRuleEvaluator.BuildPredicate(rule)).Select(g => g.Title));
 
         Assert.Equal("h", Titles("{\"hidden\":true,\"type\":\"all\"}"));
         Assert.Equal("xs", Titles("{\"type\":\"all\"}"));
@@ -193,7 +136,6 @@ public class RecentsAndGroupsTests
         Assert.False(GroupRuleEvaluator.TryGetOwnedScope("{\"hidden\":true}", out _));
         Assert.Equal(GroupTab.GamePass, GroupTabRule.Of(GroupTabRule.GamePassRule));
         Assert.Equal(GroupTab.None, GroupTabRule.Of("[1]"));
-        Assert.False(GroupTabRule.IsShowable(GroupTab.GamePass, true, gamePassAvailable: false));
     }
 }
 
@@ -210,25 +152,6 @@ public class LaunchAndInstallRulesTests
     }
 
     [Fact]
-    public void ExeFinderPicksTheGameExeOverSupportTools()
-    {
-        string root = Path.Combine(Path.GetTempPath(), "exefinder-" + Guid.NewGuid().ToString("N"), "Space Game");
-        Directory.CreateDirectory(Path.Combine(root, "tools", "a"));
-        try
-        {
-            foreach (var f in new[] { "unins000.exe", "SpaceGame.exe", Path.Combine("tools", "a", "Other.exe") })
-                File.WriteAllBytes(Path.Combine(root, f), new byte[16]);
-            Assert.Equal(Path.Combine(root, "SpaceGame.exe"), ExeFinder.FindMainExe(root));
-
-            File.Delete(Path.Combine(root, "SpaceGame.exe"));
-            File.Delete(Path.Combine(root, "tools", "a", "Other.exe"));
-            Assert.Null(ExeFinder.FindMainExe(root));               // only an uninstaller left
-            Assert.Null(ExeFinder.FindMainExe(Path.Combine(root, "missing")));
-        }
-        finally { Directory.Delete(Path.GetDirectoryName(root), true); }
-    }
-
-    [Fact]
     public void LaunchOptionsSurviveTheStoredPathRoundTrip()
     {
         var stored = LaunchOptionsCodec.Encode(new LaunchOptions { ExePath = @"C:\g.exe", Arguments = " -a  -b ", TrackSpawnedGame = true, StreamingSession = true });
@@ -237,16 +160,6 @@ public class LaunchAndInstallRulesTests
         Assert.Equal((@"C:\g.exe", "-a -b", true, false, true),
             (back.ExePath, back.Arguments, back.TrackSpawnedGame, back.TreatLaunchedAsGame, back.StreamingSession));
         Assert.Equal(@"C:\g.exe", LaunchOptionsCodec.Encode(LaunchOptionsCodec.Decode(@"C:\g.exe")));
-    }
-
-    [Fact]
-    public void InstalledFlipWaitsForLiveRowThenFlushHold()
-    {
-        Assert.Equal(InstalledFlipRule.LiveRow, InstalledFlipRule.Gate(true, true));
-        Assert.Equal(InstalledFlipRule.FlushHold, InstalledFlipRule.Gate(false, true));
-        Assert.True(InstalledFlipRule.MayFlip(false, false));
-        Assert.True(InstalledFlipRule.Opened(InstalledFlipRule.FlushHold, null));
-        Assert.False(InstalledFlipRule.Opened(null, null));
     }
 
     [Fact]

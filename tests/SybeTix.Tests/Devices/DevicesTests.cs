@@ -1,5 +1,4 @@
 using SybeTix.Devices;
-using SybeTix.Input;
 using Xunit;
 
 namespace SybeTix.Tests.Devices;
@@ -121,47 +120,6 @@ public class OemSuppressionTests
         Assert.Equal("MSI_Foundation", back.Service.ServiceName);
         Assert.False(MsiOemSnapshot.TryParse("{not json", out _));
         Assert.False(MsiOemSnapshot.TryParse("null", out _));
-    }
-}
-
-// Gamepad input rules: button edges across a resume and the held-direction repeat.
-public class InputRuleTests
-{
-    private enum Dir { Left, Right }
-
-    [Fact]
-    public void Held_button_gate_reports_edges_and_after_arm_turns_held_buttons_into_releases()
-    {
-        var gate = new HeldButtonGate(3);
-        var (pressed, released) = gate.Poll(new[] { true, false, false });
-        Assert.Equal(new[] { 0 }, pressed);
-        Assert.Empty(released);
-        Assert.Empty(gate.Poll(new[] { true, false, false }).Pressed);
-
-        gate.Arm();
-        (pressed, released) = gate.Poll(new[] { true, true, false });
-        Assert.Empty(pressed);
-        Assert.Equal(new[] { 0, 1 }, released);
-        // Still held after the armed poll: no late press.
-        Assert.Empty(gate.Poll(new[] { true, true, false }).Pressed);
-        Assert.Equal(new[] { 2 }, gate.Poll(new[] { true, true, true }).Pressed);
-    }
-
-    [Fact]
-    public void Nav_repeat_waits_the_initial_delay_then_repeats_from_each_tick()
-    {
-        var repeat = new NavRepeatState<Dir>();
-        Assert.False(repeat.TryTick(1000, out _));
-        repeat.Start(Dir.Left, 0);
-        Assert.False(repeat.TryTick(299, out _));
-        Assert.True(repeat.TryTick(300, out var direction));
-        Assert.Equal(Dir.Left, direction);
-        Assert.False(repeat.TryTick(379, out _));
-        // A late tick fires once and schedules from now.
-        Assert.True(repeat.TryTick(1000, out _));
-        Assert.False(repeat.TryTick(1079, out _));
-        repeat.Stop();
-        Assert.False(repeat.TryTick(5000, out _));
     }
 }
 

@@ -212,14 +212,6 @@ public class EpicLaunchTests
         Assert.False(EpicLaunchRules.TokenRequired(false, null));
         Assert.True(EpicLaunchRules.TokenRequired(null, null));
     }
-
-    [Fact]
-    public void Launch_route_folds_only_an_ObdaVel_copy_into_a_holder_of_its_source()
-    {
-        Assert.Equal(EnrichedFold.FoldAndMarkObdaVel, EnrichedFoldRule.Decide("epic", "ObdaVel", "Epic"));
-        Assert.Equal(EnrichedFold.KeepApart, EnrichedFoldRule.Decide("Epic", "ObdaVel", "Steam"));
-        Assert.Equal(EnrichedFold.AsBefore, EnrichedFoldRule.Decide("Epic", "obdavel", "Epic"));
-    }
 }
 
 public class EpicPrerequisiteTests

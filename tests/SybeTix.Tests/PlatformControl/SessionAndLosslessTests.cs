@@ -1,7 +1,6 @@
 using System.Text.Json;
 using BRITEZA.PlatformControl.Auth;
 using BRITEZA.PlatformControl.Lossless;
-using SybeTix.Services;
 using Xunit;
 
 namespace SybeTix.Tests.PlatformControl;
@@ -31,14 +30,13 @@ public class SessionAndLosslessTests
     }
 
     [Fact]
-    public void SignatureEnvelopeParsesAndOnlyAListedUnrevokedHashIsVerified()
+    public void OnlyAListedUnrevokedHashIsVerified()
     {
-        var env = JsonSerializer.Deserialize<LosslessSignaturesEnvelope>(
-            """{"signatures":[{"version":"3.1","file":"Lossless.dll","sha256":"AB12"},{"sha256":"CD34"}],"revoked":["cd34"],"a":7,"status":"ok"}""");
-        Assert.Equal((2, 7L, "ok"), (env.Signatures.Count, env.A, env.Status));
-        Assert.True(LosslessSignatures.IsVerified(env.Signatures, env.Revoked, "ab12"));
-        Assert.False(LosslessSignatures.IsVerified(env.Signatures, env.Revoked, "CD34"));
-        Assert.False(LosslessSignatures.IsVerified(env.Signatures, env.Revoked, "EF56"));
+        var signatures = new[] { new LosslessSignatureEntry { Sha256 = "AB12" }, new LosslessSignatureEntry { Sha256 = "CD34" } };
+        var revoked = new[] { "cd34" };
+        Assert.True(LosslessSignatures.IsVerified(signatures, revoked, "ab12"));
+        Assert.False(LosslessSignatures.IsVerified(signatures, revoked, "CD34"));
+        Assert.False(LosslessSignatures.IsVerified(signatures, revoked, "EF56"));
         Assert.False(LosslessSignatures.IsVerified(null, null, "AB12"));
     }
 

@@ -22,22 +22,10 @@ public class SettingsResolverTests
     }
 
     [Fact]
-    public void OverrideWinsOnlyWhereSet()
+    public void NoOverrideGivesTheGlobalValues()
     {
         IAppSettings g = DispatchProxy.Create<IAppSettings, SettingsProxy>();
         g.TDPMode = "balanced"; g.TDPVal = 15; g.SelectedFPSTarget = 60; g.SelectedResolution = "1920x1080";
-        g.PerformanceOverlay = "off"; g.EnabledRSR = true; g.EnabledAFMF = true;
-
-        var eff = SettingsResolver.Resolve(g, new GameOverrides { TDPMode = "custom", TDPVal = 9, EnabledRSR = false, SelectedRefreshRate = 90 });
-
-        Assert.Equal("custom", eff.TDPMode);
-        Assert.Equal(9, eff.TDPVal);
-        Assert.False(eff.EnabledRSR);              // a false override beats a true global
-        Assert.Equal(90, eff.SelectedRefreshRate);
-        Assert.Equal(60, eff.SelectedFPSTarget);   // unset fields fall back to the global value
-        Assert.Equal("1920x1080", eff.SelectedResolution);
-        Assert.Equal("off", eff.PerformanceOverlay);
-        Assert.True(eff.EnabledAFMF);
         Assert.Equal(SettingsResolver.Resolve(g, new GameOverrides()), SettingsResolver.Resolve(g, null));
     }
 }

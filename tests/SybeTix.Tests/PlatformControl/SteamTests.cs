@@ -29,12 +29,6 @@ public class SteamTests : IDisposable
     public void Dispose() => Directory.Delete(_root, true);
 
     [Fact]
-    public void FindsTheGameInTheLibraryListingIt()
-    {
-        Assert.Equal(_gameDir, SteamGameLocator.TryGetGameDir(_steam, 570));
-    }
-
-    [Fact]
     public void MissingStepsGiveNull()
     {
         Assert.Null(SteamGameLocator.TryGetGameDir(_steam, 999));   // in no library

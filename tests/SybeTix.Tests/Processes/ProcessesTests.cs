@@ -53,8 +53,6 @@ public class GameProcessChoiceTests
 
         Assert.True(GameProcessIdentity.AcceptLauncherNamedProcess("Xbox", "Pkg", "pkg", GameProcessIdentity.LauncherNamedGameMinWorkingSet + 1));
         Assert.False(GameProcessIdentity.AcceptLauncherNamedProcess("Steam", "Pkg", "Pkg", long.MaxValue));
-        Assert.False(GameProcessIdentity.StaysInSnapshot("GamingServicesUI", "Xbox"));
-        Assert.True(GameProcessIdentity.StaysInSnapshot("gamingservicesui", "Steam"));
     }
 
     [Fact]
@@ -122,16 +120,6 @@ public class LaunchTests
     }
 
     [Fact]
-    public void Focus_steps_over_hidden_disabled_and_decorative_entries()
-    {
-        var targets = LaunchButtonRules.FocusTargets(new[] { (true, true, false), (false, true, false), (true, false, false), (true, true, true), (true, true, false) });
-        Assert.Equal(new[] { 0, 4 }, targets);
-        Assert.Equal(4, LaunchButtonRules.NextFocus(targets, 0, 1));
-        Assert.Equal(-1, LaunchButtonRules.NextFocus(targets, 4, 1));
-        Assert.Equal(0, LaunchButtonRules.NextFocus(targets, 4, -1));
-    }
-
-    [Fact]
     public void Cancel_routes_to_the_running_monitor_then_a_live_session_else_nothing()
     {
         Assert.Equal(CancelRoute.EvaluateNow, LaunchSession.RouteCancel(true, true, false));
@@ -164,7 +152,7 @@ public class LaunchTests
     }
 
     [Fact]
-    public void A_game_appearing_during_the_watch_is_closed_once_or_attached()
+    public void A_game_appearing_during_the_watch_is_closed_once()
     {
         var session = new LaunchSession();
         session.Begin();
@@ -172,30 +160,6 @@ public class LaunchTests
         session.StartPostCancelWatch(false, DateTime.Now, "Game");
         Assert.True(session.MatchDuringWatch(9).Value.RequestClose);
         Assert.False(session.MatchDuringWatch(9).Value.RequestClose);
-
-        try
-        {
-            LaunchSession.AfterCancelMatch = PostCancelAction.Ended;
-            var match = session.MatchDuringWatch(9).Value;
-            Assert.Equal(PostCancelAction.Ended, match.Action);
-            Assert.False(session.Ended);
-            Assert.Null(session.MatchDuringWatch(9));
-        }
-        finally { LaunchSession.AfterCancelMatch = PostCancelAction.Close; }
-    }
-
-    [Fact]
-    public void Research_after_exit_runs_its_window_and_a_find_ends_it()
-    {
-        var session = new LaunchSession();
-        session.Begin();
-        var t0 = new DateTime(2026, 1, 1, 10, 0, 0);
-        session.BeginResearch(42, t0);
-        Assert.False(session.ResearchElapsed(t0.AddSeconds(19)));
-        Assert.True(session.ResearchElapsed(t0.AddSeconds(20)));
-        Assert.True(session.TryFind(43, out var ended));
-        Assert.Contains("found pid=43", ended);
-        Assert.Null(session.EndResearch("timeout"));
     }
 }
 

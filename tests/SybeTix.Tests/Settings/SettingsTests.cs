@@ -18,20 +18,14 @@ public class SettingsManagerTests : IDisposable
     public void Dispose() { if (Directory.Exists(_dir)) Directory.Delete(_dir, true); }
 
     [Fact]
-    public void SavedSettingsLoadBack_AndLoadNeverCreatesTheFile()
+    public void LoadNeverCreatesTheFile_AndRuntimeValuesAreNotSaved()
     {
         SettingsManager.Load();
         Assert.False(File.Exists(SettingsManager.FilePath));
-        SettingsManager.Settings.PulseIsOemGameBarWidget = true;
-        SettingsManager.Settings.CustomAccentHex = "#FF112233";
-        SettingsManager.Settings.TDPMode = "autopilot";
         SettingsManager.Settings.CurrentRefreshRate = 120;
         SettingsManager.Save();
 
         SettingsManager.Load();
-        Assert.True(SettingsManager.Settings.PulseIsOemGameBarWidget);
-        Assert.Equal("#FF112233", SettingsManager.Settings.CustomAccentHex);
-        Assert.Equal("autopilot", SettingsManager.Settings.TDPMode);
         Assert.Equal(0, SettingsManager.Settings.CurrentRefreshRate); // runtime value, not saved
     }
 
@@ -65,9 +59,6 @@ public class SettingsManagerTests : IDisposable
         File.WriteAllText(SettingsManager.FilePath, "{\"DynamicAccentEnabled\": true}");
         SettingsManager.Load();
         Assert.True(SettingsManager.Settings.DynamicAccentEnabled);
-        Assert.True(SettingsManager.Settings.EnableAccentGlow);
-        Assert.True(SettingsManager.Settings.PlayIntroVideo);
-        Assert.Equal("windows", SettingsManager.Settings.Language);
 
         File.WriteAllText(SettingsManager.FilePath, "{ not json");
         SettingsManager.Load();

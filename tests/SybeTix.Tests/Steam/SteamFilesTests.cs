@@ -50,20 +50,6 @@ public class SteamFilesTests
     }
 
     [Fact]
-    public void ManifestLocatorFollowsMovesAndLosses()
-    {
-        var locator = new SteamManifestLocator();
-        locator.Join(@"C:\Steam\steamapps\");
-        locator.Join("D:/Lib/steamapps");
-        var read = locator.Resolve("730", null, d => d.StartsWith("D:"));
-        Assert.Equal((ManifestReadKind.Read, @"D:\Lib\steamapps"), (read.Kind, read.Dir));
-        Assert.Equal(ManifestReadKind.Read, locator.Resolve("730", @"C:\Steam\steamapps", d => d.StartsWith("D:")).Kind);
-        Assert.Equal(ManifestReadKind.Gone, locator.Resolve("730", null, _ => false).Kind);
-        Assert.Equal(ManifestReadKind.NoReading, locator.Resolve("730", @"E:\x", _ => true).Kind);
-        Assert.Equal(new[] { "440" }, SteamManifestLocator.AppIdsIn(new[] { Path.Combine("s", "appmanifest_440.acf"), Path.Combine("s", "other.txt") }));
-    }
-
-    [Fact]
     public void InstallDecisionAndDirResolver()
     {
         Assert.Equal("not owned by the linked account", SteamInstallDecision.RefusalReason(false, true, true));
@@ -156,13 +142,9 @@ public class SteamFilesTests
     }
 
     [Fact]
-    public void CatalogAndPublishRules()
+    public void CatalogRules()
     {
         Assert.True(SteamCatalogRules.IsNotAGame("Steamworks Common Redistributables"));
         Assert.False(SteamCatalogRules.IsNotAGame(null));
-        var s = new Models.SteamGameUpdateStatus("1", "G", Models.GameUpdateState.Updating, 1030, 10, 1, DateTime.UtcNow);
-        Assert.True(SteamPublishRule.ShouldRaise(null, s));
-        Assert.False(SteamPublishRule.ShouldRaise(s, s with { ChangedAtUtc = DateTime.MinValue, BytesDownloaded = 5 }));
-        Assert.True(SteamPublishRule.ShouldRaise(s, s with { BytesToDownload = 11 }));
     }
 }

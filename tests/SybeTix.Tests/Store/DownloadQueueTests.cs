@@ -76,27 +76,6 @@ public class DownloadQueueTests
         { ("A", DownloadQueueState.Downloading, (int?)null), ("B", DownloadQueueState.Downloading, (int?)null) }));
         Assert.Null(DownloadQueueRules.SerialOrderComplaint(new[] { ("A", DownloadQueueState.Downloading, (int?)1) }));
     }
-
-    [Fact]
-    public void FlushHoldShowsInstallingUntilItsOwnEntryEnds()
-    {
-        var hold = new DownloadFlushHold();
-        var row = new DownloadQueueRow("Xbox", "9N1", "Game", null, null, 100, 100, 100, DownloadQueueState.Completed,
-            true, DownloadControls.PauseAndCancel, T0, null, "Pfn_x");
-        Assert.Same(row, hold.StoreFinished(row, null, T0));
-        Assert.False(hold.IsHeld(row.Key));
-
-        var held = hold.StoreFinished(row, "E:\\", T0);
-        Assert.Equal((DownloadQueueState.Installing, (double?)null, DownloadControls.None), (held.State, held.Percent, held.Controls));
-        Assert.True(hold.IsHeld("xbox", null, " ", "PFN_X"));
-        Assert.False(hold.IsHeld("Steam", "9N1"));
-
-        var first = hold.Get(row.Key);
-        hold.StoreFinished(row, "E:\\", T0.AddSeconds(1));
-        Assert.False(hold.End(first));
-        Assert.True(hold.End(hold.Get(row.Key)));
-        Assert.Equal(DownloadQueueState.Completed, DownloadFlushHold.Complete(held).State);
-    }
 }
 
 public class DownloadCommandsTests

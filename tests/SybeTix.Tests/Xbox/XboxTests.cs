@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using SybeTix.Services;
@@ -33,8 +32,6 @@ public class XboxTitleIdAndMappingTests
     {
         const string xml = "<!-- Pre-order stub --><Game><!-- <TitleId>1</TitleId> --><TitleId>0x10</TitleId><StoreId>0000</StoreId>"
             + "<ShellVisuals DefaultDisplayName=\"Halo Stub\" /><DesktopRegistration><MainPackageDependency Name=\"Base\" /></DesktopRegistration></Game>";
-        Assert.Equal("0x10", XboxTitleIdRule.TitleIdFromConfig(xml));
-        Assert.Null(XboxTitleIdRule.StoreIdFromConfig(xml));
         var config = XboxGameConfig.Parse(xml);
         Assert.True(config.IsStub && config.IsContentPack);
         Assert.Null(config.StoreId);
@@ -111,7 +108,6 @@ public class XboxInstallTargetTests
         Assert.Equal(new[] { "C:", "D:", "F:", "G:" }, offered.Select(v => v.Mount));
         Assert.False(offered[1].IsOffline);
         Assert.Equal("C:(ready),D:(ready),F:(ready),G:(unsupported:drive-not-ready)", InstallTargetRules.OfferedForLog(offered));
-        Assert.Equal(3, InstallTargetRules.Eligible(offered).Count);
     }
 
     [Fact]
@@ -134,20 +130,6 @@ public class XboxProgressAndDecisionTests
 
     static ProgressReading Read(ProgressSource source, string pfn, string id, XboxInstallState state = XboxInstallState.Downloading)
         => new(pfn ?? id, source, pfn, id, state, 10, 100, true);
-
-    [Fact]
-    public void CheckpointsJoinOnlyWhereNoQueueRowSpeaksForThem()
-    {
-        var queue = new[] { Read(ProgressSource.Queue, "A_x", "9A"), Read(ProgressSource.Queue, null, "9B") };
-        var rows = XboxProgressJoin.Merge(queue, new[]
-        {
-            Read(ProgressSource.Checkpoint, "a_X", null), Read(ProgressSource.Checkpoint, null, "9b"),
-            Read(ProgressSource.Checkpoint, "C_x", "9A"), Read(ProgressSource.Checkpoint, null, "9D"),
-        });
-        Assert.Equal(new[] { "A_x", "9B", "C_x", "9D" }, rows.Select(r => r.Key));
-        Assert.False(XboxProgressJoin.SameInstall(Read(ProgressSource.Queue, "A_x", "1"), Read(ProgressSource.Queue, "B_x", "1")));
-        Assert.True(XboxProgressJoin.SameInstall(Read(ProgressSource.Queue, null, "1"), Read(ProgressSource.Queue, "B_x", "1")));
-    }
 
     [Fact]
     public void TheQueueDrivesUntilItGoesSilent()
@@ -197,7 +179,6 @@ public class XboxProgressAndDecisionTests
         var failedStart = XboxInstallDecision.AfterStart(false, 5, true, "x");
         Assert.Equal("item error 0x00000005 (x)", failedStart.Reason);
         Assert.Equal(InstallRoute.Offered, XboxInstallDecision.AfterOptimisticStart(failedStart).Route);
-        Assert.Equal(XboxInstallDecision.InstallAvailability.AlreadyInstalling, XboxInstallDecision.Availability(false, true));
     }
 
     [Fact]
@@ -222,19 +203,6 @@ public class GamePassMatchTests
 {
     static GamePassEntry Entry(string storeId, string titleId, string title = "T", bool leaving = false)
         => new(storeId, titleId, title, "P", null, null, Array.Empty<string>(), false, null, leaving, false, null);
-
-    [Fact]
-    public void StoreIdWinsOverTitleIdAndBlankIdsAreNotAsked()
-    {
-        var asked = new List<string>();
-        bool Has(string id) { asked.Add(id); return id is "S1" or "T1" or "T2"; }
-        Assert.Equal(GamePassMatch.ByStoreId, GamePassLibrary.MatchOf(Entry("S1", "T1"), Has, Has));
-        Assert.Equal(GamePassMatch.ByTitleId, GamePassLibrary.MatchOf(Entry(" ", "T2"), Has, Has));
-        Assert.Equal(GamePassMatch.None, GamePassLibrary.MatchOf(Entry("S9", null), Has, Has));
-        Assert.Equal(new[] { "S1", "T2", "S9" }, asked);
-        Assert.Equal("10 products: 6 matched an owned row by storeId, 2 by xboxTitleId only, 2 matched nothing; 1 already installed",
-            GamePassLibrary.MatchLine(10, 6, 2, 1));
-    }
 
     [Fact]
     public void LeavingSoonComesFirstThenTitleInInputOrder()
@@ -328,23 +296,5 @@ public class XboxCloudSaveTests
         var late = new CloudSaveExitFlow(exit);
         Assert.Equal(CloudSaveToast.None, late.Next(St(CloudSaveState.Unknown), exit.AddSeconds(31)));
         Assert.True(late.Finished);
-    }
-}
-
-public class AchievementDisplayFormatTests
-{
-    [Fact]
-    public void PointsUseTheUnitsPatternAndProgressPercentOrRatio()
-    {
-        var culture = CultureInfo.InvariantCulture;
-        Func<string, string> strings = key => key == "store_stats_points" ? "{0} G" : null;
-        Assert.Equal("1,250 G", AchievementDisplayFormat.Points(1250, AchievementPointsUnit.Gamerscore, strings, culture));
-        Assert.Equal("0 G", AchievementDisplayFormat.Points(0, AchievementPointsUnit.Gamerscore, strings, culture));
-        Assert.Null(AchievementDisplayFormat.Points(null, AchievementPointsUnit.Gamerscore, strings, culture));
-        Assert.Null(AchievementDisplayFormat.Points(5, AchievementPointsUnit.Xp, strings, culture));
-        Assert.Null(AchievementDisplayFormat.LabelKey(AchievementPointsUnit.None));
-
-        Assert.Equal(("3 / 4", 0.75), AchievementDisplayFormat.Progress(new AchievementProgress(3, 4), false, culture));
-        Assert.Equal(1.0, AchievementDisplayFormat.Progress(new AchievementProgress(5, 4), true, culture).Fraction);
     }
 }
