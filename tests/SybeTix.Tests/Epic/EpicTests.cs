@@ -40,7 +40,7 @@ public class EpicManifestAndChunkTests
     }
 
     [Fact]
-    public void A_chunk_for_another_guid_or_with_a_damaged_body_is_refused()
+    public void A_chunk_for_another_guid_with_a_damaged_body_or_another_sha1_is_refused()
     {
         var built = Built();
         var chunk = Assert.Single(EpicManifest.Parse(built.Manifest).Chunks);
@@ -51,6 +51,11 @@ public class EpicManifestAndChunkTests
         var damaged = (byte[])bytes.Clone();
         damaged[^5] ^= 0xFF;
         Assert.Throws<EpicChunkException>(() => EpicChunk.Decode(damaged, damaged.Length, chunk, new byte[chunk.WindowSize]));
+
+        // The body inflates cleanly, but the manifest lists another SHA1 for it.
+        chunk.Sha1[0] ^= 0xFF;
+        var refused = Assert.Throws<EpicChunkException>(() => EpicChunk.Decode(bytes, bytes.Length, chunk, new byte[chunk.WindowSize]));
+        Assert.Equal("SHA1 differs from the manifest", refused.Message);
     }
 
     [Fact]
