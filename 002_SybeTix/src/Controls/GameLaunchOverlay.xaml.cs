@@ -552,7 +552,11 @@ namespace SybeTix.Controls
         {
             SoundsManager.Play("select");
             // The uninstall prompt reports a refusal itself (no removal callback) and hides back to this page.
-            var overlay = new GameOptionsOverlay(_game, ShowCustomizations, new UninstallHost(this, null));
+            // An Xbox download's page offers its cancel (or a failed one's answers); a confirmed cancel leaves the page.
+            var cancelHost = _game is XboxDownloadItem download
+                ? new CancelDownloadHost(this, download.Pfn, download.Owned.StoreProductId, download.Title, cancelled => { if (cancelled) Close(); })
+                : null;
+            var overlay = new GameOptionsOverlay(_game, ShowCustomizations, new UninstallHost(this, null), cancelHost);
             overlay.CaptureBackdrop();
             MainWindow.Instance.ShowOverlay(overlay, false);
             NavigationManager.Instance.PushOverlay(overlay);

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using SybeTix.Services;
+using SybeTix.Services.DownloadQueue;
 using SybeTix.Services.Downloads.Epic;
 using SybeTix.Services.StoreAccounts;
 using SybeTix.Services.StoreAccounts.Epic;
@@ -412,5 +413,32 @@ public class EpicInstallTests
             Assert.Equal((1, true), (removed.FilesRemoved, removed.FolderRemoved));
         }
         finally { Directory.Delete(root, true); }
+    }
+}
+
+public class EpicQueueTests
+{
+    // A host whose download never ends, so the first job stays running.
+    private sealed class Host : IEpicQueueHost
+    {
+        public Task<EpicDownloadResult> RunAsync(EpicJob job, Action<EpicDownloadProgress> progress, EpicDownloadStop stop) =>
+            new TaskCompletionSource<EpicDownloadResult>().Task;
+        public EpicDownloadResult Discard(EpicJob job) => throw new NotSupportedException();
+        public void Publish(EpicRowReading reading) { }
+        public Task DelayAsync(TimeSpan wait, CancellationToken ct) => Task.CompletedTask;
+        public void Log(string line) { }
+        public void ShowFailure(EpicJob job, string messageKey) { }
+    }
+
+    [Fact]
+    public void A_running_job_reads_as_downloading_and_the_one_behind_it_as_starting()
+    {
+        var queue = new EpicDownloadQueue(new Host());
+        Assert.True(queue.Enqueue(new EpicJob("A", "A", "ns", "item", "C:/A", null)));
+        Assert.True(queue.Enqueue(new EpicJob("B", "B", "ns", "item", "C:/B", null)));
+
+        // EpicDownloads.QueueIsActive/CanCancel and HasOperation read these names.
+        Assert.Equal(EpicJobState.Downloading, queue.StateOf("A"));
+        Assert.Equal(EpicJobState.Starting, queue.StateOf("B"));
     }
 }

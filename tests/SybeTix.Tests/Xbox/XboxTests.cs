@@ -171,7 +171,7 @@ public class XboxProgressAndDecisionTests
         Assert.Equal(new InstallDecision(InstallRoute.Headless, "entitled"), XboxInstallDecision.Decide(PreflightResult.Entitled, true, false));
         Assert.Equal(InstallRoute.Handoff, XboxInstallDecision.Decide(PreflightResult.NotEntitled, true, true).Route);
         Assert.Equal(new InstallDecision(InstallRoute.Headless, "optimistic", Optimistic: true),
-            XboxInstallDecision.Decide(PreflightResult.Failed, true, true));
+            XboxInstallDecision.Decide(PreflightResult.Unavailable, true, true));
         var explained = XboxInstallDecision.Decide(PreflightResult.Unknown, true, false);
         Assert.Equal((InstallRoute.Handoff, true), (explained.Route, explained.ExplainOnScreen));
         Assert.False(XboxInstallDecision.Decide(PreflightResult.Unknown, false, true).ExplainOnScreen);

@@ -145,13 +145,13 @@ namespace SybeTix.Services
 
 namespace SybeTix.Services.DownloadQueue
 {
-    /// <summary>Where an Epic job stands in the download queue.</summary>
+    /// <summary>Where an Epic job stands in the download queue. A queued job is the one starting; a running job is the one downloading.</summary>
     public enum EpicJobState
     {
         Queued,
-        Starting,
+        Starting = Queued,
         Running,
-        Downloading,
+        Downloading = Running,
         WaitingForExit,
         Paused,
         Failed

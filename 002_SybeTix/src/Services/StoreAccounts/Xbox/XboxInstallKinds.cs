@@ -9,8 +9,8 @@ public enum XboxInstallEnding { Pending, Completed, Cancelled }
 /// <summary>The kind of package operation the package manager reports.</summary>
 public enum XboxPackageOp { Installing, Uninstalling, Failed }
 
-/// <summary>What the Store's entitlement check said before an install.</summary>
-public enum PreflightResult { Unknown, Entitled, NotEntitled, NoProductId, Unavailable, Failed }
+/// <summary>What the Store's entitlement check said before an install; an unanswered check (Unavailable) is an unknown one.</summary>
+public enum PreflightResult { Unknown, Unavailable = Unknown, Entitled, NotEntitled, NoProductId, Failed }
 
 /// <summary>How an install goes: started here headless, handed to the Store, offered with an explanation, or cancelled.</summary>
 public enum InstallRoute { Headless, Handoff, Offered, Cancelled }
