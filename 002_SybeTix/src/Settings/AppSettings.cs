@@ -33,7 +33,6 @@ public class AppSettings : IAppSettings
     // What is in force right now; runtime state, not saved.
     [JsonIgnore] public int CurrentFPSTarget { get; set; }
     [JsonIgnore] public int CurrentRefreshRate { get; set; }
-    [JsonIgnore] public string CurrentResolution { get; set; } = "";
 
     public bool PerGameEnabled { get; set; }
     public bool RemapGuideButton { get; set; }

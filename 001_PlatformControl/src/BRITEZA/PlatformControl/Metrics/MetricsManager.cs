@@ -118,7 +118,7 @@ namespace BRITEZA.PlatformControl.Metrics
             {
                 Timestamp = DateTime.UtcNow,
                 Tdp = PerformanceManager.currentTDP,
-                Resolution = ProfileRuntime.Global.CurrentResolution,
+                Resolution = GPUManager.GetCurrentResolution(),
                 RefreshRate = ProfileRuntime.Global.CurrentRefreshRate,
                 Afmf = PerformanceManager.currentAFMF,
                 Ris=false,

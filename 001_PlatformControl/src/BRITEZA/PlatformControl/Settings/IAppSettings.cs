@@ -33,5 +33,4 @@ public partial interface IAppSettings
     // Runtime
     int CurrentFPSTarget { get; set; }
     int CurrentRefreshRate { get; set; }
-    string CurrentResolution { get; set; }
 }
