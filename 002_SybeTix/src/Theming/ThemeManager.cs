@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 
 namespace SybeTix.Theming;
 
@@ -33,8 +34,8 @@ public static partial class ThemeManager
     };
 
     /// <summary>
-    /// Switches to the theme with this id: its icon set (Select), the zd_* palette of its Base
-    /// written over the application resources, then ThemeChanged.
+    /// Switches to the theme with this id: its icon set (Select), the zd_* palette of its Base and
+    /// the ZD.Icon.* images of its icon set written over the application resources, then ThemeChanged.
     /// </summary>
     public static void ApplyTheme(string id)
     {
@@ -51,6 +52,13 @@ public static partial class ThemeManager
             }
             // ToggleControl reads the colour itself.
             app.Resources["zd_ItemDarkColor"] = ((SolidColorBrush)app.Resources["zd_ItemDarkBrush"]).Color;
+            // ZD.Icon.<name> from the theme's icon set, so a resource reference (the power menu's) follows the switch.
+            foreach (var name in ThemedIcons.Names)
+            {
+                var icon = new BitmapImage(new Uri($"pack://application:,,,/Images/{CurrentIconVariant}/{name}.png"));
+                icon.Freeze();
+                app.Resources["ZD.Icon." + name] = icon;
+            }
         }
         ThemeChanged?.Invoke();
     }
