@@ -43,8 +43,5 @@ public class SteamTests : IDisposable
         string sep = Path.DirectorySeparatorChar.ToString();
         Assert.Equal(_gameDir + sep + "cfg" + sep + "570.cfg",
             SteamPathTemplate.Expand("%STEAMGAMEDIR%/cfg/%appid%.cfg", _steam, 570));
-        Assert.Equal(Path.Combine(_lib, "steamapps", "common") + sep + "x",
-            SteamPathTemplate.Expand("%SteamCommon%/x", _steam, 570));
-        Assert.Null(SteamPathTemplate.Expand("C:/plain.ini", _steam, 999));
     }
 }

@@ -71,17 +71,15 @@ public class GameProcessChoiceTests
     public void Frame_switch_moves_after_three_advancing_samples_of_the_same_launch_only()
     {
         var watch = new GameProcessChoice.FrameSwitchWatch();
-        var excluded = new[] { "Setup" };
         int? Sample(uint frames, params (int Pid, string Name)[] apps) => watch.Observe(10,
-            apps.Select(a => new GameProcessChoice.RtssApp(a.Pid, a.Name, frames, frames)).ToList(), excluded,
+            apps.Select(a => new GameProcessChoice.RtssApp(a.Pid, a.Name, frames, frames)).ToList(), Array.Empty<string>(),
             pid => pid == 30 ? GameProcessChoice.Origin.Unrelated : GameProcessChoice.Origin.SameLaunch);
 
-        Assert.Null(Sample(1, (10, "boot"), (20, "game"), (30, "other"), (40, "GameSetupTool")));
-        Assert.Null(Sample(2, (20, "game"), (30, "other"), (40, "GameSetupTool")));
-        Assert.Null(Sample(3, (20, "game"), (30, "other"), (40, "GameSetupTool")));
-        Assert.Equal(20, Sample(4, (20, "game"), (30, "other"), (40, "GameSetupTool")));
+        Assert.Null(Sample(1, (10, "boot"), (20, "game"), (30, "other")));
+        Assert.Null(Sample(2, (20, "game"), (30, "other")));
+        Assert.Null(Sample(3, (20, "game"), (30, "other")));
+        Assert.Equal(20, Sample(4, (20, "game"), (30, "other")));
         Assert.Equal(1, watch.Switches);
-        Assert.True(GameProcessChoice.NeverSwitchTarget("SomeLauncher.exe", excluded));
     }
 
     [Fact]

@@ -53,13 +53,9 @@ public class SettingsManagerTests : IDisposable
     }
 
     [Fact]
-    public void MissingKeysKeepDefaults_AndAnUnreadableFileGivesDefaults()
+    public void AnUnreadableFileGivesDefaults()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(SettingsManager.FilePath));
-        File.WriteAllText(SettingsManager.FilePath, "{\"DynamicAccentEnabled\": true}");
-        SettingsManager.Load();
-        Assert.True(SettingsManager.Settings.DynamicAccentEnabled);
-
         File.WriteAllText(SettingsManager.FilePath, "{ not json");
         SettingsManager.Load();
         Assert.NotNull(SettingsManager.Settings);

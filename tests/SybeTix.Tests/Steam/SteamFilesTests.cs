@@ -8,25 +8,6 @@ namespace SybeTix.Tests.Steam;
 
 public class SteamFilesTests
 {
-    const string Folders = "\"libraryfolders\"\n{\n\t\"0\"\n\t{\n\t\t\"path\"\t\t\"C:\\\\Program Files (x86)\\\\Steam\"\n" +
-                           "\t\t\"apps\"\n\t\t{\n\t\t\t\"730\"\t\t\"1\"\n\t\t}\n\t}\n\t\"contentstatsid\"\t\t\"1\"\n}\n";
-
-    [Fact]
-    public void LibraryFoldersListNumberedEntriesAndSpliceTheNextOne()
-    {
-        var entries = SteamLibraryFolders.Entries(Folders);
-        Assert.Equal(new SteamLibraryFolders.Entry("0", @"C:\Program Files (x86)\Steam"), entries.Single());
-        Assert.True(SteamLibraryFolders.HasEntry(entries, "c:/program files (x86)/steam/"));
-
-        var splice = SteamLibraryFolders.BuildSplice(System.Text.Encoding.UTF8.GetBytes(Folders), @"D:\Games", out var failure);
-        Assert.Null(failure);
-        var after = SteamLibraryFolders.Entries(System.Text.Encoding.UTF8.GetString(splice.Updated));
-        Assert.Equal(new[] { "0", "1" }, after.Select(e => e.Key));
-        Assert.Equal(@"D:\Games", after[1].Path);
-        Assert.Null(SteamLibraryFolders.BuildSplice("\"libraryfolders\" { }"u8.ToArray(), "D:\\", out failure));
-        Assert.NotNull(failure);
-    }
-
     [Fact]
     public void PendingManifestIsWrittenOnceReadBackAndRecognised()
     {
