@@ -575,11 +575,12 @@ CREATE TABLE IF NOT EXISTS EpicCatalog (
         /// <summary>
         /// Applies a full scan: scanned games are inserted or brought up to date and marked
         /// installed; installed internal-storage rows the scan did not find are marked not
-        /// installed. Card rows are the card scan's (<see cref="ApplyCardScanResultsDiff"/>), as the
-        /// full scan skips removable drives, and games added by hand are found by no scanner: both
-        /// are left as they are. Returns how many rows changed install state.
+        /// installed, as are rows on an inserted card it did not find (the scan reads the inserted
+        /// cards, each game under its card's CardId). Rows on a card that is not inserted, and games
+        /// added by hand, which no scanner finds, are left as they are. Returns how many rows changed
+        /// install state.
         /// </summary>
-        public static int ApplyScanResultsDiff(List<Game> scanned)
+        public static int ApplyScanResultsDiff(List<Game> scanned, IReadOnlySet<string> insertedCardIds)
         {
             using var conn = Open();
             using var tx = conn.BeginTransaction();
@@ -591,7 +592,7 @@ CREATE TABLE IF NOT EXISTS EpicCatalog (
             foreach (var row in installed)
             {
                 if (seen.Contains(row.DbId)) continue;
-                if (!string.IsNullOrEmpty(row.CardId)) continue;
+                if (!string.IsNullOrEmpty(row.CardId) && (insertedCardIds == null || !insertedCardIds.Contains(row.CardId))) continue;
                 if (string.Equals(row.Source, "Manual", StringComparison.OrdinalIgnoreCase) && ManualGameIdentity.IsManual(row.GameId)) continue;
                 changes += Exec(conn, tx, "UPDATE Games SET InstalledDevice = 0 WHERE dbId = @dbId;", ("@dbId", row.DbId));
             }
@@ -648,7 +649,8 @@ CREATE TABLE IF NOT EXISTS EpicCatalog (
                     continue;
                 }
                 seen.Add(row.DbId);
-                if (!row.Installed || (cardId != null && !string.Equals(row.CardId, cardId, StringComparison.OrdinalIgnoreCase)))
+                string card = cardId ?? g.CardId;
+                if (!row.Installed || (card != null && !string.Equals(row.CardId, card, StringComparison.OrdinalIgnoreCase)))
                     changes++;
                 Exec(conn, tx,
                     "UPDATE Games SET PackageFamilyId = COALESCE(NULLIF(@PackageFamilyId, ''), PackageFamilyId), " +
@@ -658,7 +660,7 @@ CREATE TABLE IF NOT EXISTS EpicCatalog (
                     "CardId = CASE WHEN @CardId IS NULL THEN CardId ELSE @CardId END, InstalledDevice = 1 WHERE dbId = @dbId;",
                     ("@PackageFamilyId", g.PackageFamilyId), ("@PackageappId", g.PackageappId), ("@Path", g.Path), ("@InstalledBy", g.InstalledBy),
                     ("@InstallFolder", g.InstallFolder), ("@StoreId", g.StoreId), ("@Now", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),
-                    ("@CardId", cardId), ("@dbId", row.DbId));
+                    ("@CardId", card), ("@dbId", row.DbId));
             }
             return changes;
         }

@@ -261,7 +261,7 @@ namespace SybeTix.Services
                 // The folder lookup is replaced before the DB diff. ScannedInstallFolderOf
                 // reflects this scan even while the rest of the pipeline is still running.
                 RememberScan(scanned, partial: false);
-                await Task.Run(() => DatabaseHelper.ApplyScanResultsDiff(scanned), ct);
+                await Task.Run(() => DatabaseHelper.ApplyScanResultsDiff(scanned, SDCardState.InsertedCardIds), ct);
                 Logger.Instance.Log($"[{_tag}] RunScanPipelineAsync - scan + diff done ({scanned.Count} game(s) detected)");
                 // Re-attach now, before the batch-status request below runs.
                 await ContainerSync.RunAsync(scanned, "full scan");
@@ -345,7 +345,7 @@ namespace SybeTix.Services
                 RememberScan(scanned, partial: false);
                 // The diff result is the number of install changes. Container changes are added to
                 // it, and the sum decides below whether the UI is notified.
-                int installChanges = await Task.Run(() => DatabaseHelper.ApplyScanResultsDiff(scanned), ct);
+                int installChanges = await Task.Run(() => DatabaseHelper.ApplyScanResultsDiff(scanned, SDCardState.InsertedCardIds), ct);
                 installChanges += await ContainerSync.RunAsync(scanned, "light refresh");
                 InstallReconciler.Request("light refresh");
 

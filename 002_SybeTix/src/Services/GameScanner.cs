@@ -32,6 +32,8 @@ namespace SybeTix.Services
         private readonly bool _isSilentMode;
         // Set while one drive is scanned: only installs on it are taken.
         private string _drive;
+        // The inserted cards by drive root, read once a scan asks: their installs are taken under their CardId.
+        private Dictionary<string, string> _cards;
 
         /// <summary>
         /// preloadDb: a scan takes what the DB already knows of each game instead of asking the server
@@ -62,8 +64,31 @@ namespace SybeTix.Services
             if (string.IsNullOrEmpty(path)) return _drive == null;
             if (_drive != null) return path.StartsWith(_drive, StringComparison.OrdinalIgnoreCase);
             if (_rescanAllDevices) return true;
-            try { return new DriveInfo(Path.GetPathRoot(path)).DriveType != DriveType.Removable; }
+            try { return new DriveInfo(Path.GetPathRoot(path)).DriveType != DriveType.Removable || CardOf(path) != null; }
             catch { return true; }
+        }
+
+        // The CardId of the inserted card (SDCardState) whose drive holds this path, else null.
+        private string CardOf(string path)
+        {
+            if (_cards == null)
+            {
+                var cards = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                foreach (var d in DriveInfo.GetDrives())
+                {
+                    try
+                    {
+                        string manifestPath = Path.Combine(d.RootDirectory.FullName, CardManifestFileName);
+                        if (d.DriveType != DriveType.Removable || !d.IsReady || !File.Exists(manifestPath)) continue;
+                        string cardId = ZDCardManifestFile.Parse(File.ReadAllBytes(manifestPath), out _)?.CardId;
+                        if (SDCardState.IsInserted(cardId)) cards[d.RootDirectory.FullName] = cardId;
+                    }
+                    catch (Exception ex) { Logger.Instance.LogError($"GameScanner - card on {d.Name} not read: {ex.Message}"); }
+                }
+                _cards = cards;
+            }
+            string root = string.IsNullOrEmpty(path) ? null : Path.GetPathRoot(path.Trim('"'));
+            return !string.IsNullOrEmpty(root) && _cards.TryGetValue(root, out var id) ? id : null;
         }
 
         /// <summary>Result of one drive's scan: the card it is, whether another device wrote it, and its games.</summary>
@@ -167,6 +192,10 @@ namespace SybeTix.Services
             games.AddRange(await ScanSteamShortcutsAsync());
             games.AddRange(await ScanEpicGamesAsync());
             games.AddRange(await ScanXboxGamesAsync());
+            // A game the full scan found on an inserted card is that card's.
+            if (_drive == null && !_rescanAllDevices)
+                foreach (var g in games)
+                    if (CardOf(g.InstallFolder ?? g.Path) is string cardId) g.CardId = cardId;
             return games;
         }
 

@@ -41,20 +41,24 @@ public class DatabaseTests : IDisposable
     }
 
     [Fact]
-    public void ScanDiffAddsUpdatesAndRemovesButLeavesCardAndHandAddedRows()
+    public void ScanDiffAddsUpdatesAndRemovesButLeavesCardsOutAndHandAddedRows()
     {
         DatabaseHelper.AddGame(G(1, "10", "Kept"));
         DatabaseHelper.AddGame(G(2, "20", "Gone"));
-        DatabaseHelper.AddGame(G(3, "30", "On card", card: "CARD1"));
+        DatabaseHelper.AddGame(G(3, "30", "On card", card: "CARD1"));              // CARD1 is out
+        DatabaseHelper.AddGame(G(6, "60", "Uninstalled from card", card: "CARD2"));  // CARD2 is in
         DatabaseHelper.AddGame(G(4, ManualGameIdentity.Prefix + "ab", "By hand", "Manual"));
         DatabaseHelper.AddGame(G(5, "77", "Steam shortcut", "Manual"));   // shortcuts are scanned: gone when not found
 
         var kept = G(0, "10", "Kept"); kept.Path = @"D:\kept.exe";
-        int changes = DatabaseHelper.ApplyScanResultsDiff(new List<Game> { kept, G(0, "40", "New") });
+        // The scan found a game just installed on the inserted card, under its CardId.
+        var onCard = G(0, "50", "Installed to card", card: "CARD2");
+        int changes = DatabaseHelper.ApplyScanResultsDiff(new List<Game> { kept, G(0, "40", "New"), onCard }, new HashSet<string> { "CARD2" });
 
-        Assert.Equal(3, changes);                                   // one insert, two rows no longer installed
-        Assert.Equal(new[] { "By hand", "Kept", "New", "On card" }, DatabaseHelper.GetAllGames().Select(g => g.Title));
+        Assert.Equal(5, changes);                                   // two inserts, three rows no longer installed
+        Assert.Equal(new[] { "By hand", "Installed to card", "Kept", "New", "On card" }, DatabaseHelper.GetAllGames().Select(g => g.Title));
         Assert.Equal(@"D:\kept.exe", DatabaseHelper.FindGameByStoreKey("steam", "10").Path);
+        Assert.Equal("CARD2", DatabaseHelper.FindGameByStoreKey("Steam", "50").CardId);
         Assert.False(DatabaseHelper.InstalledGameExists("Steam", "20"));
 
         Assert.Equal(1, DatabaseHelper.ApplyCardScanResultsDiff("CARD1", new List<Game>()));
@@ -92,7 +96,7 @@ public class DatabaseTests : IDisposable
             // The row EpicDownloads.GameForAsync makes of it (that class needs the app's queue and toasts).
             var copy = new Game { Title = "Game", gameId = found.Record.AppName, LibrarySource = "Epic", InstallFolder = found.Folder,
                 Path = found.ExecutablePath, InstalledBy = EpicInstalledGames.InstalledByObdaVel };
-            DatabaseHelper.ApplyScanResultsDiff(new List<Game> { copy });
+            DatabaseHelper.ApplyScanResultsDiff(new List<Game> { copy }, new HashSet<string>());
 
             var row = DatabaseHelper.FindGameByStoreKey("Epic", "App");
             Assert.True(EpicLaunchRule.IsObdaVelCopy(row.LibrarySource, row.InstalledBy));
