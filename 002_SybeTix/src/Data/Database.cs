@@ -8,6 +8,7 @@ using System.Linq;
 using SybeTix.Models;
 using SybeTix.Services;
 using SybeTix.Services.Containers;
+using SybeTix.Services.Downloads.Epic;
 using SybeTix.Services.StoreAccounts;
 using SybeTix.Util;
 
@@ -518,16 +519,22 @@ CREATE TABLE IF NOT EXISTS EpicCatalog (
         }
 
         /// <summary>
-        /// Stores a game: merges into the row that already holds its WHId, else into the row of
-        /// the same store id, else inserts it. The game's own dbId is left as it is.
+        /// Stores a game: merges into the row that already holds its WHId (the one GetGameByWhId
+        /// reads) as <see cref="EnrichedFoldRule"/> allows (an Epic copy ObdaVel installed folds only
+        /// into a holder of its own store and keeps its InstalledBy), else into the row of the same
+        /// store id, else inserts it. The game's own dbId is left as it is.
         /// </summary>
         public static void AddGame(Game game)
         {
             using var conn = Open();
             using var tx = conn.BeginTransaction();
-            object target = game.whId != 0
-                ? Scalar(conn, "SELECT dbId FROM Games WHERE WHId = @WHId ORDER BY dbId LIMIT 1;", ("@WHId", game.whId))
-                : null;
+            var holder = game.whId != 0
+                ? Query(conn, tx, "SELECT dbId, LibrarySource FROM Games WHERE WHId = @WHId ORDER BY InstalledDevice DESC, dbId LIMIT 1;",
+                    r => (DbId: Long(r, "dbId"), Source: Str(r, "LibrarySource")), ("@WHId", game.whId)).FirstOrDefault()
+                : default;
+            object target = holder.DbId != null
+                && EnrichedFoldRule.Decide(game.LibrarySource, game.InstalledBy, holder.Source) != EnrichedFold.KeepApart
+                ? holder.DbId : null;
             target ??= FindBySourceKey(conn, game.LibrarySource, game.gameId);
             if (target is null or DBNull)
             {

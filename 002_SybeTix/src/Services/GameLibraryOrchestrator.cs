@@ -8,6 +8,7 @@ using SybeTix.Models;
 using SybeTix.ZDCard;
 using SybeTix.Processes;
 using SybeTix.Services.Containers;
+using SybeTix.Services.Downloads.Epic;
 using SybeTix.Services.StoreAccounts;
 using SybeTix.Util;
 
@@ -945,11 +946,13 @@ namespace SybeTix.Services
             {
                 // Scan-time provisional (has dbId). If this whId already exists under a
                 // different dbId, AddGame merges into that row and the provisional is
-                // deleted; otherwise the provisional is updated in place.
+                // deleted; otherwise, or when EnrichedFoldRule keeps it apart (an Epic copy
+                // ObdaVel installed, held by another store's row), the provisional is updated in place.
                 var existing = DatabaseHelper.GetGameByWhId(game.whId);
                 // Another row already owns this WHID. AddGame merges into it, and the provisional
                 // row is then deleted so the WHID appears once.
-                if (existing != null && existing.dbId != game.dbId)
+                if (existing != null && existing.dbId != game.dbId
+                    && EnrichedFoldRule.Decide(game.LibrarySource, game.InstalledBy, existing.LibrarySource) != EnrichedFold.KeepApart)
                 {
                     DatabaseHelper.AddGame(game);
                     DatabaseHelper.DeleteGameByDbId(game.dbId);

@@ -106,6 +106,24 @@ public class DatabaseTests : IDisposable
     }
 
     [Fact]
+    public void AnEpicCopyObdaVelInstalledFoldsOnlyIntoAHolderOfItsOwnStore()
+    {
+        DatabaseHelper.AddGame(G(7, "570", "Steam copy"));
+        DatabaseHelper.AddGame(G(8, "Edition", "Launcher copy", "Epic"));
+        Game Ours(int whId, string id) => new() { whId = whId, gameId = id, Title = "Ours", LibrarySource = "Epic", libraryAdd = true,
+            InstalledBy = EpicInstalledGames.InstalledByObdaVel };
+        DatabaseHelper.ApplyScanResultsDiff(new List<Game> { Ours(0, "App"), Ours(0, "Other") }, null);   // their provisional rows
+
+        DatabaseHelper.AddGame(Ours(7, "App"));      // held by the Steam row: kept apart, its own row enriched
+        DatabaseHelper.AddGame(Ours(8, "Other"));    // held by an Epic row: folded into it, marked ObdaVel's
+
+        Assert.Equal(7, DatabaseHelper.FindGameByStoreKey("Steam", "570")?.whId);
+        Assert.Equal(7, DatabaseHelper.FindGameByStoreKey("Epic", "App").whId);
+        var folded = DatabaseHelper.GetGameByWhId(8);
+        Assert.Equal(("Other", EpicInstalledGames.InstalledByObdaVel), (folded.gameId, folded.InstalledBy));
+    }
+
+    [Fact]
     public void GroupsAreCreatedFilledOrderedRenamedAndDeleted()
     {
         var a = DatabaseHelper.CreateGroup(" Shooters ");
