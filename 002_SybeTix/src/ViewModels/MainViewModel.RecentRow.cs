@@ -7,8 +7,8 @@ namespace SybeTix.ViewModels
 {
     /// <summary>
     /// The recent row, free of WPF: the downloads in ProvisionalInstallStore lead it, then the
-    /// recent games (RecentsMerge), and it is redrawn only when its keys change
-    /// (RecentRowComposition).
+    /// recent games (RecentsMerge), and it is redrawn only when its keys change or a tile changes
+    /// between download and game (RecentRowComposition).
     /// </summary>
     public partial class MainViewModel
     {
@@ -47,7 +47,9 @@ namespace SybeTix.ViewModels
                 _recents.Select(g => new RecentEntry(g, KeyOf(g), g.LastPlayed ?? DateTime.MinValue)).ToList(),
                 RecentLimit, out var superseded);
 
-            bool redraw = _row.NeedsRedraw(RecentRowComposition.Keys(row.Cast<Game>(), KeyOf));
+            // A download and its game share a key: the drawn keys tell the tiles apart, so the row is
+            // redrawn when a download's tile gives way to its game (or back).
+            bool redraw = _row.NeedsRedraw(RecentRowComposition.Keys(row.Cast<Game>(), g => (g.IsProvisional ? "download:" : "") + KeyOf(g)));
             if (redraw)
             {
                 RecentGames.Clear();

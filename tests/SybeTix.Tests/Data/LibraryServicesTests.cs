@@ -95,24 +95,20 @@ public class RecentsAndGroupsTests
     [Fact]
     public void HomeRowLeadsWithDownloadsAndHandsASupersededOneToItsGame()
     {
-        var t = DateTime.UtcNow;
-        ProvisionalInstallStore.Instance.Add(new ProvisionalInstallItem("Xbox", "Row.Pkg", "Downloading", t));
-        ProvisionalInstallStore.Instance.Add(new ProvisionalInstallItem("Steam", "4242", "Just installed", t.AddMinutes(-1)));
-        var recents = new List<Game>
-        {
-            new() { LibrarySource = "Steam", gameId = "4242", Title = "Just installed" },
-            new() { LibrarySource = "Epic", gameId = "fn", Title = "Played" },
-        };
+        ProvisionalInstallStore.Instance.Add(new ProvisionalInstallItem("Steam", "4242", "Just installed", DateTime.UtcNow));
+        var played = new Game { LibrarySource = "Epic", gameId = "fn", Title = "Played" };
         var home = new MainViewModel();
-
-        Assert.True(home.ShowRecents(recents));
-        Assert.Equal(new[] { "Row.Pkg", "4242", "fn" }, home.RecentGames.Select(g => g.gameId));
+        Assert.True(home.ShowRecents(new List<Game> { played }));
         Assert.True(home.RecentGames[0].IsProvisional);
-        Assert.False(home.RecentGames[1].IsProvisional);
-        // The game's own tile took over: the download leaves the store; the same row is not redrawn.
+
+        // The download finished and its game leads the recents under the same key: its tile takes over.
+        var recents = new List<Game> { new() { LibrarySource = "Steam", gameId = "4242", Title = "Just installed" }, played };
+        Assert.True(home.ShowRecents(recents));
+        Assert.Equal(new[] { "4242", "fn" }, home.RecentGames.Select(g => g.gameId));
+        Assert.False(home.RecentGames[0].IsProvisional);
+        // The download leaves the store; the same row is not redrawn.
         Assert.False(ProvisionalInstallStore.Instance.Contains("Steam", "4242"));
         Assert.False(home.ShowRecents(recents));
-        ProvisionalInstallStore.Instance.Remove("Xbox", "Row.Pkg");
     }
 
     [Fact]
