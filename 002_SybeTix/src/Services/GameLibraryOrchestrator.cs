@@ -8,6 +8,7 @@ using SybeTix.Models;
 using SybeTix.ZDCard;
 using SybeTix.Processes;
 using SybeTix.Services.Containers;
+using SybeTix.Services.Downloads.Epic;
 using SybeTix.Services.StoreAccounts;
 using SybeTix.Util;
 
@@ -261,7 +262,7 @@ namespace SybeTix.Services
                 // The folder lookup is replaced before the DB diff. ScannedInstallFolderOf
                 // reflects this scan even while the rest of the pipeline is still running.
                 RememberScan(scanned, partial: false);
-                await Task.Run(() => DatabaseHelper.ApplyScanResultsDiff(scanned), ct);
+                await Task.Run(() => DatabaseHelper.ApplyScanResultsDiff(scanned, SDCardState.InsertedCardIds), ct);
                 Logger.Instance.Log($"[{_tag}] RunScanPipelineAsync - scan + diff done ({scanned.Count} game(s) detected)");
                 // Re-attach now, before the batch-status request below runs.
                 await ContainerSync.RunAsync(scanned, "full scan");
@@ -345,7 +346,7 @@ namespace SybeTix.Services
                 RememberScan(scanned, partial: false);
                 // The diff result is the number of install changes. Container changes are added to
                 // it, and the sum decides below whether the UI is notified.
-                int installChanges = await Task.Run(() => DatabaseHelper.ApplyScanResultsDiff(scanned), ct);
+                int installChanges = await Task.Run(() => DatabaseHelper.ApplyScanResultsDiff(scanned, SDCardState.InsertedCardIds), ct);
                 installChanges += await ContainerSync.RunAsync(scanned, "light refresh");
                 InstallReconciler.Request("light refresh");
 
@@ -945,11 +946,13 @@ namespace SybeTix.Services
             {
                 // Scan-time provisional (has dbId). If this whId already exists under a
                 // different dbId, AddGame merges into that row and the provisional is
-                // deleted; otherwise the provisional is updated in place.
+                // deleted; otherwise, or when EnrichedFoldRule keeps it apart (an Epic copy
+                // ObdaVel installed, held by another store's row), the provisional is updated in place.
                 var existing = DatabaseHelper.GetGameByWhId(game.whId);
                 // Another row already owns this WHID. AddGame merges into it, and the provisional
                 // row is then deleted so the WHID appears once.
-                if (existing != null && existing.dbId != game.dbId)
+                if (existing != null && existing.dbId != game.dbId
+                    && EnrichedFoldRule.Decide(game.LibrarySource, game.InstalledBy, existing.LibrarySource) != EnrichedFold.KeepApart)
                 {
                     DatabaseHelper.AddGame(game);
                     DatabaseHelper.DeleteGameByDbId(game.dbId);
