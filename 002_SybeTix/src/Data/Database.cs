@@ -599,7 +599,7 @@ CREATE TABLE IF NOT EXISTS EpicCatalog (
             foreach (var row in installed)
             {
                 if (seen.Contains(row.DbId)) continue;
-                if (!string.IsNullOrEmpty(row.CardId) && (insertedCardIds == null || !insertedCardIds.Contains(row.CardId))) continue;
+                if (!string.IsNullOrEmpty(row.CardId) && !insertedCardIds.Contains(row.CardId)) continue;
                 if (string.Equals(row.Source, "Manual", StringComparison.OrdinalIgnoreCase) && ManualGameIdentity.IsManual(row.GameId)) continue;
                 changes += Exec(conn, tx, "UPDATE Games SET InstalledDevice = 0 WHERE dbId = @dbId;", ("@dbId", row.DbId));
             }

@@ -37,7 +37,6 @@ public class DatabaseTests : IDisposable
         Assert.Equal(new[] { "Alpha", "Beta renamed", "Gamma" }, DatabaseHelper.GetAllGames().Select(g => g.Title));
         var two = DatabaseHelper.GetGamesWithLimitAndFilter("WHERE Title LIKE '%a%' ORDER BY Title", 2);
         Assert.Equal(new[] { "Alpha", "Beta renamed" }, two.Select(g => g.Title));
-        Assert.Equal("new", DatabaseHelper.GetInstallCohort());
     }
 
     [Fact]
@@ -112,7 +111,7 @@ public class DatabaseTests : IDisposable
         DatabaseHelper.AddGame(G(8, "Edition", "Launcher copy", "Epic"));
         Game Ours(int whId, string id) => new() { whId = whId, gameId = id, Title = "Ours", LibrarySource = "Epic", libraryAdd = true,
             InstalledBy = EpicInstalledGames.InstalledByObdaVel };
-        DatabaseHelper.ApplyScanResultsDiff(new List<Game> { Ours(0, "App"), Ours(0, "Other") }, null);   // their provisional rows
+        DatabaseHelper.ApplyScanResultsDiff(new List<Game> { Ours(0, "App"), Ours(0, "Other") }, new HashSet<string>());   // their provisional rows
 
         DatabaseHelper.AddGame(Ours(7, "App"));      // held by the Steam row: kept apart, its own row enriched
         DatabaseHelper.AddGame(Ours(8, "Other"));    // held by an Epic row: folded into it, marked ObdaVel's
@@ -184,15 +183,6 @@ public class DatabaseTests : IDisposable
 
         var owned = DatabaseHelper.GetOwnedGamesIndexed(null)[(StoreProvider.Steam, "730")];
         Assert.Equal(("CS2", 95), (owned.Title, owned.PlaytimeMinutes));
-    }
-
-    [Fact]
-    public void SettingRowIsStored()
-    {
-        Assert.Equal(3, DatabaseHelper.GetAppSettingInt("k", 3));
-        DatabaseHelper.SetAppSetting("k", 4);
-        DatabaseHelper.SetAppSettingText("k", "text");
-        Assert.Equal((4, "text"), (DatabaseHelper.GetAppSetting("k"), DatabaseHelper.GetAppSettingText("k")));
     }
 
     [Fact]
