@@ -552,9 +552,10 @@ namespace SybeTix.Controls
         {
             SoundsManager.Play("select");
             // The uninstall prompt reports a refusal itself (no removal callback) and hides back to this page.
-            // An Xbox download's page offers its cancel (or a failed one's answers); a confirmed cancel leaves the page.
+            // An Xbox download's page offers its cancel (or a failed one's answers); a confirmed cancel or a retry leaves the page.
             var cancelHost = _game is XboxDownloadItem download
-                ? new CancelDownloadHost(this, download.Pfn, download.Owned.StoreProductId, download.Title, cancelled => { if (cancelled) Close(); })
+                ? new CancelDownloadHost(this, download.Pfn, download.Owned.StoreProductId, download.Title, cancelled => { if (cancelled) Close(); },
+                    () => { Close(); GameFailedInstall.RetryFromTile(new OwnedLibraryEntry(download.Owned), heroImage.Source); })
                 : null;
             var overlay = new GameOptionsOverlay(_game, ShowCustomizations, new UninstallHost(this, null), cancelHost);
             overlay.CaptureBackdrop();

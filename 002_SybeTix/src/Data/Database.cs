@@ -657,14 +657,14 @@ CREATE TABLE IF NOT EXISTS EpicCatalog (
                 }
                 seen.Add(row.DbId);
                 string card = cardId ?? g.CardId;
-                if (!row.Installed || (card != null && !string.Equals(row.CardId, card, StringComparison.OrdinalIgnoreCase)))
+                if (!row.Installed || !string.Equals(row.CardId, card, StringComparison.OrdinalIgnoreCase))
                     changes++;
                 Exec(conn, tx,
                     "UPDATE Games SET PackageFamilyId = COALESCE(NULLIF(@PackageFamilyId, ''), PackageFamilyId), " +
                     "PackageappId = COALESCE(NULLIF(@PackageappId, ''), PackageappId), Path = COALESCE(@Path, Path), " +
                     "InstallFolder = COALESCE(@InstallFolder, InstallFolder), StoreId = COALESCE(@StoreId, StoreId), " +
                     "InstalledAt = CASE WHEN InstalledDevice = 0 THEN @Now ELSE InstalledAt END, InstalledBy = @InstalledBy, " +
-                    "CardId = CASE WHEN @CardId IS NULL THEN CardId ELSE @CardId END, InstalledDevice = 1 WHERE dbId = @dbId;",
+                    "CardId = @CardId, InstalledDevice = 1 WHERE dbId = @dbId;",
                     ("@PackageFamilyId", g.PackageFamilyId), ("@PackageappId", g.PackageappId), ("@Path", g.Path), ("@InstalledBy", g.InstalledBy),
                     ("@InstallFolder", g.InstallFolder), ("@StoreId", g.StoreId), ("@Now", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()),
                     ("@CardId", card), ("@dbId", row.DbId));

@@ -214,7 +214,7 @@ namespace SybeTix.Input
                     }
                     // Menu navigation only happens with no game running, so game input is not also
                     // interpreted as UI input.
-                    if ((AppStatusManager.AppStatus != AppStatusManager.GameState.Running) && (!OnControllerQuarantine))
+                    if ((AppStatusManager.AppStatus == AppStatusManager.GameState.NoActiveGame) && (!OnControllerQuarantine))
                     {
                         UIAction action = MapGamepadToUIAction((SDL.SDL_GameControllerButton)e.cbutton.button);
                         HandleActionButton(action);
@@ -222,7 +222,7 @@ namespace SybeTix.Input
 
                     break;
                 case SDL.SDL_EventType.SDL_CONTROLLERAXISMOTION:
-                    if (AppStatusManager.AppStatus != AppStatusManager.GameState.Running)
+                    if (AppStatusManager.AppStatus == AppStatusManager.GameState.NoActiveGame)
                         HandleAxisEvent(e.caxis);
                     break;
                 case SDL.SDL_EventType.SDL_CONTROLLERDEVICEADDED:

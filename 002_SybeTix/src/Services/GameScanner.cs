@@ -61,6 +61,7 @@ namespace SybeTix.Services
         // Whether an install at this path belongs to this scan.
         private bool Wanted(string path)
         {
+            path = path?.Trim('"');
             if (string.IsNullOrEmpty(path)) return _drive == null;
             if (_drive != null) return path.StartsWith(_drive, StringComparison.OrdinalIgnoreCase);
             if (_rescanAllDevices) return true;
@@ -192,10 +193,10 @@ namespace SybeTix.Services
             games.AddRange(await ScanSteamShortcutsAsync());
             games.AddRange(await ScanEpicGamesAsync());
             games.AddRange(await ScanXboxGamesAsync());
-            // A game the full scan found on an inserted card is that card's.
+            // A game the full scan found on an inserted card is that card's; one found off every card has none.
             if (_drive == null && !_rescanAllDevices)
                 foreach (var g in games)
-                    if (CardOf(g.InstallFolder ?? g.Path) is string cardId) g.CardId = cardId;
+                    g.CardId = CardOf(g.InstallFolder ?? g.Path);
             return games;
         }
 
@@ -775,7 +776,6 @@ namespace SybeTix.Services
             g.IsHidden = row.IsHidden;
             g.MetadataSyncedAt = row.MetadataSyncedAt;
             g.StoreId ??= row.StoreId;
-            g.CardId ??= row.CardId;
         }
 
         private async Task<List<Game>> ScanXboxGamesAsync()

@@ -45,6 +45,7 @@ public class DatabaseTests : IDisposable
         DatabaseHelper.AddGame(G(1, "10", "Kept"));
         DatabaseHelper.AddGame(G(2, "20", "Gone"));
         DatabaseHelper.AddGame(G(3, "30", "On card", card: "CARD1"));              // CARD1 is out
+        DatabaseHelper.AddGame(G(7, "70", "Moved off card", card: "CARD1"));
         DatabaseHelper.AddGame(G(6, "60", "Uninstalled from card", card: "CARD2"));  // CARD2 is in
         DatabaseHelper.AddGame(G(4, ManualGameIdentity.Prefix + "ab", "By hand", "Manual"));
         DatabaseHelper.AddGame(G(5, "77", "Steam shortcut", "Manual"));   // shortcuts are scanned: gone when not found
@@ -52,12 +53,13 @@ public class DatabaseTests : IDisposable
         var kept = G(0, "10", "Kept"); kept.Path = @"D:\kept.exe";
         // The scan found a game just installed on the inserted card, under its CardId.
         var onCard = G(0, "50", "Installed to card", card: "CARD2");
-        int changes = DatabaseHelper.ApplyScanResultsDiff(new List<Game> { kept, G(0, "40", "New"), onCard }, new HashSet<string> { "CARD2" });
+        int changes = DatabaseHelper.ApplyScanResultsDiff(new List<Game> { kept, G(0, "40", "New"), onCard, G(0, "70", "Moved off card") }, new HashSet<string> { "CARD2" });
 
-        Assert.Equal(5, changes);                                   // two inserts, three rows no longer installed
-        Assert.Equal(new[] { "By hand", "Installed to card", "Kept", "New", "On card" }, DatabaseHelper.GetAllGames().Select(g => g.Title));
+        Assert.Equal(6, changes);                                   // two inserts, three rows no longer installed, one off its card
+        Assert.Equal(new[] { "By hand", "Installed to card", "Kept", "Moved off card", "New", "On card" }, DatabaseHelper.GetAllGames().Select(g => g.Title));
         Assert.Equal(@"D:\kept.exe", DatabaseHelper.FindGameByStoreKey("steam", "10").Path);
         Assert.Equal("CARD2", DatabaseHelper.FindGameByStoreKey("Steam", "50").CardId);
+        Assert.Null(DatabaseHelper.FindGameByStoreKey("Steam", "70").CardId);   // found off every card
         Assert.False(DatabaseHelper.InstalledGameExists("Steam", "20"));
 
         Assert.Equal(1, DatabaseHelper.ApplyCardScanResultsDiff("CARD1", new List<Game>()));

@@ -265,6 +265,7 @@ namespace BRITEZA.PlatformControl.AutoPilot
             {
                 AutoPilotTDPLowest = TDPMid;
                
+                ProfileRuntime.Global.CurrentRefreshRate = GPUManager.GetCurrentRefreshRate();
                 CurrentRefreshRate = ProfileRuntime.Global.CurrentRefreshRate;
                 ProfileRuntime.Global.CurrentFPSTarget = ProfileRuntime.Effective.SelectedFPSTarget;
 
