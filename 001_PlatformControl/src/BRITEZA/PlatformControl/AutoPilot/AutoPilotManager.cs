@@ -441,8 +441,8 @@ namespace BRITEZA.PlatformControl.AutoPilot
                     if (AutoPilotTDP == TDPMin)
                     {
                         double[] _savevalues = PerformanceManager.GetSilentValues();
-                        PerformanceManager.SetTDP(AutoPilotTDP);
                         AutoPilotTDP = _savevalues[(int)PerformanceManager.Mode.TDP];
+                        PerformanceManager.SetTDP(AutoPilotTDP);
                     }
                 }
 
@@ -522,13 +522,14 @@ namespace BRITEZA.PlatformControl.AutoPilot
 
                 bool change_to_AI_eval = false;
 
-                // Set by a previous "set_tdp_val_0.1" action: this tick restores the limit saved
+                // Set by a previous "set_tdp_val_0.1" action: the next decision tick restores the limit saved
                 // before the drop and skips the model, so the low-power probe lasts only one
                 // decision cycle.
-                if (AutoPilotTDP01)
+                if (AutoPilotTDP01 && autopilotCounter == AUTOPILOT_CYCLE)
                 {
                     change_to_AI_eval = true;
                     currentTDP = AutoPilotTDPSave;
+                    action = "restaurar_tdp";
                     AutoPilotTDP01 = false;
                 }
 
