@@ -88,6 +88,11 @@ namespace BRITEZA.PlatformControl.AutoPilot
                 PlatformLog.Log("AutopilotClient - GetAITDPAsync - tdp_normalizado Infinity");
                 tdp_normalizado = 0.001;
             }
+            if (double.IsNaN(frame_time_target) || double.IsInfinity(frame_time_target))
+            {
+                PlatformLog.Log("AutopilotClient - GetAITDPAsync - frame_time_target Infinity");
+                frame_time_target = 0;
+            }
 
             var payload = new
             {
