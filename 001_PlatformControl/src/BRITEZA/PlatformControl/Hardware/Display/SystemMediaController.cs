@@ -19,7 +19,14 @@ namespace BRITEZA.PlatformControl.Hardware.Display
             _deviceEnumerator = new MMDeviceEnumerator();
             // The default render endpoint is captured once here. If the user switches output
             // devices later, this instance keeps controlling the old one.
-            _audioDevice = _deviceEnumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            try
+            {
+                _audioDevice = _deviceEnumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            }
+            catch
+            {
+                _audioDevice = null;
+            }
             _brightnessAvailable = CheckBrightnessSupport();
         }
 
