@@ -34,6 +34,10 @@ public class ADLX {
     return new SWIGTYPE_p_double(ADLXPINVOKE.new_cell(), false);
   }
 
+  public static void delete_doubleP(SWIGTYPE_p_double obj) {
+    ADLXPINVOKE.delete_cell(SWIGTYPE_p_double.getCPtr(obj));
+  }
+
   public static double doubleP_value(SWIGTYPE_p_double obj) {
     return ADLXPINVOKE.cell_double(SWIGTYPE_p_double.getCPtr(obj));
   }
@@ -99,6 +103,10 @@ public class ADLX {
   public static IADLXGPUMetrics metricsP_Ptr_value(SWIGTYPE_p_p_adlx__IADLXGPUMetrics obj) {
     IntPtr cPtr = ADLXPINVOKE.cell_ptr(SWIGTYPE_p_p_adlx__IADLXGPUMetrics.getCPtr(obj));
     return (cPtr == IntPtr.Zero) ? null : new IADLXGPUMetrics(cPtr, false);
+  }
+
+  public static void delete_metricsP_Ptr(SWIGTYPE_p_p_adlx__IADLXGPUMetrics obj) {
+    ADLXPINVOKE.delete_cell(SWIGTYPE_p_p_adlx__IADLXGPUMetrics.getCPtr(obj));
   }
 
   public static SWIGTYPE_p_p_adlx__IADLX3DRadeonSuperResolution new_RSRP_Ptr() {

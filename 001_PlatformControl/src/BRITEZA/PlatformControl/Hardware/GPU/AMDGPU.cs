@@ -162,16 +162,23 @@ public static class ADLXBinds
 
     private static IADLXGPUMetrics GetMetrics_ADLX(IADLXGPU gpu, IADLXPerformanceMonitoringServices _monitoring)
     {
-        // This container is never deleted. Each metrics read takes a fresh snapshot of the current
-        // GPU metrics and allocates a new container.
+        // This container is deleted once its value is read. Each metrics read takes a fresh snapshot
+        // of the current GPU metrics and allocates a new container.
         SWIGTYPE_p_p_adlx__IADLXGPUMetrics ptr = ADLX.new_metricsP_Ptr();
-        var res = _monitoring.GetCurrentGPUMetrics(gpu, ptr);
-        if (res != ADLX_RESULT.ADLX_OK)
+        try
         {
-            return null;
-        }
+            var res = _monitoring.GetCurrentGPUMetrics(gpu, ptr);
+            if (res != ADLX_RESULT.ADLX_OK)
+            {
+                return null;
+            }
 
-        return ADLX.metricsP_Ptr_value(ptr);
+            return ADLX.metricsP_Ptr_value(ptr);
+        }
+        finally
+        {
+            ADLX.delete_metricsP_Ptr(ptr);
+        }
     }
 
     // ============================================================
@@ -363,16 +370,24 @@ public static class ADLXBinds
         // That cannot be told apart from a real reading of 0.
         if (metrics == null) return 0;
 
-        // The doubleP and intP containers allocated in these stat readers are never freed, so one
-        // is leaked on every poll.
+        // The doubleP and intP containers allocated in these stat readers are freed after each read,
+        // together with the metrics snapshot.
         var ptr = ADLX.new_doubleP();
-        var res = metrics.GPUUsage(ptr);
-        if (res != ADLX_RESULT.ADLX_OK)
+        try
         {
-            return 0;
-        }
+            var res = metrics.GPUUsage(ptr);
+            if (res != ADLX_RESULT.ADLX_OK)
+            {
+                return 0;
+            }
 
-        return ADLX.doubleP_value(ptr);
+            return ADLX.doubleP_value(ptr);
+        }
+        finally
+        {
+            ADLX.delete_doubleP(ptr);
+            metrics.Dispose();
+        }
     }
 
     public static int GetGPUVRAM(IADLXGPU gpu, IADLXPerformanceMonitoringServices _monitoring)
@@ -381,13 +396,21 @@ public static class ADLXBinds
         if (metrics == null) return 0;
 
         var ptr = ADLX.new_intP();
-        var res = metrics.GPUVRAM(ptr);
-        if (res != ADLX_RESULT.ADLX_OK)
+        try
         {
-            return 0;
-        }
+            var res = metrics.GPUVRAM(ptr);
+            if (res != ADLX_RESULT.ADLX_OK)
+            {
+                return 0;
+            }
 
-        return ADLX.intP_value(ptr);
+            return ADLX.intP_value(ptr);
+        }
+        finally
+        {
+            ADLX.delete_intP(ptr);
+            metrics.Dispose();
+        }
     }
 
     public static double GetGPUTemperature(IADLXGPU gpu, IADLXPerformanceMonitoringServices _monitoring)
@@ -396,13 +419,21 @@ public static class ADLXBinds
         if (metrics == null) return 0;
 
         var ptr = ADLX.new_doubleP();
-        var res = metrics.GPUTemperature(ptr);
-        if (res != ADLX_RESULT.ADLX_OK)
+        try
         {
-            return 0;
-        }
+            var res = metrics.GPUTemperature(ptr);
+            if (res != ADLX_RESULT.ADLX_OK)
+            {
+                return 0;
+            }
 
-        return ADLX.doubleP_value(ptr);
+            return ADLX.doubleP_value(ptr);
+        }
+        finally
+        {
+            ADLX.delete_doubleP(ptr);
+            metrics.Dispose();
+        }
     }
 
     public static int GetGPUClock(IADLXGPU gpu, IADLXPerformanceMonitoringServices _monitoring)
@@ -411,13 +442,21 @@ public static class ADLXBinds
         if (metrics == null) return 0;
 
         var ptr = ADLX.new_intP();
-        var res = metrics.GPUClockSpeed(ptr);
-        if (res != ADLX_RESULT.ADLX_OK)
+        try
         {
-            return 0;
-        }
+            var res = metrics.GPUClockSpeed(ptr);
+            if (res != ADLX_RESULT.ADLX_OK)
+            {
+                return 0;
+            }
 
-        return ADLX.intP_value(ptr);
+            return ADLX.intP_value(ptr);
+        }
+        finally
+        {
+            ADLX.delete_intP(ptr);
+            metrics.Dispose();
+        }
     }
 
     public static double GetGPUTotalPower(IADLXGPU gpu, IADLXPerformanceMonitoringServices _monitoring)
@@ -426,13 +465,21 @@ public static class ADLXBinds
         if (metrics == null) return 0;
 
         var ptr = ADLX.new_doubleP();
-        var res = metrics.GPUPower(ptr);
-        if (res != ADLX_RESULT.ADLX_OK)
+        try
         {
-            return 0;
-        }
+            var res = metrics.GPUPower(ptr);
+            if (res != ADLX_RESULT.ADLX_OK)
+            {
+                return 0;
+            }
 
-        return ADLX.doubleP_value(ptr);
+            return ADLX.doubleP_value(ptr);
+        }
+        finally
+        {
+            ADLX.delete_doubleP(ptr);
+            metrics.Dispose();
+        }
     }
 }
 
