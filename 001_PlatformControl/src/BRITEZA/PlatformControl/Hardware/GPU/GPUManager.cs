@@ -30,6 +30,10 @@ namespace BRITEZA.PlatformControl.Hardware.GPU
         /// keep only the last one enumerated.
         /// </summary>
         private static readonly Dictionary<Guid, AdapterInformation> adapterMap = new();
+        /// <summary>
+        /// Every enumerated adapter, including ones that share a device identifier.
+        /// </summary>
+        private static readonly List<AdapterInformation> adapterList = new();
         public static bool IsInitialized { get; private set; }
         private static volatile bool _initialized;
         private static volatile bool _started;
@@ -149,7 +153,7 @@ namespace BRITEZA.PlatformControl.Hardware.GPU
 
         /// <summary>
         /// Does nothing unless a Start variant ran. Clearing _initialized lets InitializeAsync run
-        /// again, but Ready is already complete and _started is never reset.
+        /// again, Ready stays complete, and _started is cleared so StartAsync can run again.
         /// </summary>
         public static void Stop()
         {
@@ -163,6 +167,7 @@ namespace BRITEZA.PlatformControl.Hardware.GPU
 
             IsInitialized = false;
             _initialized = false;
+            _started = false;
             PlatformLog.Log($"GPUManager has stopped");
         }
 
@@ -198,16 +203,18 @@ namespace BRITEZA.PlatformControl.Hardware.GPU
             var adapterCollection = direct3D.Adapters;
 
             adapterMap.Clear();
+            adapterList.Clear();
             foreach (var adapter in adapterCollection)
             {
                 adapterMap[adapter.Details.DeviceIdentifier] = adapter;
+                adapterList.Add(adapter);
             }
         }
 
         private static void DetectConnectedGPUs()
         {
             PlatformLog.Log($"[{_tag}] - DetectConnectedGPUs");
-            foreach (var adapter in adapterMap.Values)
+            foreach (var adapter in adapterList)
             {
                 TryAddGPU(adapter);
             }
