@@ -134,10 +134,10 @@ namespace BRITEZA.PlatformControl.Metrics
         // --- Slower sensors (VRAM/temps) ---
         public (float gpuTemp, int usedMB, int totalMB) UpdateSlow()
         {
-                // The CPU is refreshed when there is no GPU, so the temperature fallback below
-                // still moves.
+                // The CPU is refreshed when there is no GPU or no GPU temperature, so the
+                // temperature fallback below still moves.
                 if (_gpu != null) _host.UpdateIfNeeded(_gpu, 1000);
-                else if (_host.Cpu != null) _host.UpdateIfNeeded(_host.Cpu, 1000);
+                if ((_gpu == null || _temp?.Value == null) && _host.Cpu != null) _host.UpdateIfNeeded(_host.Cpu, 1000);
 
             float used = _vramUsed?.Value ?? 0, total = _vramTotal?.Value ?? 0;
             // A total above 256 is taken as MiB; otherwise as GiB. For example, a total of 8
