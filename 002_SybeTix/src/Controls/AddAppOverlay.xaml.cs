@@ -183,7 +183,7 @@ public partial class AddAppOverlay : UserControl, INavigationZone, INotifyProper
 
         // Enumeration may outlast the overlay. Once it has been unloaded, no rows are seeded and
         // focus is not taken.
-        if (_unloaded) return; // overlay closed while enumerating — don't seed/focus a dismissed view
+        if (_unloaded) { _initialized = false; return; } // overlay closed while enumerating — don't seed/focus a dismissed view
 
         string uwpHint = L("addapp_uwp_hint", "Microsoft Store app");
         int alreadyCount = 0;
@@ -729,7 +729,7 @@ public partial class AddAppOverlay : UserControl, INavigationZone, INotifyProper
             else if (string.IsNullOrWhiteSpace(urlTitleBox.Text)) urlTitleBox.Text = host;
             if (!string.IsNullOrEmpty(iconPath) && File.Exists(iconPath))
             {
-                _pendingPwaIconPath = iconPath;
+                _pendingPwaIconPath = AppPaths.ToRelativeImagePath(iconPath);
                 SetPreviewIcon(LoadBounded(iconPath, 96));
                 urlStatusText.Text = string.Empty;
             }
@@ -870,7 +870,7 @@ public partial class AddAppOverlay : UserControl, INavigationZone, INotifyProper
         return best ?? any;
     }
 
-    /// <summary>Downloads an icon, hands to BitmapImage+PngBitmapEncoder, writes to cache dir, converts to relative path.</summary>
+    /// <summary>Downloads an icon, hands to BitmapImage+PngBitmapEncoder, writes to cache dir, returns the full path.</summary>
     private static async Task<string> DownloadIconAsync(string iconUrl, string siteUrl, CancellationToken ct)
     {
         try
@@ -914,7 +914,7 @@ public partial class AddAppOverlay : UserControl, INavigationZone, INotifyProper
             using (var fs = new FileStream(outPath, FileMode.Create, FileAccess.Write, FileShare.None))
                 encoder.Save(fs);
 
-            return AppPaths.ToRelativeImagePath(outPath);
+            return outPath;
         }
         catch (Exception ex)
         {
