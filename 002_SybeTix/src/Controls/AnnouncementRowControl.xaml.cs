@@ -32,6 +32,7 @@ namespace SybeTix.Controls
             // singleton.
             AnnouncementService.Instance.CardsChanged += OnServiceCardsChanged;
             _subscribed = true;
+            Loaded += UserControl_Loaded;
             Rebuild();
         }
 
@@ -264,8 +265,8 @@ namespace SybeTix.Controls
         {
             // Detach from the service only once.
             if (!_subscribed) return;
-            // The _subscribed flag makes repeated Unloaded events detach only once. Nothing
-            // subscribes again on a later Loaded.
+            // The _subscribed flag makes repeated Unloaded events detach only once. A later
+            // Loaded subscribes again and rebuilds the cards.
             AnnouncementService.Instance.CardsChanged -= OnServiceCardsChanged;
             _subscribed = false;
             foreach (var view in _items)
@@ -274,6 +275,14 @@ namespace SybeTix.Controls
                 view.DismissRequested -= OnCardDismissRequested;
             }
             Logger.Instance.Log($"{LogTag} unloaded — detached from AnnouncementService");
+        }
+
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (_subscribed) return;
+            AnnouncementService.Instance.CardsChanged += OnServiceCardsChanged;
+            _subscribed = true;
+            Rebuild();
         }
     }
 }
