@@ -176,7 +176,11 @@ namespace SybeTix.Controls
         {
             Logger.Instance.Log($"[MessageBoxOverlay] - UpdateSelection - curIndex:{_currentIndex} index:{index}");
             // Clearing the old row before marking the new one keeps exactly one row selected. Both
-            // indexes must be in range, so a list with no options throws here.
+            // indexes must be in range; a list with no options has nothing to select.
+            if (_items.Count == 0)
+            {
+                return;
+            }
             _items[_currentIndex].IsSelected = false;
             _currentIndex = index;
             _items[_currentIndex].IsSelected = true;
