@@ -177,7 +177,7 @@ namespace SybeTix.Controls
                  {
                     InputButton = UIAction.A,
                     Label = LocalizationManager.GetString("profile_details"),
-                    Callback = () => Details((SmartProfileItem)_items[_currentIndex])
+                    Callback = () => { if (_currentIndex >= 0 && _currentIndex < _items.Count) Details((SmartProfileItem)_items[_currentIndex]); }
                  }
             };
         }
