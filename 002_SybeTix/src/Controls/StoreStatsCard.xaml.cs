@@ -64,6 +64,7 @@ namespace SybeTix.Controls
             if (!StoreGameLookup.TryGetStoreKey(game, out _provider, out var key))
             {
                 _key = null;
+                _refreshGeneration++;
                 Visibility = Visibility.Collapsed;
                 return;
             }
@@ -96,6 +97,7 @@ namespace SybeTix.Controls
                         Logger.Instance.Log(
                             $"{LogTag} '{game.Title}': no Xbox row for its own title id {rule.TitleId}; card hidden");
                         _key = null;
+                        _refreshGeneration++;
                         Visibility = Visibility.Collapsed;
                         return;
                     }
@@ -120,6 +122,7 @@ namespace SybeTix.Controls
             }
 
             Subscribe();
+            if (IsLoaded) _ = RefreshAsync();
         }
 
         private void Subscribe()
