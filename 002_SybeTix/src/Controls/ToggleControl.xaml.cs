@@ -55,7 +55,7 @@ namespace SybeTix.Controls
             Background.Background = new SolidColorBrush(targetColor);
         }
 
-        private void Root_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) => Toggle();
+        private void Root_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) { if (e.StylusDevice == null) Toggle(); }
 
         private void Root_TouchUp(object sender, TouchEventArgs e) => Toggle();
 
