@@ -45,9 +45,9 @@ namespace ObdaVel.Util
             IEnumerable<string> exes;
             try
             {
-                // Enumeration is lazy, so an access error partway through can surface in the loop
-                // rather than in this try.
-                exes = Directory.EnumerateFiles(installDir, "*.exe", SearchOption.AllDirectories);
+                // Enumeration is materialized here, so an access error partway through surfaces
+                // in this try.
+                exes = Directory.EnumerateFiles(installDir, "*.exe", SearchOption.AllDirectories).ToList();
             }
             catch
             {
