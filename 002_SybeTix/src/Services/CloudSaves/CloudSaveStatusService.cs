@@ -97,7 +97,7 @@ namespace SybeTix.Services.CloudSaves
             cause = "nothing read";
             try
             {
-                if (key.Provider == CloudSaveProvider.Steam)
+                if (key.Provider == CloudSaveProvider.Steam) lock (SteamTailIo)
                 {
                     var tail = TailSteam();
                     if (tail == null) { cause = "no cloud_log"; return false; }
@@ -272,7 +272,7 @@ namespace SybeTix.Services.CloudSaves
         private static CloudSaveStatus? ReadSteam(string appId, DateTime? since)
         {
             var tail = TailSteam();
-            if (since is DateTime t)
+            if (since is DateTime t) lock (SteamTailIo)
             {
                 if (tail == null) return CloudSaveStatus.Unknown("no cloud_log.txt");
                 var fold = tail.Fold(appId, Floor(t));
@@ -287,7 +287,7 @@ namespace SybeTix.Services.CloudSaves
         private static CloudSaveStatus SteamStatus(string appId, SteamCloudLogTail? tail)
         {
             SteamCloudFold? fresh = null, joined = null;
-            if (tail != null)
+            if (tail != null) lock (SteamTailIo)
             {
                 // The current log first.
                 var fold = tail.Fold(appId, null);
