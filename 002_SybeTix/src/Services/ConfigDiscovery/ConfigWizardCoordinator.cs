@@ -314,6 +314,9 @@ public sealed class ConfigWizardCoordinator : IDisposable
         catch (Exception ex)
         {
             Logger.Instance.LogError($"[{_tag}] session start failed: {ex.Message}");
+            lock (_gate) { if (ReferenceEquals(_session, session)) _session = null; }
+            try { session.StepBoundaryReached -= OnStepBoundaryReached; session.Dispose(); }
+            catch (Exception disposeEx) { Logger.Instance.LogError($"[ConfigWizardCoordinator] start failure dispose: {disposeEx.Message}"); }
             // A start failure still publishes a terminal phase, so the panel never stays in
             // "baseline" waiting on an anchor that will not come.
             Finish("cancelled");
@@ -914,7 +917,11 @@ public sealed class ConfigWizardCoordinator : IDisposable
         // Registry findings never commit automatically. Present them for the
         // operator's consent first.
         if (isRegistry && (phase is "done:verified" or "done:probable"))
+        {
+            // Records confidence and stashes the pending subkey the consent step reads.
+            CommitResult(result, phase);
             phase = TryBeginRegistryConsent() ? "regconsent" : "done:notsubmitted";
+        }
 
         if (result.BufferOverflowed)
             Logger.Instance.LogError($"[{_tag}] session {result.SessionId} saw a watcher buffer overflow");
