@@ -202,8 +202,8 @@ public class EpicUpdateCommitTests
 public class EpicLaunchTests
 {
     [Theory]
-    [InlineData(false, EpicLinkState.Linked, EpicCallOutcome.Ok, EpicCallOutcome.NotTried, EpicLaunchMode.SignedIn, EpicLaunchReason.None)]
-    [InlineData(false, EpicLinkState.NeedsLink, EpicCallOutcome.NotTried, EpicCallOutcome.NotTried, EpicLaunchMode.Bare, EpicLaunchReason.LinkNeeded)]
+    [InlineData(false, EpicLinkState.Linked, EpicCallOutcome.Ok, EpicCallOutcome.NotTried, EpicLaunchMode.WithTicket, EpicLaunchReason.None)]
+    [InlineData(false, EpicLinkState.Missing, EpicCallOutcome.NotTried, EpicCallOutcome.NotTried, EpicLaunchMode.Bare, EpicLaunchReason.LinkNeeded)]
     [InlineData(true, EpicLinkState.Unreachable, EpicCallOutcome.NotTried, EpicCallOutcome.NotTried, EpicLaunchMode.Refused, EpicLaunchReason.NoNetwork)]
     [InlineData(false, EpicLinkState.Linked, EpicCallOutcome.Rejected, EpicCallOutcome.NotTried, EpicLaunchMode.Refused, EpicLaunchReason.ExchangeRejected)]
     [InlineData(true, EpicLinkState.Linked, EpicCallOutcome.Ok, EpicCallOutcome.Rejected, EpicLaunchMode.Refused, EpicLaunchReason.OwnershipRejected)]

@@ -6,8 +6,7 @@ public enum EpicLaunchMode
 {
     Refused,
     Bare,
-    WithTicket,
-    SignedIn
+    WithTicket
 }
 
 public enum EpicLaunchReason
@@ -28,8 +27,7 @@ public enum EpicLinkState
     Linked,
     Missing,
     Expired,
-    Unreachable,
-    NeedsLink
+    Unreachable
 }
 
 public enum EpicCallOutcome

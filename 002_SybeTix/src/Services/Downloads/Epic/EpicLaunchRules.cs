@@ -3,7 +3,7 @@ namespace SybeTix.Services.Downloads.Epic;
 /// <summary>A start's permission, with the reason behind it.</summary>
 public readonly record struct EpicLaunchDecision(EpicLaunchMode Mode, EpicLaunchReason Reason)
 {
-    public static EpicLaunchDecision SignedIn => new(EpicLaunchMode.SignedIn, EpicLaunchReason.None);
+    public static EpicLaunchDecision SignedIn => new(EpicLaunchMode.WithTicket, EpicLaunchReason.None);
     public static EpicLaunchDecision Bare(EpicLaunchReason why) => new(EpicLaunchMode.Bare, why);
     public static EpicLaunchDecision Refuse(EpicLaunchReason why) => new(EpicLaunchMode.Refused, why);
 }
@@ -20,7 +20,7 @@ public static class EpicLaunchRules
         // outcome.
         switch (link)
         {
-            case EpicLinkState.NeedsLink:
+            case EpicLinkState.Missing:
             case EpicLinkState.Expired:
                 return Offline(tokenRequired, EpicLaunchReason.LinkNeeded);
             case EpicLinkState.Unreachable: return Offline(tokenRequired, EpicLaunchReason.NoNetwork);
