@@ -17,6 +17,7 @@ namespace SybeTix.Services.Steam;
     const string Tag = "[SteamContentLog]";
 
     static readonly object Gate = new();
+    static readonly object PollGate = new();
     static readonly Dictionary<string, SteamDownloadProgress> Tracked = new(StringComparer.Ordinal);
 
     /// <summary>
@@ -127,6 +128,8 @@ namespace SybeTix.Services.Steam;
     /// </summary>
     public static void Poll()
     {
+      lock (PollGate)
+      {
       List<SteamDownloadProgress> folds;
       // A snapshot is taken so folding and reading run without holding the gate while lines are
       // applied.
@@ -188,6 +191,7 @@ namespace SybeTix.Services.Steam;
         return;
       }
       Feed(text, folds);
+      }
     }
 
     /// <summary>
