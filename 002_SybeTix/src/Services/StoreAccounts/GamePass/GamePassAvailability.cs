@@ -134,6 +134,7 @@ public static class GamePassAvailability {
             // Bumping the generation orphans any ask, recheck schedule or resume wait already in
             // flight for the previous account.
             _generation++;
+            _asking = false;
             _rechecksScheduled = false;
             _resumeRecheckUsed = false;
             _storeAnswered = false;
