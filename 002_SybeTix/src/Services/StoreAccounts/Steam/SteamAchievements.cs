@@ -100,7 +100,8 @@ public static class SteamAchievementsResponse
         DateTime? unlockedUtc = null;
         // The unlock time is kept only for an achieved entry with a positive epoch; 0 or a
         // negative stamp reads as unknown rather than 1970.
-        if (state == AchievementState.Achieved && Int64Of(a, "unlockedAt") is { } u && u > 0)
+        if (state == AchievementState.Achieved && Int64Of(a, "unlockedAt") is { } u && u > 0 &&
+            u <= DateTimeOffset.MaxValue.ToUnixTimeSeconds())
             unlockedUtc = DateTimeOffset.FromUnixTimeSeconds(u).UtcDateTime;
 
         var pct = DoubleOf(a, "globalPercent");
