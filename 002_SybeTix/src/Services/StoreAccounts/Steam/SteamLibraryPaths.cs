@@ -24,6 +24,8 @@ namespace SybeTix.Services.StoreAccounts.Steam
             // Forward slashes are made backslashes, and trailing separators are dropped so the
             // tail test sees the last segment; "D:\Steam\" becomes "D:\Steam".
             string normalized = trimmed.Replace('/', '\\').TrimEnd('\\');
+            // A bare drive letter keeps its separator so it stays the drive root, not drive-relative.
+            if (normalized.Length == 2 && normalized[1] == ':') normalized += "\\";
             // A path made only of separators leaves nothing, and is treated like an empty input.
             if (normalized.Length == 0) return (string.Empty, string.Empty);
             if (EndsWithSteamApps(normalized))
@@ -32,7 +34,7 @@ namespace SybeTix.Services.StoreAccounts.Steam
                 // A bare "steamapps" has no parent, and then falls through to be treated as a root
                 // with steamapps appended.
                 if (!string.IsNullOrEmpty(parent))
-                    return (parent.TrimEnd('\\'), normalized);
+                    return (parent, normalized);
             }
             // For example, "D:\Games" gives ("D:\Games", "D:\Games\steamapps").
             return (normalized, Path.Combine(normalized, SteamApps));
