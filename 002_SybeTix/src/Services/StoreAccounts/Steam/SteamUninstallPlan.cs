@@ -96,7 +96,8 @@ namespace SybeTix.Services.StoreAccounts.Steam
             if (name.IndexOf('\\') >= 0 || name.IndexOf('/') >= 0)
                 return null;
 
-            if (name is "." or "..")
+            // Windows drops trailing dots and spaces, so "..." or ". ." would name <common> itself.
+            if (name.TrimEnd('.', ' ').Length == 0)
                 return null;
 
             // A colon could carry a drive letter or an alternate data stream, so Path.Combine
@@ -149,7 +150,7 @@ namespace SybeTix.Services.StoreAccounts.Steam
 
                 var otherDir = SteamManifest.InstallDirOf(otherText);
                 if (!string.IsNullOrWhiteSpace(otherDir) &&
-                     otherDir.Trim().Equals(installDir.Trim(), StringComparison.OrdinalIgnoreCase))
+                     otherDir.Trim().TrimEnd('.', ' ').Equals(installDir.Trim().TrimEnd('.', ' '), StringComparison.OrdinalIgnoreCase))
                     return true;
             }
 
