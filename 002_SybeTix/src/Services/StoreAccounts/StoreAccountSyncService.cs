@@ -324,6 +324,14 @@ public static class StoreAccountSyncService
             if (account is null || account.ProviderUserId != linkedAs)
             {
                 Logger.Instance.Log($"{Tag} {provider} account changed during sync; results discarded");
+                lock (Gate)
+                {
+                    if (RunningSyncs.TryGetValue(provider, out var current) && current.Token == ct)
+                        RunningSyncs.Remove(provider);
+                }
+                RaiseProgress(new StoreSyncProgress(provider, StoreSyncPhase.Idle, 0));
+                if (account is not null)
+                    _ = SyncAsync(provider);
                 return;
             }
 
