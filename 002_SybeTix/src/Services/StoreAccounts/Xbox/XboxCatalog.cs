@@ -328,7 +328,7 @@ public static class XboxCatalog
         }
         else if (answers.Count >= children.Count && answers.Count > 0
                  && answers.TrueForAll(entry =>
-                     entry.NoInstallablePackage is not null && entry.DownloadSizeBytes is null))
+                     entry.NoInstallablePackage == true && entry.DownloadSizeBytes is null))
         {
             noInstallablePackage = true;
         }
