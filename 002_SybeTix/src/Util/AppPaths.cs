@@ -79,6 +79,10 @@ namespace SybeTix.Util
         public static string ResolveImagePath(string stored)
         {
             if (string.IsNullOrEmpty(stored)) return stored;
+            // Web cover URLs are not file paths and pass through untouched.
+            if (Uri.TryCreate(stored, UriKind.Absolute, out Uri uri)
+                && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+                return stored;
             if (Path.IsPathRooted(stored))
             {
                 // Absolute and still valid - legacy rows and pre-fix exe-extracted icons (which came out fully rooted).
