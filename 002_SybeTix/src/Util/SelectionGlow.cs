@@ -41,11 +41,16 @@ namespace SybeTix.Util
                     if (fe.IsLoaded)
                         ApplyOrRemoveGlow(element, (bool)e.NewValue);
                     else
-                        fe.Loaded += (_, _) => ApplyOrRemoveGlow(element, (bool)e.NewValue);
+                    {
+                        fe.Loaded -= OnElementLoaded;
+                        fe.Loaded += OnElementLoaded;
+                    }
                 }
             }
             else
             {
+                if (element is FrameworkElement fe)
+                    fe.Loaded -= OnElementLoaded;
                 RemoveGlow(element);
             }
         }
