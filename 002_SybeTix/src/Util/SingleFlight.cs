@@ -20,7 +20,7 @@ public sealed class SingleFlight<T>
 
         var lazy = _flights.GetOrAdd(
             key,
-            _ => created = new Lazy<Task<T>>(work, LazyThreadSafetyMode.ExecutionAndPublication));
+            _ => created = new Lazy<Task<T>>(() => Start(work), LazyThreadSafetyMode.ExecutionAndPublication));
 
         // Only the caller that actually won the GetOrAdd race arms the removal.
         if (ReferenceEquals(lazy, created))
@@ -46,4 +46,16 @@ public sealed class SingleFlight<T>
     }
 
     public void Clear() => _flights.Clear();
+
+    private static Task<T> Start(Func<Task<T>> work)
+    {
+        try
+        {
+            return work();
+        }
+        catch (Exception ex)
+        {
+            return Task.FromException<T>(ex);
+        }
+    }
 }
