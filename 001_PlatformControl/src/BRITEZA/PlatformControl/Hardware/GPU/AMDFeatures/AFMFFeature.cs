@@ -33,7 +33,9 @@ namespace BRITEZA.PlatformControl.Hardware.GPU.AMDFeatures
             ADLX_RESULT result = _feature.IsEnabled(isEnabledPtr);
             // A failed query reads as disabled, so false does not separate "off" from "could not
             // read".
-            return result == ADLX_RESULT.ADLX_OK && ADLX.boolP_value(isEnabledPtr);
+            bool isEnabled = result == ADLX_RESULT.ADLX_OK && ADLX.boolP_value(isEnabledPtr);
+            ADLX.delete_boolP(isEnabledPtr);
+            return isEnabled;
         }
 
         public bool SetEnabled(bool enabled)

@@ -27,7 +27,9 @@ namespace BRITEZA.PlatformControl.Hardware.GPU.AMDFeatures
             var isEnabledPtr = ADLX.new_boolP();
             ADLX_RESULT result = _feature.IsEnabled(isEnabledPtr);
             // An ADLX error reads the same as disabled.
-            return result == ADLX_RESULT.ADLX_OK && ADLX.boolP_value(isEnabledPtr);
+            bool isEnabled = result == ADLX_RESULT.ADLX_OK && ADLX.boolP_value(isEnabledPtr);
+            ADLX.delete_boolP(isEnabledPtr);
+            return isEnabled;
         }
 
         public bool SetEnabled(bool enabled)
