@@ -81,7 +81,7 @@ namespace SybeTix.Controls
             }
         }
 
-        private void Root_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) => Activated?.Invoke(this);
+        private void Root_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) { if (e.StylusDevice == null) Activated?.Invoke(this); }
 
         private void Root_TouchUp(object sender, TouchEventArgs e) => Activated?.Invoke(this);
 
@@ -90,7 +90,7 @@ namespace SybeTix.Controls
         private void Dismiss_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             e.Handled = true;
-            DismissRequested?.Invoke(this);
+            if (e.StylusDevice == null) DismissRequested?.Invoke(this);
         }
 
         private void Dismiss_TouchUp(object sender, TouchEventArgs e)

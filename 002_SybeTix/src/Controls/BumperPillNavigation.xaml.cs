@@ -59,7 +59,7 @@ namespace SybeTix.Controls
             FilterClicked?.Invoke(button, button.Id);
         }
 
-        private void Pill_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) => PillClicked(sender);
+        private void Pill_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) { if (e.StylusDevice == null) PillClicked(sender); }
 
         private void Pill_TouchUp(object sender, TouchEventArgs e) => PillClicked(sender);
 

@@ -71,7 +71,7 @@ namespace SybeTix.Controls
             NavigationManager.Instance.PushOverlay(overlay);
         }
 
-        private void Root_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) => OpenItemOverlay();
+        private void Root_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) { if (e.StylusDevice == null) OpenItemOverlay(); }
 
         private void Root_TouchUp(object sender, TouchEventArgs e) => OpenItemOverlay();
     }

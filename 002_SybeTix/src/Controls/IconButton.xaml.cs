@@ -67,7 +67,7 @@ namespace SybeTix.Controls
 
         public void FocusItem() => Focus();
 
-        private void Root_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) => ItemClicked?.Invoke(this, BtnType);
+        private void Root_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) { if (e.StylusDevice == null) ItemClicked?.Invoke(this, BtnType); }
 
         private void Root_TouchUp(object sender, TouchEventArgs e) => ItemClicked?.Invoke(this, BtnType);
     }

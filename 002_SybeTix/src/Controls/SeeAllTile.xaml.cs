@@ -32,7 +32,7 @@ namespace SybeTix.Controls
             countLabel.Text = $"({totalCount})";
         }
 
-        private void Root_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e) => ItemClicked?.Invoke(this);
+        private void Root_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e) { if (e.StylusDevice == null) ItemClicked?.Invoke(this); }
         private void Root_TouchUp(object sender, System.Windows.Input.TouchEventArgs e) => ItemClicked?.Invoke(this);
     }
 }

@@ -159,7 +159,7 @@ namespace SybeTix.Controls
         /// </summary>
         private void bigBorder_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            ItemClicked?.Invoke(this, ID);
+            if (e.StylusDevice == null) ItemClicked?.Invoke(this, ID);
         }
 
         private void bigBorder_TouchUp(object sender, TouchEventArgs e)

@@ -62,6 +62,7 @@ namespace SybeTix.Controls.Onboarding
         // Célula completa clicable: el tap (ratón o táctil) sobre Root alterna el ToggleControl.
         private void Root_Tap(object sender, InputEventArgs e)
         {
+            if (e is MouseButtonEventArgs { StylusDevice: not null }) return;
             Inner.Toggle();
         }
     }
