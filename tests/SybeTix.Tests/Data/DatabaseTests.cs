@@ -27,6 +27,10 @@ public class DatabaseTests : IDisposable
         => new() { whId = whId, gameId = id, Title = title, LibrarySource = source, libraryAdd = true, CardId = card };
 
     [Fact]
+    public void WebCoverUrlResolvesUntouched() =>
+        Assert.Equal("https://cdn.example/cover.jpg", AppPaths.ResolveImagePath("https://cdn.example/cover.jpg"));
+
+    [Fact]
     public void GamesAddedAreReadBackFilteredAndLimited()
     {
         DatabaseHelper.AddGame(G(1, "10", "Beta"));

@@ -95,6 +95,18 @@ public class SteamFilesTests
         Assert.Equal(SteamUninstallPlan.FolderShared, Plan("1").r);
         files[SteamManifest.PathIn(lib, "5")] = Acf("5", "Other");
         Assert.Equal(SteamUninstallPlan.FolderMissing, Plan("5").r);
+        // Windows reads "..." as common itself, and "Foo Inc." as the folder Steam made.
+        files[SteamManifest.PathIn(lib, "6")] = Acf("6", "...");
+        Assert.Equal(SteamUninstallPlan.FolderOutsideCommon, Plan("6").r);
+        Assert.NotNull(SteamUninstallPlan.ResolveUnder(@"D:\Lib\steamapps\common", "Foo Inc."));
+    }
+
+    [Fact]
+    public void AchievementStampInMillisecondsReadsAsUnknownTime()
+    {
+        var p = SteamAchievementsResponse.Parse(
+            "{\"linked\":true,\"achievements\":[{\"id\":\"A\",\"state\":\"achieved\",\"unlockedAt\":1700000000000}]}", "440");
+        Assert.Null(Assert.Single(p.Achievements).UnlockedAt);
     }
 
     [Fact]

@@ -25,6 +25,10 @@ public class SteamLibraryTests
     }
 
     [Fact]
+    public void DriveRootLibraryKeepsItsSeparator() =>
+        Assert.Equal(@"D:\", SteamLibraryPaths.Split(@"D:\").Root);
+
+    [Fact]
     public void IneligibleReportsTheReadErrorBeforeAnythingElse()
     {
         Assert.Equal("unreadable (IOException)", SteamLibraryRules.Ineligible(Lib(@"D:\L", DiskKind.Fixed, ready: false, error: "IOException")));

@@ -83,6 +83,17 @@ public class XboxTitleIdAndMappingTests
     }
 }
 
+public class XboxCatalogMergeTests
+{
+    [Fact]
+    public void ShellWithAPackagedButUnsizedChildIsNotMarkedPackageless()
+    {
+        var shell = new XboxCatalogEntry("SHELL", null, null, null, "CHILD");
+        var child = new XboxCatalogEntry("CHILD", null, null, null, null, NoInstallablePackage: false);
+        Assert.Null(XboxCatalog.MergeShell(shell, new Dictionary<string, XboxCatalogEntry> { ["CHILD"] = child }).NoInstallablePackage);
+    }
+}
+
 public class XboxInstallTargetTests
 {
     static InstallVolume Vol(string mount, DiskKind kind = DiskKind.Fixed, bool ready = true, string format = "NTFS",
