@@ -32,11 +32,11 @@ namespace SybeTix.Services.ConfigDiscovery;
 /// from a session that then also goes through GameMonitor's exit path would
 /// commit twice.
 ///
-/// DELIBERATELY NOT OWNED HERE (Phase 4, still owed): the commit is idempotent
+/// DELIBERATELY NOT OWNED HERE: the commit is idempotent
 /// on whId but NOT on config_id, so a recommit after the row is already
-/// submitted would upsert a second config_id. →NEXT: owned by the submit /
+/// submitted would upsert a second config_id. That is owned by the submit /
 /// review pass that builds the operator's edit path. The launcher has no
-/// configs/games PATCH call to eliminate the old id with (→ZL_API).
+/// configs/games PATCH call to eliminate the old id with.
 /// </summary>
 public sealed class ConfigWizardCoordinator : IDisposable
 {
@@ -101,7 +101,7 @@ public sealed class ConfigWizardCoordinator : IDisposable
     bool _verifyOnly;
 
     // Registry winner awaiting explicit operator consent, set at classification
-    // and consumed by ConsentAccepted / ConsentDeclined (opus round 2: none of
+    // and consumed by ConsentAccepted / ConsentDeclined (none of
     // this may happen before the operator has seen and agreed to the export).
     string _pendingRegistrySubkey;
     string _pendingRegistryExport;
@@ -230,7 +230,7 @@ public sealed class ConfigWizardCoordinator : IDisposable
     /// ladder: the service re-anchors on CURRENT content, so the unfinished
     /// prior push steps drop out of the transition count on their own.
     /// The prior store rows are left intact for now: the worker's start-time
-    /// trim (opus round 2) reclaims whatever a crashed or abandoned run left.
+    /// trim reclaims whatever a crashed or abandoned run left.
     /// </summary>
     public void ResumeAccepted()
     {
@@ -413,7 +413,7 @@ public sealed class ConfigWizardCoordinator : IDisposable
 
     /// <summary>
     /// The widget's primary button. Closes the in-progress step on a
-    /// background thread (opus round 2: never the UI thread, and the watcher
+    /// background thread (never the UI thread, and the watcher
     /// keeps running while the close work happens).
     /// </summary>
     public void MarkStep()
@@ -551,7 +551,7 @@ public sealed class ConfigWizardCoordinator : IDisposable
             {
                 // Two failures read differently here. TRULY zero events is a
                 // change that left no footprint the session watcher can see,
-                // the approach limitation actions_and_evidence section 9 names.
+                // a known limitation of the approach.
                 // Events present but no candidate moving means the game saved
                 // through the deferred signature and the flush held nothing:
                 // saying "nothing" there told the player the game did not
@@ -656,8 +656,7 @@ public sealed class ConfigWizardCoordinator : IDisposable
     /// The game exited while the wizard was still running. GameMonitor has
     /// already taken the session for its own exit path by the time this is
     /// called and has torn the watcher down, so the coordinator just lets go
-    /// rather than trying to finish. → NEXT: durability across a mid-run
-    /// restart.
+    /// rather than trying to finish.
     /// </summary>
     public void OnGameExited()
     {
@@ -736,7 +735,7 @@ public sealed class ConfigWizardCoordinator : IDisposable
         why = "";
         probe = false;
         // No Synthesize call: that is called repeatedly (OnClose, the sweep tick)
-        // and its no-op write was going to bump resolve_fingerprint (P1 finding).
+        // and its no-op write was going to bump resolve_fingerprint.
         ConfigDiscoveryResult live;
         try
         {
@@ -775,8 +774,7 @@ public sealed class ConfigWizardCoordinator : IDisposable
             return false;
 
         // Everything that traces to something the launcher is actively
-        // transplanting gets through here (C1 1.11.5.37 → .38, and again
-        // XC5CandidateDesign.md §6.2 for X): a game data directory under
+        // transplanting gets through here: a game data directory under
         // MyGames or Documents, and the provisioning stub TeApa forces
         // Evercade to re-establish at launch, in either sharing location.
         if (!CandidateEligibility.MayProbeFlush(strongest, out var probeWhy))
@@ -824,7 +822,7 @@ public sealed class ConfigWizardCoordinator : IDisposable
         var dispatcher = Dispatcher.CurrentDispatcher;
         var started = System.Diagnostics.Stopwatch.StartNew();
         // Register collection and verdict build, off the UI thread all the way
-        // down (spec section 3 / [req-offthread]). The continuation is the
+        // down. The continuation is the
         // dispatcher return path; the close worker drains BEFORE Finish builds
         // the verdict, so every line the verdict is built from is already a
         // frozen copy rather than a view of a still-growing buffer.
@@ -1055,9 +1053,9 @@ public sealed class ConfigWizardCoordinator : IDisposable
     }
 
     /// <summary>
-    /// Idea F. Takes the winner's resolved path, hands it to the launcher's
+    /// Takes the winner's resolved path, hands it to the launcher's
     /// existing tokenizer (PathTokenizer.Tokenize, shared with the save-path
-    /// pipeline per the spec's section 8.8 / task 16-17), and records both the
+    /// pipeline), and records both the
     /// original operator form and the tokenized form where it cleanly replaced
     /// the differing segment, rather than the raw resolved path.
     /// </summary>
@@ -1132,7 +1130,7 @@ public sealed class ConfigWizardCoordinator : IDisposable
             return -1;
         }
 
-        // Commit-time rule, not a launcher-restart one (opus-33 section 1.3).
+        // Commit-time rule, not a launcher-restart one.
         // The session can end with no anchor match at all and still commit an
         // absolute path; the watch roots then keep whatever Prefix 0 | 1 gave
         // them that run and the filter rejects every write on a machine with a
@@ -1540,7 +1538,7 @@ public sealed class ConfigWizardCoordinator : IDisposable
     }
 
     /// <summary>
-    /// Idea C: patches the live Game object and the live runtime profile in
+    /// Patches the live Game object and the live runtime profile in
     /// place so the mapping takes effect the moment the player leaves the
     /// wizard, with no app restart. An app restart re-reads everything from
     /// the database and would produce exactly the same values, so everything
