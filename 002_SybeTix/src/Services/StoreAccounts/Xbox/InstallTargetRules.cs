@@ -13,7 +13,7 @@ public sealed record InstallVolume(string MountPoint, bool IsOffline, bool AppxS
 }
 
 /// <summary>Pure target logic. Hardware probes live in InstallTargetReader; this is the deciding
-/// core, fully unit-testable (§7.7).</summary>
+/// core, fully unit-testable.</summary>
 public static class InstallTargetRules
 {
     /// <summary>Collapse duplicate drive rows WITHOUT erasing offline-ness. When
@@ -59,7 +59,7 @@ public static class InstallTargetRules
             .ThenBy(v => v.Mount, StringComparer.Ordinal)
             .ToList();
 
-    /// <summary>Only Ready and NeedsSetup volumes may be chosen (§3.4).</summary>
+    /// <summary>Only Ready and NeedsSetup volumes may be chosen.</summary>
     public static List<InstallVolume> Eligible(IEnumerable<InstallVolume> volumes)
         => Candidates(volumes).Where(v => Classify(v).State != InstallTargetState.Unsupported).ToList();
 

@@ -8,7 +8,7 @@ using SybeTix.Util;
 
 namespace SybeTix.Services.StoreAccounts.Xbox;
 
-/// <summary>The artwork and install facts the Microsoft Store publishes for every Xbox-owned game (spec §6.1).</summary>
+/// <summary>The artwork and install facts the Microsoft Store publishes for every Xbox-owned game.</summary>
 /// <remarks>
 /// <para>
 /// Game Pass rows are synthesised from the package inventory, which does not carry Store poster art,
@@ -47,7 +47,7 @@ public static class XboxCatalogService
     private static readonly Dictionary<string, string> BundleParents =
         new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>The per-visit accounting this session's tabs read from (spec §2.4).</summary>
+    /// <summary>The per-visit accounting this session's tabs read from.</summary>
     public static readonly XboxCatalogSession Session = new();
 
     /// <summary>
@@ -193,7 +193,7 @@ public static class XboxCatalogService
     }
 
     /// <summary>
-    /// Open a hit-count window for one tab's scan (spec §2.4). Every page calls this with its own name,
+    /// Open a hit-count window for one tab's scan. Every page calls this with its own name,
     /// so one line shows how much Xbox mapping work asked the service and how much was already known.
     /// </summary>
     /// <remarks>
@@ -216,12 +216,12 @@ public static class XboxCatalogService
         }
 
         // Close the last window only when another tab starts one, so re-entering the page that is
-        // already open keeps counting into its own visit (spec §2.4).
+        // already open keeps counting into its own visit.
         Report(finishedTab);
     }
 
     /// <summary>
-    /// Close the open window and clear the hit-count session (spec §2.4).
+    /// Close the open window and clear the hit-count session.
     /// </summary>
     public static void EndVisit()
     {
@@ -413,14 +413,14 @@ public static class XboxCatalogService
 
     /// <summary>
     /// Return <paramref name="row"/> with its cached artwork folded in, fetching and waiting through one
-    /// batch when its catalog data is due for a refresh (spec §7.3).
+    /// batch when its catalog data is due for a refresh.
     /// </summary>
     public static async Task<OwnedGame?> EnsureAsync(OwnedGame? row)
     {
         if (row is null)
             return null;
         // Only the Xbox catalog fills Product poster art, by Product ID, so a non-Xbox row is already as
-        // good as it gets (spec §6.1).
+        // good as it gets.
         if (row.Provider != StoreProvider.Xbox || string.IsNullOrWhiteSpace(row.StoreProductId))
             return row;
 

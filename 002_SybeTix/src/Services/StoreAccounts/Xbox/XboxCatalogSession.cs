@@ -5,7 +5,7 @@ namespace SybeTix.Services.StoreAccounts.Xbox;
 /// <summary>
 /// One scan page's counts from a <see cref="XboxCatalogSession.StartVisit"/> window: how many Product IDs
 /// were asked of the <c>displaycatalog</c> service, in how many batches, and how many were served
-/// without asking (spec §2.4).
+/// without asking.
 /// </summary>
 public readonly record struct XboxCatalogVisit(
     int Asked,
@@ -26,7 +26,7 @@ public readonly record struct XboxCatalogVisit(
 /// <summary>
 /// The per-visit table <see cref="XboxCatalogService"/> both reads and writes: every <c>(storeProductId)</c>
 /// the catalog has answered this session, what it has to say about each one, and how many asks were
-/// counted since a scan page opened its counting window (spec §2.4).
+/// counted since a scan page opened its counting window.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -36,7 +36,7 @@ public readonly record struct XboxCatalogVisit(
 /// <para>
 /// <see cref="Visit"/> narrows that to a scan <i>page</i>. Every page opens its own window at
 /// its own point rather than owning the process, so the window is a plain counting interval, and
-/// the other tabs' asks land in it too (spec §2.4).
+/// the other tabs' asks land in it too.
 /// </para>
 /// </remarks>
 public sealed class XboxCatalogSession
@@ -97,7 +97,7 @@ public sealed class XboxCatalogSession
     }
 
     /// <summary>
-    /// Close the current window and give the next one a zero start (spec §2.4).
+    /// Close the current window and give the next one a zero start.
     /// </summary>
     /// <returns>What the finished window counted, with the running <see cref="Known"/> total.</returns>
     /// <remarks>
@@ -178,7 +178,7 @@ public sealed class XboxCatalogSession
     /// <remarks>
     /// <para>
     /// An ID the catalog does not know is remembered as an empty entry rather than left out, so it is
-    /// not asked again on every visit; a remembered miss costs one map lookup (spec §6.1).
+    /// not asked again on every visit; a remembered miss costs one map lookup.
     /// </para>
     /// </remarks>
     public void Record(IEnumerable<string> asked, IEnumerable<XboxCatalogEntry>? answers)
@@ -211,7 +211,7 @@ public sealed class XboxCatalogSession
 
     /// <summary>
     /// Fold a child Product's <c>displaycatalog</c> answer together with the parent Product that named
-    /// it (spec §6.1). The combined answer is stored under the parent.
+    /// it. The combined answer is stored under the parent.
     /// </summary>
     public void MergeChild(string parentProductId, XboxCatalogEntry child)
     {
@@ -252,7 +252,7 @@ public sealed class XboxCatalogSession
     /// <param name="packageFamilyName">Names the row. Null falls back to <paramref name="productId"/>.</param>
     /// <param name="title">Becomes <see cref="OwnedGame.Title"/>.</param>
     /// <param name="nowUtc">Propagated to <see cref="OwnedGame.CatalogFetchedAt"/>.</param>
-    /// <returns>The folded row, or null when the session holds no answer for the product (spec §6.1).</returns>
+    /// <returns>The folded row, or null when the session holds no answer for the product.</returns>
     public OwnedGame? RowFor(string? productId, string? packageFamilyName, string? title, DateTime nowUtc)
     {
         if (string.IsNullOrWhiteSpace(productId) || !TryGet(productId, out _))
