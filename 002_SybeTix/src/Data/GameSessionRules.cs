@@ -10,8 +10,8 @@ namespace SybeTix.Data
     // Pulling all of that out of Database.cs is what makes it testable at all -- that file needs SQLiteConnection to build a test
     // database, which is how the same-application branching shipped untested for three releases.
     //
-    // Every log line is built here and nowhere else, so the conditions in the issue -- "every path that ends or discards a session
-    // names it AND says why", the orphan path above all -- are spec-pinned rather than re-verified by reading Database.cs each time.
+    // Every log line is built here and nowhere else, so the conditions -- "every path that ends or discards a session
+    // names it AND says why", the orphan path above all -- are pinned in one place rather than re-verified by reading Database.cs each time.
     public static class GameSessionRules
     {
         /// <summary>

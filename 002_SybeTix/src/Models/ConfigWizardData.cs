@@ -4,7 +4,7 @@ namespace SybeTix.Models;
 
 /// <summary>
 /// The context a config wizard publishes for one step, so the hint bar can narrow its standard
-/// Previous + Close context per step (issue #2215). This is the one widget the app contributes;
+/// Previous + Close context per step. This is the one widget the app contributes;
 /// <see cref="ConfigWizardProjector"/> maps it onto the platform's narrowing model, which never
 /// learns any of these fields or values, only what to narrow to.
 /// </summary>

@@ -7,7 +7,7 @@ using BRITEZA.PlatformControl.Settings.Profiles;
 namespace SybeTix.Navigation;
 
 /// <summary>
-/// The App Context gamepad actions every game tile in a given group shows (the #2192 Games-grid
+/// The App Context gamepad actions every game tile in a given group shows (the Games-grid
 /// pattern). By default A opens the game details and X plays the game.
 /// <para>
 /// Which button launches is a per-profile preference (<see cref="ProfileRuntime.TileAButtonLaunchesGame"/>).
