@@ -1,8 +1,8 @@
 namespace SybeTix.Models;
 
 /// <summary>
-/// A single field-granular smart profile override (docs/internal/SMART-PROFILE-PERSISTENCE.md
-/// §3.1/§3.2). Each public field is an independent override row: non-null = this field has a remembered
+/// A single field-granular smart profile override.
+/// Each public field is an independent override row: non-null = this field has a remembered
 /// value; apply must MERGE only the non-null ones over the live profile — never a full-profile
 /// overwrite. WHId, ProfileId, CreatedAt and UpdatedAt are the only non-field values on an instance.
 /// </summary>

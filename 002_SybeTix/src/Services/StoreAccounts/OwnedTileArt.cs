@@ -18,7 +18,7 @@ public readonly record struct OwnedTileArtChoice(string? Url, string? LocalPath,
 }
 
 /// <summary>
-/// Picks an owned row's tile art by walking OwnedTileArtFallback.md's
+/// Picks an owned row's tile art by walking the fallback
 /// tiers IN ORDER and taking the first that has something. The tiers
 /// are an ORDER, not a preference set: 2 only applies when 1 has
 /// nothing, 3 only when 1 and 2 have nothing.
@@ -158,7 +158,7 @@ public static class OwnedTileFallbackArt
     /// <summary>
     /// Says where a row's art came from once, when it is not the
     /// client's own - a MyGames row carries its art already and is not
-    /// news. See ownedGame_fallbacks.md "A wrong result must say why".
+    /// news.
     /// </summary>
     public static void Note(OwnedGame? owned, OwnedTileArtChoice choice)
     {
