@@ -85,10 +85,9 @@ namespace BRITEZA.PlatformControl.Metrics
                 _railsFallback = rails ?? Array.Empty<ISensor>();
 
                 // If Iris rail sensors exist, don't fall back to LHM’s package/“total” sensor (that’s the +~4W uncore).
-                var guPw = _gpu;
                 // Only Intel devices that expose a core rail drop the preferred total; other
                 // vendors keep it.
-                if (guPw?.HardwareType == HardwareType.GpuIntel && _railGpuCoreW != null)
+                if (_gpu?.HardwareType == HardwareType.GpuIntel && _railGpuCoreW != null)
                     _gpuPowerPreferred = null;
             }
             else
