@@ -256,7 +256,7 @@ namespace BRITEZA.PlatformControl.Performance
 
         public static void SetBalancedTDP()
         {
-            currentTDP = (float)TDP_MIN_EFECT;
+            currentTDP = TDP_MIN_EFECT;
             TrySetTDP();
         }
 
