@@ -121,8 +121,7 @@ public static class SteamGameLocator
 
 		// Fallback: sometimes the ini is nested
 		// Search up to 2 levels deep to keep it fast.
-		var nested = FindFileLimitedDepth(gameDir, "settings.ini", maxDepth: 2);
-		return nested;
+		return FindFileLimitedDepth(gameDir, "settings.ini", maxDepth: 2);
 	}
 
 	/// <summary>
