@@ -116,11 +116,10 @@ namespace BRITEZA.PlatformControl.Hardware.Display
             // Null when no current screen reports itself as primary.
             Primary = current.Values.FirstOrDefault(s => s.IsPrimary);
 
-            string previousPrimaryPath = _previousPrimaryPath;
             // A primary that vanishes, leaving Primary null, raises no event, but its path is
             // still cleared below. The next primary that appears therefore counts as a change and
             // fires PrimaryChanged.
-            if (Primary?.DisplayPath != previousPrimaryPath && Primary != null)
+            if (Primary?.DisplayPath != _previousPrimaryPath && Primary != null)
             {
                 PrimaryChanged?.Invoke(Primary);
             }
