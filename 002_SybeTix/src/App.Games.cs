@@ -72,7 +72,7 @@ namespace SybeTix
                 if (ProfileRuntime.Global.ControlTDP) PerformanceManager.SetTDPByProfile();
                 if (game?.AutoPilot_Plus_ConfigId > 0)
                 {
-                    var c = await SybeTixebAPI.GetAPPConfigByID(game.AutoPilot_Plus_ConfigId);
+                    var c = await SybeTixWebAPI.GetAPPConfigByID(game.AutoPilot_Plus_ConfigId);
                     if (c != null && ReferenceEquals(_playing, game))
                     {
                         AutoPilotPlusManager.ApplyConfSettings(new BRITEZA.PlatformControl.Models.ConfigSteps

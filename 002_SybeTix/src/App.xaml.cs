@@ -121,7 +121,7 @@ namespace SybeTix
             _ = UpdateCheckService.CheckForUpdatesAsync();
             // Events an earlier run could not send go out now; each one sent leaves the queue.
             _ = Task.Run(() => PendingEvents.SendQueuedAsync(q =>
-                SybeTixebAPI.SendEventAsync(q.EventName, q.ObjectId, q.ErrorCode, q.ErrorDetail, q.AppVersion)));
+                SybeTixWebAPI.SendEventAsync(q.EventName, q.ObjectId, q.ErrorCode, q.ErrorDetail, q.AppVersion)));
             _ = Task.Run(() =>
             {
                 SleepOptimizer.Instance.RecoverOrphanedMutes();

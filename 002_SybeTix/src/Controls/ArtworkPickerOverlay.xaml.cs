@@ -192,9 +192,9 @@ public partial class ArtworkPickerOverlay : UserControl, INavigationZone, INotif
     {
         List<ArtworkCandidate> candidates;
         if (NameMode)
-            candidates = await SybeTixebAPI.SearchArtworkCandidates(_query, _artworkType);
+            candidates = await SybeTixWebAPI.SearchArtworkCandidates(_query, _artworkType);
         else
-            candidates = await SybeTixebAPI.GetArtworkCandidates(_game.whId, _artworkType);
+            candidates = await SybeTixWebAPI.GetArtworkCandidates(_game.whId, _artworkType);
         Logger.Instance.Log($"[ArtworkPickerOverlay] LoadCandidatesAsync - {(NameMode ? $"query:'{_query}'" : $"whId:{_game.whId}")} type:{_artworkType} candidates:{candidates.Count}");
 
         Cells.Clear();
@@ -250,7 +250,7 @@ public partial class ArtworkPickerOverlay : UserControl, INavigationZone, INotif
 
     private async Task<bool> LoadThumbnailAsync(ArtworkCell cell)
     {
-        byte[]? bytes = await SybeTixebAPI.DownloadBytesAsync(cell.Candidate?.ThumbUrl);
+        byte[]? bytes = await SybeTixWebAPI.DownloadBytesAsync(cell.Candidate?.ThumbUrl);
         if (bytes == null)
         {
             RemoveCell(cell);
@@ -487,7 +487,7 @@ public partial class ArtworkPickerOverlay : UserControl, INavigationZone, INotif
     // Name-mode apply: download the full image and hand the bytes to the delegate.
     private async Task<bool> DownloadAndApplyViaDelegateAsync(string fullUrl, string ext)
     {
-        var bytes = await SybeTixebAPI.DownloadBytesAsync(fullUrl);
+        var bytes = await SybeTixWebAPI.DownloadBytesAsync(fullUrl);
         if (bytes == null)
         {
             Logger.Instance.LogError($"[ArtworkPickerOverlay] name-mode apply: download failed ({fullUrl})");
@@ -516,7 +516,7 @@ public partial class ArtworkPickerOverlay : UserControl, INavigationZone, INotif
         string ext = Path.GetExtension(new Uri(candidate.FullUrl).AbsolutePath);
         bool success = NameMode
             ? await DownloadAndApplyViaDelegateAsync(candidate.FullUrl, ext)
-            : await ApplyArtworkAsync(() => SybeTixebAPI.DownloadBytesAsync(candidate.FullUrl), ext, candidate.FullUrl);
+            : await ApplyArtworkAsync(() => SybeTixWebAPI.DownloadBytesAsync(candidate.FullUrl), ext, candidate.FullUrl);
 
         // On success the overlay is left busy because it is being closed. Only failure re-enables
         // input.

@@ -241,7 +241,7 @@ namespace SybeTix.Controls
 
                     // The event is awaited before local state changes, so a failure here leaves
                     // the game record untouched.
-                    await SybeTixebAPI.SendEventAsync($"zd:autopilot+:disabled", _currentGame.whId);
+                    await SybeTixWebAPI.SendEventAsync($"zd:autopilot+:disabled", _currentGame.whId);
                     _currentGame.AutoPilot_Plus_ConfigId = 0;
                     _currentGame.AutoPilot_Plus_PowerGPU = null;
 
@@ -257,7 +257,7 @@ namespace SybeTix.Controls
 
                     // A null result skips the apply. CheckButtonStatus still runs afterwards and
                     // re-enables the button.
-                    var smartProfile = await SybeTixebAPI.GetAPPConfigByProfileId(ViewModel.SelectedProfile.Id);
+                    var smartProfile = await SybeTixWebAPI.GetAPPConfigByProfileId(ViewModel.SelectedProfile.Id);
                     if (smartProfile != null)
                     {
 
@@ -320,7 +320,7 @@ namespace SybeTix.Controls
                             // the updated game.
                             if (writeFile == true)
                             {
-                                await SybeTixebAPI.SendEventAsync($"zd:autopilot+:profile_selected:{ViewModel.SelectedProfile.Id}", _currentGame.whId);
+                                await SybeTixWebAPI.SendEventAsync($"zd:autopilot+:profile_selected:{ViewModel.SelectedProfile.Id}", _currentGame.whId);
                                 _currentGame.AutoPilot_Plus_ConfigId = ViewModel.SelectedProfile.Id;
                                 _currentGame.AutoPilot_Plus_PowerGPU = smartProfile.powergpu;
 
@@ -334,7 +334,7 @@ namespace SybeTix.Controls
 
                                 AppEvents.ProfileApplied(ViewModel.SelectedProfile.Id);
 
-                                await SybeTixebAPI.SetUsageByProfileId(ViewModel.SelectedProfile.Id);
+                                await SybeTixWebAPI.SetUsageByProfileId(ViewModel.SelectedProfile.Id);
                             }
                         }
                         catch (Exception ex)

@@ -550,7 +550,7 @@ namespace SybeTix.Services
             if (games.Count == 0) return;
             try
             {
-                var response = await SybeTixebAPI.GetGamesBatchStatus(
+                var response = await SybeTixWebAPI.GetGamesBatchStatus(
                     games.Select(g => new BatchStatusGameRef { Whid = g.whId, UpdatedAt = g.MetadataSyncedAt ?? 0 }).ToList());
 
                 var (_, _, failedIds) = await ApplyBatchStatusRowsAsync(games, response, capabilityOnly: false, ct);
@@ -573,7 +573,7 @@ namespace SybeTix.Services
         /// </summary>
         private async Task RunCapabilityRefreshAsync(List<Game> games, CancellationToken ct)
         {
-            string declared = SybeTixebAPI.DeclaredCapabilities;
+            string declared = SybeTixWebAPI.DeclaredCapabilities;
             var stored = CapabilityRefreshRule.Parse(ReadCapabilityRecord());
 
             // The refresh runs only while the declared revision differs from what the record says
@@ -598,7 +598,7 @@ namespace SybeTix.Services
                 : $"[{_tag}] CapabilityRefresh - capabilities changed from '{stored?.Acknowledged ?? "(none recorded)"}' to '{declared}': asking again from zero for {remaining} of {games.Count} game(s), compatibility and config path only");
 
             // One request for the whole library, same as the ordinary pass.
-            var response = await SybeTixebAPI.GetGamesBatchStatus(
+            var response = await SybeTixWebAPI.GetGamesBatchStatus(
                 games.Select(g => new BatchStatusGameRef
                 {
                     Whid = g.whId,
@@ -658,7 +658,7 @@ namespace SybeTix.Services
                 bool sent = false;
                 // Sending first means the event is queued in the DB only when the direct send
                 // returned false or threw.
-                try { sent = await SybeTixebAPI.SendEventAsync("zd:caprefresh:gave_up", 0, "rows_failed", detail, null); }
+                try { sent = await SybeTixWebAPI.SendEventAsync("zd:caprefresh:gave_up", 0, "rows_failed", detail, null); }
                 catch (Exception ex) { Logger.Instance.LogError($"[GameLibraryOrchestrator] event zd:caprefresh:gave_up threw: {ex.Message}"); }
                 if (sent) return;
                 try { DatabaseHelper.InsertPendingEvent("zd:caprefresh:gave_up", 0, "rows_failed", detail, App.AppVersion); }

@@ -636,7 +636,7 @@ namespace SybeTix.Services
                     break;
             }
 
-            GameData gameData = await SybeTixebAPI.GetGameWHID(res);
+            GameData gameData = await SybeTixWebAPI.GetGameWHID(res);
 
             Logger.Instance.Log($"LoadGameMetadata - ID:{_game.gameId} Title:'{_game.Title}' - gameData = null {gameData == null} Game:{gameData?.Game == null} Add:{gameData?.Add}");
 

@@ -74,7 +74,7 @@ namespace SybeTix.Util
             });
 
             // Smart Profile apply start event
-            await SybeTixebAPI.SendEventAsync($"zd:ap+:dl:{profileId}-{store}", 0, null, null, null);
+            await SybeTixWebAPI.SendEventAsync($"zd:ap+:dl:{profileId}-{store}", 0, null, null, null);
 
             // The overlay is shown before this try, and the finally always hides it, even on early
             // returns.
@@ -82,12 +82,12 @@ namespace SybeTix.Util
             {
 
                 // 1. Fetch config from Web API
-                var accessGrant = await SybeTixebAPI.GetSmartProfileConfig(profileId, store);
+                var accessGrant = await SybeTixWebAPI.GetSmartProfileConfig(profileId, store);
                 // A null result means the server has no such profile; the apply stops here.
                 if (accessGrant == null)
                 {
                     Logger.Instance.Log($"[DeepLink] Smart Profile not found: id={profileId}");
-                    await SybeTixebAPI.SendEventAsync($"zd:ap+:dl:p_not_found:{profileId}", 0, "PROFILE_NOT_FOUND", $"[DeepLink] Smart Profile not found: id={profileId}", null);
+                    await SybeTixWebAPI.SendEventAsync($"zd:ap+:dl:p_not_found:{profileId}", 0, "PROFILE_NOT_FOUND", $"[DeepLink] Smart Profile not found: id={profileId}", null);
                     ToastManager.Show(LocalizationManager.GetString("applus_toast_notfound_title"), LocalizationManager.GetString("applus_toast_notfound_body"), null, 3500);
                     return;
                 }
@@ -97,7 +97,7 @@ namespace SybeTix.Util
                 if (game == null)
                 {
                     Logger.Instance.Log($"[DeepLink] Game not found in local DB for WHId={accessGrant.WhId}");
-                    await SybeTixebAPI.SendEventAsync($"zd:ap+:dl:g_not_found:{profileId}:{accessGrant.id}", accessGrant.WhId, "GAME_NOT_FOUND", $"[DeepLink] Game not found in local DB for WHId={accessGrant.WhId}", null);
+                    await SybeTixWebAPI.SendEventAsync($"zd:ap+:dl:g_not_found:{profileId}:{accessGrant.id}", accessGrant.WhId, "GAME_NOT_FOUND", $"[DeepLink] Game not found in local DB for WHId={accessGrant.WhId}", null);
                     ToastManager.Show(LocalizationManager.GetString("deeplink_game_not_installed_title"), LocalizationManager.GetString("deeplink_game_not_installed_body"), null, 3500);
                     return;
                 }
@@ -113,7 +113,7 @@ namespace SybeTix.Util
                 if (!AutoPilotPlusManager.CheckGameLaunched(game.DisplayConfigPath.Trim(), steamLaunchId))
                 {
                     Logger.Instance.Log($"[DeepLink] Game '{game.Title}' not launched yet, cannot apply profile");
-                    await SybeTixebAPI.SendEventAsync($"zd:ap+:dl:not_launched:{profileId}:{accessGrant.id}", accessGrant.WhId, "GAME_NOT_LAUNCHED", $"[DeepLink] Game '{game.Title}' not launched yet, cannot apply profile", null);
+                    await SybeTixWebAPI.SendEventAsync($"zd:ap+:dl:not_launched:{profileId}:{accessGrant.id}", accessGrant.WhId, "GAME_NOT_LAUNCHED", $"[DeepLink] Game '{game.Title}' not launched yet, cannot apply profile", null);
                     ToastManager.Show(LocalizationManager.GetString("deeplink_launch_once_title"), LocalizationManager.GetString("deeplink_launch_once_body"), null, 3500);
                     return;
                 }
@@ -178,7 +178,7 @@ namespace SybeTix.Util
                     else
                     {
                         Logger.Instance.Log($"[DeepLink] Config file not found at: {filePath}");
-                        await SybeTixebAPI.SendEventAsync($"zd:ap+:dl:not_found:{profileId}:{accessGrant.id}", accessGrant.WhId, "CONFIG_FILE_NOT_FOUND", $"[DeepLink] Config file not found at: {filePath}", null);
+                        await SybeTixWebAPI.SendEventAsync($"zd:ap+:dl:not_found:{profileId}:{accessGrant.id}", accessGrant.WhId, "CONFIG_FILE_NOT_FOUND", $"[DeepLink] Config file not found at: {filePath}", null);
                         ToastManager.Show(LocalizationManager.GetString("deeplink_launch_once_title"), LocalizationManager.GetString("deeplink_launch_once_body"), null, 3500);
                         return;
 
@@ -190,9 +190,9 @@ namespace SybeTix.Util
                 {
                     DatabaseHelper.SetAutoPilotPlusConfigId(game.whId, accessGrant.id, accessGrant.powergpu);
                     ObdaVelEvents.NotifyGameProfileUpdated(game.whId, accessGrant.id, accessGrant.powergpu);
-                    await SybeTixebAPI.SendEventAsync($"zd:ap+:dl:apply:{profileId}:{accessGrant.id}", accessGrant.WhId, null, null, null);
+                    await SybeTixWebAPI.SendEventAsync($"zd:ap+:dl:apply:{profileId}:{accessGrant.id}", accessGrant.WhId, null, null, null);
                     ToastManager.Show(LocalizationManager.GetString("applus_toast_found_title"), LocalizationManager.GetString("applus_toast_found_body"), null, 3500);
-                    await SybeTixebAPI.SetUsageByProfileId(accessGrant.id);
+                    await SybeTixWebAPI.SetUsageByProfileId(accessGrant.id);
                 }
             }
             catch (Exception ex)

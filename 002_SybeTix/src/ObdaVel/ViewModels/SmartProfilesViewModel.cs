@@ -116,7 +116,7 @@ namespace ObdaVel.ViewModels
         {
             // The ulong id is cast to int, so ids above int.MaxValue wrap. A null result leaves
             // the current list as it is rather than clearing it.
-            var profiles = await SybeTixebAPI.GetSmartProfilesByIGDBDeviceAndCurrent((int)_igdbId,DeviceManager.Instance.GetDetectedDevice(),_currentProfileId,filter);
+            var profiles = await SybeTixWebAPI.GetSmartProfilesByIGDBDeviceAndCurrent((int)_igdbId,DeviceManager.Instance.GetDetectedDevice(),_currentProfileId,filter);
             if (profiles != null)
             {
                 AvailableProfiles.Clear();

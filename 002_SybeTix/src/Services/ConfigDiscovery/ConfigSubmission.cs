@@ -116,7 +116,7 @@ namespace SybeTix.Services.ConfigDiscovery
             try
             {
                 var content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
-                using var response = await _httpClient.PostAsync(SybeTixebAPI.ApiUrl + $"games/{whId}/config", content);
+                using var response = await _httpClient.PostAsync(SybeTixWebAPI.ApiUrl + $"games/{whId}/config", content);
                 var outcome = WizardReportRules.OutcomeOf((int)response.StatusCode);
                 Logger.Instance.Log($"[{_tag}] whId:{whId} submission answered {(int)response.StatusCode}: {outcome}");
                 return outcome;

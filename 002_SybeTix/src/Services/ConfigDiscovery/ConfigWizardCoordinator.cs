@@ -1329,7 +1329,7 @@ public sealed class ConfigWizardCoordinator : IDisposable
             var sent = false;
             try
             {
-                sent = await SybeTixebAPI.SendEventAsync(eventName, whId, code, detail);
+                sent = await SybeTixWebAPI.SendEventAsync(eventName, whId, code, detail);
             }
             catch (Exception ex)
             {

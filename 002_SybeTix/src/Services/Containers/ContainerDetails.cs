@@ -50,7 +50,7 @@ public static class ContainerDetails
         try
         {
             // UpdatedAt 0 asks for the full details regardless of what the server last sent.
-            var response = await SybeTixebAPI.GetGamesBatchStatus(new()
+            var response = await SybeTixWebAPI.GetGamesBatchStatus(new()
             {
                 new BatchStatusGameRef { Whid = child.whId, UpdatedAt = 0 }
             });

@@ -76,7 +76,7 @@ public static class GameContainerService
             // The cache is read before the fetch so the decision below can compare versions and
             // still has something to keep if the fetch fails.
             var (cached, cachedVersion) = DatabaseHelper.GetGameContainers();
-            var json = await SybeTixebAPI.GetGameContainersJsonAsync("xbox", ct);
+            var json = await SybeTixWebAPI.GetGameContainersJsonAsync("xbox", ct);
             var fresh = GameContainerMap.Parse(json);
 
             // A parsed map is written only when ShouldReplace accepts it against the cached

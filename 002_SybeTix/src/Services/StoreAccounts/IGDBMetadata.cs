@@ -377,7 +377,7 @@ namespace SybeTix.Services.StoreAccounts
             {
                 // A null reply means Failed, add 0 means Rejected, and a reply with no game record
                 // means Failed.
-                GameData data = await SybeTixebAPI.GetGameWHID(request, OwnedMetadataRule.RequestTimeout, ct).ConfigureAwait(false);
+                GameData data = await SybeTixWebAPI.GetGameWHID(request, OwnedMetadataRule.RequestTimeout, ct).ConfigureAwait(false);
                 if (data == null) return OwnedMetadataAnswer.Failed;
                 if (data.Add == 0) return OwnedMetadataAnswer.Rejected;
                 return data.Game == null ? OwnedMetadataAnswer.Failed
@@ -387,7 +387,7 @@ namespace SybeTix.Services.StoreAccounts
             {
                 try
                 {
-                    var status = await SybeTixebAPI.GetGamesBatchStatus(new List<BatchStatusGameRef>
+                    var status = await SybeTixWebAPI.GetGamesBatchStatus(new List<BatchStatusGameRef>
                         { new BatchStatusGameRef { Whid = whId, UpdatedAt = fetchedAt } }).WaitAsync(OwnedMetadataRule.RequestTimeout, ct).ConfigureAwait(false);
                     // A null list counts as no answer; an empty list means the row is unchanged
                     // since fetchedAt.

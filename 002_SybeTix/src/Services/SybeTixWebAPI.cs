@@ -17,7 +17,7 @@ namespace SybeTix.Services
     /// Static client for the maker's service. It shares one HttpClient and sends a device id that
     /// is fixed at type initialisation.
     /// </summary>
-    public static class SybeTixebAPI
+    public static class SybeTixWebAPI
     {
         internal const string ApiUrl = "https://api.jaldatra.example/";
         private static readonly HttpClient _httpClient;
@@ -27,7 +27,7 @@ namespace SybeTix.Services
         /// Runs once on first use. If the device lookup throws here, the whole type becomes
         /// unusable for the process.
         /// </summary>
-        static SybeTixebAPI()
+        static SybeTixWebAPI()
         {
             _httpClient = new HttpClient();
             _deviceId = DeviceManager.Instance.GetDeviceUniqueId();
