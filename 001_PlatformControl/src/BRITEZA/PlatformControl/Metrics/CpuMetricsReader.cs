@@ -55,7 +55,7 @@ public sealed class CpuMetricsReader
         _perCorePowerFallback = _perCorePowerFallback ?? Array.Empty<ISensor>();
     }
 
-    public (float cpuTotalPct, float coreMaxMHz, float cpuMaxTempC) UpdateFast()
+    public (float cpuTotalPct, float coreAvgMHz, float coreMaxMHz) UpdateFast()
     {
         if (_cpu is null) return (0, 0, 0);
 
