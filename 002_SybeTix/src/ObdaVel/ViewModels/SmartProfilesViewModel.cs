@@ -42,7 +42,7 @@ namespace ObdaVel.ViewModels
         /// Reused on every reload after a profile is applied, so UpdateCurrentFilter must be called
         /// when the tab changes or the reload shows the old tab.
         /// </summary>
-        private string _currrentFilter = "recommended";
+        private string _currentFilter = "recommended";
         private SmartProfileItem? _selectedProfile;
         public ObservableCollection<BumperButton> bumperViewButtons { get; set; }
 
@@ -89,8 +89,8 @@ namespace ObdaVel.ViewModels
         public async Task InitializeAsync()
         {
             Logger.Instance.Log($"[{_tag}] - InitializeAsync init");
-            _currrentFilter = "recommended";
-            await LoadProfilesAsync(_currrentFilter);
+            _currentFilter = "recommended";
+            await LoadProfilesAsync(_currentFilter);
                 // Unsubscribing first keeps repeated InitializeAsync calls from adding a second
                 // handler on the static event, which would reload twice per apply.
                 AppEvents.OnSmartProfileApplied-=AppEvents_OnSmartProfileApplied;
@@ -106,7 +106,7 @@ namespace ObdaVel.ViewModels
             await Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 UpdateCurrentProfileId(newId);
-                await LoadProfilesAsync(_currrentFilter);
+                await LoadProfilesAsync(_currentFilter);
             });
             return;
 
@@ -132,7 +132,7 @@ namespace ObdaVel.ViewModels
         }
         public void UpdateCurrentFilter(string newFilter)
         {
-            _currrentFilter = newFilter;
+            _currentFilter = newFilter;
         }
     }
 }
