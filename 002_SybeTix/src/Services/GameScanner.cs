@@ -705,13 +705,13 @@ namespace SybeTix.Services
             }
         }
 
-        string bluredHeroImagePath = "";
+        string blurredHeroImagePath = "";
         // A blurred copy is produced only when a hero image was saved; otherwise
         // BlurredHeroImagePath stays empty.
         if (!string.IsNullOrEmpty(heroImagePath))
         {
-            bluredHeroImagePath = GetBlurredImagePath(heroImagePath);
-            ApplyGaussianBlur(heroImagePath, bluredHeroImagePath);
+            blurredHeroImagePath = GetBlurredImagePath(heroImagePath);
+            ApplyGaussianBlur(heroImagePath, blurredHeroImagePath);
         }
 
         _game.AvgColor = "";
@@ -724,7 +724,7 @@ namespace SybeTix.Services
         _game.HeroImagePath = heroImagePath;
         _game.GridImagePath = gridImagePath;
         _game.LogoImagePath = logoImagePath;
-        _game.BlurredHeroImagePath = bluredHeroImagePath;
+        _game.BlurredHeroImagePath = blurredHeroImagePath;
         // Genres is a comma-separated string and is split into trimmed entries; an
         // empty string yields one empty entry.
         _game.Genre = apiGame.Genres.Split(',').Select(g => g.Trim()).ToList();
