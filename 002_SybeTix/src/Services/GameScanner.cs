@@ -207,8 +207,8 @@ namespace SybeTix.Services
             var games = new List<Game>();
             try
             {
-                var activeSte3Id = SteamAccountDetector.GetActiveSteamID();
-                if (activeSte3Id == null)
+                var activeSteamId64 = SteamAccountDetector.GetActiveSteamID();
+                if (activeSteamId64 == null)
                 {
                     Logger.Instance.Log("ScanSteamShortcutsAsync - Could not find Steam ID automatically.");
                     return games;
@@ -217,7 +217,7 @@ namespace SybeTix.Services
                 // gives the 32-bit account ID that names the userdata folder. For example
                 // 76561197960265729 becomes "1". long.Parse throws on non-numeric input, which
                 // lands in the outer catch and returns no shortcuts.
-                var activeSteamId = (long.Parse(activeSte3Id) - 76561197960265728L).ToString();
+                var activeSteamId = (long.Parse(activeSteamId64) - 76561197960265728L).ToString();
                 string steamPath = @"C:\Program Files (x86)\Steam";
                 using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam"))
                 {
