@@ -62,13 +62,13 @@ public static class ContainerSync
         var total = 0;
 
         // The scanned Xbox rows, one per gameId.
-        var builables = (scanned ?? Array.Empty<Game>())
+        var scannedXbox = (scanned ?? Array.Empty<Game>())
             .Where(g => string.Equals(g.LibrarySource, "Xbox", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(g.gameId))
             .GroupBy(g => g.gameId, StringComparer.Ordinal)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
 
         // Their store ids, recorded against their gameIds.
-        total += DatabaseHelper.SetXboxStoreIds(builables.Values
+        total += DatabaseHelper.SetXboxStoreIds(scannedXbox.Values
             .Where(g => !string.IsNullOrEmpty(g.StoreId))
             .ToDictionary(g => g.gameId, g => g.StoreId, StringComparer.Ordinal));
 
@@ -101,7 +101,7 @@ public static class ContainerSync
             if (parentRow == null || parentRow.IsContainerChild) continue;
             // gameId is assumed set on an installed parent row; a scanned title wins over the
             // map's parent name.
-            var ownTitle = builables.TryGetValue(parentRow.gameId!, out var own) ? own.Title : null;
+            var ownTitle = scannedXbox.TryGetValue(parentRow.gameId!, out var own) ? own.Title : null;
             var renamed = string.IsNullOrWhiteSpace(ownTitle) ? parent.First().ParentDisplayName : ownTitle;
             // Renaming drops the parent's artwork, so it counts as a change only when the stored
             // title differed.
