@@ -73,15 +73,15 @@ public static class ContainerSync
             .ToDictionary(g => g.gameId, g => g.StoreId, StringComparer.Ordinal));
 
         // The packs the store reports.
-        var datePacks = DatabaseHelper.GetXboxContentPacks(null);
+        var contentPacks = DatabaseHelper.GetXboxContentPacks(null);
 
         // One-time repair, on a scan only: pack rows are metadata, never library rows.
         // Recorded done once it ran.
         if (scanned != null && DatabaseHelper.GetAppSettingInt(PackRowsMigratedKey, 0) == 0)
         {
             // The packs are read first, so cleanup sees exactly the set it reports.
-            var (deleted, hidden) = DatabaseHelper.RemovePackGameRows(datePacks);
-            Logger.Instance.Log($"{Tag} pack rows cleanup: {deleted} deleted, {hidden} hidden ({datePacks.Count} pack(s) known)");
+            var (deleted, hidden) = DatabaseHelper.RemovePackGameRows(contentPacks);
+            Logger.Instance.Log($"{Tag} pack rows cleanup: {deleted} deleted, {hidden} hidden ({contentPacks.Count} pack(s) known)");
             total += deleted + hidden;
             // Recorded after cleanup; a throw before it leaves the flag at 0 and cleanup runs on
             // the next scan.
@@ -115,7 +115,7 @@ public static class ContainerSync
             // All titles are passed, not only children, so rows of titles no longer installed can
             // be hidden.
             var titles = parent.ToList();
-            var detected = ContainerDerivation.DetectedKeys(datePacks, parentIdentity);
+            var detected = ContainerDerivation.DetectedKeys(contentPacks, parentIdentity);
 
             // A pack whose prefix names no known title is logged, never invented.
             foreach (var key in ContainerDerivation.UnknownKeys(titles, detected))
