@@ -290,7 +290,7 @@ public static class EpicCloudSaveSync
                 // may have written it while this call waited.
                 baseline = store.ReadBaseline(app);
                 string account;
-                string folder0;
+                string folder;
                 EpicCloudSaveFolder lists;
                 List<EpicLocalSaveFile> local;
                 IReadOnlyDictionary<string, EpicCloudObject> objects;
@@ -316,8 +316,8 @@ public static class EpicCloudSaveSync
                                 : "the save folder resolves outside the user's profile or to no usable path; not synced");
                             return;
                         }
-                        folder0 = resolved;
-                        local = EpicCloudSaveRules.ListLocal(folder0, lists.Include, lists.Exclude);
+                        folder = resolved;
+                        local = EpicCloudSaveRules.ListLocal(folder, lists.Include, lists.Exclude);
                         var hashes = EpicCloudSaveRules.Hashes(local);
                         baseline = EpicCloudSaveSync.RecordFolderIfMissing(store, app, baseline, lists, Log);
                         // An empty local folder is never uploaded.
@@ -383,7 +383,7 @@ public static class EpicCloudSaveSync
                 }
                 // After exit the upload gets UploadTimeout, and the current cloud objects' total
                 // size is passed for the folder limit.
-                await UploadAsync(req, deps, store, account, folder0, lists, local, objects.Values.Sum(o => o.Size), req.UploadTimeout, Log, ct).ConfigureAwait(false);
+                await UploadAsync(req, deps, store, account, folder, lists, local, objects.Values.Sum(o => o.Size), req.UploadTimeout, Log, ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
