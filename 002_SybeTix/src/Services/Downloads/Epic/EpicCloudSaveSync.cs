@@ -695,7 +695,7 @@ public static class EpicCloudSaveSync
             return EpicCloudSaveResult.GoWith("epic_cloud_save_not_downloaded");
         }
 
-        var written0 = 0;
+        var copied = 0;
         try
         {
             // The save folder may be absent.
@@ -704,16 +704,16 @@ public static class EpicCloudSaveSync
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(dstPath)!);
                 deps.CopyIn(tmpPath, dstPath);
-                written0++;
+                copied++;
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            Log($"copy stopped after {written0} of {synced.Count} file(s) ({ex.GetType().Name}); the previous save is in the backup; no baseline recorded");
+            Log($"copy stopped after {copied} of {synced.Count} file(s) ({ex.GetType().Name}); the previous save is in the backup; no baseline recorded");
             Cleanup(staging);
             return EpicCloudSaveResult.GoWith("epic_cloud_save_copy_failed");
         }
-        Log($"copied {written0} file(s) into the save folder");
+        Log($"copied {copied} file(s) into the save folder");
         // Staging is removed before the re-read; a failed removal is ignored and cleared at the
         // next download.
         Cleanup(staging);
