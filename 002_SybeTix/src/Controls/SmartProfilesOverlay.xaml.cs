@@ -43,7 +43,7 @@ namespace SybeTix.Controls
             _currentGame = curGame;
             smartProfileListZone._currentGame = curGame;
             
-            bool boh = _currentGame.IsAutoPilotPlus;
+            bool isAutoPilotPlus = _currentGame.IsAutoPilotPlus;
 
             
         }
