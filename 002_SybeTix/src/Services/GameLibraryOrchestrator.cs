@@ -994,18 +994,18 @@ namespace SybeTix.Services
         /// </summary>
         public static List<Game> OrderForEnrichment(IEnumerable<Game> games)
         {
-            // Item1: group (0 = played in launcher, 1 = Steam last played,
-            // 2 = install folder creation, 3 = unknown); Item2: Unix time within the group.
+            // Group (0 = played in launcher, 1 = Steam last played,
+            // 2 = install folder creation, 3 = unknown); UnixTime: Unix time within the group.
             return games
                 .Select(g => (game: g, runtimeKey: GetEnrichmentSortKey(g)))
-                .OrderBy(x => x.runtimeKey.Item1)
-                .ThenByDescending(x => x.runtimeKey.Item2)
+                .OrderBy(x => x.runtimeKey.Group)
+                .ThenByDescending(x => x.runtimeKey.UnixTime)
                 .ThenBy(x => x.game.Title ?? string.Empty, StringComparer.OrdinalIgnoreCase)
                 .Select(x => x.game)
                 .ToList();
         }
 
-        private static (int Item1, long Item2) GetEnrichmentSortKey(Game game)
+        private static (int Group, long UnixTime) GetEnrichmentSortKey(Game game)
         {
             // Known row that was played in the launcher.
             if (game.dbId > 0 && game.TimePlayed > TimeSpan.Zero && game.LastPlayed.HasValue)
