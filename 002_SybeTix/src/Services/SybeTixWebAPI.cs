@@ -31,7 +31,7 @@ namespace SybeTix.Services
         {
             _httpClient = new HttpClient();
             _deviceId = DeviceManager.Instance.GetDeviceUniqueId();
-            Logger.Instance.Log($"SybeTixebAPI initialized");
+            Logger.Instance.Log($"SybeTixWebAPI initialized");
         }
 
                 
