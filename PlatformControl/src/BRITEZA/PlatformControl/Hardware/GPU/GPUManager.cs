@@ -26,11 +26,6 @@ namespace BRITEZA.PlatformControl.Hardware.GPU
         /// </summary>
         private static readonly ConcurrentDictionary<AdapterInformation, GpuDevice> gpuDevices = new();
         /// <summary>
-        /// Keyed by the adapter's device identifier, so two adapters reporting the same identifier
-        /// keep only the last one enumerated.
-        /// </summary>
-        private static readonly Dictionary<Guid, AdapterInformation> adapterMap = new();
-        /// <summary>
         /// Every enumerated adapter, including ones that share a device identifier.
         /// </summary>
         private static readonly List<AdapterInformation> adapterList = new();
@@ -202,11 +197,9 @@ namespace BRITEZA.PlatformControl.Hardware.GPU
             var direct3D = new Direct3D();
             var adapterCollection = direct3D.Adapters;
 
-            adapterMap.Clear();
             adapterList.Clear();
             foreach (var adapter in adapterCollection)
             {
-                adapterMap[adapter.Details.DeviceIdentifier] = adapter;
                 adapterList.Add(adapter);
             }
         }
