@@ -338,8 +338,8 @@ namespace SybeTix.Services
             }
 
             string libraryFoldersFile = Path.Combine(steamBasePath, "libraryfolders.vdf");
-            // The base library is always scanned first. If libraryfolders.vdf also lists it,
-            // its manifests are parsed twice and the game appears twice.
+            // The base library is always scanned first; libraryfolders.vdf normally lists it too,
+            // and a folder already in the list is not added again.
             List<string> steamLibraries = new List<string> { steamBasePath };
 
             if (File.Exists(libraryFoldersFile))
@@ -352,7 +352,7 @@ namespace SybeTix.Services
                     if (line.Contains("path"))
                     {
                         string libraryPath = ExtractLibraryPath(line);
-                        if (Directory.Exists(libraryPath))
+                        if (Directory.Exists(libraryPath) && !steamLibraries.Contains(Path.Combine(libraryPath, "steamapps"), StringComparer.OrdinalIgnoreCase))
                         {
                             steamLibraries.Add(Path.Combine(libraryPath, "steamapps"));
                         }
@@ -815,7 +815,7 @@ namespace SybeTix.Services
                 };
 
             // Get list of packages
-            foreach (var package in pkgMgr.FindPackages())
+            foreach (var package in pkgMgr.FindPackagesForUser(string.Empty))
             {
                 try
                 {
