@@ -50,6 +50,7 @@ namespace BRITEZA.PlatformControl.Performance
         // Anti-spam / debounce
         private static DateTime lastTDPRequestTime = DateTime.MinValue;
         private static readonly TimeSpan TDPRequestCooldown = TimeSpan.FromMilliseconds(300);
+        private static int _tdpRetryPending;
 
         /// <summary>
         /// Index into the arrays of GetSilentValues and its siblings: TDP is the slow limit.
@@ -291,9 +292,9 @@ namespace BRITEZA.PlatformControl.Performance
                 return;
             }
 
-            // Requests inside 300 ms of the last accepted one are dropped, not queued. A burst of
-            // Increment calls still moves currentTDP but only sends the first value, so the
-            // hardware can lag behind currentTDP until the next accepted request.
+            // Requests inside 300 ms of the last accepted one are held: one retry after the
+            // cooldown sends currentTDP as it then stands, so a burst of Increment calls ends on
+            // its last value.
             if (DateTime.Now - lastTDPRequestTime >= TDPRequestCooldown)
             {
                 if (_processor != null)
@@ -311,7 +312,9 @@ namespace BRITEZA.PlatformControl.Performance
             }
             else
             {
-                PlatformLog.Log($"[{_tag}] - TrySetTDP - RequestTDP skipped due to cooldown.");
+                PlatformLog.Log($"[{_tag}] - TrySetTDP - RequestTDP deferred due to cooldown.");
+                if (Interlocked.Exchange(ref _tdpRetryPending, 1) == 0)
+                    Task.Delay(TDPRequestCooldown).ContinueWith(_ => { _tdpRetryPending = 0; TrySetTDP(); });
             }
         }
 
