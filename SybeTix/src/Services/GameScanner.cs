@@ -352,7 +352,7 @@ namespace SybeTix.Services
                     if (line.Contains("path"))
                     {
                         string libraryPath = ExtractLibraryPath(line);
-                        if (Directory.Exists(libraryPath) && !steamLibraries.Contains(Path.Combine(libraryPath, "steamapps"), StringComparer.OrdinalIgnoreCase))
+                        if (Directory.Exists(libraryPath) && !steamLibraries.Any(l => StoreAccounts.Steam.SteamLibraryFolders.SamePath(l, Path.Combine(libraryPath, "steamapps"))))
                         {
                             steamLibraries.Add(Path.Combine(libraryPath, "steamapps"));
                         }
